@@ -1,0 +1,26 @@
+namespace Tallelor.Storyboard
+{
+    internal class StoryboardInputChannel : StoryboardChannelBase
+    {
+        public StoryboardInputChannel(string channelName, IStoryboardAPI api) : base(channelName, api)
+        {
+        }
+
+        protected override int OnOpenChannel(string channelName)
+        {
+            return this.Api.CreateInboundChannel(channelName);
+        }
+
+        /// <summary>
+        /// The timeout, five seconds unless given, goes to the API together with this channel's
+        /// ChannelId.
+        /// </summary>
+        public StoryboardMessage ReceiveMessage(int timeoutInMs = 5000) => Api.ReceiveEvent(this.ChannelId, timeoutInMs);
+
+        internal void CloseChannel()
+        {
+            // Releases the channel through the API; ChannelId itself is not cleared here.
+            Api.DestroyChannel(this.ChannelId);
+        }
+    }
+}

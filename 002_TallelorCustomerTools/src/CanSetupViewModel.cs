@@ -1,0 +1,348 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Tallelor.Installer;
+using Tallelor.Services.Can;
+using Tallelor.Utility;
+using Avalonia.Threading;
+
+namespace Tallelor.CustomerTools
+{
+    /// <summary>
+    /// View model for one CAN port of a package. Edits a CanClientCalibration and keeps the node
+    /// and message lists in step with it; canIndex picks both the calibration file entry and the
+    /// port name.
+    /// </summary>
+    internal class CanSetupViewModel : ViewModelBase
+    {
+        public CanInterface CanInterface
+        {
+            get => CanClientCalibration.CanInterface;
+            set
+            {
+                CanClientCalibration.CanInterface = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public CanBaudRate BaudRate
+        {
+            get => CanClientCalibration.BaudRate;
+            set
+            {
+                CanClientCalibration.BaudRate = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string CalibrationPath
+        {
+            // GetValueOrDefault gives null when no file is mapped for this index, which
+            // LoadCANConfiguration treats as "nothing to load".
+            get => packageViewModel.PackageInfo.CanCalibrationFiles.GetValueOrDefault(canIndex);
+            set
+            {
+                packageViewModel.PackageInfo.CanCalibrationFiles[canIndex] = value;
+                OnPropertyChanged();
+            }
+        }
+
+        private CanClientCalibration canClientCalibration = new();
+
+        public CanInterface[] CanInterfaces { get; init; } = Enum.GetValues<CanInterface>();
+
+        public CanBaudRate[] BaudRates { get; init; } = Enum.GetValues<CanBaudRate>();
+
+        private ObservableCollection<NodeViewModel> nodes = new();
+
+        private ObservableCollection<MessageViewModel> messages = new();
+
+        private uint canIndex = 0;
+
+        private MainViewModel parentViewModel;
+
+        private PackageViewModel packageViewModel;
+
+        internal int SelectedTab { get; set; }
+
+        public ObservableCollection<MessageViewModel> Messages
+        {
+            get => messages;
+            set
+            {
+                messages = value;
+                OnPropertyChanged();
+            }
+        }
+
+        private MessageViewModel selectedMessage;
+
+        public MessageViewModel SelectedMessage
+        {
+            get => selectedMessage;
+            set
+            {
+                // Only one message is flagged as selected at a time; the old one is cleared before
+                // the new one is flagged.
+                if (selectedMessage != null)
+                    selectedMessage.IsSelected = false;
+
+                selectedMessage = value;
+
+                if (selectedMessage != null)
+                    selectedMessage.IsSelected = true;
+                OnPropertyChanged();
+            }
+        }
+
+        public ObservableCollection<NodeViewModel> Nodes
+        {
+            get => nodes;
+            set
+            {
+                nodes = value;
+                OnPropertyChanged();
+            }
+        }
+
+        private NodeViewModel selectedNode;
+
+        public NodeViewModel SelectedNode
+        {
+            get => selectedNode;
+            set
+            {
+                // Same single-selection rule as SelectedMessage, applied to nodes.
+                if (selectedNode != null)
+                    selectedNode.IsSelected = false;
+
+                selectedNode = value;
+
+                if (selectedNode != null)
+                    selectedNode.IsSelected = true;
+                OnPropertyChanged();
+            }
+        }
+
+        public CanClientCalibration CanClientCalibration { get => canClientCalibration; set => canClientCalibration = value; }
+
+        public CanSetupViewModel(MainViewModel parentViewModel, PackageViewModel packageViewModel, uint canIndex)
+        {
+            this.parentViewModel = parentViewModel;
+            this.packageViewModel = packageViewModel;
+            this.canIndex = canIndex;
+            LoadCANConfiguration();
+        }
+
+        internal async void SetConfigurationDirectory()
+        {
+            // Calibration paths are stored relative to the package info file's directory, so they
+            // are resolved against it before use.
+            var currentPath = Path.Combine(Path.GetDirectoryName(this.packageViewModel.PackageInfoPath), CalibrationPath);
+            var path = await parentViewModel.FileLocatorAsync("Pick CAN Calibration", "canconfig.json", currentPath);
+
+            if (path != null && File.Exists(path))
+            {
+                this.CalibrationPath = Path.GetRelativePath(Path.GetDirectoryName(this.packageViewModel.PackageInfoPath), path);
+                LoadCANConfiguration();
+            }
+        }
+
+        internal async void CreateFromDBC()
+        {
+            // This passes CalibrationPath as given, unlike SetConfigurationDirectory, which first
+            // combines it with the package directory.
+            var pathToDBC = await parentViewModel.FileLocatorAsync("Pick DBC Calibration", "dbc", CalibrationPath);
+            if (!File.Exists(pathToDBC)) return;
+
+            parentViewModel.StartProcess();
+            parentViewModel.Console.ClearConsole();
+            parentViewModel.Console.AddConsoleLine($"Creating CAN Configuration from DBC: {CalibrationPath}");
+
+            var progress = new Progress<CommandLineProgressInfo>(info =>
+            {
+                if (info.IsWriteLine)
+                {
+                    parentViewModel.Console.AddConsoleLine(info.Message);
+                }
+                else
+                {
+                    parentViewModel.Console.AddConsoleText(info.Message);
+                }
+            });
+
+            // The generator runs off the UI thread; its output reaches the console through
+            // Progress, which posts back to the context that created it.
+            await Task.Run(() =>
+            {
+                var packageInfoDirectory = Path.GetDirectoryName(this.packageViewModel.PackageInfoPath);
+                var newCalibrationPath = Path.Combine(packageInfoDirectory, this.CreateCalibationName());
+                parentViewModel.RunCommandLineProcess($" --GenerateCalibrationFromDBC \"{pathToDBC}\" \"{newCalibrationPath}\"", packageInfoDirectory, progress);
+
+                // An empty string means the generator wrote no file, so the continuation leaves
+                // the current calibration unchanged.
+                return File.Exists(newCalibrationPath) ? newCalibrationPath : string.Empty;
+            }).ContinueWith(result =>
+            {
+                // ContinueWith may run on a pool thread, so bound properties and the console are
+                // only touched through the UI dispatcher.
+                Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    if (result.Status == TaskStatus.Faulted)
+                    {
+                        parentViewModel.Console.AddConsoleLine($"{result.Exception.Message}");
+                        // Faulted tasks carry an AggregateException, so the inner exception holds
+                        // the real error text.
+                        parentViewModel.Dialog.ShowDialog("Creation Error", result.Exception?.InnerException?.Message ?? "");
+                    }
+                    else if (result.Status == TaskStatus.RanToCompletion)
+                    {
+                        if (File.Exists(result.Result))
+                        {
+                            this.CalibrationPath = Path.GetRelativePath(Path.GetDirectoryName(this.packageViewModel.PackageInfoPath), result.Result);
+                            parentViewModel.Console.AddConsoleLine($"Create Completed at {CalibrationPath}");
+                            LoadCANConfiguration();
+                        }
+                    }
+
+                    // This runs for faulted, completed and cancelled results, so the busy state
+                    // always ends.
+                    parentViewModel.FinishProcess("");
+                });
+            });
+        }
+
+        private string CreateCalibationName()
+        {
+            // For example, package "Pump" on index 1 gives "Pump.1.cancalibration.json".
+            return $"{packageViewModel.PackageName}.{canIndex}.cancalibration.json";
+        }
+
+        internal void RemoveConfiguration()
+        {
+            this.CalibrationPath = null;
+            this.CanClientCalibration = null;
+            this.Nodes.Clear();
+
+            OnPropertyChanged("ConfigurationPath");
+            OnPropertyChanged("Nodes");
+        }
+
+        private void LoadCANConfiguration()
+        {
+            if (this.CalibrationPath != null)
+            {
+                var pathToCalibration = Path.Combine(Path.GetDirectoryName(this.packageViewModel.PackageInfoPath), CalibrationPath);
+
+                if (File.Exists(pathToCalibration))
+                {
+                    try
+                    {
+                        this.CanClientCalibration = JsonUtility.Deserialize<CanClientCalibration>(File.ReadAllText(pathToCalibration));
+                        var port = $"can{canIndex}";
+                        // The port name is forced to match the index, so index 0 always saves as
+                        // "can0" whatever the file held.
+                        if (this.CanClientCalibration.CanPort != port) this.CanClientCalibration.CanPort = port;
+
+                        this.Nodes.Clear();
+
+                        // Nodes and messages are listed sorted by Id, whatever order the file
+                        // holds.
+                        foreach (var node in this.CanClientCalibration.Nodes.OrderBy(x => x.Id))
+                            this.Nodes.Add(new NodeViewModel(this.parentViewModel, this, node));
+
+                        this.Messages.Clear();
+
+                        foreach (var message in this.CanClientCalibration.Messages.OrderBy(x => x.Id))
+                            this.Messages.Add(new MessageViewModel(this.parentViewModel, this, message));
+
+                        OnPropertyChanged("ConfigurationPath");
+                        OnPropertyChanged("CanInterface");
+                    }
+                    catch
+                    {
+                        // A file that cannot be read or parsed gives an empty calibration, so the
+                        // rest of the view still has an object to bind to.
+                        this.CanClientCalibration = new CanClientCalibration();
+                    }
+                }
+                else
+                {
+                    this.CanClientCalibration = new CanClientCalibration();
+                }
+            }
+        }
+
+        internal void AddItem()
+        {
+            // Tab 0 is the node list; any other tab adds to the message list.
+            if (SelectedTab == 0)
+            {
+                var newNode = new NodeViewModel(this.parentViewModel, this, null);
+                this.Nodes.Add(newNode);
+            }
+            else
+            {
+                var newMessage = new MessageViewModel(this.parentViewModel, this, null);
+                this.Messages.Add(newMessage);
+            }
+        }
+
+        internal async void RemoveItem()
+        {
+            if (SelectedTab == 0)
+            {
+                var continueWork = await parentViewModel.Dialog.ShowDialog("Remove Node", "Are you sure you wish to remove the Selected Node?", "Yes", "Cancel");
+                if (!continueWork) return;
+
+                if (selectedNode != null)
+                {
+                    this.CanClientCalibration.Nodes.Remove(selectedNode.NodeDefinition);
+                    Nodes.Remove(selectedNode);
+                    // This sets the field directly, so the new first node is not flagged as
+                    // selected and no change is raised.
+                    selectedNode = Nodes.FirstOrDefault();
+                }
+            }
+            else
+            {
+                var continueWork = await parentViewModel.Dialog.ShowDialog("Remove Message", "Are you sure you wish to remove the Selected Message?", "Yes", "Cancel");
+                if (!continueWork) return;
+
+                if (SelectedMessage != null)
+                {
+                    this.CanClientCalibration.Messages.Remove(SelectedMessage.MessageDefinition);
+
+                    Messages.Remove(SelectedMessage);
+                    SelectedMessage = Messages.FirstOrDefault();
+                }
+            }
+        }
+
+        internal void Save(string packageInfoPath)
+        {
+            //Check Null Path
+            if (string.IsNullOrEmpty(CalibrationPath))
+            {
+                // A name is only generated when there is something to save, so an empty port
+                // writes no file.
+                if (nodes.Count > 0 || messages.Count > 0)
+                    CalibrationPath = CreateCalibationName();
+            }
+
+            //Save
+            if (!string.IsNullOrEmpty(CalibrationPath))
+            {
+                // packageInfoPath is used as a directory here; paths are combined with it
+                // directly, not with its parent.
+                var calibrationPath = Path.Combine(packageInfoPath, CalibrationPath);
+                var text = JsonUtility.Serialize(CanClientCalibration);
+
+                File.WriteAllText(calibrationPath, text);
+            }
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using Tallelor.CustomerTools.ViewModel;
+using Tallelor.Spark;
+using Tallelor.Spark.DataTransferObjects;
+using Tallelor.System;
+using System.IO;
+using System.IO.Compression;
+using System.Reflection.Metadata;
+
+namespace Tallelor.CustomerTools
+{
+    internal class PlatformSupportTool : SparkToolBase
+    {        
+        public PlatformSupportTool(ReleaseDTO viewModel, ReleaseFileDTO item) : base(viewModel, true)
+        {
+            PackageType = "PlatformSupport";
+            CanInstall = false;
+            Name = item.Path.Replace(".zip","").Replace(".", " ").Replace("_", " ");
+            Version = viewModel.ContainerVersion;
+            Description = "Development Package for " + Name.Substring(0, Name.IndexOf(" "));
+
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                if (Name.StartsWith(PlatformFamily.iMX6.ToString()) || Name.StartsWith(PlatformFamily.iMX8.ToString()))
+                    IncludedProfiles = "WSL,C++";
+                else
+                    IncludedProfiles = "None";
+            }
+            else
+            {
+                if (Name.StartsWith(PlatformFamily.iMX6.ToString()) || Name.StartsWith(PlatformFamily.QRB5165.ToString()))
+                    IncludedProfiles = "C#";
+                else
+                    IncludedProfiles = "WSL,C++";
+            }
+
+            LocalPath = Path.Combine(CustomerToolPaths.GetToolPath("PlatformSupport"), Path.GetFileNameWithoutExtension(item.Path), item.Path);
+        }
+
+        protected override async Task ExecuteDownload(IToolViewModel toolVM, CancellationToken cancellationToken)
+        {
+            string? downloadDirectory = Path.GetDirectoryName(LocalPath); 
+            if (Directory.Exists(downloadDirectory))
+                Directory.Delete(downloadDirectory, true);
+            await ExecuteDownloadInternal(toolVM, LocalPath, cancellationToken);
+        }
+
+        protected override void OnRemove(string path)
+        {
+            path = Path.GetDirectoryName(path);
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
+        }
+
+        public override async Task InstallTool(IToolViewModel toolVM)
+        {
+            await Task.Run(() =>
+            {       
+            });
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Tallelor.CustomerTools
+{
+    public class Resource
+    {
+        public string DownloadPath { get; set; }
+    }
+}

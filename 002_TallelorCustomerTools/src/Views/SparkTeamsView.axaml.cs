@@ -1,0 +1,23 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+
+namespace Tallelor.CustomerTools.Views
+{
+    /// <summary>
+    /// Code-behind for the teams view; its controls are defined in the paired XAML file.
+    /// </summary>
+    public class SparkTeamsView : UserControl
+    {
+        public SparkTeamsView()
+        {
+            this.InitializeComponent();
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}
