@@ -14,7 +14,7 @@ namespace Tallelor.Installer
         /// <summary>
         /// The type of package.  This package.decoder will typec ast to the appropriate package contents.  (Generic Package Loader handles unknown package types)
         /// </summary>
-        [ProtoMember(1)][DefaultValue(PackageType.evvodexEncrypted)] public PackageType PackageType { get; set; } = PackageType.evvodexEncrypted;
+        [ProtoMember(1)][DefaultValue(PackageType.opvEncrypted)] public PackageType PackageType { get; set; } = PackageType.opvEncrypted;
 
         /// <summary>
         /// This is used to define the version of the package contents.  Each version prior to version 1 will have a different way of decoding the script,

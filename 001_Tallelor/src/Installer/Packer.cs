@@ -3,7 +3,6 @@ using Tallelor.Services.Install;
 using Tallelor.System;
 using Tallelor.System.Hardware;
 using Tallelor.Utility;
-using ELFSharp.ELF.Sections;
 using Mono.Unix;
 using RSAParameters = System.Security.Cryptography.RSAParameters;
 

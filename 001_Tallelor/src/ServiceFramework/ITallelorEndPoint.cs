@@ -1,7 +1,6 @@
 using Tallelor.Dispatch;
 using Tallelor.System;
 using Tallelor.Utility;
-using ELFSharp.ELF.Sections;
 using ProtoBuf;
 
 namespace Tallelor.ServiceFramework

@@ -137,7 +137,7 @@ namespace Tallelor.ServiceFramework
                         else TallelorLogging.LogMessage(TallelorVerbosity.High, "External Process Error: " + info.Data);
                     }
                 });
-                var task = Tallelor.Utility.ProcessUtility.RunProcessAsync(executablePath, "--StartServices " + configurationFile, null, logProcessItems, CancellationToken.None);
+                var task = Task.Run(() => Tallelor.Utility.ProcessUtility.RunProcessAsync(executablePath, "--StartServices " + configurationFile, null, logProcessItems, CancellationToken.None));
             }
 
         }

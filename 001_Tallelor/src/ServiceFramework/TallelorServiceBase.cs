@@ -1,4 +1,3 @@
-using Tallelor.Core;
 using Tallelor.Utility;
 
 namespace Tallelor.ServiceFramework

@@ -13,6 +13,8 @@ namespace Tallelor.ServiceFramework
     [Flags]
     public enum TallelorVerbosity
     {
+        // Per-message traces: below every other level, so shown only when the logging verbosity is VeryHigh.
+        VeryHigh = -1,
         Low = 0,
         Medium = (1 << 0),
         High = (1 << 1),

@@ -8,5 +8,6 @@ namespace Tallelor.Spark
         Software = 0,
         Dependency = 1,
         CustomerSoftware = 2,
+        Application = 3,
     }
 }

@@ -11,5 +11,6 @@ namespace Tallelor.Spark
         Spark = 3,
         Provisioning = 4,
         Teams = 5,
+        DataServices = 6,
     }
 }

@@ -9,6 +9,9 @@ namespace Tallelor.Spark
         Canary = 1,
         Beta = 2,
         Release = 3,
+        Submission = 4,
+        Experimental = 5,
+        Local = -1,
         None = 99
     }
 }

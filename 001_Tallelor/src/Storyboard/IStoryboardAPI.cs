@@ -1,4 +1,53 @@
+using System.Runtime.InteropServices;
+
 namespace Tallelor.Storyboard;
+
+/// <summary>
+/// Channel based messaging with the GUI engine; the ints returned by the create calls are the
+/// ids passed to SendEvent, ReceiveEvent and DestroyChannel.
+/// </summary>
+public interface IStoryboardAPI
+{
+    /// <summary>
+    /// Creates a GRE inbound channel with given name to recieve StoryboardMessage.
+    /// Created channel will be soft mounted on target platform using service’s tcp port and given channel name.
+    /// </summary>
+    /// <param name="channelName">Name of the channel to create.</param>
+    int CreateInboundChannel(string channelName);
+
+    /// <summary>
+    /// Creates a GRE outbound channel with given name to send StoryboardMessage.
+    /// </summary>
+    /// <param name="channelName">Name of the channel to create. Usually adas.</param>
+    int CreateOutboundChannel(string channelName);
+
+    /// <summary>
+    /// This function tries to send given StoryboardMessage via given outbound channel. When channel is not initialized yet, internal repeat timer will try to initialize the channel until send is success.
+    /// </summary>
+    int SendEvent(int id, StoryboardMessage message);
+
+    /// <summary>
+    /// Receives a StoryboardMessage from specified channelID.
+    /// If no event is received in timeout -> wait for timeoutms msec to event. Use noWait to poll
+    /// Receive thread is created for each created channel.
+    /// Creates new StoryboardMessage into ObjectPool and posts it through Service Message queue.
+    /// Buffer will be automatically freed.
+    /// </summary>
+    /// <param name="id">Channel ID</param>
+    /// <param name="timeoutInMs">Receive timeout in milliseconds</param>
+    StoryboardMessage ReceiveEvent(int id, int timeoutInMs = 5000);
+
+    /// <summary>
+    /// Destroys given channel.
+    /// </summary>
+    void DestroyChannel(int channel);
+
+    /// <summary>
+    /// Return path to root of active engine.
+    /// This should be used as the starting point for specifying paths to file for providing additional data to the data stream handler.
+    /// </summary>
+    string EngineRootPath();
+}
 
 /// <summary>
 /// Default implementations route the inbound and outbound channel calls to CreateChannel with the
@@ -14,6 +63,69 @@ interface IStoryboardAPI<StoryboardIO> : IStoryboardAPI where StoryboardIO : ISt
     int IStoryboardAPI.CreateOutboundChannel(string channelName)
     {
         return CreateChannel(channelName, GRE_IO_TYPE_WRONLY);
+    }
+
+    /// <summary>
+    /// Opens a channel through the native library; the id returned is the channel's index in Channels,
+    /// or -1 when the library cannot open it.
+    /// </summary>
+    int CreateChannel(string channelName, int type)
+    {
+        var handle = StoryboardIO.gre_io_open(channelName, type);
+        if (handle == 0)
+            return -1;
+
+        Channels.Add(new ChannelData() { name = channelName, handle = handle, type = type });
+        return Channels.Count - 1;
+    }
+
+    /// <summary>
+    /// Returns -1 for a channel that is not a valid open outbound channel, else the library's result.
+    /// </summary>
+    int IStoryboardAPI.SendEvent(int id, StoryboardMessage message)
+    {
+        if (!ValidateChannel(id))
+            return -1;
+
+        var data = message.Data ?? [];
+        var buffer = StoryboardIO.gre_io_serialize(0, message.Target, message.Name, message.Format, data, data.Length);
+        var result = StoryboardIO.gre_io_send(Channels[id].handle, buffer);
+        StoryboardIO.gre_io_free_buffer(buffer);
+        return result;
+    }
+
+    /// <summary>
+    /// Blocks until the library hands over an event; null when the receive fails.
+    /// </summary>
+    unsafe StoryboardMessage IStoryboardAPI.ReceiveEvent(int id, int timeoutInMs)
+    {
+        nint buffer = 0;
+        if (StoryboardIO.gre_io_receive(Channels[id].handle, &buffer) < 0)
+            return null;
+
+        nint target = 0, name = 0, format = 0, data = 0;
+        var size = StoryboardIO.gre_io_unserialize(buffer, ref target, ref name, ref format, ref data);
+        var bytes = new byte[Math.Max(size, 0)];
+        if (size > 0)
+            Marshal.Copy(data, bytes, 0, size);
+
+        var message = new StoryboardMessage(Marshal.PtrToStringAnsi(name), Marshal.PtrToStringAnsi(format), bytes, Marshal.PtrToStringAnsi(target));
+        StoryboardIO.gre_io_free_buffer(buffer);
+        return message;
+    }
+
+    /// <summary>
+    /// Closes the native channel once; the entry stays in Channels, marked destroyed, so ids keep their meaning.
+    /// </summary>
+    void IStoryboardAPI.DestroyChannel(int channel)
+    {
+        var channelData = Channels[channel];
+        if (channelData.destroyed)
+            return;
+
+        StoryboardIO.gre_io_close(channelData.handle);
+        channelData.destroyed = true;
+        Channels[channel] = channelData;
     }
 
     /**

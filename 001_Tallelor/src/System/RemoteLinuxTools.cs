@@ -15,10 +15,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Tallelor.Applications.Services;
 using Mono.Unix;
-using FirmwareReworkTools.Files;
-using Tallelor.Templates;
 
 namespace Tallelor.System
 {

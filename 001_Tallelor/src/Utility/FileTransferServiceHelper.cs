@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Tallelor.System;
 using Tallelor.System.Hardware;
 

@@ -1,6 +1,4 @@
 using Tallelor.ServiceFramework;
-using Tallelor.Services.Config;
-using SimpleWifi;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -30,7 +28,7 @@ namespace Tallelor.Utility
         {
             // GetExecutingAssembly is the assembly containing this class, so this is the library's
             // version, not necessarily the entry program's.
-            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            return global::System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
         }
     }
 }

@@ -3,10 +3,10 @@ using System.IO;
 using Tallelor.Services;
 using Tallelor.Services.Install;
 using Tallelor.Services.Network;
+using Tallelor.Services.Network.Platform;
 using Tallelor.System;
 using Tallelor.System.Hardware;
 using Tallelor.Installer.InstallEngine;
-using Tallelor.System.SystemInfo;
 
 namespace Tallelor.Installer.Components
 {

@@ -6,7 +6,6 @@ using Tallelor.Utility;
 using Tallelor.Services.Install;
 using Tallelor.System;
 using Tallelor.System.Hardware;
-using Tallelor.System.SystemInfo;
 
 namespace Tallelor.Installer.Components
 {

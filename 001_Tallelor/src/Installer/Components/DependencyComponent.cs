@@ -1,7 +1,7 @@
 using System;
 using Tallelor.Services.Install;
 using Tallelor.System.Hardware;
-using Tallelor.System.SystemInfo;
+using Tallelor.System;
 
 namespace Tallelor.Installer.Components
 {

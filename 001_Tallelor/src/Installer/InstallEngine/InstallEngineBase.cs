@@ -1,6 +1,5 @@
 using Tallelor.Properties;
 using Tallelor.Utility;
-using Tallelor.Utility.Json;
 using System.ComponentModel;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -8,12 +7,8 @@ using System.Text;
 using Tallelor.ServiceFramework;
 using Tallelor.Installer.Components;
 using Tallelor.System;
-using Tallelor.System.SystemInfo;
 using Tallelor.Services.Install;
-using Tallelor.Extensions;
-using static Tallelor.Network.FileFtpTransfer;
 using System.IO;
-using Tallelor.Installer.InstallEngine.Types;
 using System.IO.Compression;
 using System.Runtime.InteropServices.JavaScript;
 using System.Xml.Linq;
@@ -524,7 +519,7 @@ namespace Tallelor.Installer.InstallEngine
                     progress?.Report(new PackageProgressInfo() { Message = info?.Data?.ToString() });
                 });
 
-                ProcessUtility.RunProcessAsync("dotnet", "publish \"" + projectPath + "\" /p:PublishProfile=\"" + publishProfile + "\"", token: token, progress: nprogress);
+                ProcessUtility.RunProcessAsync("dotnet", "publish \"" + projectPath + "\" /p:PublishProfile=\"" + publishProfile + "\"", null, nprogress, token);
 
                 progress?.Report(new PackageProgressInfo() { Message = "Build / Publish Completed" });
             }

@@ -13,7 +13,7 @@ namespace Tallelor.Installer.InstallEngine
 
         public string PlatformQualifier { get; internal set; }
 
-        public PlatformFamilyAttribute(Tallelor.System.PlatformFamily platformFamily, string platformQualifier)
+        public PlatformFamilyAttribute(Tallelor.System.PlatformFamily platformFamily, string platformQualifier = null)
         {
             PlatformFamily = platformFamily;
             PlatformQualifier = platformQualifier;

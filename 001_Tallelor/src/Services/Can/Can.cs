@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using System.ComponentModel;
-using Tallelor.Core;
-using Tallelor.Services.CanServer;
-using Tallelor.Utilities;
 using ProtoBuf;
 
 namespace Tallelor.Services.Can;

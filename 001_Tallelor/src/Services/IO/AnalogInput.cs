@@ -369,7 +369,7 @@ namespace Tallelor.Services.IO
             // A new driver and controller are built on every call, so no GPIO handle is kept
             // between calls.
             global::System.Device.Gpio.Drivers.LibGpiodDriver c = new global::System.Device.Gpio.Drivers.LibGpiodDriver(gpioChip);
-            global::System.Device.Gpio.GpioController d = new global::System.Device.Gpio.GpioController(global::System.Device.Gpio.PinNumberingScheme.Logical, c);
+            global::System.Device.Gpio.GpioController d = new global::System.Device.Gpio.GpioController(c);
 
             // The line is opened as an output, written and released within this one call.
             d.OpenPin(gpioNum, global::System.Device.Gpio.PinMode.Output);

@@ -14,8 +14,26 @@ namespace Tallelor.Services.IO
         AIN1 = 4,
         AIN2 = 5,
         DIN1 = 6,
-        DIN2 = 7
+        DIN2 = 7,
+        AIN3 = 8,
+        AIN0AngF = 9,
+        AIN1CFD = 10
     };
+
+    /// <summary>
+    /// Reads the unit's ADC through the IIO sysfs folder: the channel's raw value times the scale.
+    /// </summary>
+    class ADCUtils
+    {
+        private const string adcFolder = "/sys/devices/platform/soc/48003000.adc/48003000.adc:adc@0/iio:device0";
+
+        public float GetVoltsRawValue(ADCInput input)
+        {
+            var raw = float.Parse(File.ReadAllText(Path.Combine(adcFolder, $"in_voltage{(int)input}_raw")).Trim(), global::System.Globalization.CultureInfo.InvariantCulture);
+            var scale = float.Parse(File.ReadAllText(Path.Combine(adcFolder, "in_voltage_scale")).Trim(), global::System.Globalization.CultureInfo.InvariantCulture);
+            return raw * scale;
+        }
+    }
 
     interface IAnalogOutputImplementation
     {

@@ -1,4 +1,3 @@
-using Tallelor.DataTransferObjects;
 using Tallelor.ServiceFramework;
 using ProtoBuf;
 

@@ -37,7 +37,9 @@ namespace Tallelor.Services.System
         [ProtoEnum(Name = @"IGNITION_STATES_ON")]
         On = 1,
         [ProtoEnum(Name = @"IGNITION_STATES_OFF")]
-        Off = 2
+        Off = 2,
+        [ProtoEnum(Name = @"IGNITION_STATES_ERROR")]
+        Error = 3
     }
 
     /// <summary>

@@ -145,6 +145,29 @@ namespace Tallelor.Services.System
             //
             [ProtoEnum(Name = "REQUEST_SHUTDOWN")]
             RequestShutdown = 100,
+            // Replies, notifications and terminal messages that the service receives but does not handle.
+            [ProtoEnum(Name="VERSION")]
+            Version = 2,
+            [ProtoEnum(Name="ECHO_REPLY")]
+            EchoReply = 3,
+            [ProtoEnum(Name="GET_SERVICE_INFO_REPLY")]
+            GetServiceInfoReply = 5,
+            [ProtoEnum(Name="START_PSEUDO_TERMINAL")]
+            StartPseudoTerminal = 6,
+            [ProtoEnum(Name="CONFIGURE_PSEUDO_TERMINAL")]
+            ConfigurePseudoTerminal = 7,
+            [ProtoEnum(Name="GET_HARDWARE_INFORMATION_REPLY")]
+            GetHardwareInformationReply = 9,
+            [ProtoEnum(Name="LOAD_APPLICATION_REPLY")]
+            LoadApplicationReply = 11,
+            [ProtoEnum(Name="LOAD_APPLICATION_DATA_REPLY")]
+            LoadApplicationDataReply = 13,
+            [ProtoEnum(Name="STOP_PSEUDO_TERMINAL")]
+            StopPseudoTerminal = 16,
+            [ProtoEnum(Name="TEST")]
+            Test = 99,
+            [ProtoEnum(Name="NOTIFY_SHUTDOWN")]
+            NotifyShutdown = 101,
         }
     }
 }

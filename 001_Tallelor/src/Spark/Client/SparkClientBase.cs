@@ -121,7 +121,7 @@ namespace Tallelor.Spark.Client
         /// <param name="secret">User password or device mac address.</param>
         /// <returns>Status of login operation.</returns>
         public virtual AuthorizationDTO LoginToSpark(string baseAddress, SparkEndPointType requestedEndPoint,
-            SecurityGroopType groop, string identification, SecureString secret, LogoutCompleteEvent logoutEvent,
+            SecurityGroopType groop, string identification, SecureString secret, LogoutCompleteEvent logoutEvent = null,
             string client = null)
         {
             var authReq = new AuthorizationRequestDTO

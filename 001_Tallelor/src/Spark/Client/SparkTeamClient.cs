@@ -277,7 +277,7 @@ namespace Tallelor.Spark.Client
 				int totalUploadBytes = 0;
 				int filesUploaded = 0;
 
-				containerDTO.FileList.ForEach(kvp => kvp.Value.ForEach(idx =>
+				containerDTO.FileList.ToList().ForEach(kvp => kvp.Value.ForEach(idx =>
 				{
 					// Sizes are reset to zero first because the loop below adds each file's size
 					// into every release that lists the file. Without the reset, values from an
@@ -329,7 +329,7 @@ namespace Tallelor.Spark.Client
 					int percentComplete = 0;
 					int lastPercentComplete = 0;
 					string fileName = Path.Combine(containerDTO.LocalPath, fileToAdd.Key);
-					var progressHandler = new System.Progress<long>();
+					var progressHandler = new global::System.Progress<long>();
 					progressHandler.ProgressChanged += (sender, fileUploaded) =>
 					{
 						// fileUploaded is the byte count for the current blob only, but it is

@@ -1,4 +1,3 @@
-using SimpleWifi;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -97,7 +97,7 @@ namespace Tallelor.Spark.Security
         /// </summary>
         public static string GenerateToken(TokenValidationInfo claimInfo, string host, string audience, DateTime validStartTime, DateTime validEndTime, string tokenSecret)
         {
-            var key = new SymmetricSecurityKey(System.Text.Encoding.ASCII.GetBytes(tokenSecret));
+            var key = new SymmetricSecurityKey(global::System.Text.Encoding.ASCII.GetBytes(tokenSecret));
             var sign = new SigningCredentials(key, SecurityAlgorithms.HmacSha256);
             var tokenDescriptor = new SecurityTokenDescriptor
             {
@@ -163,7 +163,7 @@ namespace Tallelor.Spark.Security
 
                 // The group must equal requiredRole exactly; no other group passes. The claim
                 // fields stay filled even when authorization fails.
-                results.TokenResult = results.SecurityGroup != requiredRole ? TokenResult.InvalidAuthorization : TokenResult.Valid;
+                results.TokenResult = results.SecurityGroup != requiredRole ? TokenResult.TokenInvalidRole : TokenResult.ValidationSuccessful;
             }
             catch (SecurityTokenInvalidSignatureException)
             {
@@ -189,7 +189,7 @@ namespace Tallelor.Spark.Security
         /// </summary>
         static ClaimsPrincipal TryValidateToken(string token, string issuer, string tokenSecret, string audience)
         {
-            var key = new SymmetricSecurityKey(System.Text.Encoding.ASCII.GetBytes(tokenSecret));
+            var key = new SymmetricSecurityKey(global::System.Text.Encoding.ASCII.GetBytes(tokenSecret));
             var tokenValidationParams = new TokenValidationParameters
             {
                 ValidateAudience = true,

@@ -126,7 +126,7 @@ public class TargetPathInfo
 
         switch (path)
         {
-            case CloudPaths.CloudSubscription: return rootCloud + "/SparkSubscription.json";
+            case CloudPaths.SparkSubscriptionFile: return rootCloud + "/SparkSubscription.json";
 
             default:
                 {

@@ -1,4 +1,3 @@
-using Tallelor.Core;
 using Tallelor.System;
 using System.Timers;
 using Tallelor.System.Hardware;

@@ -1,6 +1,5 @@
 using Tallelor.ServiceFramework;
 using Tallelor.System;
-using Tallelor.System.SystemDiagnostics;
 using System;
 using System.Threading;
 

@@ -1,0 +1,1 @@
+Tallelor.CommandLine.Execute(args);

@@ -1,0 +1,38 @@
+#!/bin/bash
+# Sets up the stand-ins in stubs/ (idempotent).
+#   stubs/setup.sh [LIBDIR]
+# Builds the native stand-ins into LIBDIR (default: the CLI build output's TallelorLib,
+# 001_Tallelor/bin/Debug/net10.0/TallelorLib), where the C# DllImports look for them:
+#   Tallelor.Storyboard.Linux.ST.so  from stubs/storyboard/gre_io.c
+#   Tallelor.Wifi.ST.so              from stubs/wifi/wifi.c
+# and makes the stand-in commands (stubs/*/bin/*, stubs/device/run) executable.
+set -e
+stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
+repo=$(dirname "$stubs")
+
+# Installs the packages that are missing; runs apt-get update once, only when needed.
+apt_updated=
+need_pkg() {
+    local missing=()
+    for pkg in "$@"; do
+        dpkg-query -W -f '${Status}' "$pkg" 2>/dev/null | grep -q 'ok installed' || missing+=("$pkg")
+    done
+    [ ${#missing[@]} -eq 0 ] && return 0
+    if [ -z "$apt_updated" ]; then
+        apt-get update -qq
+        apt_updated=1
+    fi
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}"
+}
+
+# ---- packages: add need_pkg lines here -------------------------------------------------
+need_pkg gcc libc6-dev
+# -----------------------------------------------------------------------------------------
+
+libdir=${1:-$repo/001_Tallelor/bin/Debug/net10.0/TallelorLib}
+mkdir -p "$libdir"
+gcc -shared -fPIC -O2 -Wall -pthread -o "$libdir/Tallelor.Storyboard.Linux.ST.so" "$stubs/storyboard/gre_io.c"
+gcc -shared -fPIC -O2 -Wall -pthread -o "$libdir/Tallelor.Wifi.ST.so" "$stubs/wifi/wifi.c"
+
+chmod +x "$stubs"/*/bin/* "$stubs/device/run"
+echo "stand-ins ready: native libraries in $libdir"
