@@ -3,20 +3,45 @@ using System.Diagnostics;
 namespace Tallelor.Tests;
 
 /// <summary>
-/// Runs the built Tallelor.CommandLine apphost, as a user does, and collects what it prints.
+/// Runs the built Tallelor.CommandLine apphost, as a user does, inside the device stand-in
+/// (stubs/device/run), so that this machine's /usr/local/Tallelor, /etc and services stay untouched.
 /// </summary>
 public static class Cli
 {
     public static string ExePath => Path.Combine(AppContext.BaseDirectory, "Tallelor.CommandLine");
 
-    public static (int ExitCode, string Output) Run(string workingDirectory, params string[] args)
+    public static string RepoRoot
     {
-        var info = new ProcessStartInfo(ExePath) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = workingDirectory ?? AppContext.BaseDirectory };
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Tallelor.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+    }
+
+    public static string DeviceRun => Path.Combine(RepoRoot, "stubs", "device", "run");
+
+    /// <summary>
+    /// Starts the program inside the device stand-in; the caller reads its output and waits.
+    /// </summary>
+    public static Process Start(string workingDirectory, IDictionary<string, string> environment, params string[] args)
+    {
+        var info = new ProcessStartInfo(DeviceRun) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = workingDirectory ?? AppContext.BaseDirectory };
+        info.ArgumentList.Add(ExePath);
         foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info);
+        if (environment != null) foreach (var item in environment) info.Environment[item.Key] = item.Value;
+        return Process.Start(info);
+    }
+
+    public static (int ExitCode, string Output) Run(string workingDirectory, params string[] args) => Run(workingDirectory, null, args);
+
+    public static (int ExitCode, string Output) Run(string workingDirectory, IDictionary<string, string> environment, params string[] args)
+    {
+        using var process = Start(workingDirectory, environment, args);
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
-        if (!process.WaitForExit(120000)) process.Kill(true);
+        if (!process.WaitForExit(300000)) process.Kill(true);
         return (process.ExitCode, output + error.Result);
     }
 
