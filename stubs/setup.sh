@@ -1,8 +1,8 @@
 #!/bin/bash
 # Sets up the stand-ins in stubs/ (idempotent).
 #   stubs/setup.sh [LIBDIR]
-# Builds the native stand-ins into LIBDIR (default: the CLI build output's TallelorLib,
-# 001_Tallelor/bin/Debug/net10.0/TallelorLib), where the C# DllImports look for them:
+# Builds the native stand-ins into LIBDIR (default: the TallelorLib folders of the CLI and the
+# test build outputs), where the C# DllImports look for them:
 #   Tallelor.Storyboard.Linux.ST.so  from stubs/storyboard/gre_io.c
 #   Tallelor.Wifi.ST.so              from stubs/wifi/wifi.c
 # and makes the stand-in commands (stubs/*/bin/*, stubs/device/run) executable.
@@ -29,10 +29,11 @@ need_pkg() {
 need_pkg gcc libc6-dev
 # -----------------------------------------------------------------------------------------
 
-libdir=${1:-$repo/001_Tallelor/bin/Debug/net10.0/TallelorLib}
-mkdir -p "$libdir"
-gcc -shared -fPIC -O2 -Wall -pthread -o "$libdir/Tallelor.Storyboard.Linux.ST.so" "$stubs/storyboard/gre_io.c"
-gcc -shared -fPIC -O2 -Wall -pthread -o "$libdir/Tallelor.Wifi.ST.so" "$stubs/wifi/wifi.c"
+for libdir in ${1:-$repo/001_Tallelor/bin/Debug/net10.0/TallelorLib $repo/tests/Tallelor.Tests/bin/Debug/net10.0/TallelorLib}; do
+    mkdir -p "$libdir"
+    gcc -shared -fPIC -O2 -Wall -pthread -o "$libdir/Tallelor.Storyboard.Linux.ST.so" "$stubs/storyboard/gre_io.c"
+    gcc -shared -fPIC -O2 -Wall -pthread -o "$libdir/Tallelor.Wifi.ST.so" "$stubs/wifi/wifi.c"
+done
 
 chmod +x "$stubs"/*/bin/* "$stubs/device/run"
-echo "stand-ins ready: native libraries in $libdir"
+echo "stand-ins ready"

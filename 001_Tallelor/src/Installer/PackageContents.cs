@@ -62,15 +62,15 @@ namespace Tallelor.Installer
 
             if (packageContents.PrivateKey is not null)
             {
-                if (partialPackage.SecurityModelNumber?.Length > 0)
+                if (partialPackage.SecurityModelNumberData?.Length > 0)
                 {
                     packageContents.SecurityModelNumber = global::System.Text.Encoding.UTF8.GetString(RSAEncryption.DecryptWithXmlKey(partialPackage.SecurityModelNumberData, privateKey, 2048));
                 }
-                if (partialPackage.SecurityPassKey?.Length > 0)
+                if (partialPackage.SecurityPassKeyData?.Length > 0)
                 {
                     packageContents.SecurityPassKey = global::System.Text.Encoding.UTF8.GetString(RSAEncryption.DecryptWithXmlKey(partialPackage.SecurityPassKeyData, privateKey, 2048));
                 }
-                if (partialPackage.SecuritySerialNumber?.Length > 0)
+                if (partialPackage.SecuritySerialNumberData?.Length > 0)
                 {
                     packageContents.SecuritySerialNumber = global::System.Text.Encoding.UTF8.GetString(RSAEncryption.DecryptWithXmlKey(partialPackage.SecuritySerialNumberData, privateKey, 2048));
                 }
@@ -109,15 +109,15 @@ namespace Tallelor.Installer
 
             if (packageContents.PrivateKey is not null)
             {
-                if (partialPackage.SecurityModelNumber?.Length > 0)
+                if (partialPackage.SecurityModelNumberData?.Length > 0)
                 {
                     packageContents.SecurityModelNumber = global::System.Text.Encoding.UTF8.GetString(RSAEncryption.DecryptWithXmlKey(partialPackage.SecurityModelNumberData, privateKey, 2048));
                 }
-                if (partialPackage.SecurityPassKey?.Length > 0)
+                if (partialPackage.SecurityPassKeyData?.Length > 0)
                 {
                     packageContents.SecurityPassKey = global::System.Text.Encoding.UTF8.GetString(RSAEncryption.DecryptWithXmlKey(partialPackage.SecurityPassKeyData, privateKey, 2048));
                 }
-                if (partialPackage.SecuritySerialNumber?.Length > 0)
+                if (partialPackage.SecuritySerialNumberData?.Length > 0)
                 {
                     packageContents.SecuritySerialNumber = global::System.Text.Encoding.UTF8.GetString(RSAEncryption.DecryptWithXmlKey(partialPackage.SecuritySerialNumberData, privateKey, 2048));
                 }

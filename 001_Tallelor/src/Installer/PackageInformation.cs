@@ -38,6 +38,7 @@ namespace Tallelor.Installer
 
         case PlatformFamily.OpenViewLinux:
         case PlatformFamily.RaspberryPiOS32:
+        case PlatformFamily.Ubuntu64:
           return "linux";
 
         default:
@@ -96,7 +97,7 @@ namespace Tallelor.Installer
       result.Version = VersionUtility.GetAppVersionString();
       // Kept so relative folders in the settings resolve against the settings file's directory,
       // not the working directory.
-      result.originalFilePath = path;
+      result.originalFilePath = Path.GetFullPath(path);
         
       return result;
     }

@@ -180,8 +180,8 @@ namespace Tallelor.Installer.InstallEngine
             if (PackageContents == null)
                 throw new InvalidOperationException("The install engine must be opened with PackageContents or Stream to validate packages  ");
 
-            if(PackageContents.SecurityMode == SecurityModes.PassKeyOnInstall 
-                || PackageContents.SecurityMode == SecurityModes.PassKeyOnOverwrite)
+            if(PackageContents.SecurityMode.HasFlag(SecurityModes.PassKeyOnInstall)
+                || PackageContents.SecurityMode.HasFlag(SecurityModes.PassKeyOnOverwrite))
             {
                 if (PackageContents.SecurityPassKey != passKey)
                     return InstallResult.PassKeyIncorrect;
@@ -411,8 +411,8 @@ namespace Tallelor.Installer.InstallEngine
 
                 List<byte> signatureData = new List<byte>();
                 signatureData.AddRange(BitConverter.GetBytes(Crc32.CalculateCrc32(headerStream, true)));
-                signatureData.AddRange(iv);
-                signatureData.AddRange(key);
+                signatureData.AddRange(iv ?? []);
+                signatureData.AddRange(key ?? []);
 
                 var headerSignature = RSAEncryption.EncryptWithXmlKey(signatureData.ToArray(), signingKey);
                 outputStream.Write(BitConverter.GetBytes((int)headerArray.Length));
