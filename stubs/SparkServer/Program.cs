@@ -2,27 +2,28 @@
 // displays, release containers, device groups - and its sign-in service). It is not a rebuild of
 // that service: it answers only the routes the Tallelor clients call (001 Spark/**, Services/Spark,
 // RemoteLinuxTools; 002 desktop app), written from those callers, and keeps its state in memory.
+// Blob storage is the Azure Storage emulator azurite (npm, installed here by package.json).
 //
-// Start (from /work/main/stubs/SparkServer, after `npm install` and `dotnet build`):
-//   npx azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --inMemoryPersistence --skipApiVersionCheck --loose --silent
+// Start, from stubs/SparkServer after `npm install` and `dotnet build`:
+//   node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --inMemoryPersistence --skipApiVersionCheck --loose --silent
 //   dotnet bin/Debug/net10.0/SparkServer.dll --urls https://localhost:5443 --cert-out /tmp/spark/cert.pem --seed seed.json
-// Options (command line `--name value` or environment ASPNETCORE_-less names as configuration):
-//   --urls                   https://localhost:<port> (default https://localhost:5443). The clients keep
-//                            the port only for the host name "localhost", so use Url "localhost:<port>".
+// Command-line options:
+//   --urls https://localhost:<port>  (default https://localhost:5443; ASPNETCORE_URLS works too). The clients
+//                            keep the port only for the host name "localhost", so give them Url "localhost:<port>".
 //   --cert-out <file>        writes the PEM of the self-signed certificate made at start (CN/SAN localhost,
-//                            127.0.0.1). Clients trust it with SSL_CERT_FILE=<file> (combine it with the
-//                            system CA bundle in one file when the process needs other CAs too).
-//   --seed <file>            JSON: {"accounts":[{"login","password","firstName","lastName","company",
-//                            "roles":["Administrator","Provisioning"],"authorizedRole":int,
-//                            "features":["FactoryPrep",...],"licenseExpires":"yyyy-MM-dd","teams":["name"]}],
-//                            "tiers":[SubscriptionTierDTO...]}. Nothing (no feature, no role, no tier) is granted
-//                            by default; the first account that lists a team owns it, the others are members.
-//   --blob-endpoint <url>    azurite blob endpoint (default http://127.0.0.1:10000/devstoreaccount1).
-//   --access-token-seconds   access token lifetime (default 3600); a short one forces the clients' refresh.
+//                            127.0.0.1). Clients trust it through SSL_CERT_FILE=<file>; a process that needs
+//                            other CAs too gets one file holding the system CA bundle plus this PEM.
+//   --seed <file>            {"accounts":[{"login","password","email"?,"firstName","lastName","company",
+//                            "roles":["Administrator","Provisioning"],"authorizedRole":<bit mask>,
+//                            "features":["FactoryPrep","TeamSubscriptions"],"licenseExpires":"yyyy-MM-dd",
+//                            "teams":["<team name>"]}], "tiers":[<SubscriptionTierDTO>]}. Nothing is granted by
+//                            default (no role, feature or tier); the first account listing a team owns it.
+//   --blob-endpoint <url>    azurite's blob endpoint (default http://127.0.0.1:10000/devstoreaccount1).
+//   --access-token-seconds   access token lifetime (default 3600); a short one makes the clients refresh.
 //   --refresh-token-seconds  refresh token lifetime (default 2592000).
-// Outside the Spark API: GET /_reset?code=C&password=P stands in for the e-mailed reset/verification link
-// (the code is printed on stdout), and POST /_test/revoke?login=L revokes that account's refresh tokens.
-// Subscriptions/billing are not served: every team stays on the free tier.
+// Outside the Spark API: GET /_reset?code=C&password=P stands in for the e-mailed reset or verification
+// link (the code is printed on stdout), and POST /_test/revoke?login=L revokes that account's refresh
+// tokens (forced logout). Billing is not served: every team stays on the free tier.
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;

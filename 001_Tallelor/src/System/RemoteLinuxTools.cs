@@ -1067,9 +1067,8 @@ namespace Tallelor.System
 
         public static KeyFileInfo GetKeyFileNames(string keyName)
         {
-            // The backslash separator fits Windows paths. The keys go in a subfolder of .ssh, and
-            // the config is the shared .ssh/config file.
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh\\Tallelor");
+            // The keys go in a subfolder of .ssh, and the config is the shared .ssh/config file.
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "Tallelor");
             var ConfigFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh");
 
             return new KeyFileInfo()
