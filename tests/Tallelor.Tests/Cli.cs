@@ -1,5 +1,8 @@
 using System.Diagnostics;
 
+// Tests share fixed ports (SystemService 5001) and the PlatformSupport folder beside the program, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tallelor.Tests;
 
 /// <summary>
