@@ -12,7 +12,7 @@ namespace Tallelor.Commands
         /// <summary>
         /// Help text shown for this command; arguments are positional in the listed order.
         /// </summary>
-        [CommandLineMethod("     --GenerateCalibrationFromDBC: Generate Configuration File from DBC\r\n            [PathToDBC] Path to OpenPV CAN Calibration File (.cancalibration.json)\r\n            [PathToDestinationFile] Path to Output OpenPV CAN Calibration File (.cancalibration.json)")]
+        [CommandLineMethod("     --GenerateCalibrationFromDBC: Generate Configuration File from DBC\r\n            [PathToDBC] Path to Vector CAN Database File (.dbc)\r\n            [PathToDestinationFile] Path to Output OpenPV CAN Calibration File (.cancalibration.json)")]
         static void GenerateCalibrationFromDBC(string pathToDBC, string pathToDestinationFile)
         {
             CanMetadataTools.GenerateCalibrationFromDBC(pathToDBC, pathToDestinationFile);
