@@ -41,8 +41,8 @@ namespace SocketCANSharp
         [StructLayout(LayoutKind.Sequential)]
         struct TimeVal
         {
-            public long Seconds;
-            public long Microseconds;
+            public nint Seconds;
+            public nint Microseconds;
         }
 
         [DllImport("libc", SetLastError = true)] static extern int socket(int domain, int type, int protocol);
@@ -74,7 +74,7 @@ namespace SocketCANSharp
             var address = new SockAddrCan() { Family = AF_CAN, IfIndex = (int)if_nametoindex(interfaceName) };
             if (address.IfIndex == 0 || bind(fd, ref address, Marshal.SizeOf<SockAddrCan>()) < 0)
                 throw new InvalidOperationException($"CAN interface {interfaceName}: errno {Marshal.GetLastPInvokeError()}");
-            var timeout = new TimeVal() { Seconds = (long)readTimeout.TotalSeconds, Microseconds = readTimeout.Milliseconds * 1000L };
+            var timeout = new TimeVal() { Seconds = (nint)readTimeout.TotalSeconds, Microseconds = readTimeout.Milliseconds * 1000 };
             setsockopt(fd, SOL_SOCKET, SO_RCVTIMEO, ref timeout, Marshal.SizeOf<TimeVal>());
         }
 
