@@ -54,9 +54,8 @@ BA_ ""GenSigStartValue"" SG_ 100 CoolantTemp 50;
 VAL_ 100 Gear 0 ""Park"" 1 ""Reverse"" 2 ""Neutral"" 3 ""Drive"" ;
 ";
 
-    static string WriteCalibration(out string folder)
+    static string WriteCalibration(string folder)
     {
-        folder = Cli.TempFolder();
         File.WriteAllText(Path.Combine(folder, "Vehicle.dbc"), Dbc);
         var (_, output) = Cli.Run(folder, "--GenerateCalibrationFromDBC", "Vehicle.dbc", "Vehicle.0.cancalibration.json");
         var path = Path.Combine(folder, "Vehicle.0.cancalibration.json");
@@ -67,7 +66,7 @@ VAL_ 100 Gear 0 ""Park"" 1 ""Reverse"" 2 ""Neutral"" 3 ""Drive"" ;
     [Fact]
     public void DbcBecomesCalibrationJson()
     {
-        var calibration = JsonUtility.Deserialize<CanClientCalibration>(File.ReadAllText(WriteCalibration(out _)));
+        var calibration = JsonUtility.Deserialize<CanClientCalibration>(File.ReadAllText(WriteCalibration(Cli.TempFolder())));
 
         Assert.Equal(new[] { "Engine", "Dash" }, calibration.Nodes.Select(x => x.Name));
         Assert.Equal("Engine controller", calibration.Nodes[0].Comment);
@@ -94,7 +93,8 @@ VAL_ 100 Gear 0 ""Park"" 1 ""Reverse"" 2 ""Neutral"" 3 ""Drive"" ;
 
     static readonly Lazy<Assembly> GeneratedClasses = new(() =>
     {
-        var calibration = WriteCalibration(out var folder);
+        var folder = Cli.TempFolder();
+        var calibration = WriteCalibration(folder);
         Cli.Run(folder, "--GenerateCANClasses", calibration, "cs", "MyApp.Can", "ViewModelBase", "Dotnet");
 
         var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
@@ -110,7 +110,8 @@ VAL_ 100 Gear 0 ""Park"" 1 ""Reverse"" 2 ""Neutral"" 3 ""Drive"" ;
     [Fact]
     public void CalibrationBecomesOneClassOrHeaderPerMessage()
     {
-        var calibration = WriteCalibration(out var folder);
+        var folder = Cli.TempFolder();
+        var calibration = WriteCalibration(folder);
         Cli.Run(folder, "--GenerateCANClasses", calibration, "cpp", "MyApp.Can", "", "Cpp");
 
         Assert.Equal(new[] { "DashStatus.h", "EEC1.h", "EngineData.h" }, Directory.GetFiles(Path.Combine(folder, "cpp")).Select(Path.GetFileName).Order());
@@ -140,17 +141,10 @@ VAL_ 100 Gear 0 ""Park"" 1 ""Reverse"" 2 ""Neutral"" 3 ""Drive"" ;
     [Fact]
     public void PackageCarriesTheCanCalibration()
     {
-        WriteCalibration(out var folder);
-        var commandLineSupport = Path.Combine(AppContext.BaseDirectory, "PlatformSupport", "Ubuntu64_TargetSupport", "CommandLine");
-        Directory.CreateDirectory(commandLineSupport);
-        File.WriteAllText(Path.Combine(commandLineSupport, "Tallelor.CommandLine"), "target command line");
-        Directory.CreateDirectory(Path.Combine(folder, "out"));
-        File.WriteAllText(Path.Combine(folder, "out", "MyApp"), "application");
-        File.WriteAllText(Path.Combine(folder, "MyApp.PackageInfo.json"), "{\"packageType\":\"opvEncrypted\",\"platformFamily\":\"Ubuntu64\",\"platformQualifier\":\"Desktop\"," +
-            "\"applicationType\":\"Dotnet\",\"packageName\":\"MyApp\",\"execCommand\":\"MyApp\",\"packageApplicationFolder\":\"out\",\"packageOutputDirectory\":\"pkg\"," +
-            "\"applicationVersion\":\"1.2.3\",\"canCalibrationFiles\":{\"0\":\"Vehicle.0.cancalibration.json\"}}");
+        var folder = PackageTests.CreateApplication(",\"canCalibrationFiles\":{\"0\":\"Vehicle.0.cancalibration.json\"}");
+        WriteCalibration(folder);
 
-        var (_, output) = Cli.Run(folder, "--Package", folder, Path.Combine(folder, "MyApp.PackageInfo.json"));
+        var (_, output) = Cli.Run(null, "--Package", folder);
 
         Assert.Matches(@"\nCan +\d+b", output);
         using var stream = File.OpenRead(Path.Combine(folder, "pkg", "MyApp.opv"));
