@@ -1,6 +1,5 @@
 using Tallelor.System;
 using Tallelor.Utility;
-using AvaloniaProgressRing;
 using Microsoft.IdentityModel.Tokens;
 using System;
 using System.Collections.Generic;
@@ -46,7 +45,7 @@ namespace Tallelor.CustomerTools
         /// <param name="parentViewModel">The main view model.</param>
         public AboutViewModel(MainViewModel parentViewModel)
         {
-            var versionInfo = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location);
+            var versionInfo = FileVersionInfo.GetVersionInfo(global::System.Reflection.Assembly.GetEntryAssembly().Location);
 
             this.parentViewModel = parentViewModel;
 
@@ -73,7 +72,7 @@ namespace Tallelor.CustomerTools
                     parentViewModel.Dialog.ShowDialog("Selection Error", "No License Selected", "Ok");
                     return;
                 }
-                if (SelectedLicense.LicenseUrl.IsNullOrEmpty())
+                if (string.IsNullOrEmpty(SelectedLicense.LicenseUrl))
                 {
                     parentViewModel.Dialog.ShowDialog("Selection Error", "No Link for Selected License", "Ok");
                     return;

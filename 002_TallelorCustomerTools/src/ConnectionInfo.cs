@@ -242,7 +242,7 @@ class ConnectionInfo : ChildViewModelBase<ConnectionsViewModel>, ITargetConnecti
         set
         {
             // Unknown is never stored, so a failed lookup cannot overwrite a known family.
-            if (value != PlatformFamily.Unknown)
+            if (value != PlatformFamily.Any)
             {
                 family = value;
             }

@@ -123,7 +123,7 @@ namespace Tallelor.CustomerTools
             // defaults overwrite whatever file was there.
             if (ConnectionList.Count == 0)
             {
-                ConnectionList.Add(new ConnectionInfo(this) { Description = "OpenView", HostName = "192.168.7.1", PlatformFamily = PlatformFamily.Arm, PlatformQualifier = "S50", SystemServicePort = 5001, UserName = "root" });
+                ConnectionList.Add(new ConnectionInfo(this) { Description = "OpenView", HostName = "192.168.7.1", PlatformFamily = PlatformFamily.OpenViewLinux, PlatformQualifier = "S50", SystemServicePort = 5001, UserName = "root" });
                 ConnectionList.Add(new ConnectionInfo(this) { Description = "This Machine", HostName = "localhost", SystemServicePort = 5001, UserName = "root" });
                 SaveConnectionInfo();
             }
@@ -420,7 +420,7 @@ namespace Tallelor.CustomerTools
             }
 
             var ApplicationFile = await ParentViewModel.FileLocatorAsync("Pick Application File",
-                PackageType.Application.GetFileExtension(false), PackageType.Application.GetFileExtension(false), "");
+                PackageType.opvEncrypted.GetFileExtension(false), PackageType.opvEncrypted.GetFileExtension(false), "");
 
             if (ApplicationFile == null)
             {
@@ -452,7 +452,7 @@ namespace Tallelor.CustomerTools
                     return $"The selected package type '{platformFamily}' does not match the connected hardware '{targetFamily}'";
                 }
                 
-                using (FileStream fs = new FileStream(ApplicationFile, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new global::System.IO.FileStream(ApplicationFile, FileMode.Open, FileAccess.Read))
                 {
                     var task = ParentViewModel.ActiveConnection.LoadApplicationAsync(fs, true, progressString);
                     // Blocks the worker thread until the upload finishes so the file stream stays
@@ -476,7 +476,7 @@ namespace Tallelor.CustomerTools
         {
             // New profiles default to a local desktop target; adding one does not save it until
             // one of its properties changes.
-            var newInfo = new ConnectionInfo(this) { PlatformFamily = PlatformFamily.Desktop, PlatformQualifier="Desktop", Description = "New Item", HostName = "localhost", SystemServicePort = 5001, UserName = "root" };
+            var newInfo = new ConnectionInfo(this) { PlatformFamily = SystemInfo.CurrentPlatform, PlatformQualifier="Desktop", Description = "New Item", HostName = "localhost", SystemServicePort = 5001, UserName = "root" };
             ConnectionList.Add(newInfo);
             EditConfigurationInfo = newInfo;
         }

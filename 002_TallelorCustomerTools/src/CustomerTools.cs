@@ -142,7 +142,7 @@ namespace Tallelor.CustomerTools
     {
         public string STMExecutable { get; set; }
         public string SparkFilterString { get; set; }
-        public Spark.SparkTrackType SparkFilterTrack { get; set; }
+        public Tallelor.Spark.SparkTrackType SparkFilterTrack { get; set; }
         public bool SparkFiltersVisible { get; set; }
         public string LastUpgradePath { get; set; }
         public string CurrentVersion { get; set; }

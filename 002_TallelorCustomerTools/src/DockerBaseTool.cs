@@ -1,4 +1,3 @@
-using Tallelor.Logging;
 using Tallelor.System;
 using Tallelor.Utility;
 using System.Diagnostics;

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Tallelor.CustomerTools.ViewModel;
 using Tallelor.CustomerTools.Views;
-using Tallelor.Core.Sys;
 using Tallelor.System;
 using Tallelor.System.Hardware;
 using Tallelor.Utility;
@@ -607,6 +606,7 @@ namespace Tallelor.CustomerTools
             LoggedIn = true;
             Popup.DismissPopup();
             InitUI();
+            Updates.RefreshList();
         }
 
         internal void Logout()

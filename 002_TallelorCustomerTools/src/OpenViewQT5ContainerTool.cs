@@ -1,4 +1,3 @@
-using Tallelor.Resources;
 
 namespace Tallelor.CustomerTools
 {

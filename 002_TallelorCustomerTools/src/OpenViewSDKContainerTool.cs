@@ -1,4 +1,3 @@
-using Tallelor.Logging;
 using Tallelor.Utility;
 
 namespace Tallelor.CustomerTools

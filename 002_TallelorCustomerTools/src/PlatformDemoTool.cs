@@ -1,5 +1,4 @@
 using Tallelor.CustomerTools.ViewModel;
-using Tallelor.Logging;
 using Tallelor.Spark;
 using Tallelor.Spark.DataTransferObjects;
 using Tallelor.Utility;

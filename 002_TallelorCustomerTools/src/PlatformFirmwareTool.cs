@@ -1,7 +1,8 @@
-using Tallelor.Logging;
 using Tallelor.Spark;
 using Tallelor.Spark.DataTransferObjects;
+using Tallelor.CustomerTools.ViewModel;
 using Tallelor.Utility;
+using System.IO.Compression;
 using System.Diagnostics;
 using System.Security.Cryptography;
 

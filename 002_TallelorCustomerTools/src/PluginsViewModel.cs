@@ -1,14 +1,10 @@
-using Tallelor.CustomerTools.OpenPVTools;
-using Tallelor.CustomerTools.ViewModels;
 using Tallelor.CustomerTools.Views;
 using Tallelor.Spark;
 using Tallelor.Spark.Client;
 using Tallelor.Spark.DataTransferObjects;
-using Tallelor.Spark.Views;
 using Tallelor.System;
 using Tallelor.Utility;
 using Avalonia.Threading;
-using MSUpdaterViewModel.ViewModel.OpenPVUpdater;
 using Newtonsoft.Json.Serialization;
 using System;
 using System.Collections.Generic;
@@ -22,7 +18,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using static MSUpdaterViewModel.ViewModel.OpenPVUpdater.OpenPVScriptLibrary;
 
 namespace Tallelor.CustomerTools
 {

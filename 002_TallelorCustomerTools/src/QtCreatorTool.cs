@@ -1,4 +1,3 @@
-using Tallelor.Logging;
 using Tallelor.Spark;
 using Tallelor.Utility;
 using System.Security.Cryptography;

@@ -139,12 +139,12 @@ namespace Tallelor.CustomerTools
             string cubeProgrammerPath = string.Empty;
             if (OperatingSystem.IsLinux())
             {
-                cubeProgrammerPath = System.Environment.ExpandEnvironmentVariables(@"%HOME%/STMicroelectronics/STM32Cube/STM32CubeProgrammer");
+                cubeProgrammerPath = global::System.Environment.ExpandEnvironmentVariables(@"%HOME%/STMicroelectronics/STM32Cube/STM32CubeProgrammer");
             }
             else
             {
                 fileName += ".exe";
-                cubeProgrammerPath = System.Environment.ExpandEnvironmentVariables(@"C:\Program Files\STMicroelectronics\STM32Cube\STM32CubeProgrammer");
+                cubeProgrammerPath = global::System.Environment.ExpandEnvironmentVariables(@"C:\Program Files\STMicroelectronics\STM32Cube\STM32CubeProgrammer");
             }
             return Path.Combine(cubeProgrammerPath, "bin", fileName);
         }

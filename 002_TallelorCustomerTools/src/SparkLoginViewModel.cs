@@ -232,6 +232,7 @@ namespace Tallelor.CustomerTools
             settings = LoadSettings();
 
             SetReleaseValues();
+            SetDebugValues();
 
             // Auto-login only runs when the user chose to be remembered and a token is stored. An
             // empty token, such as one cleared after a failed attempt, skips it.
@@ -253,7 +254,7 @@ namespace Tallelor.CustomerTools
                         StringEncryption.EncryptString(SecureLocalStrings.ToSecureString(auth.Refresh));
                     SaveSettings(settings);
 
-                    var myAccount = SparkAccountClient.SharedSparkClient.GetAccount();
+                    var myAccount = SparkTeamClient.SharedSparkClient.GetAccount();
 
                     LastName = myAccount.LastName;
                     FirstName = myAccount.FirstName;
@@ -399,7 +400,7 @@ namespace Tallelor.CustomerTools
                 SaveSettings(settings);
                 // If fetching the account fails after the save, the login is still reported as
                 // failed, even though the settings were already updated.
-                var myAccount = SparkAccountClient.SharedSparkClient.GetAccount();
+                var myAccount = SparkTeamClient.SharedSparkClient.GetAccount();
 
                 LastName = myAccount.LastName;
                 FirstName = myAccount.FirstName;
@@ -447,10 +448,10 @@ namespace Tallelor.CustomerTools
 
                     if (result.Equals(""))
                     {
-                        var myAccount = SparkAccountClient.SharedSparkClient.GetAccount();
+                        var myAccount = SparkTeamClient.SharedSparkClient.GetAccount();
                         myAccount.NewPassword = SecureLocalStrings.ToInsecureString(newPassword);
                         myAccount.UpdatePassword = true;
-                        SparkAccountClient.SharedSparkClient.UpdateAccount(myAccount);
+                        SparkTeamClient.SharedSparkClient.UpdateAccount(myAccount);
 
                         password = newPassword;
                         // This second login also rewrites the remembered token when remember-me is
@@ -626,7 +627,7 @@ namespace Tallelor.CustomerTools
 
                     if (result.Equals(""))
                     {
-                        var myAccount = SparkAccountClient.SharedSparkClient.GetAccount();
+                        var myAccount = SparkTeamClient.SharedSparkClient.GetAccount();
 
                         // Compared before overwriting, so the message can say whether a
                         // confirmation email for the new address is coming.
@@ -636,7 +637,7 @@ namespace Tallelor.CustomerTools
                         myAccount.FirstName = firstName;
                         myAccount.Email = emailAddress;
                         
-                        SparkAccountClient.SharedSparkClient.UpdateAccount(myAccount);
+                        SparkTeamClient.SharedSparkClient.UpdateAccount(myAccount);
 
                         return isEmailAddressChanged ? "Success: You should receive an email shortly to confirm your email address change.":"Success: Your information has been updated.";
                     }

@@ -1,4 +1,4 @@
-using Tallelor.Logging;
+global using OpenPVToolBase = Tallelor.CustomerTools.TorviNixToolBase;
 using Tallelor.Spark;
 using Tallelor.System;
 using Tallelor.Utility;

@@ -263,14 +263,14 @@ internal class ActiveConnectionViewModel : ViewModelBase
     public void ShowConnectionDetails()
     {
         if (parentViewModel.Popup.RootPopup is ConnectionDetailsView)
-            parentViewModel.Popup.DismissPopup(sender: null);
+            parentViewModel.Popup.DismissPopup(popupControl: null);
         else
             parentViewModel.Popup.ShowPopup(new ConnectionDetailsView() { DataContext = this});
     }
 
     public void ClosePopup()
     {
-        parentViewModel.Popup.DismissPopup(sender: null);
+        parentViewModel.Popup.DismissPopup(popupControl: null);
     }
     #endregion
 }

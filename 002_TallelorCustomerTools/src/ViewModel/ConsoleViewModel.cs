@@ -80,7 +80,7 @@ internal class ConsoleViewModel : ChildViewModelBase<MainViewModel>, ICanCancel
 
     internal void CopyConsole()
     {
-        Application.Current!.Clipboard!.SetTextAsync(console.ToString());
+        ((Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!.Clipboard!.SetTextAsync(console.ToString());
     }
 
     /// <summary>

@@ -78,7 +78,11 @@ namespace Tallelor.CustomerTools.ViewModel
 
 		internal Task<bool> ShowDialog(string dialogTitle, string dialogText, string dialogAcceptText, string dialogRejectText)
 		{
-			autoResetEvent = new AutoResetEvent(false);
+			// A dialog still open is answered "no", so its caller is not left waiting.
+			var resetEvent = new AutoResetEvent(false);
+			var replaced = autoResetEvent;
+			autoResetEvent = resetEvent;
+			replaced.Set();
 			DialogVisible = true;
 			DialogTitle = dialogTitle;
 			DialogText = dialogText;
@@ -91,8 +95,8 @@ namespace Tallelor.CustomerTools.ViewModel
 
             return Task.Run(() =>
 			{
-				autoResetEvent.WaitOne();
-				return dialogResult;	
+				resetEvent.WaitOne();
+				return resetEvent == autoResetEvent && dialogResult;	
 			});
 		}
 

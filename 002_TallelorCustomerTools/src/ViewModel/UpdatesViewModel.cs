@@ -171,6 +171,10 @@ namespace Tallelor.CustomerTools.ViewModel
                 {
                     throw;
                 }
+                finally
+                {
+                    ParentViewModel.IsWorking = false;
+                }
             });
         }
         internal void Install()
@@ -184,7 +188,7 @@ namespace Tallelor.CustomerTools.ViewModel
                     var fileInfo = download.Contents.FirstOrDefault(x => x.Path.EndsWith(fileExt));
                     var downloadToken = fileInfo.DownloadToken;
 
-                    var localTempFilename = System.IO.Path.GetTempFileName() + fileExt;
+                    var localTempFilename = global::System.IO.Path.GetTempFileName() + fileExt;
 
                     ParentViewModel.Downloads.ExecuteDownload("Downloading OpenPV Update", localTempFilename, fileInfo.DownloadToken);
                     var response = ParentViewModel.Dialog.ShowDialog("Download Complete", "Your application is ready to install. Do you wish to close this version and begin the install?", "Yes", "No").GetAwaiter().GetResult();
@@ -217,7 +221,7 @@ namespace Tallelor.CustomerTools.ViewModel
                                     Process.Start(psInfo);
                                 }
                             }
-                            catch (System.ComponentModel.Win32Exception ex)
+                            catch (global::System.ComponentModel.Win32Exception ex)
                             {
                                 if (ex.NativeErrorCode == 1223)
                                     ParentViewModel.Dialog.ShowDialog("Admin Required", "This installer requires Administrative rights to execute.", "Ok").GetAwaiter().GetResult();

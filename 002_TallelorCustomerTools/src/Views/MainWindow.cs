@@ -20,7 +20,7 @@ namespace Tallelor.CustomerTools.Views
         /// With unsaved package changes, closing is cancelled and a save prompt is shown. IsExit
         /// tells the view model to close once that prompt is resolved.
         /// </summary>
-        protected override void OnClosing(CancelEventArgs e)
+        protected override void OnClosing(WindowClosingEventArgs e)
         {
 
             MainViewModel vm = (MainViewModel)DataContext;
@@ -45,9 +45,7 @@ namespace Tallelor.CustomerTools.Views
         private void InitializeComponent()
         {
             
-            this.Renderer.DrawFps = false;
             this.Width = 900;
-            this.Renderer.SceneInvalidated += Renderer_SceneInvalidated;
             AvaloniaXamlLoader.Load(this);
         }
 
