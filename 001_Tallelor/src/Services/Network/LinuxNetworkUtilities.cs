@@ -5,7 +5,7 @@ using NetMQ.Sockets;
 using System;
 using System.IO;
 using System.Text;
-using static Tallelor.Services.Network.ESPWifi;
+using Tallelor.Services.Network.ESPWifi;
 
 namespace Tallelor.Services.Network
 {

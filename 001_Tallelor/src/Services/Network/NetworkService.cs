@@ -142,8 +142,8 @@ namespace Tallelor.Services.Network
             // The request header is handed down so the platform code can later answer this same
             // request through SendConnectionStateNotification.
             networkInterface.Connect(messageHeader, connectionRequest);
-            // Whether we can connect or not is a latter on event
-            SendMessageInternal(messageHeader, null);
+            // Whether we can connect or not is a latter on event: the request is answered once,
+            // with the final state, by SendConnectionStateNotification.
         }
 
         private void Disconnect(TallelorMessageHeader messageHeader, AdapterRequest request)

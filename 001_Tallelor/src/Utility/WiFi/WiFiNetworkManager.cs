@@ -224,7 +224,7 @@ namespace Tallelor.Utility.WiFi
 
         /// <summary>
         /// The client and dispatcher must be set before anything else here uses them. Notifications
-        /// are routed through Dispatcher.Default when a dispatcher is given, otherwise straight
+        /// are routed through the given dispatcher when there is one, otherwise straight
         /// from the client event.
         /// </summary>
         public void Init(NetworkServiceClient client, Dispatcher dispatcher = null)
@@ -234,7 +234,7 @@ namespace Tallelor.Utility.WiFi
             lock (client)
             {
                 if (dispatcher != null)
-                    Dispatcher.Default.RegisterCallback(HandleDataMessage, client);
+                    dispatcher.RegisterCallback(HandleDataMessage, client);
                 else
                     client.NotificationReceived += HandleDataMessage;
             }

@@ -34,6 +34,54 @@ namespace Tallelor.Services.Network.ESPWifi
         public int rssi;
     }
 
+    /// <summary>
+    /// The station (client) connection: what WifiConnect sends and WifiGetConnectionStatus fills.
+    /// status is "success" while connected.
+    /// </summary>
+    internal struct ESPHostedStationConfig
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.SSID_LENGTH)]
+        public string ssid;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.PASSWORD_LENGTH)]
+        public string password;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.BSSID_LENGTH)]
+        public string bssid;
+        public bool wpa3Supported;
+        public int rssi;
+        public int channel;
+        public int encryptionMode;
+        public int listenInterval;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.STATUS_LENGTH)]
+        public string status;
+    }
+
+    internal struct ESPHostedSoftAPConfig
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.SSID_LENGTH)]
+        public string ssid;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.PASSWORD_LENGTH)]
+        public string password;
+        public int channel;
+        public int encryptionMode;
+        public int MaxConnections;
+        public bool ssidHidden;
+        public WifiBandwidth bandwidth;
+    }
+
+    /// <summary>
+    /// One access point heard by a scan; an empty ssid is a hidden network.
+    /// </summary>
+    internal struct ESPHostedWifiScanList
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.SSID_LENGTH)]
+        public string ssid;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.BSSID_LENGTH)]
+        public string bssid;
+        public int rssi;
+        public int channel;
+        public int encryptionMode;
+    }
+
     internal enum WifiPowerSaveMode
     {
         WIFI_PS_MIN_MODEM = 1,

@@ -5,17 +5,6 @@ using System.Runtime.InteropServices;
 namespace Tallelor.Services.Network.ESPWifi
 {    
     /// <summary>
-    /// Fixed 18-character buffer matching Constants.MAC_LENGTH: 17 characters of colon-separated
-    /// hex plus a terminating NUL.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct MacString
-    {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 18)]
-        public string mac;
-    };
-
-    /// <summary>
     /// Managed wrapper over the native Wi-Fi module library; native return codes are cast straight
     /// to the managed result enums.
     /// </summary>

@@ -1,6 +1,6 @@
 using Tallelor.System;
 using Tallelor.System.Hardware;
-using Tallelor.System.SystemInfo;
+using static Tallelor.System.SystemInfo;
 using Tallelor.Utility;
 using Newtonsoft.Json;
 using Renci.SshNet.Security;
@@ -57,9 +57,9 @@ namespace Tallelor.Services.Network.Platform
 
         private static  string GetProfileFilePath(string adapterID)
         {
-            var filePath = HardwareInfo.TargetPathInfo.GetServiceDataPath(ServiceDataPaths.NetworkProfileFolder);
+            var filePath = SystemInfo.HardwareInfo.TargetPathInfo.GetServiceDataPath(ServiceDataPaths.NetworkProfileFolder);
             var baseFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(filePath));
-            filePath = Path.Combine(filePath, adapterID + Path.PathSeparator );
+            filePath = Path.Combine(filePath, adapterID + Path.DirectorySeparatorChar );
             var adapterFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(filePath));
             if (!string.Equals(Path.GetDirectoryName(adapterFolder), baseFolder, StringComparison.Ordinal))
                 throw new ArgumentException("Invalid adapter id: " + adapterID, nameof(adapterID));
@@ -73,7 +73,7 @@ namespace Tallelor.Services.Network.Platform
             using (Aes aesAlg = Aes.Create())
             {
                 aesAlg.KeySize = 256;
-                aesAlg.Key = HardwareInfo.FactoryInfo.DeviceId.ToByteArray();
+                aesAlg.Key = SystemInfo.HardwareInfo.FactoryInfo.DeviceId.ToByteArray();
                 aesAlg.Padding = PaddingMode.ANSIX923;
                 
                 using (var ms = new MemoryStream())
@@ -107,7 +107,7 @@ namespace Tallelor.Services.Network.Platform
                 using (Aes aesAlg = Aes.Create())
                 {
                     aesAlg.KeySize = 256;
-                    aesAlg.Key = HardwareInfo.FactoryInfo.DeviceId.ToByteArray();
+                    aesAlg.Key = SystemInfo.HardwareInfo.FactoryInfo.DeviceId.ToByteArray();
                     aesAlg.Padding = PaddingMode.ANSIX923;
 
                     // Decrypt the encrypted bytes by first grabbing the IV from the encrypted string

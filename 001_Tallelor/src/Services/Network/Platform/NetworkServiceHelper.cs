@@ -1,4 +1,4 @@
-using Tallelor.System.SystemInfo;
+using static Tallelor.System.SystemInfo;
 using Tallelor.Utility;
 using Tallelor.Properties;
 

@@ -105,6 +105,8 @@ namespace Tallelor.Services.Network.Platform
                     client.Disconnect(adapterRequest);
                     disconnectComplete.WaitOne();
                 }
+                else
+                    command = "q"; // Nothing chosen (or end of input): end, as ESPTest does.
 
                 client.DisableAdapter(adapterRequest);
             }

@@ -1,7 +1,6 @@
 using Tallelor.ServiceFramework;
-using Tallelor.Services.Files;
 using Tallelor.Services.Network.ESPWifi;
-using Tallelor.System.SystemInfo;
+using static Tallelor.System.SystemInfo;
 using Mono.Unix.Native;
 using System;
 using System.Collections.Generic;

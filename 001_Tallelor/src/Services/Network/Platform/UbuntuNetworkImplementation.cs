@@ -1,5 +1,5 @@
 using Tallelor.ServiceFramework;
-using Tallelor.System.SystemInfo;
+using static Tallelor.System.SystemInfo;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -60,12 +60,17 @@ namespace Tallelor.Services.Network.Platform
         }
 
         /// <summary>
-        /// Sends only the Connecting state. No later Connected or Failed state follows, and the
-        /// SSID is left empty.
+        /// No radio to join: it follows the steps of a connect (remember the profile, wait for an
+        /// IP address and the time) and ends Connected once the adapter has an address, Failed
+        /// otherwise, so the request always gets its final answer.
         /// </summary>
         protected override void OnConnect(TallelorMessageHeader messageHeader, WirelessConnectionRequest connectionRequest)
         {
             NetworkService.SendConnectionStateNotification(messageHeader, WirelessConnectionState.ClientConnecting, connectionRequest.AdapterId, "");
+            if (connectionRequest.Remember)
+                NetworkProfileHelper.AddNetworkProfile(connectionRequest);
+            bool connected = WaitForIPAddress(messageHeader, connectionRequest) && WaitForTimeSync(messageHeader, connectionRequest);
+            NetworkService.SendConnectionStateNotification(messageHeader, connected ? WirelessConnectionState.ClientConnected : WirelessConnectionState.ClientConnectionFailed, connectionRequest.AdapterId, connectionRequest.Ssid);
         }
 
         protected override void OnDisconnect(TallelorMessageHeader header, string adapterId)
