@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace Tallelor.Services.Network.Platform
 {
@@ -102,12 +101,13 @@ namespace Tallelor.Services.Network.Platform
         }
 
         /// <summary>
-        /// Returns at once; the attempt runs in the background and reports through
-        /// NetworkService.SendConnectionStateNotification with this request's header.
+        /// The attempt reports through NetworkService.SendConnectionStateNotification with this
+        /// request's header. It runs on the service's handler thread, because the final answer goes
+        /// out on the router socket, which only that thread may use.
         /// </summary>
         public void Connect(TallelorMessageHeader messageHeader, WirelessConnectionRequest connectionRequest)
         {
-            Task.Run(() => OnConnect(messageHeader, connectionRequest));
+            OnConnect(messageHeader, connectionRequest);
         }
 
         public void Disconnect(TallelorMessageHeader header, string adapterId)
