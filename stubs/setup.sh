@@ -5,7 +5,8 @@
 # test build outputs), where the C# DllImports look for them:
 #   Tallelor.Storyboard.Linux.ST.so  from stubs/storyboard/gre_io.c
 #   Tallelor.Wifi.ST.so              from stubs/wifi/wifi.c
-# and makes the stand-in commands (stubs/*/bin/*, stubs/device/run) executable.
+# and makes the stand-in commands (stubs/*/bin/*, stubs/device/run) executable; installs azurite
+# (npm ci) for the SparkServer stand-in.
 set -e
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 repo=$(dirname "$stubs")
@@ -28,7 +29,11 @@ need_pkg() {
 # ---- packages: add need_pkg lines here -------------------------------------------------
 need_pkg gcc libc6-dev
 need_pkg xvfb x11-apps xauth
+command -v npm >/dev/null || need_pkg nodejs npm
 # -----------------------------------------------------------------------------------------
+
+# azurite, the blob store of the SparkServer stand-in (stubs/SparkServer/package.json).
+[ -x "$stubs/SparkServer/node_modules/.bin/azurite-blob" ] || (cd "$stubs/SparkServer" && npm ci --no-audit --no-fund --loglevel=error)
 
 for libdir in ${1:-$repo/001_Tallelor/bin/Debug/net10.0/TallelorLib $repo/tests/Tallelor.Tests/bin/Debug/net10.0/TallelorLib}; do
     mkdir -p "$libdir"

@@ -320,16 +320,7 @@ namespace Tallelor.Spark
 
         public ContainerDTO UploadContainer(string pathToManifestFolder, string[] releases, string overrideVersion)
         {
-            //if no override then just grab the major.minor.build from the calling assembly
-            if (overrideVersion == null)
-            {
-                // GetCallingAssembly reflects whichever method calls this one. When that caller is
-                // Upload, the result is this tool's own assembly.
-                var major = global::System.Reflection.Assembly.GetCallingAssembly().GetName().Version!.Major;
-                var minor = global::System.Reflection.Assembly.GetCallingAssembly().GetName().Version!.Minor;
-                var build = global::System.Reflection.Assembly.GetCallingAssembly().GetName().Version!.Build;
-                overrideVersion = $"{major}.{minor}.{build}";
-            }
+            // A null overrideVersion keeps the versions written in the release files.
 
             ContainerDTO? container = null;
 

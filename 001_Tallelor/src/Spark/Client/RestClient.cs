@@ -135,6 +135,9 @@ namespace Tallelor.Spark.Client
             // The response is disposed when this method returns. For that reason every branch
             // reads the body fully before returning.
             using var response = client.Send(msg, token);
+            // An error status throws HttpRequestException with its StatusCode, so callers can
+            // refresh the token or log out rather than read an error reply as a DTO.
+            response.EnsureSuccessStatusCode();
 
             // For T of string, the raw response body is returned as text. This is how Delete, Post
             // and Put return what the server sent.

@@ -195,7 +195,7 @@ namespace Tallelor.Spark.Client
             {
                 return RestClient.Execute<T>(HttpMethod.Get, url, CurrentAuthorization, null);
             }
-            catch (WebException ex) when (CheckRefresh(ex.Response as HttpWebResponse))
+            catch (HttpRequestException ex) when (CheckRefresh(ex.StatusCode))
             {
                 return RestClient.Execute<T>(HttpMethod.Get, url, CurrentAuthorization, null);
             }
@@ -207,7 +207,7 @@ namespace Tallelor.Spark.Client
             {
                 return RestClient.Execute<string>(HttpMethod.Delete, url, CurrentAuthorization, null);
             }
-            catch (WebException ex) when (CheckRefresh(ex.Response as HttpWebResponse))
+            catch (HttpRequestException ex) when (CheckRefresh(ex.StatusCode))
             {
                 return RestClient.Execute<string>(HttpMethod.Delete, url, CurrentAuthorization, null);
             }
@@ -225,7 +225,7 @@ namespace Tallelor.Spark.Client
             {
                 return RestClient.Execute<T>(HttpMethod.Post, url, CurrentAuthorization, transmitObject);
             }
-            catch (WebException ex) when (CheckRefresh(ex.Response as HttpWebResponse))
+            catch (HttpRequestException ex) when (CheckRefresh(ex.StatusCode))
             {
                 return RestClient.Execute<T>(HttpMethod.Post, url, CurrentAuthorization, transmitObject);
             }
@@ -237,7 +237,7 @@ namespace Tallelor.Spark.Client
             {
                 return RestClient.Execute<string>(HttpMethod.Put, url, CurrentAuthorization, transmitObject);
             }
-            catch (WebException ex) when (CheckRefresh(ex.Response as HttpWebResponse))
+            catch (HttpRequestException ex) when (CheckRefresh(ex.StatusCode))
             {
                 return RestClient.Execute<string>(HttpMethod.Put, url, CurrentAuthorization, transmitObject);
             }
@@ -247,11 +247,11 @@ namespace Tallelor.Spark.Client
         /// Returns true only for a 401 whose refresh did not itself fail with a 401; any other HTTP
         /// error status logs out, and a missing response leaves state alone.
         /// </summary>
-        private bool CheckRefresh(HttpWebResponse httpWebResponse)
+        private bool CheckRefresh(HttpStatusCode? statusCode)
         {
-            if (httpWebResponse != null)
+            if (statusCode != null)
             {
-                if (httpWebResponse.StatusCode == HttpStatusCode.Unauthorized)
+                if (statusCode == HttpStatusCode.Unauthorized)
                 {
                     try
                     {
@@ -260,14 +260,13 @@ namespace Tallelor.Spark.Client
                         // still returns true, so the retry uses the old token.
                         CurrentAuthorization = RestClient.Execute<AuthorizationDTO>(HttpMethod.Post, url, null, CurrentAuthorization);
                     }
-                    catch (WebException rex)
+                    catch (HttpRequestException rex)
                     {
-                        var refreshResponse = rex.Response as HttpWebResponse;
-                        if (refreshResponse != null && refreshResponse.StatusCode == HttpStatusCode.Unauthorized)
+                        if (rex.StatusCode == HttpStatusCode.Unauthorized)
                         {
                             // Refresh no longer valid, need to completely relogin, token is null
                             CurrentAuthorization = null;
-                            LogoutComplete(rex);
+                            LogoutComplete(new WebException(rex.Message, rex));
                             return false;
                         }
                     }
