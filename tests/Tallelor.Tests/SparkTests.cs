@@ -1,0 +1,227 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using Tallelor.Spark;
+using Tallelor.Spark.Client;
+using Tallelor.Spark.Security;
+
+namespace Tallelor.Tests;
+
+/// <summary>
+/// Runs azurite and two SparkServer stand-ins (stubs/SparkServer) on free loopback ports: one with
+/// the default token lifetimes for the CLI jobs, one whose access tokens last two seconds for the
+/// in-process token tests. CaBundle holds the system CAs plus the CLI server's certificate.
+/// </summary>
+public sealed class SparkStandIn : IDisposable
+{
+    public const string Login = "release@example.com", Password = "release-pw";
+    static readonly string Folder = Path.Combine(Cli.RepoRoot, "stubs", "SparkServer");
+    readonly List<Process> processes = [];
+    public string Url { get; }
+    public string ShortTokenUrl { get; }
+    public string CaBundle { get; }
+    public Dictionary<string, string> Env => new() { ["SSL_CERT_FILE"] = CaBundle };
+
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+
+    public SparkStandIn()
+    {
+        var dir = Cli.TempFolder();
+        var seed = Path.Combine(dir, "seed.json");
+        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"]}}]}}");
+        // A fixture that throws is never disposed, so it stops what it started itself.
+        try
+        {
+            var blobPort = FreePort();
+            Start(Path.Combine(Folder, "node_modules", ".bin", "azurite-blob"), "--blobHost", "127.0.0.1", "--blobPort", blobPort.ToString(),
+                "--inMemoryPersistence", "--skipApiVersionCheck", "--loose", "--silent");
+            WaitForPort(blobPort);
+            Url = StartServer(dir, seed, blobPort, "cert.pem");
+            ShortTokenUrl = StartServer(dir, seed, blobPort, "short-cert.pem", "--access-token-seconds", "2");
+            // One bundle per server: OpenSSL does not take two self-signed "CN=localhost" roots at once.
+            CaBundle = Bundle(dir, "cert.pem");
+            // The in-process clients (the short-token server) read the trusted roots through OpenSSL's getenv.
+            setenv("SSL_CERT_FILE", Bundle(dir, "short-cert.pem"), 1);
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
+    }
+
+    static string Bundle(string dir, string cert)
+    {
+        var bundle = Path.Combine(dir, "ca-" + cert);
+        File.WriteAllText(bundle, File.ReadAllText("/etc/ssl/certs/ca-certificates.crt") + File.ReadAllText(Path.Combine(dir, cert)));
+        return bundle;
+    }
+
+    string StartServer(string dir, string seed, int blobPort, string cert, params string[] extra)
+    {
+        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        var port = FreePort();
+        Start("dotnet", [Path.Combine(Folder, "bin", configuration, "net10.0", "SparkServer.dll"), "--urls", $"https://localhost:{port}",
+            "--cert-out", Path.Combine(dir, cert), "--seed", seed, "--blob-endpoint", $"http://127.0.0.1:{blobPort}/devstoreaccount1", .. extra]);
+        WaitForPort(port);
+        return $"localhost:{port}";
+    }
+
+    void Start(string file, params string[] args)
+    {
+        var info = new ProcessStartInfo(file, args) { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        var process = Process.Start(info);
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        processes.Add(process);
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    void WaitForPort(int port)
+    {
+        for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(200))
+        {
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", port);
+                return;
+            }
+            catch (SocketException) when (!processes.Any(p => p.HasExited))
+            {
+            }
+        }
+        throw new TimeoutException($"nothing listens on {port}");
+    }
+
+    public void Dispose()
+    {
+        foreach (var process in processes)
+        {
+            if (!process.HasExited) process.Kill(true);
+            process.Dispose();
+        }
+    }
+}
+
+/// <summary>
+/// The Spark client jobs against the SparkServer stand-in: manifest, upload, download, a wrong
+/// password, and the token refresh and forced logout of SparkClientBase.
+/// </summary>
+public class SparkTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+{
+    /// <summary>A release folder with a file in a subfolder and its manifest, made by the CLI.</summary>
+    static string CreateRelease(string channel, string version)
+    {
+        var folder = Cli.TempFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "lib"));
+        File.WriteAllBytes(Path.Combine(folder, "app.bin"), Guid.NewGuid().ToByteArray());
+        File.WriteAllText(Path.Combine(folder, "lib", "data.txt"), channel);
+        Cli.Run(folder, "--CreateSparkManifest", folder, channel, version);
+        return folder;
+    }
+
+    string ConnectionFile(string password)
+    {
+        var file = Path.Combine(Cli.TempFolder(), "spark.json");
+        File.WriteAllText(file, $"{{\"url\":\"{spark.Url}\",\"login\":\"{SparkStandIn.Login}\",\"password\":\"{password}\"}}");
+        return file;
+    }
+
+    static void AssertSameFile(string expectedFolder, string actualFolder, string path) =>
+        Assert.Equal(File.ReadAllBytes(Path.Combine(expectedFolder, path)), File.ReadAllBytes(Path.Combine(actualFolder, path)));
+
+    [Fact]
+    public void CreateSparkManifestListsEveryFile()
+    {
+        var folder = CreateRelease("Manifest Channel", "1.2.3");
+
+        var manifest = File.ReadAllText(Path.Combine(folder, "Manifest Channel.release.json"));
+        Assert.Contains("1.2.3", manifest);
+        Assert.Contains("app.bin", manifest);
+        Assert.Contains(Path.Combine("lib", "data.txt"), manifest);
+    }
+
+    [Fact]
+    public void UploadToSparkKeepsTheReleaseVersionAndDownloadBringsBackEveryFile()
+    {
+        var release = CreateRelease("Upload Channel", "2.0.1");
+        var (code, output) = Cli.Run(release, spark.Env, "--UploadToSpark", release, spark.Url, SparkStandIn.Login, SparkStandIn.Password);
+        Assert.True(code == 0, output);
+
+        var download = Path.Combine(Cli.TempFolder(), "out");
+        (code, output) = Cli.Run(null, spark.Env, "--DownloadFromSpark", ConnectionFile(SparkStandIn.Password), download, "Upload Channel", "2.0.1");
+
+        Assert.True(code == 0, output);
+        AssertSameFile(release, download, "app.bin");
+        AssertSameFile(release, download, Path.Combine("lib", "data.txt"));
+    }
+
+    [Fact]
+    public void UploadToSparkWithInfoOverridesTheVersionAndDownloadTakesOneFile()
+    {
+        var release = CreateRelease("Info Channel", "1.0.0");
+        var (code, output) = Cli.Run(release, spark.Env, "--UploadToSparkWithInfo", ConnectionFile(SparkStandIn.Password), release, "3.1.4");
+        Assert.True(code == 0, output);
+
+        var download = Path.Combine(Cli.TempFolder(), "out");
+        Cli.Run(null, spark.Env, "--DownloadFromSpark", ConnectionFile(SparkStandIn.Password), download, "Info Channel", "1.0.0");
+        Assert.Empty(Directory.GetFiles(download, "*", SearchOption.AllDirectories));
+        (code, output) = Cli.Run(null, spark.Env, "--DownloadFromSpark", ConnectionFile(SparkStandIn.Password), download, "Info Channel", "3.1.4", "app.bin");
+
+        Assert.True(code == 0, output);
+        AssertSameFile(release, download, "app.bin");
+        Assert.Single(Directory.GetFiles(download, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void WrongPasswordUploadsAndDownloadsNothing()
+    {
+        var release = CreateRelease("Refused Channel", "1.0.0");
+        var (code, output) = Cli.Run(release, spark.Env, "--UploadToSpark", release, spark.Url, SparkStandIn.Login, "wrong");
+        Assert.True(code != 0, output);
+        Assert.Contains("401", output);
+
+        var download = Path.Combine(Cli.TempFolder(), "out");
+        (code, output) = Cli.Run(null, spark.Env, "--DownloadFromSpark", ConnectionFile("wrong"), download, "Refused Channel", "1.0.0");
+        Assert.True(code != 0, output);
+        Assert.False(Directory.Exists(download));
+        Cli.Run(null, spark.Env, "--DownloadFromSpark", ConnectionFile(SparkStandIn.Password), download, "Refused Channel", "1.0.0");
+        Assert.Empty(Directory.GetFiles(download, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void ExpiredAccessTokenIsRefreshedAndTheCallReplayed()
+    {
+        var client = SparkTeamClient.SharedSparkClient;
+        var first = client.LoginToSpark(spark.ShortTokenUrl, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        Thread.Sleep(3000);
+
+        Assert.NotNull(client.GetAvailableReleases());
+        Assert.NotEqual(first.Token, client.CurrentAuthorization.Token);
+    }
+
+    [Fact]
+    public void RefusedRefreshLogsOut()
+    {
+        var client = SparkTeamClient.SharedSparkClient;
+        WebException logout = null;
+        client.LoginToSpark(spark.ShortTokenUrl, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password), ex => logout = ex);
+        using (var http = new HttpClient())
+            http.PostAsync($"https://{spark.ShortTokenUrl}/_test/revoke?login={SparkStandIn.Login}", null).Result.EnsureSuccessStatusCode();
+        Thread.Sleep(3000);
+
+        Assert.Throws<HttpRequestException>(() => client.GetAvailableReleases());
+        Assert.NotNull(logout);
+        Assert.Null(client.CurrentAuthorization);
+    }
+}
