@@ -4,7 +4,7 @@
 // RemoteLinuxTools; 002 desktop app), written from those callers, and keeps its state in memory.
 // Blob storage is the Azure Storage emulator azurite (npm, installed here by package.json).
 //
-// Start, from stubs/SparkServer after `npm install` and `dotnet build`:
+// Start, from stubs/SparkServer after `bash stubs/setup.sh` (npm ci) and `dotnet build` (the test project builds it too):
 //   node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --inMemoryPersistence --skipApiVersionCheck --loose --silent
 //   dotnet bin/Debug/net10.0/SparkServer.dll --urls https://localhost:5443 --cert-out /tmp/spark/cert.pem --seed seed.json
 // Command-line options:
