@@ -28,6 +28,7 @@ need_pkg() {
 # ---- packages: add need_pkg lines here -------------------------------------------------
 need_pkg gcc libc6-dev
 need_pkg xvfb x11-apps xauth
+need_pkg mosquitto openssl
 # -----------------------------------------------------------------------------------------
 
 for libdir in ${1:-$repo/001_Tallelor/bin/Debug/net10.0/TallelorLib $repo/tests/Tallelor.Tests/bin/Debug/net10.0/TallelorLib}; do

@@ -1,10 +1,10 @@
+using System.Buffers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Tallelor.ServiceFramework;
 using Tallelor.System;
 using Tallelor.Utility;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 
 namespace Tallelor.Services.Iot;
@@ -60,10 +60,10 @@ public class IotService : TallelorServiceBase<IotMessageTypes.Ids>
         var client = this.GetClient(topicMessage.ClientId);
         try
         {
-            client.NativeClient.PublishBinaryAsync(topicMessage.TopicName, topicMessage.Payload,
-                MqttQualityOfServiceLevel.AtMostOnce);
+            var publishResult = client.NativeClient.PublishBinaryAsync(topicMessage.TopicName, topicMessage.Payload,
+                MqttQualityOfServiceLevel.AtMostOnce).GetAwaiter().GetResult();
             result = new TopicResult
-                { ClientId = topicMessage.ClientId, Status = TopicResultStatus.Success };
+                { ClientId = topicMessage.ClientId, Status = publishResult.IsSuccess ? TopicResultStatus.Success : TopicResultStatus.Error, ResultText = publishResult.ReasonString ?? "" };
         }
         catch (Exception e)
         {
@@ -87,12 +87,16 @@ public class IotService : TallelorServiceBase<IotMessageTypes.Ids>
         {
             if (client.State == ClientState.Connected)
             {
+                // The broker answers each topic with a code: a granted QoS (0-2) or success (0), else an error code.
+                int code;
                 if (subscribe)
-                    client.NativeClient.SubscribeAsync(topicSubscription.TopicName, topicSubscription.QualityOfService);
+                    code = (int)client.NativeClient.SubscribeAsync(topicSubscription.TopicName, (MqttQualityOfServiceLevel)topicSubscription.QualityOfService).GetAwaiter().GetResult().Items.First().ResultCode;
                 else
-                    client.NativeClient.UnsubscribeAsync(topicSubscription.TopicName);
+                    code = (int)client.NativeClient.UnsubscribeAsync(topicSubscription.TopicName).GetAwaiter().GetResult().Items.First().ResultCode;
 
-                result = new TopicResult { ClientId = topicSubscription.ClientId, Status = TopicResultStatus.Success};
+                result = code <= 2
+                    ? new TopicResult { ClientId = topicSubscription.ClientId, Status = TopicResultStatus.Success}
+                    : new TopicResult { ClientId = topicSubscription.ClientId, Status = TopicResultStatus.Error, ResultText = "Broker result code " + code };
             }
     else
             {
@@ -111,7 +115,7 @@ public class IotService : TallelorServiceBase<IotMessageTypes.Ids>
     {
         var client = CreateClientTracker(messageHeader, clientInfo);
 
-        client.NativeClient = new MqttFactory().CreateMqttClient();
+        client.NativeClient = new MqttClientFactory().CreateMqttClient();
 
         var optionsBuilder = new MqttClientOptionsBuilder()
             .WithClientId(client.ClientId)
@@ -142,14 +146,11 @@ public class IotService : TallelorServiceBase<IotMessageTypes.Ids>
             var certWithNewPrivateKey = publicKeyOnlyCert.CopyWithPrivateKey(customPrivateKey);
             var certificate = new X509Certificate2(certWithNewPrivateKey.Export(X509ContentType.Pfx));
 
-            var tlsOptions = new MqttClientOptionsBuilderTlsParameters
-            {
-                UseTls = true,
-                SslProtocol = global::System.Security.Authentication.SslProtocols.Tls12,
-                Certificates = new List<X509Certificate> { certificate, caCert },
-            };
-
-            tlsOptions.CertificateValidationHandler +=
+            optionsBuilder = optionsBuilder.WithTlsOptions(tlsOptions => tlsOptions
+                .UseTls()
+                .WithSslProtocols(global::System.Security.Authentication.SslProtocols.Tls12)
+                .WithClientCertificates(new List<X509Certificate2> { certificate, caCert })
+                .WithCertificateValidationHandler(
                 certContext =>
                 {
                     X509Chain ch = new X509Chain();
@@ -166,13 +167,11 @@ public class IotService : TallelorServiceBase<IotMessageTypes.Ids>
                     var cert = new X509Certificate2(certContext.Certificate);
                     var result = ch.Build(cert);
                     return result;
-                };
-
-            optionsBuilder = optionsBuilder.WithTls(tlsOptions);
+                }));
         }
         else
         {
-            optionsBuilder = optionsBuilder.WithTls();
+            optionsBuilder = optionsBuilder.WithTlsOptions(tlsOptions => tlsOptions.UseTls());
         }
 
 
@@ -185,7 +184,7 @@ public class IotService : TallelorServiceBase<IotMessageTypes.Ids>
             var infoMessage = new TopicMessage()
             {
                 ClientId = e.ClientId, TopicName = e.ApplicationMessage.Topic,
-                Payload = e.ApplicationMessage.Payload
+                Payload = e.ApplicationMessage.Payload.ToArray()
             };
             SendMessageInternal(notificationHeader, infoMessage, true);
             return Task.CompletedTask;
@@ -217,7 +216,7 @@ public class IotService : TallelorServiceBase<IotMessageTypes.Ids>
         {
             try
             {
-                currentClient.NativeClient.DisconnectAsync();
+                currentClient.NativeClient.DisconnectAsync().GetAwaiter().GetResult();
             }
             catch { }
             clients.Remove(currentClient.ClientId);
