@@ -150,6 +150,10 @@ public class IotTests : IClassFixture<IotBroker>
     {
         var client = fixture.StartClient();
 
+        // The broker refuses an invalid filter; the reply carries that, not an early success.
+        var connected = client.CreateClient(fixture.Info("secret", fixture.BrokerPort));
+        Assert.Equal(TopicResultStatus.Error, client.SubscribeTopic(new TopicSubscription { ClientId = connected.ClientId, TopicName = "bad/#/filter" }).Status);
+
         var wrongPassword = client.CreateClient(fixture.Info("wrong", fixture.BrokerPort));
         var noBroker = client.CreateClient(fixture.Info("secret", IotBroker.FreePort()));
 
