@@ -30,6 +30,7 @@ need_pkg() {
 need_pkg gcc libc6-dev
 need_pkg xvfb x11-apps xauth
 command -v npm >/dev/null || need_pkg nodejs npm
+need_pkg mosquitto openssl
 # -----------------------------------------------------------------------------------------
 
 # azurite, the blob store of the SparkServer stand-in (stubs/SparkServer/package.json).
