@@ -75,13 +75,14 @@ namespace Tallelor.Services.System
                             while (!cancelNotifications.IsCancellationRequested)
                             {
                                 IgnitionState ignState = coreInterop.GetIGNPin();
-                                if (state != ignState.State && ignState.State != IgnitionStates.Error)
+                                // Changes are noticed only once the socket is connected, so the first one is not dropped.
+                                if (Socket.IsConnected && IgnitionNotification(state, ignState.State) is SystemMessageTypes.Ids notification)
                                 {
                                     TallelorLogging.LogMessage(TallelorVerbosity.Low, $"Ignition Monitor: IgnitionState is {ignState.State}");
                                     state = ignState.State;
                                     TallelorMessageHeader ignHeader = new TallelorMessageHeader
                                     {
-                                        TransportId = SystemMessageTypes.Ids.IgnitionOnNotification.EnumToInt()
+                                        TransportId = notification.EnumToInt()
                                     };
                                     SendMessageInternal(ignHeader, new EmptyNotification(), true);
                                 }
@@ -97,6 +98,21 @@ namespace Tallelor.Services.System
                     stopwatch.StopTiming("Ignition Thread Started");
                 }
             }
+        }
+
+        /// <summary>
+        /// The notification for a change of the ignition state, or null when there is none to send.
+        /// </summary>
+        public static SystemMessageTypes.Ids? IgnitionNotification(IgnitionStates previous, IgnitionStates current)
+        {
+            if (previous == current)
+                return null;
+            return current switch
+            {
+                IgnitionStates.On => SystemMessageTypes.Ids.IgnitionOnNotification,
+                IgnitionStates.Off => SystemMessageTypes.Ids.IgnitionOffNotification,
+                _ => null
+            };
         }
 
         void GetVersions()

@@ -277,7 +277,7 @@ namespace Tallelor.Services.System.Platform
             TallelorLogging.LogMessage(TallelorVerbosity.Medium, "Requesting Application Service Shut Down...");
             // The application service is stopped before this process exits; the call is not
             // awaited.
-            ProcessUtility.RunProcessAsync("systemctl", $"stop Tallelor.Application", null, null, CancellationToken.None);
+            ProcessUtility.RunProcessAsync("systemctl", $"stop Tallelor.Application", null, new Progress<CommandOutput>(), CancellationToken.None);
             Environment.Exit(shutDownCode);
         }
 

@@ -1,0 +1,215 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using Tallelor.ServiceFramework;
+using Tallelor.Services.Install;
+using Tallelor.Services.System;
+using Tallelor.System;
+
+namespace Tallelor.Tests;
+
+/// <summary>
+/// The SystemService port (5001) and the install service port (5003) are fixed in the program,
+/// so the tests that bind them run one after another.
+/// </summary>
+[CollectionDefinition("FixedServicePorts", DisableParallelization = true)]
+public class FixedServicePorts
+{
+}
+
+/// <summary>
+/// --StartServices, --LoadApplication and --StartInstallService run in the device stand-in; the
+/// test process talks to them through the clients.
+/// </summary>
+[Collection("FixedServicePorts")]
+public class ServiceTests
+{
+    /// <summary>
+    /// With auto-start on, a client's constructor creates the default Dispatcher, whose warm-up
+    /// reads SystemInfo.HardwareInfo and so creates folders under /usr/local/Tallelor.
+    /// </summary>
+    static ServiceTests()
+    {
+        TallelorClientBase<SystemMessageTypes.Ids>.AutoStartEnabled = false;
+        TallelorClientBase<InstallMessageTypes.Ids>.AutoStartEnabled = false;
+    }
+
+    /// <summary>
+    /// Runs the program in the device stand-in with a shell before and after it, so the test can
+    /// set up and read the stand-in's folders, which vanish with the process.
+    /// </summary>
+    static Process StartOnDevice(string before, string after, params string[] args)
+    {
+        var info = new ProcessStartInfo(Cli.DeviceRun) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
+        foreach (var arg in new[] { "bash", "-c", before + "\n\"$0\" \"$@\"\n" + after, Cli.ExePath }.Concat(args)) info.ArgumentList.Add(arg);
+        return Process.Start(info);
+    }
+
+    static string Finish(Process process)
+    {
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(60000)) process.Kill(true);
+        return output.Result + error.Result;
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public void StartServicesAnswersLoadsApplicationsAndShutsDown()
+    {
+        var folder = Cli.TempFolder();
+        var notifications = $"tcp://127.0.0.1:{FreePort()}";
+        var config = Path.Combine(folder, "services.json");
+        File.WriteAllText(config, "{\"services\":[{\"serviceName\":\"SystemService\",\"listenAddress\":\"tcp://127.0.0.1:5001\",\"connectionAddress\":\"tcp://127.0.0.1:5001\"," +
+            $"\"notificationConnectionAddress\":\"{notifications}\"}},{{\"serviceName\":\"InstallService\",\"listenAddress\":\"tcp://127.0.0.1:{FreePort()}\"}}]}}");
+        File.WriteAllText(Path.Combine(folder, "target.json"), "{\"hostName\":\"localhost\"}");
+        var application = RandomNumberGenerator.GetBytes(300000);
+        File.WriteAllBytes(Path.Combine(folder, "app.opv"), application);
+
+        // The client subscribes before the service starts, so it sees the first ignition state.
+        var client = new SystemServiceClient(new ServiceConfiguration { ServiceName = "SystemService", ConnectionAddress = "tcp://127.0.0.1:5001", NotificationConnectionAddress = notifications });
+        using var ignitionOn = new ManualResetEventSlim();
+        client.NotificationReceived += (o, e) => { if (e.TransportId == SystemMessageTypes.Ids.IgnitionOnNotification) ignitionOn.Set(); };
+        var runtime = TallelorRuntime.CreateBuilder().AddClients(client).StartLocalRuntime();
+        using var services = StartOnDevice("", "md5sum /usr/local/Tallelor/watcher/*", "--StartServices", config);
+        try
+        {
+            Assert.NotNull(client.GetHardwareInformation(30000));
+            Assert.Equal("ping From Server", client.EchoValue("ping"));
+            Assert.Equal(new[] { "SystemService", "InstallService" }, client.GetRunningServices().ServiceStats.Select(x => x.ServiceName));
+            Assert.True(ignitionOn.Wait(10000), "no IgnitionOnNotification");
+
+            var (code, output) = Cli.Run(folder, "--LoadApplication", "target.json", "app.opv");
+            Assert.True(code == 0, output);
+        }
+        finally
+        {
+            client.RequestServiceShutdown(ShutdownTypes.ShutdownServices, 0, 10000);
+            runtime.RequestShutdown();
+        }
+
+        var serviceOutput = Finish(services);
+        Assert.Contains("Service Shutdown Completed", serviceOutput);
+        Assert.Contains(Convert.ToHexStringLower(MD5.HashData(application)) + "  /usr/local/Tallelor/watcher/autoload.opv", serviceOutput);
+    }
+
+    /// <summary>
+    /// Writes an Ubuntu64 application with a pass key and packages it with --Package, using a
+    /// PlatformSupport tree beside the program under test.
+    /// </summary>
+    static string CreatePackage()
+    {
+        var commandLineSupport = Path.Combine(AppContext.BaseDirectory, "PlatformSupport", "Ubuntu64_TargetSupport", "CommandLine");
+        Directory.CreateDirectory(commandLineSupport);
+        File.WriteAllText(Path.Combine(commandLineSupport, "Tallelor.CommandLine"), "target command line");
+        var folder = Cli.TempFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "out"));
+        File.WriteAllText(Path.Combine(folder, "out", "MyApp"), "application");
+        var packageInfo = Path.Combine(folder, "MyApp.PackageInfo.json");
+        File.WriteAllText(packageInfo, "{\"packageType\":\"opvEncrypted\",\"platformFamily\":\"Ubuntu64\",\"platformQualifier\":\"Desktop\",\"applicationType\":\"Dotnet\"," +
+            "\"packageName\":\"MyApp\",\"execCommand\":\"MyApp\",\"packageApplicationFolder\":\"out\",\"packageOutputDirectory\":\"pkg\",\"applicationVersion\":\"1.2.3\"," +
+            "\"applicationId\":\"7b9d5f0c-2a8e-4a55-9d61-0c6f5d2d1b11\",\"securityMode\":\"PassKeyOnInstall\",\"securityPassKey\":\"open sesame\"}");
+        var (_, output) = Cli.Run(folder, "--Package", folder, packageInfo);
+        var package = Path.Combine(folder, "pkg", "MyApp.opv");
+        Assert.True(File.Exists(package), output);
+        return package;
+    }
+
+    class InstallerUI : IInstallerUI
+    {
+        public readonly List<InstallProgressInfo> Progress = new();
+        public void InstallProgress(InstallProgressInfo info) => Progress.Add(info);
+        public void Log(InstallLogInfo info) { }
+        public void InstallComplete(InstallCompleteInfo info) { }
+    }
+
+    /// <summary>
+    /// Sends the InstallPackage request the installer UI's InstallServiceClient sends, to a
+    /// --StartInstallService process, and returns the completion with the stand-in's folders.
+    /// </summary>
+    static (InstallCompleteInfo Result, InstallerUI UI, string Device) Install(string package, string passKey)
+    {
+        using var service = StartOnDevice("mkdir -p /usr/local/Tallelor/current && echo old > /usr/local/Tallelor/current/old.txt",
+            "cd /usr/local/Tallelor && find current backup factory -type f | sort; find /etc/systemd/system | sort", "--StartInstallService");
+        ConfigurationLoader.SelectRuntimeConfig(TransportType.TCP);
+        var ui = new InstallerUI();
+        var client = new InstallServiceClient { InstallerUI = ui };
+        var runtime = TallelorRuntime.CreateBuilder().AddClients(client).StartLocalRuntime();
+        var result = client.SendNotificationWithResponse<InstallCompleteInfo>(InstallMessageTypes.Ids.InstallPackage,
+            new InstallPackageRequest { InstallPackagePath = package, InstallPassKey = passKey }, 60000);
+        runtime.RequestShutdown();
+        return (result, ui, Finish(service));
+    }
+
+    [Fact]
+    public void InstallServiceInstallsAPackagedApplication()
+    {
+        var (result, ui, device) = Install(CreatePackage(), "open sesame");
+
+        Assert.True(result?.Result == InstallResult.Success, result?.Message + "\n" + device);
+        Assert.Contains(ui.Progress, x => x.PercentComplete == 100);
+        Assert.Contains("current/MyApp\n", device);
+        Assert.Contains("backup/old.txt\n", device);
+        Assert.Contains("factory/start.sh\n", device);
+        Assert.Contains("/etc/systemd/system/Tallelor.Application.service\n", device);
+        Assert.Contains("/etc/systemd/system/tallelor-early.target\n", device);
+    }
+
+    [Fact]
+    public void InstallServiceRefusesAWrongPassKey()
+    {
+        var (result, _, device) = Install(CreatePackage(), "wrong");
+
+        Assert.True(result?.Result == InstallResult.PassKeyIncorrect, result?.Message + "\n" + device);
+        Assert.Contains("current/old.txt\n", device);
+    }
+
+    [Fact]
+    public void TestSystemServiceRunsToItsEnd()
+    {
+        var (code, output) = Cli.Run(null, "--Test", "SystemService");
+
+        Assert.True(code == 0, output);
+        Assert.Contains("Set brightness to 100%, response 100%", output);
+        Assert.Contains("Completed Buzzer Test", output);
+        Assert.Contains("Status = Undetermined", output);
+        Assert.Contains("Completed UpdateTouchscreen in SystemService", output);
+    }
+}
+
+public class ServiceRuleTests
+{
+    [Fact]
+    public void LoadApplicationWithNothingListeningIsNotConnected()
+    {
+        var folder = Cli.TempFolder();
+        // 127.0.0.2 is loopback too, but the services in ServiceTests listen on 127.0.0.1 only.
+        File.WriteAllText(Path.Combine(folder, "target.json"), "{\"hostName\":\"127.0.0.2\"}");
+        File.WriteAllText(Path.Combine(folder, "app.opv"), "application");
+
+        var (code, output) = Cli.Run(folder, "--LoadApplication", "target.json", "app.opv");
+
+        Assert.Equal(1, code);
+        Assert.Contains("Not connected.", output);
+    }
+
+    [Theory]
+    [InlineData(IgnitionStates.Unknown, IgnitionStates.On, SystemMessageTypes.Ids.IgnitionOnNotification)]
+    [InlineData(IgnitionStates.On, IgnitionStates.Off, SystemMessageTypes.Ids.IgnitionOffNotification)]
+    [InlineData(IgnitionStates.Off, IgnitionStates.On, SystemMessageTypes.Ids.IgnitionOnNotification)]
+    [InlineData(IgnitionStates.Off, IgnitionStates.Off, null)]
+    [InlineData(IgnitionStates.On, IgnitionStates.Error, null)]
+    public void IgnitionChangesGiveTheirOwnNotification(IgnitionStates previous, IgnitionStates current, SystemMessageTypes.Ids? expected)
+    {
+        Assert.Equal(expected, SystemService.IgnitionNotification(previous, current));
+    }
+}
