@@ -10,19 +10,9 @@ using Tallelor.System;
 namespace Tallelor.Tests;
 
 /// <summary>
-/// The SystemService port (5001) and the install service port (5003) are fixed in the program,
-/// so the tests that bind them run one after another.
-/// </summary>
-[CollectionDefinition("FixedServicePorts", DisableParallelization = true)]
-public class FixedServicePorts
-{
-}
-
-/// <summary>
 /// --StartServices, --LoadApplication and --StartInstallService run in the device stand-in; the
 /// test process talks to them through the clients.
 /// </summary>
-[Collection("FixedServicePorts")]
 public class ServiceTests
 {
     /// <summary>
@@ -103,22 +93,12 @@ public class ServiceTests
     }
 
     /// <summary>
-    /// Writes an Ubuntu64 application with a pass key and packages it with --Package, using a
-    /// PlatformSupport tree beside the program under test.
+    /// An Ubuntu64 package with a pass key, made by --Package.
     /// </summary>
     static string CreatePackage()
     {
-        var commandLineSupport = Path.Combine(AppContext.BaseDirectory, "PlatformSupport", "Ubuntu64_TargetSupport", "CommandLine");
-        Directory.CreateDirectory(commandLineSupport);
-        File.WriteAllText(Path.Combine(commandLineSupport, "Tallelor.CommandLine"), "target command line");
-        var folder = Cli.TempFolder();
-        Directory.CreateDirectory(Path.Combine(folder, "out"));
-        File.WriteAllText(Path.Combine(folder, "out", "MyApp"), "application");
-        var packageInfo = Path.Combine(folder, "MyApp.PackageInfo.json");
-        File.WriteAllText(packageInfo, "{\"packageType\":\"opvEncrypted\",\"platformFamily\":\"Ubuntu64\",\"platformQualifier\":\"Desktop\",\"applicationType\":\"Dotnet\"," +
-            "\"packageName\":\"MyApp\",\"execCommand\":\"MyApp\",\"packageApplicationFolder\":\"out\",\"packageOutputDirectory\":\"pkg\",\"applicationVersion\":\"1.2.3\"," +
-            "\"applicationId\":\"7b9d5f0c-2a8e-4a55-9d61-0c6f5d2d1b11\",\"securityMode\":\"PassKeyOnInstall\",\"securityPassKey\":\"open sesame\"}");
-        var (_, output) = Cli.Run(folder, "--Package", folder, packageInfo);
+        var folder = PackageTests.CreateApplication(",\"securityMode\":\"PassKeyOnInstall\",\"securityPassKey\":\"open sesame\"");
+        var (_, output) = Cli.Run(null, "--Package", folder);
         var package = Path.Combine(folder, "pkg", "MyApp.opv");
         Assert.True(File.Exists(package), output);
         return package;
@@ -139,7 +119,7 @@ public class ServiceTests
     static (InstallCompleteInfo Result, InstallerUI UI, string Device) Install(string package, string passKey)
     {
         using var service = StartOnDevice("mkdir -p /usr/local/Tallelor/current && echo old > /usr/local/Tallelor/current/old.txt",
-            "cd /usr/local/Tallelor && find current backup factory -type f | sort; find /etc/systemd/system | sort", "--StartInstallService");
+            "cd /usr/local/Tallelor && find . -type f | sort; find /etc/systemd/system | sort", "--StartInstallService");
         ConfigurationLoader.SelectRuntimeConfig(TransportType.TCP);
         var ui = new InstallerUI();
         var client = new InstallServiceClient { InstallerUI = ui };
@@ -155,13 +135,14 @@ public class ServiceTests
     {
         var (result, ui, device) = Install(CreatePackage(), "open sesame");
 
-        Assert.True(result?.Result == InstallResult.Success, result?.Message + "\n" + device);
+        Assert.True(result?.Result == InstallResult.Success, result?.Result + " " + result?.Message + "\n" + device);
         Assert.Contains(ui.Progress, x => x.PercentComplete == 100);
-        Assert.Contains("current/MyApp\n", device);
-        Assert.Contains("backup/old.txt\n", device);
-        Assert.Contains("factory/start.sh\n", device);
+        Assert.Contains("./current/MyApp\n", device);
+        Assert.Contains("./backup/old.txt\n", device);
+        Assert.Contains("./start.sh\n", device);
         Assert.Contains("/etc/systemd/system/Tallelor.Application.service\n", device);
         Assert.Contains("/etc/systemd/system/tallelor-early.target\n", device);
+        Assert.Contains("/etc/systemd/system/multi-user.target.wants/Tallelor.Application.service\n", device);
     }
 
     [Fact]
@@ -170,7 +151,7 @@ public class ServiceTests
         var (result, _, device) = Install(CreatePackage(), "wrong");
 
         Assert.True(result?.Result == InstallResult.PassKeyIncorrect, result?.Message + "\n" + device);
-        Assert.Contains("current/old.txt\n", device);
+        Assert.Contains("./current/old.txt\n", device);
     }
 
     [Fact]
@@ -192,8 +173,7 @@ public class ServiceRuleTests
     public void LoadApplicationWithNothingListeningIsNotConnected()
     {
         var folder = Cli.TempFolder();
-        // 127.0.0.2 is loopback too, but the services in ServiceTests listen on 127.0.0.1 only.
-        File.WriteAllText(Path.Combine(folder, "target.json"), "{\"hostName\":\"127.0.0.2\"}");
+        File.WriteAllText(Path.Combine(folder, "target.json"), "{\"hostName\":\"localhost\"}");
         File.WriteAllText(Path.Combine(folder, "app.opv"), "application");
 
         var (code, output) = Cli.Run(folder, "--LoadApplication", "target.json", "app.opv");

@@ -103,7 +103,7 @@ namespace Tallelor.Services.System
         /// <summary>
         /// The notification for a change of the ignition state, or null when there is none to send.
         /// </summary>
-        public static SystemMessageTypes.Ids? IgnitionNotification(IgnitionStates previous, IgnitionStates current)
+        internal static SystemMessageTypes.Ids? IgnitionNotification(IgnitionStates previous, IgnitionStates current)
         {
             if (previous == current)
                 return null;
