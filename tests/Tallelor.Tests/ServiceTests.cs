@@ -71,6 +71,7 @@ public class ServiceTests
         client.NotificationReceived += (o, e) => { if (e.TransportId == SystemMessageTypes.Ids.IgnitionOnNotification) ignitionOn.Set(); };
         var runtime = TallelorRuntime.CreateBuilder().AddClients(client).StartLocalRuntime();
         using var services = StartOnDevice("", "md5sum /usr/local/Tallelor/watcher/*", "--StartServices", config);
+        string serviceOutput;
         try
         {
             Assert.NotNull(client.GetHardwareInformation(30000));
@@ -85,9 +86,9 @@ public class ServiceTests
         {
             client.RequestServiceShutdown(ShutdownTypes.ShutdownServices, 0, 10000);
             runtime.RequestShutdown();
+            serviceOutput = Finish(services);
         }
 
-        var serviceOutput = Finish(services);
         Assert.Contains("Service Shutdown Completed", serviceOutput);
         Assert.Contains(Convert.ToHexStringLower(MD5.HashData(application)) + "  /usr/local/Tallelor/watcher/autoload.opv", serviceOutput);
     }
