@@ -168,7 +168,7 @@ namespace Tallelor.Commands
             [PathToPackageFile] Optional = File to print manifest for")]
         static void PrintManifest(string packageFile)
         {
-            var progress = new Progress<string>(info => { Console.WriteLine(info); });
+            var progress = new LocalProgress<string>(info => { Console.WriteLine(info); });
             InstallEngineBase.PrintPackageManifest(packageFile, progress);
         }
 
