@@ -8,8 +8,16 @@ namespace Tallelor.Tests;
 
 /// <summary>
 /// The desktop app's own App on Avalonia's headless platform: [AvaloniaFact] tests run on its UI thread.
+/// Tests that touch the app's settings run as [AvaloniaFact], so these folders are set first.
 /// </summary>
 public static class CustomerToolsApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // The app's settings, key ring and downloads go to a folder of this run, not the user's.
+        var home = Cli.TempFolder();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
 }
