@@ -612,6 +612,8 @@ namespace Tallelor.CustomerTools
         internal void Logout()
         {
             LoggedIn = false;
+            TeamsViewModel.SelectedTeam = null;
+            TeamsViewModel.Teams.Clear();
             Popup.DismissPopup();
             Popup.ShowPopup(new SparkLoginView() { DataContext = SparkLogin });
         }

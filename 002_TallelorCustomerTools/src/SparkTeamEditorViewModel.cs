@@ -67,10 +67,8 @@ namespace Tallelor.CustomerTools
         /// </summary>
         public bool HasAdminSubscriptions
         {
-            // Raises no change notification, so bindings only see a new value if something else
-            // refreshes them.
             get => hasAdminSubscriptions;
-            set => hasAdminSubscriptions = value;
+            set => OnSetValue(ref hasAdminSubscriptions, value);
         }
 
         /// <summary>

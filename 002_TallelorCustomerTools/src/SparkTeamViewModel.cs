@@ -376,8 +376,6 @@ namespace Tallelor.CustomerTools
 
                 Task.Run(() =>
                 {
-                    // The result text reads "Track Changed" even though this removes the
-                    // container.
                     SparkTeamTools.RemoveTeamContainer(Model, SelectedApplication);
                 }).ContinueWith((result) =>
                 {
@@ -392,7 +390,7 @@ namespace Tallelor.CustomerTools
                             else
                             {
                                 LoadApps();
-                                ParentViewModel.SetResultText("Track Changed", false);
+                                ParentViewModel.SetResultText("Application Removed", false);
                             }
                         });
                     }
@@ -500,9 +498,7 @@ namespace Tallelor.CustomerTools
                             {
                                 LoadDevices();
                                 Cancel();
-                                // The result text reads "Track Changed" even though this is a
-                                // rename.
-                                ParentViewModel.SetResultText("Track Changed", false);
+                                ParentViewModel.SetResultText("Device Renamed", false);
                             }
                         });
                     }
@@ -699,9 +695,7 @@ namespace Tallelor.CustomerTools
                         else
                         {
                             LoadKeys();
-                            // The result text reads "Device Removed" even though this removes a
-                            // key.
-                            ParentViewModel.SetResultText("Device Removed", false);
+                            ParentViewModel.SetResultText("Key Removed", false);
                         }
                     });
                     ParentViewModel.ParentViewModel.IsWorking = false;

@@ -178,6 +178,11 @@ namespace Tallelor.CustomerTools
                 ParentViewModel.Console.AddConsoleLine("Please Create an Appliction ID for your Package.  This will be used for the Channel Name of your Container");
                 return;
             }
+            if (SelectedTeam == null)
+            {
+                ParentViewModel.Console.AddConsoleLine("Please Select a Team for this Package.  The App will be uploaded to this Team");
+                return;
+            }
                        
             // Defaults for a new release; UpdateVersion may replace the version before the dialog
             // opens.

@@ -10,6 +10,7 @@
 // Command-line options:
 //   --urls https://localhost:<port>  (default https://localhost:5443; ASPNETCORE_URLS works too). The clients
 //                            keep the port only for the host name "localhost", so give them Url "localhost:<port>".
+//   --cert-pfx <file>        takes the certificate from this PKCS#12 file, made there if missing.
 //   --cert-out <file>        writes the PEM of the self-signed certificate made at start (CN/SAN localhost,
 //                            127.0.0.1). Clients trust it through SSL_CERT_FILE=<file>; a process that needs
 //                            other CAs too gets one file holding the system CA bundle plus this PEM.
@@ -23,7 +24,8 @@
 //   --refresh-token-seconds  refresh token lifetime (default 2592000).
 // Outside the Spark API: GET /_reset?code=C&password=P stands in for the e-mailed reset or verification
 // link (the code is printed on stdout), and POST /_test/revoke?login=L revokes that account's refresh
-// tokens (forced logout). Billing is not served: every team stays on the free tier.
+// tokens (forced logout). Billing is not served: every team stays unpaid on the free tier (its checkout and
+// billing links lead to /_billing, which only says so) until POST /_test/pay?team=<TeamID>&tier=<TierID> marks it paid.
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
@@ -55,6 +57,13 @@ certRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlag
 certRequest.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
 using var madeCert = certRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
 var cert = X509CertificateLoader.LoadPkcs12(madeCert.Export(X509ContentType.Pkcs12), null);
+// --cert-pfx <file>: servers given the same file share one certificate (the first one writes it).
+if (cfg["cert-pfx"] is { Length: > 0 } certPfx)
+{
+    if (!File.Exists(certPfx))
+        File.WriteAllBytes(certPfx, madeCert.Export(X509ContentType.Pkcs12));
+    cert = X509CertificateLoader.LoadPkcs12FromFile(certPfx, null);
+}
 if (cfg["cert-out"] is { Length: > 0 } certOut)
 {
     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(certOut))!);
@@ -602,6 +611,35 @@ app.MapDelete(T + "/Teams/{teamID:guid}/Artifacts/{group}", (HttpContext ctx, Gu
         artifactBlobs.DeleteBlobIfExists(b.Name);
     return found.Count == 0 ? Results.StatusCode(404) : Text("Artifact deleted");
 });
+
+// ---- Team subscriptions: billing is not served, so a team answers unpaid on the free tier unless
+// POST /_test/pay?team=<id>&tier=<TierID> made it an active subscription of that tier ----
+
+var paid = new Dictionary<Guid, string>();
+JsonObject Unpaid(Guid teamID)
+{
+    lock (db)
+    {
+        var tier = paid.TryGetValue(teamID, out var id) ? db.Tiers.FirstOrDefault(t => S(t, "TierID") == id) : db.Tiers.FirstOrDefault(t => t?["FreeTier"]?.GetValue<bool>() == true);
+        return new JsonObject
+        {
+            ["SubscriptionID"] = "sub-" + teamID, ["TeamID"] = teamID, ["Status"] = tier != null && paid.ContainsKey(teamID) ? 0 : 5, ["AutoRenew"] = false, ["ExpirationDate"] = DcjsDate(DateTime.UtcNow.AddMonths(1)),
+            ["SubscriptionTier"] = tier?.DeepClone() ?? new JsonObject { ["TierName"] = "Free", ["FreeTier"] = true, ["Active"] = true }
+        };
+    }
+}
+app.MapPost("/_test/pay", (Guid team, string tier) =>
+{
+    lock (db)
+        paid[team] = tier;
+    return Text("Team paid");
+});
+app.MapGet(T + "/Teams/{teamID:guid}/Subscriptions/{active}", (Guid teamID) => Json(new JsonArray(Unpaid(teamID))));
+app.MapGet(T + "/Teams/{teamID:guid}/ChangeSubscription/{priceID}", (Guid teamID) => Json(Unpaid(teamID)));
+app.MapGet(T + "/Teams/{teamID:guid}/CheckoutPortal/{priceID}", (HttpContext ctx, Guid teamID, string priceID) => Text($"https://{ctx.Request.Host}/_billing?team={teamID}&price={priceID}"));
+app.MapGet(T + "/Teams/{teamID:guid}/BillingPortal", (HttpContext ctx, Guid teamID) => Text($"https://{ctx.Request.Host}/_billing?team={teamID}"));
+app.MapGet(T + "/Teams/{teamID:guid}/CancelCheckout", () => Text("Checkout cancelled"));
+app.MapGet("/_billing", () => Text("Billing is not served by this stand-in: the team stays unpaid."));
 
 // ---- Management (SparkManagementClient; Administrator): public containers ----
 

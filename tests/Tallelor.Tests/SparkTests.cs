@@ -22,6 +22,8 @@ public sealed class SparkStandIn : IDisposable
     public string ShortTokenUrl { get; }
     public string CaBundle { get; }
     public Dictionary<string, string> Env => new() { ["SSL_CERT_FILE"] = CaBundle };
+    // One certificate for every server of the test process: the in-process clients trust the first bundle set.
+    static readonly string CertPfx = Path.Combine(Cli.TempFolder(), "cert.pfx");
 
     [DllImport("libc")]
     static extern int setenv(string name, string value, int overwrite);
@@ -30,7 +32,8 @@ public sealed class SparkStandIn : IDisposable
     {
         var dir = Cli.TempFolder();
         var seed = Path.Combine(dir, "seed.json");
-        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"]}}]}}");
+        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"],\"features\":[\"TeamSubscriptions\"]}}],"
+            + "\"tiers\":[{\"TierID\":\"free\",\"TierName\":\"Free\",\"FreeTier\":true,\"Active\":true},{\"TierID\":\"pro\",\"TierName\":\"Pro\",\"MonthlyPriceId\":\"price_pro\",\"Active\":true}]}");
         // A fixture that throws is never disposed, so it stops what it started itself.
         try
         {
@@ -64,7 +67,7 @@ public sealed class SparkStandIn : IDisposable
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         var port = FreePort();
         Start("dotnet", [Path.Combine(Folder, "bin", configuration, "net10.0", "SparkServer.dll"), "--urls", $"https://localhost:{port}",
-            "--cert-out", Path.Combine(dir, cert), "--seed", seed, "--blob-endpoint", $"http://127.0.0.1:{blobPort}/devstoreaccount1", .. extra]);
+            "--cert-out", Path.Combine(dir, cert), "--cert-pfx", CertPfx, "--seed", seed, "--blob-endpoint", $"http://127.0.0.1:{blobPort}/devstoreaccount1", .. extra]);
         WaitForPort(port);
         return $"localhost:{port}";
     }

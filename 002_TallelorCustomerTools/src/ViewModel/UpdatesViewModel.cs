@@ -130,6 +130,13 @@ namespace Tallelor.CustomerTools.ViewModel
                     string channelName = Environment.OSVersion.Platform == PlatformID.Unix ? "OpenPV for Ubuntu" : "OpenPV for Windows";
 
                     var releaseInfo = SparkTeamClient.SharedSparkClient.GetAvailableReleases().Where(x => x.ChannelName == channelName).FirstOrDefault();
+                    // A server without the app's channel lists nothing.
+                    if (releaseInfo == null)
+                    {
+                        releaseList = releases;
+                        ReFilter();
+                        return;
+                    }
 
                     var account = SparkTeamClient.SharedSparkClient.GetAccount();
                     if (account.Subscriptions.Where(x => x.ChannelID == releaseInfo.ChannelID).Count() == 0)
@@ -153,7 +160,7 @@ namespace Tallelor.CustomerTools.ViewModel
                         {
                             var dto = new SparkReleaseDTO()
                             {
-                                ContainerVersion = version.Substring(0, version.IndexOf("+")),
+                                ContainerVersion = version.Split('+')[0],
                                 CreationDate = buildDate,
                                 ReleaseID = Guid.Empty,
                                 TrackType = SparkTrackType.Local
@@ -429,8 +436,7 @@ namespace Tallelor.CustomerTools.ViewModel
                     isInstalled = value;
                     OnPropertyChanged(nameof(IsInstalled));
                     OnPropertyChanged(nameof(AppStatus));
-                    OnPropertyChanged("IsNotInstalled");
-                    OnPropertyChanged("IsInstalledVisibility");
+                    OnPropertyChanged(nameof(InstallButtonText));
                 }
             }
         }
