@@ -296,6 +296,9 @@ namespace Tallelor.CustomerTools
                 })
                 .ContinueWith(result =>
                 {
+                    // Teams is bound to the view, so it changes on the UI thread.
+                    Dispatcher.UIThread.InvokeAsync(() =>
+                    {
                     if (result.Status != TaskStatus.RanToCompletion)
                         SetResultText("Attempt to remove project was not successful.", true);
                     else
@@ -305,6 +308,7 @@ namespace Tallelor.CustomerTools
                     }
 
                     IsWorking = false;
+                    });
                 });
             }
         }

@@ -16,6 +16,8 @@ namespace Tallelor.Tests;
 public sealed class SparkStandIn : IDisposable
 {
     public const string Login = "release@example.com", Password = "release-pw";
+    /// <summary>A project of another account that Login is a member of.</summary>
+    public const string SharedProject = "Shared Project";
     static readonly string Folder = Path.Combine(Cli.RepoRoot, "stubs", "SparkServer");
     readonly List<Process> processes = [];
     public string Url { get; }
@@ -32,7 +34,8 @@ public sealed class SparkStandIn : IDisposable
     {
         var dir = Cli.TempFolder();
         var seed = Path.Combine(dir, "seed.json");
-        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"],\"features\":[\"TeamSubscriptions\"]}}],"
+        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"owner@example.com\",\"teams\":[\"{SharedProject}\"]}},"
+            + $"{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"],\"features\":[\"TeamSubscriptions\"],\"teams\":[\"{SharedProject}\"]}}],"
             + "\"tiers\":[{\"TierID\":\"free\",\"TierName\":\"Free\",\"FreeTier\":true,\"Active\":true},{\"TierID\":\"pro\",\"TierName\":\"Pro\",\"MonthlyPriceId\":\"price_pro\",\"Active\":true}]}");
         // A fixture that throws is never disposed, so it stops what it started itself.
         try

@@ -1,0 +1,237 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Tallelor.CustomerTools;
+using Tallelor.CustomerTools.Views;
+using Tallelor.ServiceFramework;
+using Tallelor.Spark;
+using Tallelor.Spark.Client;
+using Tallelor.Spark.DataTransferObjects;
+using Tallelor.Spark.Security;
+using Tallelor.System;
+
+namespace Tallelor.Tests;
+
+/// <summary>
+/// The Customer Tools' Spark jobs (projects, members, applications, devices, keys, subscription,
+/// updates, About) through its view models, logged in to the SparkServer stand-in. Programs the app
+/// would open (browser, help) are a recording xdg-open on PATH.
+/// </summary>
+public class SparkProjectsTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+{
+    static void Until(Func<bool> done)
+    {
+        for (var watch = Stopwatch.StartNew(); !done(); Thread.Sleep(50))
+        {
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "timed out");
+        }
+    }
+
+    MainViewModel LogIn()
+    {
+        Tallelor.Services.System.SystemServiceClient.AutoStartEnabled = false;
+        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        var main = new MainViewModel();
+        main.LogIn();
+        Until(() => main.TeamsViewModel.ResultText == "Project Refreshed");
+        return main;
+    }
+
+    /// <summary>Types into the open single-line popup and accepts it.</summary>
+    static void Enter(MainViewModel main, string text)
+    {
+        var item = (NewItemViewModel)main.Popup.PopupUserControl.Children.OfType<NewItemView>().Last().DataContext;
+        item.ItemText = text;
+        item.Accept();
+    }
+
+    static void Expect(MainViewModel main, string result)
+    {
+        Until(() => main.TeamsViewModel.ResultText == result);
+        main.TeamsViewModel.ResultText = null;
+    }
+
+    static SparkTeamViewModel CreateProject(MainViewModel main)
+    {
+        main.TeamsViewModel.CreateTeam();
+        Enter(main, "Project " + Guid.NewGuid().ToString("N")[..8]);
+        Expect(main, "New Project Added");
+        main.Dialog.AcceptMessage();
+        return main.TeamsViewModel.SelectedTeam;
+    }
+
+    /// <summary>An xdg-open first on PATH that records its folder and arguments.</summary>
+    static string RecordOpens()
+    {
+        var folder = Cli.TempFolder();
+        File.WriteAllText(Path.Combine(folder, "xdg-open"), $"#!/bin/sh\necho \"$PWD $*\" >> {folder}/opened\n");
+        File.SetUnixFileMode(Path.Combine(folder, "xdg-open"), (UnixFileMode)0b111_101_101);
+        if (!Environment.GetEnvironmentVariable("PATH").StartsWith(folder))
+            Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return Path.Combine(folder, "opened");
+    }
+
+    [AvaloniaFact]
+    public void ProjectsAreListedCreatedAndDeletedOnlyByTypingTheirName()
+    {
+        var main = LogIn();
+        var teams = main.TeamsViewModel;
+        main.OpenTeams();
+        var team = CreateProject(main);
+        Assert.Contains(SparkTeamTools.GetTeams(), t => t.TeamName == team.TeamName);
+
+        teams.RemoveTeam();
+        Enter(main, "DELETE");
+        Assert.Equal("Project name did not match, the project was not deleted", main.Dialog.DialogText);
+        Enter(main, team.TeamName);
+        Expect(main, "Project Removed.");
+
+        Assert.DoesNotContain(team, teams.Teams);
+        Assert.DoesNotContain(SparkTeamTools.GetTeams(), t => t.TeamID == team.Model.TeamID);
+    }
+
+    [AvaloniaFact]
+    public void OnlyTheOwnerCanDeleteAProject()
+    {
+        var main = LogIn();
+        var shared = main.TeamsViewModel.Teams.Single(t => t.TeamName == SparkStandIn.SharedProject);
+        main.TeamsViewModel.SelectedTeam = shared;
+
+        main.TeamsViewModel.RemoveTeam();
+
+        Assert.Equal("You must be the project owner to delete this project", main.Dialog.DialogText);
+        Assert.Empty(main.Popup.PopupUserControl.Children.OfType<NewItemView>());
+        Assert.Contains(SparkTeamTools.GetTeams(), t => t.TeamID == shared.Model.TeamID);
+    }
+
+    [AvaloniaFact]
+    public void MembersAreAddedAndRemoved()
+    {
+        var main = LogIn();
+        var team = CreateProject(main);
+
+        team.AddMember();
+        Enter(main, "member@example.com");
+        Expect(main, "Member Added");
+        team.SelectedTeamMember = team.TeamMembers.Single(m => m.MemberEmailAddress == "member@example.com");
+        team.RemoveMember();
+        main.Dialog.AcceptMessage();
+        Expect(main, "Member Removed");
+
+        Assert.Equal([SparkStandIn.Login], SparkTeamTools.GetTeamMembers(team.Model.TeamID).Select(m => m.MemberEmailAddress));
+    }
+
+    [AvaloniaFact]
+    public void ApplicationsArePromotedDemotedAndRemoved()
+    {
+        var main = LogIn();
+        var team = CreateProject(main);
+        var id = Guid.NewGuid();
+        using (var http = new HttpClient())
+        {
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", SparkTeamClient.SharedSparkClient.CurrentAuthorization.Token);
+            var root = $"https://{spark.Url}/V1/Teams/Service.svc/Teams/{team.TeamID}/Containers";
+            http.PutAsync(root, new StringContent($"{{\"ContainerID\":\"{id}\",\"ContainerName\":\"App\",\"ContainerVersion\":\"1.0\",\"TrackType\":0}}")).Result.EnsureSuccessStatusCode();
+            http.PostAsync($"{root}/{id}", new StringContent("{\"ContainerUploaded\":true}")).Result.EnsureSuccessStatusCode();
+        }
+        team.LoadApps();
+        team.SelectedApplication = team.Applications.Single();
+
+        team.PromoteApplication();
+        Expect(main, "Track Changed");
+        Assert.Equal(SparkTrackType.Beta, SparkTeamTools.GetTeamContainers(team.Model.TeamID).Containers.Single().TrackType);
+        team.DemoteApplication();
+        Expect(main, "Track Changed");
+        Assert.Equal(SparkTrackType.Development, SparkTeamTools.GetTeamContainers(team.Model.TeamID).Containers.Single().TrackType);
+        team.RemoveApplication();
+        main.Dialog.AcceptMessage();
+        Expect(main, "Application Removed");
+
+        Assert.Empty(team.Applications);
+        Assert.Empty(SparkTeamTools.GetTeamContainers(team.Model.TeamID).Containers);
+    }
+
+    [AvaloniaFact]
+    public void DevicesArePromotedDemotedRenamedAndRemoved()
+    {
+        var main = LogIn();
+        var team = CreateProject(main);
+        SparkTeamClient.SharedSparkClient.ProvisionDevice(new DeviceDTO { DeviceID = Guid.NewGuid(), GroopID = team.Model.DevelopmentDeviceGroup, Description = "Bench" });
+        team.LoadDevices();
+        team.SelectedDevice = team.Devices.Single();
+
+        team.DemoteDevice();
+        Expect(main, "Track Changed");
+        Assert.Equal("Beta", team.Devices.Single().Track);
+        team.PromoteDevice();
+        Expect(main, "Track Changed");
+        Assert.Equal("Development", team.Devices.Single().Track);
+        team.RenameDevice();
+        Enter(main, "Bench 2");
+        Expect(main, "Device Renamed");
+        Assert.Equal("Bench 2", SparkTeamTools.GetTeamDevices(team.Model.TeamID).Devices.Single().Description);
+        team.RemoveDevice();
+        main.Dialog.AcceptMessage();
+        Expect(main, "Device Removed");
+
+        Assert.Empty(SparkTeamTools.GetTeamDevices(team.Model.TeamID).Devices);
+    }
+
+    [AvaloniaFact]
+    public void DevelopmentKeysAreCreatedDownloadedAndRemoved()
+    {
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Cli.TempFolder());
+        try
+        {
+            var main = LogIn();
+            var team = CreateProject(main);
+            team.CreateKey();
+            Enter(main, "bench");
+            Expect(main, "Key Created");
+            var key = team.DevelopmentKeys.Single();
+            var files = RemoteLinuxTools.GetKeyFileNames("bench");
+            var privateKey = File.ReadAllText(files.PrivateKeyPath);
+            Assert.True(key.IsLocal);
+
+            File.Delete(files.PrivateKeyPath);
+            File.Delete(files.PublicKeyPath);
+            team.SelectedDevelopmentKey = key;
+            team.DownloadKey();
+            Expect(main, "Key Downloaded");
+            Assert.Equal(privateKey, File.ReadAllText(files.PrivateKeyPath));
+
+            team.SelectedDevelopmentKey = team.DevelopmentKeys.Single();
+            team.RemoveKey();
+            main.Dialog.AcceptMessage();
+            Expect(main, "Key Removed");
+            Assert.Empty(SparkTeamTools.GetTeamDevelopmentKeys(team.Model));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+    }
+
+    [AvaloniaFact]
+    public void APaidTierGoesToTheCheckoutAndTheProjectStaysUnpaid()
+    {
+        var opened = RecordOpens();
+        var main = LogIn();
+        var team = CreateProject(main);
+        var subscription = team.Subscription;
+        Assert.Equal("Free", subscription.SubscriptionTier.TierName);
+
+        subscription.SelectedTier = subscription.Tiers.Single(t => !t.FreeTier);
+        subscription.ChangeSubscription();
+        Until(() => File.Exists(opened));
+        subscription.Refresh();
+
+        Assert.Contains($"https://{spark.Url}/_billing?team={team.TeamID}&price=price_pro", File.ReadAllText(opened));
+        Assert.Equal(SubscriptionStatus.Unpaid, subscription.SubscriptionStatus);
+        Assert.False(team.MemberControl);
+    }
+}
