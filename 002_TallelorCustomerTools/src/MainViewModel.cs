@@ -388,9 +388,9 @@ namespace Tallelor.CustomerTools
             {
                 string goToFolder = "explorer.exe";
                 string helpFile = "index.html";
-                // Help is opened from the APIHelp folder next to the executable, with index.html
-                // resolved against that working directory.
-                string filePath = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), "APIHelp");
+                // Help is opened from the APIHelp folder next to the app, with index.html resolved
+                // against that working directory (the process may be dotnet, started with the dll).
+                string filePath = Path.Combine(AppContext.BaseDirectory, "APIHelp");
                 if (OperatingSystem.IsLinux())
                     goToFolder = "xdg-open";
                 try

@@ -234,4 +234,57 @@ public class SparkProjectsTests(SparkStandIn spark) : IClassFixture<SparkStandIn
         Assert.Equal(SubscriptionStatus.Unpaid, subscription.SubscriptionStatus);
         Assert.False(team.MemberControl);
     }
+    [AvaloniaFact]
+    public void UpdatesListFilterShowNotesAndInstallStopsWhenAnsweredNo()
+    {
+        var release = Cli.TempFolder();
+        File.WriteAllText(Path.Combine(release, "openpv.deb"), "installer");
+        Cli.Run(release, "--CreateSparkManifest", release, "OpenPV for Ubuntu", "99.1.0");
+        var manifest = Path.Combine(release, "OpenPV for Ubuntu.release.json");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"containerVersion\"", "\"releaseNotes\": \"Faster start\", \"containerVersion\""));
+        var (code, output) = Cli.Run(release, spark.Env, "--UploadToSpark", release, spark.Url, SparkStandIn.Login, SparkStandIn.Password);
+        Assert.True(code == 0, output);
+
+        var updates = LogIn().Updates;
+        Until(() => updates.DownloadItems.Any(x => x.ContainerVersion == "99.1.0") && updates.DownloadItems.Any(x => x.IsInstalled));
+        var online = updates.DownloadItems.Single(x => x.ContainerVersion == "99.1.0");
+        updates.FiltersVisible = true;
+        updates.FilterText = "no such version";
+        Until(() => !updates.DownloadItems.Contains(online));
+        updates.FilterText = "99.1";
+        Until(() => updates.DownloadItems.Contains(online));
+
+        var main = updates.ParentViewModel;
+        updates.SelectedRelease = online;
+        updates.ShowNotes();
+        Assert.Equal("Faster start", main.Dialog.DialogText);
+        main.Dialog.AcceptMessage();
+        updates.Install();
+        Until(() => main.Dialog.DialogTitle == "Download Complete" && main.Dialog.DialogVisible);
+        main.Dialog.CancelMessage();
+        Until(() => main.Settings.LastUpgradePath == null && !main.Downloads.DownloadInProgress);
+    }
+
+    [AvaloniaFact]
+    public void AboutShowsVersionAndLicencesAndOpensALicenceAndTheHelp()
+    {
+        var opened = RecordOpens();
+        var view = new MainView();
+        new Avalonia.Controls.Window { Content = view }.Show();
+        var main = (MainViewModel)view.DataContext;
+        var about = (AboutViewModel)view.GetLogicalDescendants().OfType<AboutView>().Single().DataContext;
+        Assert.Same(main.About, about);
+        Assert.False(string.IsNullOrEmpty(about.Version));
+        Assert.Contains(about.Licenses, l => l.PackageName == "protobuf-net");
+
+        about.SelectedLicense = about.Licenses.First(l => !string.IsNullOrEmpty(l.LicenseUrl));
+        about.ShowLicense();
+        main.ShowHelp();
+
+        Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
+        var lines = File.ReadAllLines(opened);
+        Assert.Contains(lines, l => l.EndsWith(about.SelectedLicense.LicenseUrl));
+        var help = lines.Single(l => l.EndsWith(" index.html")).Split(' ')[0];
+        Assert.Contains("<h1>", File.ReadAllText(Path.Combine(help, "index.html")));
+    }
 }

@@ -265,7 +265,8 @@ namespace Tallelor.CustomerTools.ViewModel
                     var fileInfo = download.Contents.FirstOrDefault(x => x.Path.EndsWith(fileExt));
                     var downloadToken = fileInfo.DownloadToken;
 
-                    string localPath = ParentViewModel.FileSaveDialogAsync("Save File", fileExt, "Installer", fileInfo.Path).GetAwaiter().GetResult();
+                    // The save dialog is a window, so it opens from the UI thread.
+                    string localPath = Dispatcher.UIThread.InvokeAsync(() => ParentViewModel.FileSaveDialogAsync("Save File", fileExt, "Installer", fileInfo.Path)).GetAwaiter().GetResult();
                     if (localPath != null)
                         ParentViewModel.Downloads.ExecuteDownload("Downloading OpenPV Update", localPath, fileInfo.DownloadToken);
                 }
