@@ -31,6 +31,11 @@ need_pkg gcc libc6-dev
 need_pkg xvfb x11-apps xauth
 command -v npm >/dev/null || need_pkg nodejs npm
 need_pkg mosquitto openssl
+# sshd for the display stand-in (stubs/device/sshd), installed without starting it: a policy
+# script that forbids every service start is handed to invoke-rc.d while it installs.
+POLICYRCD=$(mktemp) && printf '#!/bin/sh\nexit 101\n' > "$POLICYRCD" && chmod +x "$POLICYRCD" && export POLICYRCD
+need_pkg openssh-server unzip
+rm -f "$POLICYRCD" && unset POLICYRCD
 # -----------------------------------------------------------------------------------------
 
 # azurite, the blob store of the SparkServer stand-in (stubs/SparkServer/package.json).

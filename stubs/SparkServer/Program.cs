@@ -18,6 +18,8 @@
 //                            "features":["FactoryPrep","TeamSubscriptions"],"licenseExpires":"yyyy-MM-dd",
 //                            "teams":["<team name>"]}], "tiers":[<SubscriptionTierDTO>]}. Nothing is granted by
 //                            default (no role, feature or tier); the first account listing a team owns it.
+//                            The provisioning service takes an account with the Provisioning role and the
+//                            FactoryPrep feature.
 //   --blob-endpoint <url>    azurite's blob endpoint (default http://127.0.0.1:10000/devstoreaccount1).
 //   --access-token-seconds   access token lifetime (default 3600); a short one makes the clients refresh.
 //   --refresh-token-seconds  refresh token lifetime (default 2592000).
@@ -142,7 +144,7 @@ app.Use(async (ctx, next) =>
     var allowed = seg[1] switch
     {
         "management" => caller.Group == "Administrator",
-        "provisioning" => caller.Group == "Provisioning",
+        "provisioning" => caller.Group == "Provisioning" && caller.Account!.Features.Contains("FactoryPrep"),
         "sparkdevice" => caller.Device != null,
         _ => caller.Account != null
     };

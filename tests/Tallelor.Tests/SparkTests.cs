@@ -16,12 +16,17 @@ namespace Tallelor.Tests;
 public sealed class SparkStandIn : IDisposable
 {
     public const string Login = "release@example.com", Password = "release-pw";
+    /// <summary>Owns the team "Fleet" and has the Provisioning role without the FactoryPrep feature; the factory account has both.</summary>
+    public const string FleetLogin = "fleet@example.com", FactoryLogin = "factory@example.com";
     static readonly string Folder = Path.Combine(Cli.RepoRoot, "stubs", "SparkServer");
     readonly List<Process> processes = [];
     public string Url { get; }
     public string ShortTokenUrl { get; }
     public string CaBundle { get; }
+    public string ShortTokenCaBundle { get; }
     public Dictionary<string, string> Env => new() { ["SSL_CERT_FILE"] = CaBundle };
+    /// <summary>For programs that talk to the short-token server, which this process's own clients trust.</summary>
+    public Dictionary<string, string> ShortTokenEnv => new() { ["SSL_CERT_FILE"] = ShortTokenCaBundle };
 
     [DllImport("libc")]
     static extern int setenv(string name, string value, int overwrite);
@@ -30,7 +35,9 @@ public sealed class SparkStandIn : IDisposable
     {
         var dir = Cli.TempFolder();
         var seed = Path.Combine(dir, "seed.json");
-        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"]}}]}}");
+        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"]}}," +
+            $"{{\"login\":\"{FleetLogin}\",\"password\":\"{Password}\",\"roles\":[\"Provisioning\"],\"teams\":[\"Fleet\"]}}," +
+            $"{{\"login\":\"{FactoryLogin}\",\"password\":\"{Password}\",\"roles\":[\"Provisioning\"],\"features\":[\"FactoryPrep\"]}}]}}");
         // A fixture that throws is never disposed, so it stops what it started itself.
         try
         {
@@ -43,7 +50,8 @@ public sealed class SparkStandIn : IDisposable
             // One bundle per server: OpenSSL does not take two self-signed "CN=localhost" roots at once.
             CaBundle = Bundle(dir, "cert.pem");
             // The in-process clients (the short-token server) read the trusted roots through OpenSSL's getenv.
-            setenv("SSL_CERT_FILE", Bundle(dir, "short-cert.pem"), 1);
+            ShortTokenCaBundle = Bundle(dir, "short-cert.pem");
+            setenv("SSL_CERT_FILE", ShortTokenCaBundle, 1);
         }
         catch
         {

@@ -18,9 +18,7 @@ namespace Tallelor.Commands
             [ManufacturingInfoFile] - Manufacturing Info File (JSON) ")]
         static void FactoryPrep(string connectionInfoFile, string sparkConnectionInfoFile, string manufacturingInfoFile)
         {
-            // Progress<T> posts its callbacks through the captured context or the thread pool, so
-            // output may lag or interleave with the lines printed below.
-            IProgress<string> progress = new Progress<string>(info => { Console.WriteLine(info); });
+            IProgress<string> progress = new LocalProgress<string>(info => { Console.WriteLine(info); });
             var targetInfo = JsonUtility.Deserialize<TargetConnectionInfo>(File.ReadAllText(connectionInfoFile));
             var connectionInfo = JsonUtility.Deserialize<SparkConnectionInfo>(File.ReadAllText(sparkConnectionInfoFile));
             var manufacturingInfo = JsonUtility.Deserialize<ManufacturingInfo>(File.ReadAllText(manufacturingInfoFile));
@@ -40,7 +38,7 @@ namespace Tallelor.Commands
             [SparkConnectionInfoFile] - Spark Connection Info File (JSON)")]
         static void Prep(string connectionInfoFile, string sparkConnectionInfoFile)
         {
-            IProgress<string> progress = new Progress<string>(info => { Console.WriteLine(info); });
+            IProgress<string> progress = new LocalProgress<string>(info => { Console.WriteLine(info); });
             var targetInfo = JsonUtility.Deserialize<TargetConnectionInfo>(File.ReadAllText(connectionInfoFile));
             var connectionInfo = JsonUtility.Deserialize<SparkConnectionInfo>(File.ReadAllText(sparkConnectionInfoFile));
             var tools = new RemoteLinuxTools();

@@ -29,7 +29,7 @@ namespace Tallelor.Commands
             [SparkSubscriptionRequest] - Spark Subscription Info File (JSON).")]
         static void CreateSparkSubscription(string targetConnectionInfoFile, string sparkConnectionInfoFile, string sparkSubscriptionInfoFile)
         {
-            IProgress<string> progress = new Progress<string>(info => { Console.WriteLine(info); });
+            IProgress<string> progress = new LocalProgress<string>(info => { Console.WriteLine(info); });
             var targetInfo = JsonUtility.Deserialize<TargetConnectionInfo>(File.ReadAllText(targetConnectionInfoFile));
             var connectionInfo = JsonUtility.Deserialize<SparkConnectionInfo>(File.ReadAllText(sparkConnectionInfoFile));
             var subscriptionInfo = JsonUtility.Deserialize<SparkSubscriptionRequest>(File.ReadAllText(sparkSubscriptionInfoFile));
