@@ -106,7 +106,7 @@ namespace Tallelor.CustomerTools
 
         internal async void SetProjectDirectory()
         {
-            var currentPath = Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), this.ProjectPath);
+            var currentPath = Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), this.ProjectPath ?? "");
             var path = await parentViewModel.FolderLocatorAsync("Pick Project Directory", currentPath);
 
             if (path != null)
@@ -124,7 +124,7 @@ namespace Tallelor.CustomerTools
                 // This is the package directory; ProjectPath is relative to it.
                 var projectPath = Path.GetDirectoryName(this.packageInfo.GetPackageInfoPath());
 
-                if (!Directory.Exists(Path.Combine(projectPath, ProjectPath)))
+                if (ProjectPath == null || !Directory.Exists(Path.Combine(projectPath, ProjectPath)))
                 {
                     parentViewModel.Console.AddConsoleLine("Please Select a Project Path.");
                     // Returning here still runs the finally block, which reports "Process Ended".
@@ -149,7 +149,7 @@ namespace Tallelor.CustomerTools
 
                 // Both platforms must be present. If one is missing, the method stops after any
                 // earlier platform is copied and no info file is written.
-                var platformsToSupport = new PlatformFamily[] { PlatformFamily.Linux, PlatformFamily.Windows };
+                var platformsToSupport = new PlatformFamily[] { PlatformFamily.OpenViewLinux, PlatformFamily.Windows64 };
 
                 foreach (var platform in platformsToSupport)
                 {

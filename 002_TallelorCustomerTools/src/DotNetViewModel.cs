@@ -50,7 +50,7 @@ namespace Tallelor.CustomerTools
 
         internal async void SetProject()
         {
-            var currentPath = Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), this.ProjectPath);
+            var currentPath = Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), this.ProjectPath ?? "");
             var path = await parentViewModel.FileLocatorAsync("Pick Output Directory", "csproj", "DotNet Project", currentPath);
 
             // A cancelled dialog returns null and leaves the stored path unchanged.
@@ -60,7 +60,7 @@ namespace Tallelor.CustomerTools
 
         internal async void SetPublishProfile()
         {
-            var currentPath = Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), this.PublishProfile);
+            var currentPath = Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), this.PublishProfile ?? "");
             var path = await parentViewModel.FileLocatorAsync("Pick Publish Profile", "pubxml", "Publish Profile", currentPath);
 
             if (path != null)

@@ -201,7 +201,7 @@ namespace Tallelor.CustomerTools
         }
 
         ObservableCollection<RecentItem> recentItems;
-        public ObservableCollection<RecentItem> RecentItems { get => recentItems; set => recentItems = value; }
+        public ObservableCollection<RecentItem> RecentItems { get => recentItems; set { recentItems = value; OnPropertyChanged(); } }
 
         /// <summary>
         /// Runs the command-line tool either in-process through CommandLine.Execute or as a child
@@ -423,7 +423,7 @@ namespace Tallelor.CustomerTools
             }
         }
 
-        async void BrowsePackage()
+        internal async void BrowsePackage()
         {
             // Search for file
             var dialog = new OpenFileDialog();
@@ -456,7 +456,7 @@ namespace Tallelor.CustomerTools
             }
         }
 
-        void OpenProject(string path)
+        internal void OpenProject(string path)
         {
             this.Popup.DismissPopup();
             // SelectedPackage must be set before UpdateRecentItem, which reads the name,

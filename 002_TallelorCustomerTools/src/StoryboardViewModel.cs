@@ -34,8 +34,8 @@ namespace Tallelor.CustomerTools
         /// Absolute path: the package info folder joined with the project's folder. Throws if
         /// SelectedPackage or its DotNetViewModel is null.
         /// </summary>
-        public string StoryboardProjectInfo { get => Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), Path.GetDirectoryName(parentViewModel.SelectedPackage.DotNetViewModel.ProjectPath), "Storyboard.Build.targets"); }
-        public string StoryboardProjectInfoRelative { get => Path.Combine(Path.GetDirectoryName(parentViewModel.SelectedPackage.DotNetViewModel.ProjectPath), "Storyboard.Build.targets"); }
+        public string StoryboardProjectInfo { get => Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), Path.GetDirectoryName(parentViewModel.SelectedPackage.DotNetViewModel.ProjectPath) ?? "", "Storyboard.Build.targets"); }
+        public string StoryboardProjectInfoRelative { get => Path.Combine(Path.GetDirectoryName(parentViewModel.SelectedPackage.DotNetViewModel.ProjectPath) ?? "", "Storyboard.Build.targets"); }
 
         public string StoryboardProgramFolder { get => storyboardProgramFolder; set { storyboardProgramFolder = value; OnPropertyChanged(nameof(StoryboardProgramFolder)); } }
         public string StoryboardExportFolder { get => storyboardExportFolder; set { storyboardExportFolder = value; OnPropertyChanged(nameof(StoryboardExportFolder)); } }
