@@ -34,7 +34,6 @@ public class PackageEditorTests
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(50);
         }
-        Assert.True(done());
     }
 
     [AvaloniaFact]
@@ -70,6 +69,7 @@ public class PackageEditorTests
         Assert.Equal("File Not Found", main.Dialog.DialogTitle);
         main.Dialog.AcceptMessage();
         await Until(() => main.RecentItems.All(x => x.FilePath != gone));
+        Assert.DoesNotContain(main.RecentItems, x => x.FilePath == gone);
     }
 
     [AvaloniaFact]
@@ -124,6 +124,7 @@ public class PackageEditorTests
         main.Dialog.AcceptMessage();
 
         await Until(() => main.SelectedPackage == null);
+        Assert.Null(main.SelectedPackage);
         Assert.Contains("\"packageName\": \"Renamed\"", File.ReadAllText(path));
     }
 
@@ -162,6 +163,7 @@ public class PackageEditorTests
         package.PackageInfo.PackageOutputDirectory = "pkg";
         package.GeneratePackage();
         await Until(() => main.Console.ConsoleOutput.Contains("completed."), 180);
+        Assert.Contains("completed.", main.Console.ConsoleOutput);
         Assert.True(File.Exists(Path.Combine(folder, "pkg", "MyApp.opv")));
         Assert.Contains("Signature Is Valid:    True", main.Console.ConsoleOutput);
     }
