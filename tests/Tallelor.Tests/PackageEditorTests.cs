@@ -27,6 +27,16 @@ public class PackageEditorTests
         return Path.Combine(folder, name + ".PackageInfo.json");
     }
 
+    /// <summary>
+    /// The app's window, whose MainView creates the MainViewModel, so the editor's views bind to what the jobs do.
+    /// </summary>
+    static MainViewModel ShowApp()
+    {
+        var window = new MainWindow();
+        window.Show();
+        return (MainViewModel)window.DataContext;
+    }
+
     static async Task Until(Func<bool> done, int seconds = 30)
     {
         for (var end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end;)
@@ -39,7 +49,7 @@ public class PackageEditorTests
     [AvaloniaFact]
     public void NewPackageIsWrittenOpenedAndListed()
     {
-        var main = new MainViewModel();
+        var main = ShowApp();
         var path = NewPackage(main, "Pump", ApplicationType.Cpp);
 
         Assert.True(File.Exists(path));
@@ -52,7 +62,7 @@ public class PackageEditorTests
     [AvaloniaFact]
     public async Task OpenFromRecentListAndOfferRemovalOfAMissingFile()
     {
-        var main = new MainViewModel();
+        var main = ShowApp();
         var gone = NewPackage(main, "Gone");
         var kept = NewPackage(main, "Kept");
         main.PromptSave();
@@ -75,7 +85,7 @@ public class PackageEditorTests
     [AvaloniaFact]
     public async Task EditDotNetStoryboardAndCppThenSave()
     {
-        var main = new MainViewModel();
+        var main = ShowApp();
         var folder = Cli.TempFolder();
         var path = NewPackage(main, "Dash", folder: folder);
         var engines = Path.Combine(folder, "Storyboard", "Storyboard_Engine");
@@ -113,7 +123,7 @@ public class PackageEditorTests
     [AvaloniaFact]
     public async Task ClosingWithUnsavedChangesAsksToSave()
     {
-        var main = new MainViewModel();
+        var main = ShowApp();
         var path = NewPackage(main, "Unsaved");
         Assert.False(main.CheckForPackageChanges());
 
@@ -131,7 +141,7 @@ public class PackageEditorTests
     [AvaloniaFact]
     public void ApplicationIdSurvivesSaveAndReopen()
     {
-        var main = new MainViewModel();
+        var main = ShowApp();
         var path = NewPackage(main, "Keyed");
         main.SelectedPackage.SparkViewModel.UpdateApplicationID();
         var id = main.SelectedPackage.ApplicationId;
@@ -146,7 +156,7 @@ public class PackageEditorTests
     [AvaloniaFact]
     public async Task GenerateShowsErrorsThenWritesTheOpv()
     {
-        var main = new MainViewModel();
+        var main = ShowApp();
         // The command line the app runs (its platform support folder), here the built one inside the device stand-in.
         var commandLine = main.GetCommandLinePath();
         Directory.CreateDirectory(Path.GetDirectoryName(commandLine));
