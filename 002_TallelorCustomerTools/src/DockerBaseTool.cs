@@ -26,7 +26,7 @@ namespace Tallelor.CustomerTools
 
         private void UpdateVersion(string imageName)
         {
-            int exitCode = ProcessUtility.RunProcess("docker", "images --filter=reference=" + imageName + " --format \"{{.ID}}\"", "", out string result, out string error);
+            ProcessUtility.RunProcess("docker", "images --filter=reference=" + imageName + " --format \"{{.ID}}\"", "", out string result, out string error);
             isDownloaded = !string.IsNullOrEmpty(result) && string.IsNullOrEmpty(error);
             if (isDownloaded)
                 version = result.ToUpper();
@@ -76,8 +76,8 @@ namespace Tallelor.CustomerTools
 
         protected override void OnRemove(string path)
         {
-            int exitCode = ProcessUtility.RunProcess("docker", string.Format("image rm -f {0}", imageName), "", out string result, out string error);
-            exitCode = ProcessUtility.RunProcess("docker", string.Format("container rm -f {0}", containerName), "", out result, out error);
+            ProcessUtility.RunProcess("docker", string.Format("image rm -f {0}", imageName), "", out string result, out string error);
+            ProcessUtility.RunProcess("docker", string.Format("container rm -f {0}", containerName), "", out result, out error);
             isDownloaded = false;
             version = null;
             OnPropertyChanged("Version");
@@ -85,7 +85,7 @@ namespace Tallelor.CustomerTools
 
         public override async Task LaunchTool(IToolViewModel toolVM)
         {
-            int exitCode = ProcessUtility.RunProcess("wsl", "docker ps --all --filter name=" + containerName, null, out string result, out string error);
+            ProcessUtility.RunProcess("wsl", "docker ps --all --filter name=" + containerName, null, out string result, out string error);
             var containerCreated = result.Contains(imageName);
 
             Process? process = null;
@@ -138,7 +138,7 @@ namespace Tallelor.CustomerTools
         private static string TranslateToWSL(string path)
         {
             var processedPath = path.Replace("\\", "\\\\");
-            int exitCodeVolumePath = ProcessUtility.RunProcess("wsl", "wslpath -a " + processedPath, null, out string resultVolumePath, out string errorVolumePath);
+            ProcessUtility.RunProcess("wsl", "wslpath -a " + processedPath, null, out string resultVolumePath, out string errorVolumePath);
             if (string.IsNullOrEmpty(errorVolumePath))
                 return resultVolumePath.Trim();
             return path;

@@ -51,12 +51,14 @@ namespace Tallelor.CustomerTools
                     toolVM.MainViewModel.Dialog.ShowDialog("Platform Error", "C++ Toolkit not supported on Windows", "Ok");
                     return;
                 }
-                ProcessUtility.RunProcessInWindow(executable, args);
+                // Waits for the script, which the continuation's cleanup would otherwise delete
+                // before it runs.
+                ProcessUtility.RunProcessInWindow(executable, args, true);
 
             }).ContinueWith(result =>
             {
                 // post process
-                System.IO.Directory.Delete(zipPath, recursive: true);
+                global::System.IO.Directory.Delete(zipPath, recursive: true);
             });
         }
     }

@@ -20,14 +20,14 @@ namespace Tallelor.CustomerTools
 
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                if (Name.StartsWith(PlatformFamily.iMX6.ToString()) || Name.StartsWith(PlatformFamily.iMX8.ToString()))
+                if (Name.StartsWith("iMX6") || Name.StartsWith("iMX8") || Name.StartsWith(SystemInfo.CurrentPlatform.ToString()))
                     IncludedProfiles = "WSL,C++";
                 else
                     IncludedProfiles = "None";
             }
             else
             {
-                if (Name.StartsWith(PlatformFamily.iMX6.ToString()) || Name.StartsWith(PlatformFamily.QRB5165.ToString()))
+                if (Name.StartsWith("iMX6") || Name.StartsWith("QRB5165"))
                     IncludedProfiles = "C#";
                 else
                     IncludedProfiles = "WSL,C++";

@@ -90,6 +90,9 @@ namespace Tallelor.CustomerTools
             set
             {
                 selectedPlatformSupport = value;
+                // The tool list shows the selected platform's tools, so it is rebuilt with it.
+                if (SelectedProfile != null)
+                    LoadProfileTools();
                 OnPropertyChanged(nameof(SelectedPlatformSupport));
             }
         }
@@ -415,15 +418,15 @@ namespace Tallelor.CustomerTools
 
                         // Unknown platform means any OS; otherwise the tool is kept only on a
                         // matching OS.
-                        if (itm.DevelopmentPlatform == PlatformFamily.PlatformFamilyUnknown)
+                        if (itm.DevelopmentPlatform == PlatformFamily.Any)
                         {
                             AddTool(platformSupport, releaseInfo);
                         }
-                        else if (itm.DevelopmentPlatform == PlatformFamily.PlatformFamilyLinux && OperatingSystem.IsLinux())
+                        else if (itm.DevelopmentPlatform == PlatformFamily.Ubuntu64 && OperatingSystem.IsLinux())
                         {
                             AddTool(platformSupport, releaseInfo);
                         }
-                        else if (itm.DevelopmentPlatform == PlatformFamily.PlatformFamilyWindows && OperatingSystem.IsWindows())
+                        else if (itm.DevelopmentPlatform == PlatformFamily.Windows64 && OperatingSystem.IsWindows())
                         {
                             AddTool(platformSupport, releaseInfo);
                         }
@@ -465,7 +468,7 @@ namespace Tallelor.CustomerTools
             // Adds to the visible list only if the tool matches the selected profile tag or "All",
             // and only once per name. The tag check is a substring match on IncludedProfiles.
             // Throws if no profile is selected.
-            if ((selectedTool.IncludedProfiles.Contains(SelectedProfile.ProfileTag) || selectedTool.IncludedProfiles == "All") && SelectedDownloads.Count(x => x.Name == selectedTool.Name) == 0)
+            if ((platformSupport == null || platformSupport == SelectedPlatformSupport) && (selectedTool.IncludedProfiles.Contains(SelectedProfile.ProfileTag) || selectedTool.IncludedProfiles == "All") && SelectedDownloads.Count(x => x.Name == selectedTool.Name) == 0)
                 SelectedDownloads.Add(selectedTool);
 
             // A null platform means the call is a list rebuild, so the platform cache is left
@@ -565,7 +568,7 @@ namespace Tallelor.CustomerTools
                 {
                     ProcessUtility.RunProcessInWindow(cmd, path, false);
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     ParentViewModel.Dialog.ShowDialog("Launch Error", "Unable to launch help at location '" + path + "'. Default Browser may not be configured.", "OK");
                 }

@@ -87,8 +87,10 @@ namespace Tallelor.CustomerTools
             {
                 if (result.Result != "")
                 {
-                    // Any failure removes the partial package so GetIsDownloaded reports false.
-                    File.Delete(LocalPath);
+                    // Any failure removes the partial download so GetIsDownloaded reports false,
+                    // and says why.
+                    if (File.Exists(path)) File.Delete(path);
+                    toolVM.MainViewModel.Dialog.ShowDialog("Download Error", $"{Name} was not downloaded: {result.Result}", "Ok");
                 }
             }
             );

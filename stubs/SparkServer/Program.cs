@@ -23,7 +23,8 @@
 //   --refresh-token-seconds  refresh token lifetime (default 2592000).
 // Outside the Spark API: GET /_reset?code=C&password=P stands in for the e-mailed reset or verification
 // link (the code is printed on stdout), and POST /_test/revoke?login=L revokes that account's refresh
-// tokens (forced logout). Billing is not served: every team stays on the free tier.
+// tokens (forced logout). GET /Tools/<file> serves a file of the public releases (the desktop app's tool
+// downloads). Billing is not served: every team stays on the free tier.
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
@@ -690,6 +691,19 @@ app.MapPost("/_test/revoke", (string login) =>
             return Results.StatusCode(404);
         a.Generation++;
         return Text("Refresh tokens revoked");
+    }
+});
+
+// Stands in for the download host of the desktop app's own tools, which its Plugins list names by URL
+// https://<host>/Tools/<file>: the file of that name in an uploaded public release.
+app.MapGet("/Tools/{file}", (string file) =>
+{
+    lock (db)
+    {
+        var hit = db.Containers.Values.FirstOrDefault(c => c.Uploaded && c.TeamId == null
+            && Items(c.Dto).Any(r => (r["Contents"] as JsonArray ?? []).Any(f => S(f, "Path") == file)));
+        return hit == null ? Results.StatusCode(404)
+            : Results.Bytes(blobs.GetBlobContainerClient(hit.Id.ToString()).GetBlobClient(file).DownloadContent().Value.Content.ToArray());
     }
 });
 

@@ -117,7 +117,8 @@ public sealed class SparkStandIn : IDisposable
 /// The Spark client jobs against the SparkServer stand-in: manifest, upload, download, a wrong
 /// password, and the token refresh and forced logout of SparkClientBase.
 /// </summary>
-public class SparkTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+[Collection("Spark")]
+public class SparkTests(SparkStandIn spark)
 {
     /// <summary>A release folder with a file in a subfolder and its manifest, made by the CLI.</summary>
     static string CreateRelease(string channel, string version)
