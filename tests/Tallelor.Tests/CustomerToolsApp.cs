@@ -18,6 +18,9 @@ public static class CustomerToolsApp
         var home = Cli.TempFolder();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        // .NET gives "" for a special folder that does not exist, and the app would write into the working folder.
+        Directory.CreateDirectory(Path.Combine(home, "config"));
+        Directory.CreateDirectory(Path.Combine(home, "data"));
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }
