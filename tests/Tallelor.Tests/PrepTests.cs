@@ -19,7 +19,8 @@ namespace Tallelor.Tests;
 /// Prep and FactoryPrep of a local Ubuntu64 target and of a display over SSH (the device stand-in's
 /// sshd at 127.0.0.2), --CreateSparkSubscription and the display's SparkService, with the Spark stand-in.
 /// </summary>
-public class PrepTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+[Collection("Spark")]
+public class PrepTests(SparkStandIn spark)
 {
     /// <summary>
     /// The display over SSH: stubs/device/sshd in its own device stand-in, root logging in with a
