@@ -19,13 +19,16 @@
 //                            "features":["FactoryPrep","TeamSubscriptions"],"licenseExpires":"yyyy-MM-dd",
 //                            "teams":["<team name>"]}], "tiers":[<SubscriptionTierDTO>]}. Nothing is granted by
 //                            default (no role, feature or tier); the first account listing a team owns it.
+//                            The provisioning service takes an account with the Provisioning role and the
+//                            FactoryPrep feature.
 //   --blob-endpoint <url>    azurite's blob endpoint (default http://127.0.0.1:10000/devstoreaccount1).
 //   --access-token-seconds   access token lifetime (default 3600); a short one makes the clients refresh.
 //   --refresh-token-seconds  refresh token lifetime (default 2592000).
 // Outside the Spark API: GET /_reset?code=C&password=P stands in for the e-mailed reset or verification
 // link (the code is printed on stdout), and POST /_test/revoke?login=L revokes that account's refresh
-// tokens (forced logout). Billing is not served: every team stays unpaid on the free tier (its checkout and
-// billing links lead to /_billing, which only says so) until POST /_test/pay?team=<TeamID>&tier=<TierID> marks it paid.
+// tokens (forced logout). GET /Tools/<file> serves a file of the public releases (the desktop app's tool
+// downloads). Billing is not served: every team stays unpaid on the free tier (its checkout and billing
+// links lead to /_billing, which only says so) until POST /_test/pay?team=<TeamID>&tier=<TierID> marks it paid.
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
@@ -151,7 +154,7 @@ app.Use(async (ctx, next) =>
     var allowed = seg[1] switch
     {
         "management" => caller.Group == "Administrator",
-        "provisioning" => caller.Group == "Provisioning",
+        "provisioning" => caller.Group == "Provisioning" && caller.Account!.Features.Contains("FactoryPrep"),
         "sparkdevice" => caller.Device != null,
         _ => caller.Account != null
     };
@@ -728,6 +731,19 @@ app.MapPost("/_test/revoke", (string login) =>
             return Results.StatusCode(404);
         a.Generation++;
         return Text("Refresh tokens revoked");
+    }
+});
+
+// Stands in for the download host of the desktop app's own tools, which its Plugins list names by URL
+// https://<host>/Tools/<file>: the file of that name in an uploaded public release.
+app.MapGet("/Tools/{file}", (string file) =>
+{
+    lock (db)
+    {
+        var hit = db.Containers.Values.FirstOrDefault(c => c.Uploaded && c.TeamId == null
+            && Items(c.Dto).Any(r => (r["Contents"] as JsonArray ?? []).Any(f => S(f, "Path") == file)));
+        return hit == null ? Results.StatusCode(404)
+            : Results.Bytes(blobs.GetBlobContainerClient(hit.Id.ToString()).GetBlobClient(file).DownloadContent().Value.Content.ToArray());
     }
 });
 

@@ -19,7 +19,8 @@ namespace Tallelor.Tests;
 /// updates, About) through its view models, logged in to the SparkServer stand-in. Programs the app
 /// would open (browser, help) are a recording xdg-open on PATH.
 /// </summary>
-public class SparkProjectsTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+[Collection("Spark")]
+public class SparkProjectsTests(SparkStandIn spark)
 {
     static void Until(Func<bool> done)
     {

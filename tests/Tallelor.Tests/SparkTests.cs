@@ -18,13 +18,18 @@ public sealed class SparkStandIn : IDisposable
     public const string Login = "release@example.com", Password = "release-pw";
     /// <summary>A project of another account that Login is a member of.</summary>
     public const string SharedProject = "Shared Project";
+    /// <summary>Owns the team "Fleet" and has the Provisioning role without the FactoryPrep feature; the factory account has both.</summary>
+    public const string FleetLogin = "fleet@example.com", FactoryLogin = "factory@example.com";
     static readonly string Folder = Path.Combine(Cli.RepoRoot, "stubs", "SparkServer");
     readonly List<Process> processes = [];
     public string Url { get; }
     public string ShortTokenUrl { get; }
     public string CaBundle { get; }
+    public string ShortTokenCaBundle { get; }
     public Dictionary<string, string> Env => new() { ["SSL_CERT_FILE"] = CaBundle };
-    // One certificate for every server of the test process: the in-process clients trust the first bundle set.
+    /// <summary>For programs that talk to the short-token server, which this process's own clients trust.</summary>
+    public Dictionary<string, string> ShortTokenEnv => new() { ["SSL_CERT_FILE"] = ShortTokenCaBundle };
+    // One certificate for both servers (and any later fixture): the in-process clients trust the first bundle set.
     static readonly string CertPfx = Path.Combine(Cli.TempFolder(), "cert.pfx");
 
     [DllImport("libc")]
@@ -34,9 +39,11 @@ public sealed class SparkStandIn : IDisposable
     {
         var dir = Cli.TempFolder();
         var seed = Path.Combine(dir, "seed.json");
-        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"owner@example.com\",\"teams\":[\"{SharedProject}\"]}},"
-            + $"{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"],\"features\":[\"TeamSubscriptions\"],\"teams\":[\"{SharedProject}\"]}}],"
-            + "\"tiers\":[{\"TierID\":\"free\",\"TierName\":\"Free\",\"FreeTier\":true,\"Active\":true},{\"TierID\":\"pro\",\"TierName\":\"Pro\",\"MonthlyPriceId\":\"price_pro\",\"Active\":true}]}");
+        File.WriteAllText(seed, $"{{\"accounts\":[{{\"login\":\"owner@example.com\",\"teams\":[\"{SharedProject}\"]}}," +
+            $"{{\"login\":\"{Login}\",\"password\":\"{Password}\",\"roles\":[\"Administrator\"],\"features\":[\"TeamSubscriptions\"],\"teams\":[\"{SharedProject}\"]}}," +
+            $"{{\"login\":\"{FleetLogin}\",\"password\":\"{Password}\",\"roles\":[\"Provisioning\"],\"teams\":[\"Fleet\"]}}," +
+            $"{{\"login\":\"{FactoryLogin}\",\"password\":\"{Password}\",\"roles\":[\"Provisioning\"],\"features\":[\"FactoryPrep\"]}}]," +
+            "\"tiers\":[{\"TierID\":\"free\",\"TierName\":\"Free\",\"FreeTier\":true,\"Active\":true},{\"TierID\":\"pro\",\"TierName\":\"Pro\",\"MonthlyPriceId\":\"price_pro\",\"Active\":true}]}");
         // A fixture that throws is never disposed, so it stops what it started itself.
         try
         {
@@ -48,8 +55,9 @@ public sealed class SparkStandIn : IDisposable
             ShortTokenUrl = StartServer(dir, seed, blobPort, "short-cert.pem", "--access-token-seconds", "2");
             // One bundle per server: OpenSSL does not take two self-signed "CN=localhost" roots at once.
             CaBundle = Bundle(dir, "cert.pem");
-            // The in-process clients (the short-token server) read the trusted roots through OpenSSL's getenv.
-            setenv("SSL_CERT_FILE", Bundle(dir, "short-cert.pem"), 1);
+            // The in-process clients (both servers share one certificate) read the trusted roots through OpenSSL's getenv.
+            ShortTokenCaBundle = Bundle(dir, "short-cert.pem");
+            setenv("SSL_CERT_FILE", ShortTokenCaBundle, 1);
         }
         catch
         {
@@ -123,7 +131,8 @@ public sealed class SparkStandIn : IDisposable
 /// The Spark client jobs against the SparkServer stand-in: manifest, upload, download, a wrong
 /// password, and the token refresh and forced logout of SparkClientBase.
 /// </summary>
-public class SparkTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+[Collection("Spark")]
+public class SparkTests(SparkStandIn spark)
 {
     /// <summary>A release folder with a file in a subfolder and its manifest, made by the CLI.</summary>
     static string CreateRelease(string channel, string version)
