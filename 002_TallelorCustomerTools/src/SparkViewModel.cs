@@ -49,6 +49,10 @@ namespace Tallelor.CustomerTools
             {
                 // A null team writes Guid.Empty, which ProvisionDisplay and UploadToSpark treat as
                 // "no application ID". A TeamID that is not a GUID makes Guid.Parse throw.
+                // A team list swapping the selected team's view model (LoadTeam after an upload)
+                // makes bound combo boxes write null while no team matches: the ID is kept then.
+                if (value == null && SelectedTeam == null)
+                    return;
                 ParentViewModel.SelectedPackage.PackageInfo.ApplicationId = value == null ? Guid.Empty : Guid.Parse(value.TeamID);
                 OnPropertyChanged(nameof(SelectedTeam));
             }

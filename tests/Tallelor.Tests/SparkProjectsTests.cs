@@ -288,4 +288,45 @@ public class SparkProjectsTests(SparkStandIn spark)
         var help = lines.Single(l => l.EndsWith(" index.html")).Split(' ')[0];
         Assert.Contains("<h1>", File.ReadAllText(Path.Combine(help, "index.html")));
     }
+    static PackageViewModel OpenGeneratedPackage(MainViewModel main)
+    {
+        var folder = PackageTests.CreateApplication();
+        Cli.Run(folder, "--Package", folder, "MyApp.PackageInfo.json");
+        main.SelectedPackage = new PackageViewModel(main, Path.Combine(folder, "MyApp.PackageInfo.json"));
+        return main.SelectedPackage;
+    }
+
+    [AvaloniaFact]
+    public void UploadSendsTheGeneratedPackageAsTheNextVersionOfItsChannel()
+    {
+        var main = LogIn();
+        var team = CreateProject(main);
+        var upload = OpenGeneratedPackage(main).SparkViewModel;
+        upload.SelectedTeam = team;
+
+        foreach (var version in new[] { "1.0", "1.1" })
+        {
+            upload.UploadToSpark();
+            Until(() => main.Popup.PopupUserControl.Children.OfType<SparkUploadView>().Any());
+            Assert.Equal(version, upload.UploadInfo.ContainerVersion);
+            upload.BeginUpload();
+            // The project is reloaded, so its list shows the new release.
+            Until(() => upload.SelectedTeam.Applications.Any(c => c.ContainerVersion == version) && !main.ProgressVisible);
+        }
+
+        Assert.All(SparkTeamTools.GetTeamContainers(team.Model.TeamID).Containers, c => Assert.Equal("MyApp " + c.ContainerVersion, c.ContainerName));
+    }
+
+    [AvaloniaFact]
+    public void UploadWithoutAProjectAsksForOneAndUploadsNothing()
+    {
+        var main = LogIn();
+        var package = OpenGeneratedPackage(main);
+
+        package.SparkViewModel.UploadToSpark();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains("Please Select a Team", main.Console.ConsoleOutput);
+        Assert.Empty(main.Popup.PopupUserControl.Children.OfType<SparkUploadView>());
+    }
 }
