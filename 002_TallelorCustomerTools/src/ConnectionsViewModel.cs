@@ -51,9 +51,12 @@ namespace Tallelor.CustomerTools
             } 
         }
 
-        public int DownloadPercent { get; set; }
+        int downloadPercent;
+        string percentStatus;
+        public int DownloadPercent { get => downloadPercent; set { downloadPercent = value; OnPropertyChanged(nameof(DownloadPercent)); } }
         public MainViewModel MainViewModel => ParentViewModel;
-        public string PercentStatus { get; set; }
+        public string PercentStatus { get => percentStatus; set { percentStatus = value; OnPropertyChanged(nameof(PercentStatus)); } }
+        internal ActiveConnectionViewModel ActiveConnection => ParentViewModel.ActiveConnection;
         public ConnectionsViewModel(MainViewModel customerToolsViewModel) : base(customerToolsViewModel)
         {
             Deps = new DependenciesCheckViewModel(customerToolsViewModel);
@@ -84,7 +87,7 @@ namespace Tallelor.CustomerTools
         private void ConnectionInfo_PropertyChanged(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
         {
             SaveConnectionInfo();
-            OnPropertyChanged("ActiveConnection");
+            OnPropertyChanged(nameof(ActiveConnection));
         }
 
         #region Connections
@@ -465,9 +468,9 @@ namespace Tallelor.CustomerTools
 
             }).ContinueWith(result =>
             {
-                // Reading Result rethrows if the upload faulted, so an install error ends up
-                // unreported by FinishProcess.
-                ParentViewModel.FinishProcess(result.Result);
+                // Result is read only when the upload ran to completion; a fault is reported by
+                // FinishProcess like the other jobs.
+                ParentViewModel.FinishProcess(result.Status == TaskStatus.RanToCompletion ? result.Result : $"Process was cancelled or an error occured\r\n{result.Exception?.Message}");
             });
 
         }

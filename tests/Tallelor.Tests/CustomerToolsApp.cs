@@ -21,6 +21,8 @@ public static class CustomerToolsApp
         // GetFolderPath gives "" for a folder that does not exist, and the app's paths would be relative.
         Directory.CreateDirectory(Path.Combine(home, "config"));
         Directory.CreateDirectory(Path.Combine(home, "data"));
+        // The displays the app polls and acts on are loopback ones from its first start.
+        DisplaysTests.SeedConnections();
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }

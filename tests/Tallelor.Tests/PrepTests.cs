@@ -25,7 +25,7 @@ public class PrepTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
     /// The display over SSH: stubs/device/sshd in its own device stand-in, root logging in with a
     /// key made here, and the OpenViewLinux platform support that a Prep pushes.
     /// </summary>
-    sealed class Display : IDisposable
+    internal sealed class Display : IDisposable
     {
         readonly Process process;
         public string Folder { get; } = Cli.TempFolder();

@@ -224,14 +224,15 @@ internal class ActiveConnectionViewModel : ViewModelBase
     {
         parentViewModel.Console.ClearConsole();
         parentViewModel.StartProcess(null);
-        // Setting IsConnected to false here, before the task runs, means the check inside the task
-        // sees false, so the SSH reboot branch is the one taken.
+        // The connected state is kept before IsConnected is cleared, so a connected display is
+        // rebooted through its SystemService and any other over SSH.
+        var wasConnected = IsConnected;
         IsConnected = false;
 
         Task.Run(() =>
         {
             // Without braces, the else pairs with this if; the lock covers only the service call.
-            if(isConnected)
+            if(wasConnected)
                 lock (syncRoot)
                     {
                         client.RequestServiceShutdown(ShutdownTypes.Reboot, 0, int.MaxValue);

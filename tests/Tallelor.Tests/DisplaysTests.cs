@@ -1,0 +1,222 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Tallelor.CustomerTools;
+using Tallelor.CustomerTools.ViewModel;
+using Tallelor.CustomerTools.Views;
+using Tallelor.ServiceFramework;
+using Tallelor.System;
+using Tallelor.System.Hardware;
+
+namespace Tallelor.Tests;
+
+/// <summary>
+/// Customer Tools displays (profiles, lock/unlock, Prep, install, dependencies) and the status bar,
+/// through the app's view models, against the SSH display stand-in (127.0.0.2), a --StartServices
+/// SystemService on the same address and the Spark stand-in.
+/// </summary>
+public class DisplaysTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+{
+    /// <summary>Loopback profiles, written before the app's first start (CustomerToolsApp) and before each test here.</summary>
+    internal static void SeedConnections() =>
+        File.WriteAllText(CustomerToolPaths.GetSettingsPath("ConnectionList.json"),
+            "[{\"description\":\"Display\",\"hostName\":\"127.0.0.2\",\"systemServicePort\":5001,\"userName\":\"root\",\"platformFamily\":\"OpenViewLinux\",\"platformQualifier\":\"S50\"}," +
+            "{\"description\":\"This Machine\",\"hostName\":\"localhost\",\"systemServicePort\":5001,\"userName\":\"root\"}]");
+
+    static MainViewModel ShowApp()
+    {
+        SeedConnections();
+        TallelorClientBase<Tallelor.Services.System.SystemMessageTypes.Ids>.AutoStartEnabled = false;
+        var window = new MainWindow();
+        window.Show();
+        return (MainViewModel)window.DataContext;
+    }
+
+    static async Task Until(Func<bool> done, int seconds = 60)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end;)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Confirms the job's dialog and waits until the job has finished.</summary>
+    static async Task AcceptAndFinish(MainViewModel main)
+    {
+        await Until(() => main.Dialog.DialogVisible, 5);
+        main.Dialog.AcceptMessage();
+        await Until(() => main.ProgressVisible, 5);
+        await Until(() => !main.ProgressVisible, 120);
+    }
+
+    [AvaloniaFact]
+    public void ProfilesAreAddedEditedAndRemovedAndEachEditIsSaved()
+    {
+        var main = ShowApp();
+        main.Connections.OpenSettings();
+        Assert.IsType<ConnectionsView>(main.Popup.RootPopup);
+
+        main.Connections.AddItem();
+        var profile = main.Connections.EditConfigurationInfo;
+        profile.Description = "Bench";
+        profile.HostName = "127.0.0.3";
+        profile.SystemServicePort = 5011;
+        profile.UserName = "admin";
+        profile.PrivateKeyFile = "/keys/bench";
+        profile.PlatformDescription = HardwareInfo.GetHardwareInfo(PlatformFamily.OpenViewLinux, "S50").PlatformDescription;
+        var saved = File.ReadAllText(CustomerToolPaths.GetSettingsPath("ConnectionList.json"));
+        foreach (var value in new[] { "Bench", "127.0.0.3", "5011", "admin", "/keys/bench", "OpenViewLinux" }) Assert.Contains(value, saved);
+
+        main.Connections.RemoveItem();
+        main.Dialog.AcceptMessage();
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("Bench", File.ReadAllText(CustomerToolPaths.GetSettingsPath("ConnectionList.json")));
+        Assert.Equal(["Display", "This Machine"], main.Connections.ConnectionList.Select(x => x.Description));
+    }
+
+    [AvaloniaFact]
+    public async Task LockPushesALocalKeyAndUnlockAllowsPasswordsAgain()
+    {
+        var home = Environment.GetEnvironmentVariable("HOME");
+        using var display = new PrepTests.Display();
+        Environment.SetEnvironmentVariable("HOME", Cli.TempFolder());
+        try
+        {
+            var main = ShowApp();
+            main.Connections.OpenSettings();
+
+            main.Connections.SecureDevice();
+            await AcceptAndFinish(main);
+            var key = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".ssh", "Tallelor", "Display");
+            Assert.Equal(key, main.Connections.EditConfigurationInfo.PrivateKeyFile);
+            Assert.Contains(File.ReadAllText(key + ".pub").Trim(), display.Run("cat /home/root/.ssh/authorized_keys"));
+            Assert.Contains("DROPBEAR_EXTRA_ARGS= -s", display.Run("cat /etc/default/dropbear"));
+            Assert.Contains("Host 127.0.0.2", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".ssh", "config")));
+
+            main.Connections.UnSecureDevice();
+            await AcceptAndFinish(main);
+            Assert.Contains("Device Unlocked.", main.Console.ConsoleOutput);
+            Assert.Contains("DROPBEAR_EXTRA_ARGS= -B", display.Run("cat /etc/default/dropbear"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task PrepRunsTheCommandLineWithTheProfileAndTheSparkLogin()
+    {
+        using var display = new PrepTests.Display();
+        var main = ShowApp();
+        // The command line where the app looks for it, run inside the device stand-in.
+        var commandLine = main.GetCommandLinePath();
+        Directory.CreateDirectory(Path.GetDirectoryName(commandLine));
+        File.WriteAllText(commandLine, $"#!/bin/sh\nexec '{Cli.DeviceRun}' '{Cli.ExePath}' \"$@\"\n");
+        File.SetUnixFileMode(commandLine, (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("SSL_CERT_FILE", spark.ShortTokenCaBundle);
+
+        main.SparkLogin.SparkUrl = spark.ShortTokenUrl;
+        main.SparkLogin.LoginName = SparkStandIn.FleetLogin;
+        main.SparkLogin.Password = SparkStandIn.Password;
+        main.SparkLogin.LoginToSpark();
+        await Until(() => main.LoggedIn, 30);
+        Assert.True(main.LoggedIn, main.Dialog.DialogText);
+
+        main.Connections.OpenSettings();
+        Assert.False(main.Connections.CanFactoryPrep);
+        main.Connections.EditConfigurationInfo.PrivateKeyFile = Path.Combine(display.Folder, "id_rsa");
+        main.Connections.Prep();
+        await AcceptAndFinish(main);
+
+        Assert.Contains("Prep is compatible with 2023-05-10T084040.kirkstone.a172aa1", main.Console.ConsoleOutput);
+        Assert.Contains("Tallelor.Installer.service", display.Run("ls /etc/systemd/system/multi-user.target.wants"));
+    }
+
+    [AvaloniaFact]
+    public void InstallApplicationIsRefusedWhenTheDisplayIsNotRunningTheInstaller()
+    {
+        var main = ShowApp();
+        main.Connections.OpenSettings();
+
+        main.Connections.InstallApplication();
+
+        Assert.Equal("Connection Error", main.Dialog.DialogTitle);
+        Assert.Contains("Hit the 'Stop Application' Button", main.Console.ConsoleOutput);
+        Assert.False(main.ProgressVisible);
+    }
+
+    [AvaloniaFact]
+    public void DependenciesListMissingAndMismatchedPlatformSupport()
+    {
+        var main = ShowApp();
+        main.Connections.OpenSettings();
+        var deps = main.Connections.Deps;
+        Assert.False(deps.HasDependencies);
+        Assert.Contains($"- {PlatformFamily.OpenViewLinux} Platform Support Package.", deps.MissingDependenciesText);
+
+        // A support package of another major.minor than the tool's is listed as the wrong version.
+        var support = main.GetPlatformPath(PlatformFamily.OpenViewLinux);
+        Directory.CreateDirectory(support);
+        File.WriteAllText(Path.Combine(support, "OpenViewLinux_TargetSupport.zip.customertools.version"), "0.1.0");
+        main.Connections.EditConfigurationInfo = main.Connections.ConnectionList[0];
+        Assert.Contains($"- {PlatformFamily.OpenViewLinux} Platform Support Package (Wrong Version).", deps.MissingDependenciesText);
+        Directory.Delete(support, true);
+    }
+
+    [AvaloniaFact]
+    public async Task StatusBarPollsTheDisplayShowsDetailsStopsStreamsJournalsAndReboots()
+    {
+        using var display = new PrepTests.Display();
+        var folder = Cli.TempFolder();
+        File.WriteAllText(Path.Combine(folder, "services.json"), "{\"services\":[{\"serviceName\":\"SystemService\",\"listenAddress\":\"tcp://127.0.0.2:5001\",\"connectionAddress\":\"tcp://127.0.0.2:5001\"}]}");
+        using var services = Cli.Start(folder, new Dictionary<string, string> { ["DEVICE_LOG"] = display.Log }, "--StartServices", "services.json");
+        var serviceOutput = new StringBuilder();
+        services.OutputDataReceived += (_, e) => { lock (serviceOutput) serviceOutput.AppendLine(e.Data); };
+        services.ErrorDataReceived += (_, e) => { lock (serviceOutput) serviceOutput.AppendLine(e.Data); };
+        services.BeginOutputReadLine();
+        services.BeginErrorReadLine();
+        try
+        {
+            var main = ShowApp();
+            main.ActiveConnection.Connection = main.Connections.ConnectionList.Single(x => x.Description == "Display");
+            main.Connections.EditConfigurationInfo = main.Connections.ConnectionList[0];
+            main.Connections.EditConfigurationInfo.PrivateKeyFile = Path.Combine(display.Folder, "id_rsa");
+            main.InitUI();
+            await Until(() => main.ActiveConnection.IsConnected, 60);
+            Assert.True(main.ActiveConnection.IsConnected, serviceOutput.ToString());
+            Assert.Equal(Brushes.SteelBlue, main.ActiveConnection.ConnectionColor);
+            Assert.StartsWith("Connected to Display", main.ActiveConnection.ConnectionDescription);
+
+            main.ActiveConnection.ShowConnectionDetails();
+            Assert.IsType<ConnectionDetailsView>(main.Popup.PopupUserControl.Children.Last());
+            main.ActiveConnection.ClosePopup();
+
+            main.ActiveConnection.StopApplication();
+            await Until(() => !main.ProgressVisible);
+            Assert.Contains("systemctl", File.ReadAllText(display.Log));
+
+            main.Console.FetchApplicationJournal();
+            await Until(() => main.Console.ConsoleOutput.Contains("stop Tallelor.Application"), 20);
+            main.Cancel();
+            await Until(() => !main.ProgressVisible, 20);
+            Assert.Contains("stop Tallelor.Application", main.Console.ConsoleOutput);
+            Assert.Contains("Watch Application Journal Ended", main.Console.ConsoleOutput);
+
+            await Until(() => main.ActiveConnection.IsConnected, 20);
+            main.ActiveConnection.RebootDisplay();
+            await Until(() => File.ReadAllText(display.Log).Contains("reboot"), 20);
+            Assert.Contains("reboot", File.ReadAllText(display.Log));
+        }
+        finally
+        {
+            services.Kill(true);
+            services.WaitForExit();
+        }
+    }
+}
