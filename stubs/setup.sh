@@ -36,6 +36,8 @@ need_pkg mosquitto openssl
 POLICYRCD=$(mktemp) && printf '#!/bin/sh\nexit 101\n' > "$POLICYRCD" && chmod +x "$POLICYRCD" && export POLICYRCD
 need_pkg openssh-server unzip
 rm -f "$POLICYRCD" && unset POLICYRCD
+# sudo, which Customer Tools puts before STM32_Programmer_CLI (stubs/stm32) when it flashes a BSP.
+need_pkg sudo
 # -----------------------------------------------------------------------------------------
 
 # azurite, the blob store of the SparkServer stand-in (stubs/SparkServer/package.json).
