@@ -606,7 +606,7 @@ namespace Tallelor.CustomerTools
             LoggedIn = true;
             Popup.DismissPopup();
             InitUI();
-            Updates.RefreshList();
+            Updates?.RefreshList();
         }
 
         internal void Logout()

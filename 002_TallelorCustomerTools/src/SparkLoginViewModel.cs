@@ -126,7 +126,7 @@ namespace Tallelor.CustomerTools
             }
             set
             {
-                password = SecureLocalStrings.ToSecureString(value);
+                password = SecureLocalStrings.ToSecureString(value ?? "");
                 OnPropertyChanged("Password");
             }
         }
@@ -190,7 +190,7 @@ namespace Tallelor.CustomerTools
             }
             set
             {
-                oldPassword = SecureLocalStrings.ToSecureString(value);
+                oldPassword = SecureLocalStrings.ToSecureString(value ?? "");
                 OnPropertyChanged("PasswordOld");
             }
         }
@@ -203,7 +203,7 @@ namespace Tallelor.CustomerTools
             }
             set
             {
-                newPassword = SecureLocalStrings.ToSecureString(value);
+                newPassword = SecureLocalStrings.ToSecureString(value ?? "");
                 OnPropertyChanged("PasswordNew");
             }
         }
@@ -216,7 +216,7 @@ namespace Tallelor.CustomerTools
             }
             set
             {
-                newPasswordConfirmed = SecureLocalStrings.ToSecureString(value);
+                newPasswordConfirmed = SecureLocalStrings.ToSecureString(value ?? "");
                 OnPropertyChanged("PasswordNewConfirmed");
             }
         }
@@ -622,8 +622,10 @@ namespace Tallelor.CustomerTools
             {
                 try
                 {
-
+                    // The login below reloads the names from the account, so the edits are kept aside.
+                    var (editedFirst, editedLast, editedEmail) = (firstName, lastName, emailAddress);
                     var result = AttemptLoginInternal();
+                    (FirstName, LastName, EmailAddress) = (editedFirst, editedLast, editedEmail);
 
                     if (result.Equals(""))
                     {

@@ -76,6 +76,7 @@ internal class ConsoleViewModel : ChildViewModelBase<MainViewModel>, ICanCancel
     internal void ClearConsole()
     {
         console.Clear();
+        OnPropertyChanged(nameof(ConsoleOutput));
     }
 
     internal void CopyConsole()
