@@ -14,7 +14,8 @@ namespace Tallelor.Tests;
 /// The desktop app's main window, console, status bar and Spark account screens, driven through the
 /// view models the window's MainView joins, against the SparkServer stand-in.
 /// </summary>
-public class CustomerToolsShellTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+[Collection("Spark")]
+public class CustomerToolsShellTests(SparkStandIn spark)
 {
     MainWindow window;
 
