@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Tallelor.Installer;
 using Tallelor.Services.Can;
@@ -51,6 +52,8 @@ namespace Tallelor.CustomerTools
         }
 
         private CanClientCalibration canClientCalibration = new();
+
+        public string PortName => $"can{canIndex}";
 
         public CanInterface[] CanInterfaces { get; init; } = Enum.GetValues<CanInterface>();
 
@@ -141,9 +144,15 @@ namespace Tallelor.CustomerTools
         {
             // Calibration paths are stored relative to the package info file's directory, so they
             // are resolved against it before use.
-            var currentPath = Path.Combine(Path.GetDirectoryName(this.packageViewModel.PackageInfoPath), CalibrationPath);
-            var path = await parentViewModel.FileLocatorAsync("Pick CAN Calibration", "canconfig.json", currentPath);
+            var currentPath = Path.Combine(Path.GetDirectoryName(this.packageViewModel.PackageInfoPath), CalibrationPath ?? "");
+            SetConfiguration(await parentViewModel.FileLocatorAsync("Pick CAN Calibration", "cancalibration.json", "CAN Calibration", currentPath));
+        }
 
+        /// <summary>
+        /// The file picked for this port, or null when the dialog was cancelled.
+        /// </summary>
+        internal void SetConfiguration(string path)
+        {
             if (path != null && File.Exists(path))
             {
                 this.CalibrationPath = Path.GetRelativePath(Path.GetDirectoryName(this.packageViewModel.PackageInfoPath), path);
@@ -155,7 +164,14 @@ namespace Tallelor.CustomerTools
         {
             // This passes CalibrationPath as given, unlike SetConfigurationDirectory, which first
             // combines it with the package directory.
-            var pathToDBC = await parentViewModel.FileLocatorAsync("Pick DBC Calibration", "dbc", CalibrationPath);
+            await CreateFromDBC(await parentViewModel.FileLocatorAsync("Pick DBC Calibration", "dbc", "DBC File", CalibrationPath));
+        }
+
+        /// <summary>
+        /// The DBC file picked, or null when the dialog was cancelled.
+        /// </summary>
+        internal async Task CreateFromDBC(string pathToDBC)
+        {
             if (!File.Exists(pathToDBC)) return;
 
             parentViewModel.StartProcess();
@@ -180,7 +196,7 @@ namespace Tallelor.CustomerTools
             {
                 var packageInfoDirectory = Path.GetDirectoryName(this.packageViewModel.PackageInfoPath);
                 var newCalibrationPath = Path.Combine(packageInfoDirectory, this.CreateCalibationName());
-                parentViewModel.RunCommandLineProcess($" --GenerateCalibrationFromDBC \"{pathToDBC}\" \"{newCalibrationPath}\"", packageInfoDirectory, progress);
+                parentViewModel.RunCommandLineProcess($" --GenerateCalibrationFromDBC \"{pathToDBC}\" \"{newCalibrationPath}\"", packageInfoDirectory, progress, CancellationToken.None);
 
                 // An empty string means the generator wrote no file, so the continuation leaves
                 // the current calibration unchanged.
@@ -196,7 +212,7 @@ namespace Tallelor.CustomerTools
                         parentViewModel.Console.AddConsoleLine($"{result.Exception.Message}");
                         // Faulted tasks carry an AggregateException, so the inner exception holds
                         // the real error text.
-                        parentViewModel.Dialog.ShowDialog("Creation Error", result.Exception?.InnerException?.Message ?? "");
+                        parentViewModel.Dialog.ShowDialog("Creation Error", result.Exception?.InnerException?.Message ?? "", "OK");
                     }
                     else if (result.Status == TaskStatus.RanToCompletion)
                     {
@@ -223,12 +239,16 @@ namespace Tallelor.CustomerTools
 
         internal void RemoveConfiguration()
         {
-            this.CalibrationPath = null;
-            this.CanClientCalibration = null;
+            // The port's entry goes, so the package names no file for it.
+            packageViewModel.PackageInfo.CanCalibrationFiles.Remove(canIndex);
+            this.CanClientCalibration = new CanClientCalibration();
             this.Nodes.Clear();
+            this.Messages.Clear();
 
-            OnPropertyChanged("ConfigurationPath");
+            OnPropertyChanged("CalibrationPath");
             OnPropertyChanged("Nodes");
+            OnPropertyChanged("CanInterface");
+            OnPropertyChanged("BaudRate");
         }
 
         private void LoadCANConfiguration()
@@ -259,8 +279,9 @@ namespace Tallelor.CustomerTools
                         foreach (var message in this.CanClientCalibration.Messages.OrderBy(x => x.Id))
                             this.Messages.Add(new MessageViewModel(this.parentViewModel, this, message));
 
-                        OnPropertyChanged("ConfigurationPath");
+                        OnPropertyChanged("CalibrationPath");
                         OnPropertyChanged("CanInterface");
+                        OnPropertyChanged("BaudRate");
                     }
                     catch
                     {

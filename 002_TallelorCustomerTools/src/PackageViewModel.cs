@@ -26,6 +26,7 @@ namespace Tallelor.CustomerTools
         internal StoryboardViewModel StoryboardViewModel { get; private set; }
         internal CppViewModel CppViewModel { get; private set; }
         internal SparkViewModel SparkViewModel { get; private set; }
+        internal List<CanSetupViewModel> CanSetups { get; private set; }
 
         public string PackageName { get => PackageInfo.PackageName; set { PackageInfo.PackageName = value; OnPropertyChanged(); } }
         public string PackageDescription { get => PackageInfo.PackageDescription; set { PackageInfo.PackageDescription = value; OnPropertyChanged(); } }
@@ -50,7 +51,8 @@ namespace Tallelor.CustomerTools
             StoryboardViewModel = new StoryboardViewModel(ParentViewModel, PackageInfo);
             CppViewModel = new CppViewModel(ParentViewModel, PackageInfo);
             SparkViewModel = new SparkViewModel(ParentViewModel);
-            // Issue 13: one CanSetupViewModel(ParentViewModel, this, port) per CAN port.
+            // Port 0, and every other port the package names a calibration for.
+            CanSetups = PackageInfo.CanCalibrationFiles.Keys.Append(0u).Distinct().Order().Select(port => new CanSetupViewModel(ParentViewModel, this, port)).ToList();
         }
 
         internal bool Validate()
@@ -72,9 +74,11 @@ namespace Tallelor.CustomerTools
         /// </summary>
         internal void SavePackage()
         {
+            // First, since saving names a new calibration in PackageInfo.
+            foreach (var canSetup in CanSetups)
+                canSetup.Save(Path.GetDirectoryName(PackageInfoPath));
             File.WriteAllText(PackageInfoPath, JsonUtility.Serialize(PackageInfo));
             StoryboardViewModel.Save(StoryboardViewModel.StoryboardProjectInfo);
-            // Issue 13: each CanSetupViewModel saves into the package directory here.
         }
 
         /// <summary>

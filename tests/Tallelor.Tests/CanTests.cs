@@ -18,7 +18,7 @@ public class CanTests
 {
     // Two nodes; an Intel message with a signed signal and a value table, an extended Motorola
     // message, and a multiplexed message.
-    const string Dbc = @"VERSION """"
+    internal const string Dbc = @"VERSION """"
 
 NS_ :
 	CM_

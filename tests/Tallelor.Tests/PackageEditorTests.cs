@@ -15,7 +15,7 @@ public class PackageEditorTests
     /// <summary>
     /// The app's own new-package steps: pick a type, name it; the folder is what the dialog returns.
     /// </summary>
-    static string NewPackage(MainViewModel main, string name, ApplicationType type = ApplicationType.Dotnet, string folder = null)
+    internal static string NewPackage(MainViewModel main, string name, ApplicationType type = ApplicationType.Dotnet, string folder = null)
     {
         folder ??= Cli.TempFolder();
         main.OpenNewPackage();
@@ -30,14 +30,14 @@ public class PackageEditorTests
     /// <summary>
     /// The app's window, whose MainView creates the MainViewModel, so the editor's views bind to what the jobs do.
     /// </summary>
-    static MainViewModel ShowApp()
+    internal static MainViewModel ShowApp()
     {
         var window = new MainWindow();
         window.Show();
         return (MainViewModel)window.DataContext;
     }
 
-    static async Task Until(Func<bool> done, int seconds = 30)
+    internal static async Task Until(Func<bool> done, int seconds = 30)
     {
         for (var end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end;)
         {

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
@@ -18,6 +19,8 @@ namespace Tallelor.CustomerTools.Views
         private void InitializeComponent()
         {
             AvaloniaXamlLoader.Load(this);
+            this.FindControl<ListBox>("NodeList").ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildNodeTemplate());
+            this.FindControl<ListBox>("MessageList").ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildMessageTemplate());
         }
 
         /// <summary>
