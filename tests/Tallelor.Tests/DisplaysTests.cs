@@ -18,7 +18,8 @@ namespace Tallelor.Tests;
 /// through the app's view models, against the SSH display stand-in (127.0.0.2), a --StartServices
 /// SystemService on the same address and the Spark stand-in.
 /// </summary>
-public class DisplaysTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+[Collection("Spark")]
+public class DisplaysTests(SparkStandIn spark)
 {
     /// <summary>Loopback profiles, written before the app's first start (CustomerToolsApp) and before each test here.</summary>
     internal static void SeedConnections() =>

@@ -166,38 +166,45 @@ public class PrepTests(SparkStandIn spark)
     }
 
     /// <summary>
-    /// A unit prepared as Ubuntu64 in its own device stand-in, running --StartServices with
-    /// SparkService on port 5002, and subscribed with --CreateSparkSubscription.
+    /// A unit prepared as Ubuntu64 in its own device stand-in and running --StartServices with the
+    /// given configuration, once the first service listens on host:port.
     /// </summary>
-    (Process Unit, StringBuilder UnitOutput, string Output) StartSubscribedUnit(string folder)
+    internal static (Process Unit, StringBuilder Output) StartUnit(string folder, string services, string caBundle, string host, int port)
     {
         PackageTests.CreateApplication();
         File.WriteAllText(Path.Combine(folder, "unit.json"), "{\"platformFamily\":\"Ubuntu64\",\"platformQualifier\":\"Desktop\"}");
         File.WriteAllText(Path.Combine(folder, "spark.json"), "{}");
-        File.WriteAllText(Path.Combine(folder, "services.json"), "{\"services\":[{\"serviceName\":\"SparkService\",\"listenAddress\":\"tcp://127.0.0.1:5002\",\"connectionAddress\":\"tcp://127.0.0.1:5002\"}]}");
-        File.WriteAllText(Path.Combine(folder, "target.json"), "{\"hostName\":\"localhost\"}");
-        File.WriteAllText(Path.Combine(folder, "subscription.json"), "{\"packageName\":\"MyApp\",\"applicationId\":\"7b9d5f0c\",\"teamId\":\"" + FleetTeam().TeamID.ToString()[..8] + "\"}");
+        File.WriteAllText(Path.Combine(folder, "services.json"), services);
 
         var info = new ProcessStartInfo(Cli.DeviceRun) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
-        info.Environment["SSL_CERT_FILE"] = spark.ShortTokenCaBundle;
+        info.Environment["SSL_CERT_FILE"] = caBundle;
         foreach (var arg in new[] { "sh", "-c", $"'{Cli.ExePath}' --Prep unit.json spark.json && exec '{Cli.ExePath}' --StartServices services.json" }) info.ArgumentList.Add(arg);
         var unit = Process.Start(info);
-        var unitOutput = new StringBuilder();
-        unit.OutputDataReceived += (_, e) => { lock (unitOutput) unitOutput.AppendLine(e.Data); };
-        unit.ErrorDataReceived += (_, e) => { lock (unitOutput) unitOutput.AppendLine(e.Data); };
+        var output = new StringBuilder();
+        unit.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        unit.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         unit.BeginOutputReadLine();
         unit.BeginErrorReadLine();
         for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(200))
         {
             try
             {
-                using var client = new TcpClient("127.0.0.1", 5002);
-                break;
+                using var client = new TcpClient(host, port);
+                return (unit, output);
             }
             catch (SocketException) when (watch.Elapsed < TimeSpan.FromSeconds(60) && !unit.HasExited)
             {
             }
         }
+    }
+
+    /// <summary>A unit with SparkService on port 5002, subscribed with --CreateSparkSubscription.</summary>
+    (Process Unit, StringBuilder UnitOutput, string Output) StartSubscribedUnit(string folder)
+    {
+        File.WriteAllText(Path.Combine(folder, "target.json"), "{\"hostName\":\"localhost\"}");
+        File.WriteAllText(Path.Combine(folder, "subscription.json"), "{\"packageName\":\"MyApp\",\"applicationId\":\"7b9d5f0c\",\"teamId\":\"" + FleetTeam().TeamID.ToString()[..8] + "\"}");
+        var (unit, unitOutput) = StartUnit(folder, "{\"services\":[{\"serviceName\":\"SparkService\",\"listenAddress\":\"tcp://127.0.0.1:5002\",\"connectionAddress\":\"tcp://127.0.0.1:5002\"}]}",
+            spark.ShortTokenCaBundle, "127.0.0.1", 5002);
         var (code, output) = Cli.Run(folder, spark.ShortTokenEnv, "--CreateSparkSubscription", "target.json", SparkFile(folder, spark.ShortTokenUrl, SparkStandIn.FleetLogin), "subscription.json");
         Assert.True(code == 0, output + unitOutput);
         return (unit, unitOutput, output);
@@ -209,7 +216,7 @@ public class PrepTests(SparkStandIn spark)
         return SparkTeamClient.SharedSparkClient.GetTeams().Single(x => x.TeamName == "Fleet");
     }
 
-    static void Stop(Process unit)
+    internal static void Stop(Process unit)
     {
         unit.Kill(true);
         unit.WaitForExit();

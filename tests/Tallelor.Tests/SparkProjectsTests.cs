@@ -34,6 +34,7 @@ public class SparkProjectsTests(SparkStandIn spark)
     MainViewModel LogIn()
     {
         Tallelor.Services.System.SystemServiceClient.AutoStartEnabled = false;
+        Tallelor.Services.Spark.SparkServiceClient.AutoStartEnabled = false;
         SparkTeamClient.SharedSparkClient.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
         var main = new MainViewModel();
         main.LogIn();
@@ -315,6 +316,35 @@ public class SparkProjectsTests(SparkStandIn spark)
         }
 
         Assert.All(SparkTeamTools.GetTeamContainers(team.Model.TeamID).Containers, c => Assert.Equal("MyApp " + c.ContainerVersion, c.ContainerName));
+    }
+
+    [AvaloniaFact]
+    public void ProvisionDisplayRegistersTheConnectedDisplayInTheProject()
+    {
+        // The display of the seeded profile (127.0.0.2): a prepared unit with SystemService and SparkService.
+        var (unit, unitOutput) = PrepTests.StartUnit(Cli.TempFolder(), "{\"services\":[{\"serviceName\":\"SparkService\",\"listenAddress\":\"tcp://127.0.0.2:5002\",\"connectionAddress\":\"tcp://127.0.0.2:5002\"}," +
+            "{\"serviceName\":\"SystemService\",\"listenAddress\":\"tcp://127.0.0.2:5001\",\"connectionAddress\":\"tcp://127.0.0.2:5001\"}]}", spark.CaBundle, "127.0.0.2", 5002);
+        try
+        {
+            DisplaysTests.SeedConnections();
+            var main = LogIn();
+            var team = CreateProject(main);
+            var package = OpenGeneratedPackage(main);
+            package.SparkViewModel.SelectedTeam = team;
+            main.ActiveConnection.Connection = main.Connections.ConnectionList.Single(x => x.Description == "Display");
+            main.InitUI();
+            Until(() => main.ActiveConnection.IsConnected);
+
+            package.SparkViewModel.ProvisionDisplay();
+            Until(() => !main.ProgressVisible && main.Console.ConsoleOutput.Contains("Provisioned"));
+
+            Assert.Contains("Device Provisioned to Group - Release", main.Console.ConsoleOutput + unitOutput);
+            Assert.Single(SparkTeamClient.SharedSparkClient.GetTeamDevices(team.Model.TeamID.ToString()).Devices);
+        }
+        finally
+        {
+            PrepTests.Stop(unit);
+        }
     }
 
     [AvaloniaFact]
