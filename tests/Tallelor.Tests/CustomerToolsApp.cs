@@ -1,4 +1,6 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Tallelor.CustomerTools;
 
@@ -23,6 +25,7 @@ public static class CustomerToolsApp
         Directory.CreateDirectory(Path.Combine(home, "data"));
         // The displays the app polls and acts on are loopback ones from its first start.
         DisplaysTests.SeedConnections();
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .With(DispatchProxy.Create<IStorageProviderFactory, DisplaysTests.Picker>());
     }
 }

@@ -1,7 +1,12 @@
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.Platform.Storage;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Tallelor.CustomerTools;
@@ -18,7 +23,8 @@ namespace Tallelor.Tests;
 /// through the app's view models, against the SSH display stand-in (127.0.0.2), a --StartServices
 /// SystemService on the same address and the Spark stand-in.
 /// </summary>
-public class DisplaysTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
+[Collection("Spark")]
+public class DisplaysTests(SparkStandIn spark)
 {
     /// <summary>Loopback profiles, written before the app's first start (CustomerToolsApp) and before each test here.</summary>
     internal static void SeedConnections() =>
@@ -32,6 +38,7 @@ public class DisplaysTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
         TallelorClientBase<Tallelor.Services.System.SystemMessageTypes.Ids>.AutoStartEnabled = false;
         var window = new MainWindow();
         window.Show();
+        Picker.Window = window;
         return (MainViewModel)window.DataContext;
     }
 
@@ -149,6 +156,72 @@ public class DisplaysTests(SparkStandIn spark) : IClassFixture<SparkStandIn>
         Assert.Equal("Connection Error", main.Dialog.DialogTitle);
         Assert.Contains("Hit the 'Stop Application' Button", main.Console.ConsoleOutput);
         Assert.False(main.ProgressVisible);
+    }
+
+    /// <summary>
+    /// The app's file dialogs on the headless platform (CustomerToolsApp): a file picker picks <see cref="File"/>, when set,
+    /// and as desktop lifetime it gives the app's dialogs their window.
+    /// </summary>
+    public class Picker : DispatchProxy
+    {
+        internal static new string File;
+        internal static Avalonia.Controls.Window Window;
+
+        protected override object Invoke(MethodInfo method, object[] args) => method.Name switch
+        {
+            "CreateProvider" => Create<IStorageProvider, Picker>(),
+            "get_CanOpen" => true,
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(File == null ? [] : [Create<IStorageFile, Picker>()]),
+            "get_Path" => new Uri(File),
+            "get_Name" => Path.GetFileName(File),
+            "get_MainWindow" => Window,
+            _ => null,
+        };
+    }
+
+    [AvaloniaFact]
+    public async Task InstallApplicationLoadsThePickedPackageOntoADisplayRunningTheInstaller()
+    {
+        // A display running the installer: SystemService started by the installer UI's program file.
+        // The headless app has no desktop lifetime, which the app's file dialogs need, and takes none once set up.
+        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance);
+        var installer = Path.Combine(AppContext.BaseDirectory, "Tallelor.Installer.UI");
+        File.Copy(Cli.ExePath, installer, true);
+        var folder = Cli.TempFolder();
+        File.WriteAllText(Path.Combine(folder, "services.json"), "{\"services\":[{\"serviceName\":\"SystemService\",\"listenAddress\":\"tcp://127.0.0.2:5001\",\"connectionAddress\":\"tcp://127.0.0.2:5001\"}]}");
+        var application = RandomNumberGenerator.GetBytes(300000);
+        File.WriteAllBytes(Picker.File = Path.Combine(folder, "app.opv"), application);
+        var done = Path.Combine(folder, "done");
+        var info = new ProcessStartInfo(Cli.DeviceRun) { RedirectStandardOutput = true, WorkingDirectory = folder };
+        foreach (var arg in new[] { "bash", "-c", $"\"$0\" \"$@\" & until [ -e {done} ]; do sleep 0.2; done; md5sum /usr/local/Tallelor/watcher/*; kill -9 $!", installer, "--StartServices", "services.json" })
+            info.ArgumentList.Add(arg);
+        using var services = Process.Start(info);
+        var device = services.StandardOutput.ReadToEndAsync();
+        try
+        {
+            lifetime.SetValue(Application.Current, DispatchProxy.Create<IClassicDesktopStyleApplicationLifetime, Picker>());
+            var main = ShowApp();
+            main.ActiveConnection.Connection = main.Connections.ConnectionList.Single(x => x.Description == "Display");
+            main.InitUI();
+            await Until(() => main.ActiveConnection.IsInstaller);
+            Assert.True(main.ActiveConnection.IsInstaller, "the display does not report the installer");
+
+            main.Connections.OpenSettings();
+            // The profile's family must be the one the display reports: this machine's, under the device stand-in.
+            main.Connections.EditConfigurationInfo.PlatformFamily = main.ActiveConnection.ConnectedHardwareInfo.PlatformFamily;
+            main.Connections.InstallApplication();
+            await Until(() => main.ProgressVisible, 10);
+            await Until(() => !main.ProgressVisible, 120);
+            Assert.True(main.Console.ConsoleOutput.Contains("Package Load Completed"), main.Console.ConsoleOutput);
+        }
+        finally
+        {
+            lifetime.SetValue(Application.Current, null);
+            Picker.File = null;
+            File.WriteAllText(done, "");
+            if (!services.WaitForExit(30000)) services.Kill(true);
+        }
+        Assert.Contains(Convert.ToHexStringLower(MD5.HashData(application)) + "  /usr/local/Tallelor/watcher/autoload.opv", device.Result);
     }
 
     [AvaloniaFact]
