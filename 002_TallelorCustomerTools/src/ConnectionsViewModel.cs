@@ -530,6 +530,8 @@ namespace Tallelor.CustomerTools
                 {
                     ParentViewModel.Console.AddConsoleLine("Downloading Tool List.");
                     ParentViewModel.Plugins.LoadItems(true);
+                    // The found tools are added on the UI thread; this waits until they are.
+                    Avalonia.Threading.Dispatcher.UIThread.Invoke(() => { }, Avalonia.Threading.DispatcherPriority.Background);
                 }
                 var family = ParentViewModel.Connections.EditConfigurationInfo.PlatformFamily;
 

@@ -153,6 +153,8 @@ namespace Tallelor.CustomerTools
 
             // Assigned to the field directly so no change notification fires during construction.
             selectedPlatformSupport = PlatformInfo.FirstOrDefault();
+            // The first profile, as the popup's list selects it, so a tool list loaded without the popup (Flash BSP) has one.
+            selectedProfile = ProfileDefinitions.First();
         }
 
         internal void OpenPopup()

@@ -13,6 +13,9 @@ using Tallelor.CustomerTools;
 using Tallelor.CustomerTools.ViewModel;
 using Tallelor.CustomerTools.Views;
 using Tallelor.ServiceFramework;
+using Tallelor.Spark;
+using Tallelor.Spark.Client;
+using Tallelor.Spark.Security;
 using Tallelor.System;
 using Tallelor.System.Hardware;
 
@@ -213,6 +216,7 @@ public class DisplaysTests(SparkStandIn spark)
             await Until(() => main.ProgressVisible, 10);
             await Until(() => !main.ProgressVisible, 120);
             Assert.True(main.Console.ConsoleOutput.Contains("Package Load Completed"), main.Console.ConsoleOutput);
+            Assert.Contains("% Uploaded", main.Console.ConsoleOutput);
         }
         finally
         {
@@ -222,6 +226,27 @@ public class DisplaysTests(SparkStandIn spark)
             if (!services.WaitForExit(30000)) services.Kill(true);
         }
         Assert.Contains(Convert.ToHexStringLower(MD5.HashData(application)) + "  /usr/local/Tallelor/watcher/autoload.opv", device.Result);
+    }
+
+    [AvaloniaFact]
+    public async Task FlashBspDownloadsTheFamilysFirmwareFromSparkAndFlashesIt()
+    {
+        _ = new PluginsTests(spark); // uploads the firmware release, once a run
+        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.ShortTokenUrl, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        var firmware = CustomerToolPaths.GetToolPath("Firmware");
+        if (Directory.Exists(firmware)) Directory.Delete(firmware, true);
+        var main = ShowApp();
+        main.Settings.STMExecutable = Path.Combine(Cli.RepoRoot, "stubs", "stm32", "STM32_Programmer_CLI");
+        main.Connections.OpenSettings();
+
+        main.Connections.FlashBSP();
+        await Until(() => main.Dialog.DialogVisible, 120);
+        Assert.True(main.Console.ConsoleOutput.Contains("Flashing service completed successfully"), main.Dialog.DialogText + main.Console.ConsoleOutput);
+        Assert.Contains("Flash layout: " + Path.Combine(firmware, "TempExtract", "image.tsv"), main.Console.ConsoleOutput);
+        Assert.Equal(100, main.Connections.DownloadPercent);
+        main.Dialog.AcceptMessage();
+        await Until(() => !main.ProgressVisible, 30);
+        Assert.Contains("Image Installed and device ready for Prep", main.Console.ConsoleOutput);
     }
 
     [AvaloniaFact]

@@ -54,6 +54,9 @@ public class PluginsTests
         foreach (var (name, content) in files)
             if (content is byte[] bytes) File.WriteAllBytes(Path.Combine(folder, name), bytes); else File.WriteAllText(Path.Combine(folder, name), (string)content);
         Cli.Run(folder, "--CreateSparkManifest", folder, channel, "1.0.0");
+        // The firmware's container is named for the platform it flashes, as PlatformFirmwareTool checks.
+        var manifest = Path.Combine(folder, channel + ".release.json");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"containerName\": \"OpenView Firmware\"", "\"containerName\": \"OpenViewLinux\""));
         var (code, output) = Cli.Run(folder, env, "--UploadToSpark", folder, spark.ShortTokenUrl, SparkStandIn.Login, SparkStandIn.Password);
         Assert.True(code == 0, output);
     }
