@@ -216,7 +216,7 @@ public class DisplaysTests(SparkStandIn spark)
             await Until(() => main.ProgressVisible, 10);
             await Until(() => !main.ProgressVisible, 120);
             Assert.True(main.Console.ConsoleOutput.Contains("Package Load Completed"), main.Console.ConsoleOutput);
-            Assert.Contains("% Uploaded", main.Console.ConsoleOutput);
+            Assert.Contains("Finished File Transfer for File:", main.Console.ConsoleOutput);
         }
         finally
         {
