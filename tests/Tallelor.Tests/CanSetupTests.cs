@@ -91,7 +91,7 @@ public class CanSetupTests
         var window = new Window { Content = new PackageEditor { DataContext = main.SelectedPackage } };
         window.Show();
         window.GetVisualDescendants().OfType<TabControl>().First().SelectedIndex = 4;
-        Dispatcher.UIThread.RunJobs();
+        await Until(() => window.GetVisualDescendants().OfType<CANMessageMuxView>().Any());
         Assert.Single(window.GetVisualDescendants().OfType<CANMessageMuxView>());
 
         main.SavePackage();
