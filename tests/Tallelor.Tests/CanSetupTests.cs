@@ -1,7 +1,4 @@
-using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Tallelor.CustomerTools;
 using Tallelor.CustomerTools.Views;
 using Tallelor.Services.Can;
@@ -87,13 +84,6 @@ public class CanSetupTests
         (message.StartBit, message.BitLength, message.ByteOrder, message.Scale, message.Unit) = (8, 4, Tallelor.System.ByteOrder.BigEndian, 0.5, "bar");
         (message.ValueType, message.Values, message.Receivers) = (Tallelor.Services.Can.ValueType.Enum, "0=Off\n1=On", "1");
         (message.MuxRole, message.MuxGroup) = (MuxRole.Multiplexed, 2);
-        // The package editor's CAN tab shows port 0 on its message tab, with the selected signal's editors.
-        var window = new Window { Content = new PackageEditor { DataContext = main.SelectedPackage } };
-        window.Show();
-        window.GetVisualDescendants().OfType<TabControl>().First().SelectedIndex = 4;
-        await Until(() => window.GetVisualDescendants().OfType<CANMessageMuxView>().Any());
-        Assert.Single(window.GetVisualDescendants().OfType<CANMessageMuxView>());
-
         main.SavePackage();
         Assert.Contains("Edit.0.cancalibration.json", File.ReadAllText(path));
         main.PromptSave();

@@ -65,8 +65,11 @@ namespace Tallelor.ServiceFramework
                         {
                         }
                         SocketPoller.Stop();
-                        SocketPoller.RemoveAndDispose(Socket);
+                        SocketPoller.RemoveAndDispose(NotificationSocket);
                     }
+                    // Each Connect makes new sockets, so a reconnect must free these.
+                    Socket.Dispose();
+                    SocketPoller.Dispose();
                     TallelorLogging.LogMessage(TallelorVerbosity.Low, "    Disconnected " + EndPoint.ServiceConfig.ServiceName);
                 }
                 catch { }
