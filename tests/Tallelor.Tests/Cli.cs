@@ -1,7 +1,9 @@
 using System.Diagnostics;
+using Xunit.Abstractions;
 
 // Tests share fixed ports (SystemService 5001) and the PlatformSupport folder beside the program, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Tallelor.Tests.AppTestsLast", "Tallelor.Tests")]
 
 namespace Tallelor.Tests;
 
@@ -54,4 +56,15 @@ public static class Cli
         Directory.CreateDirectory(path);
         return path;
     }
+}
+
+/// <summary>
+/// Runs the desktop app's test classes after the others, in a fixed order: each app window the
+/// tests open keeps polling its display from the pool threads, which would slow the NetMQ tests after them.
+/// </summary>
+public class AppTestsLast : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) =>
+        testCollections.OrderBy(x => x.DisplayName.Contains("Spark") || x.DisplayName.Contains("CustomerTools") || x.DisplayName.Contains("PackageEditor")
+            || x.DisplayName.Contains("CanSetup")).ThenBy(x => x.DisplayName, StringComparer.Ordinal);
 }
