@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Xunit.Abstractions;
 
 // Tests share fixed ports (SystemService 5001) and the PlatformSupport folder beside the program, so they run one at a time.
@@ -48,6 +50,31 @@ public static class Cli
         var output = process.StandardOutput.ReadToEnd();
         if (!process.WaitForExit(300000)) process.Kill(true);
         return (process.ExitCode, output + error.Result);
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>Returns once something listens on host:port; throws after the given time or when the process has ended.</summary>
+    public static void WaitForPort(string host, int port, Process process, int seconds)
+    {
+        for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(200))
+        {
+            try
+            {
+                using var client = new TcpClient(host, port);
+                return;
+            }
+            catch (SocketException) when (watch.Elapsed < TimeSpan.FromSeconds(seconds) && !process.HasExited)
+            {
+            }
+        }
     }
 
     public static string TempFolder()

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using Tallelor.ServiceFramework;
 using Tallelor.Services.Iot;
@@ -18,11 +17,11 @@ namespace Tallelor.Tests;
 public sealed class IotBroker : IDisposable
 {
     public string Folder { get; } = Cli.TempFolder();
-    public int BrokerPort { get; } = FreePort();
+    public int BrokerPort { get; } = Cli.FreePort();
     readonly Process broker;
     readonly Process services;
-    readonly int servicePort = FreePort();
-    readonly int notificationPort = FreePort();
+    readonly int servicePort = Cli.FreePort();
+    readonly int notificationPort = Cli.FreePort();
 
     public IotBroker()
     {
@@ -75,15 +74,6 @@ public sealed class IotBroker : IDisposable
         CustomTlsPublicKeyPath = Path.Combine(Folder, "client.pem"),
         CustomTlsCertPrivateKeyPath = Path.Combine(Folder, "client.pk8"),
     };
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     static bool Listening(int port)
     {
@@ -155,7 +145,7 @@ public class IotTests : IClassFixture<IotBroker>
         Assert.Equal(TopicResultStatus.Error, client.SubscribeTopic(new TopicSubscription { ClientId = connected.ClientId, TopicName = "bad/#/filter" }).Status);
 
         var wrongPassword = client.CreateClient(fixture.Info("wrong", fixture.BrokerPort));
-        var noBroker = client.CreateClient(fixture.Info("secret", IotBroker.FreePort()));
+        var noBroker = client.CreateClient(fixture.Info("secret", Cli.FreePort()));
 
         Assert.Equal(ClientState.ConnectionError, wrongPassword.ClientState);
         Assert.NotEqual("", wrongPassword.ResultText);

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Tallelor.Dispatch;
 using Tallelor.ServiceFramework;
@@ -44,23 +42,14 @@ public sealed class NetworkServiceFixture : IDisposable
     static Tallelor.System.ServiceConfiguration Config(string name) => new Tallelor.System.ServiceConfiguration
     {
         ServiceName = name,
-        ListenAddress = $"tcp://127.0.0.1:{FreePort()}",
-        NotificationConnectionAddress = $"tcp://127.0.0.1:{FreePort()}"
+        ListenAddress = $"tcp://127.0.0.1:{Cli.FreePort()}",
+        NotificationConnectionAddress = $"tcp://127.0.0.1:{Cli.FreePort()}"
     };
 
     static string Json(Tallelor.System.ServiceConfiguration c)
     {
         c.ConnectionAddress = c.ListenAddress;
         return $"{{\"serviceName\":\"{c.ServiceName}\",\"listenAddress\":\"{c.ListenAddress}\",\"connectionAddress\":\"{c.ConnectionAddress}\",\"notificationConnectionAddress\":\"{c.NotificationConnectionAddress}\"}}";
-    }
-
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     public void Dispose()

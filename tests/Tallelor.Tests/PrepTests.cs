@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net.Sockets;
 using System.Text;
 using Renci.SshNet;
 using Tallelor.Installer;
@@ -54,17 +53,7 @@ public class PrepTests(SparkStandIn spark)
             info.Environment["DEVICE_AUTHORIZED_KEYS"] = Path.Combine(Folder, "authorized_keys");
             if (bspVersion != null) info.Environment["BSP_VERSION"] = bspVersion;
             process = Process.Start(info);
-            for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(200))
-            {
-                try
-                {
-                    using var client = new TcpClient("127.0.0.2", 22);
-                    return;
-                }
-                catch (SocketException) when (watch.Elapsed < TimeSpan.FromSeconds(20) && !process.HasExited)
-                {
-                }
-            }
+            Cli.WaitForPort("127.0.0.2", 22, process, 20);
         }
 
         /// <summary>Runs a shell command on the display, as root with the key.</summary>
@@ -185,17 +174,8 @@ public class PrepTests(SparkStandIn spark)
         unit.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         unit.BeginOutputReadLine();
         unit.BeginErrorReadLine();
-        for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(200))
-        {
-            try
-            {
-                using var client = new TcpClient(host, port);
-                return (unit, output);
-            }
-            catch (SocketException) when (watch.Elapsed < TimeSpan.FromSeconds(60) && !unit.HasExited)
-            {
-            }
-        }
+        Cli.WaitForPort(host, port, unit, 60);
+        return (unit, output);
     }
 
     /// <summary>A unit with SparkService on port 5002, subscribed with --CreateSparkSubscription.</summary>

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Tallelor.ServiceFramework;
 using Tallelor.Services.Install;
@@ -44,23 +42,14 @@ public class ServiceTests
         return output.Result + error.Result;
     }
 
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     [Fact]
     public void StartServicesAnswersLoadsApplicationsAndShutsDown()
     {
         var folder = Cli.TempFolder();
-        var notifications = $"tcp://127.0.0.1:{FreePort()}";
+        var notifications = $"tcp://127.0.0.1:{Cli.FreePort()}";
         var config = Path.Combine(folder, "services.json");
         File.WriteAllText(config, "{\"services\":[{\"serviceName\":\"SystemService\",\"listenAddress\":\"tcp://127.0.0.1:5001\",\"connectionAddress\":\"tcp://127.0.0.1:5001\"," +
-            $"\"notificationConnectionAddress\":\"{notifications}\"}},{{\"serviceName\":\"InstallService\",\"listenAddress\":\"tcp://127.0.0.1:{FreePort()}\"}}]}}");
+            $"\"notificationConnectionAddress\":\"{notifications}\"}},{{\"serviceName\":\"InstallService\",\"listenAddress\":\"tcp://127.0.0.1:{Cli.FreePort()}\"}}]}}");
         File.WriteAllText(Path.Combine(folder, "target.json"), "{\"hostName\":\"localhost\"}");
         var application = RandomNumberGenerator.GetBytes(300000);
         File.WriteAllBytes(Path.Combine(folder, "app.opv"), application);

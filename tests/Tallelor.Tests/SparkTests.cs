@@ -47,7 +47,7 @@ public sealed class SparkStandIn : IDisposable
         // A fixture that throws is never disposed, so it stops what it started itself.
         try
         {
-            var blobPort = FreePort();
+            var blobPort = Cli.FreePort();
             Start(Path.Combine(Folder, "node_modules", ".bin", "azurite-blob"), "--blobHost", "127.0.0.1", "--blobPort", blobPort.ToString(),
                 "--inMemoryPersistence", "--skipApiVersionCheck", "--loose", "--silent");
             WaitForPort(blobPort);
@@ -76,7 +76,7 @@ public sealed class SparkStandIn : IDisposable
     string StartServer(string dir, string seed, int blobPort, string cert, params string[] extra)
     {
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-        var port = FreePort();
+        var port = Cli.FreePort();
         Start("dotnet", [Path.Combine(Folder, "bin", configuration, "net10.0", "SparkServer.dll"), "--urls", $"https://localhost:{port}",
             "--cert-out", Path.Combine(dir, cert), "--cert-pfx", CertPfx, "--seed", seed, "--blob-endpoint", $"http://127.0.0.1:{blobPort}/devstoreaccount1", .. extra]);
         WaitForPort(port);
@@ -90,15 +90,6 @@ public sealed class SparkStandIn : IDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         processes.Add(process);
-    }
-
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     void WaitForPort(int port)
