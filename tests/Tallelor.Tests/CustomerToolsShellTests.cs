@@ -25,7 +25,7 @@ public class CustomerToolsShellTests(SparkStandIn spark)
         Tallelor.Services.System.SystemServiceClient.AutoStartEnabled = false;
         File.WriteAllText(CustomerToolPaths.GetSettingsPath("ConnectionList.json"), "[{\"description\":\"Loopback\",\"hostName\":\"127.0.0.1\",\"systemServicePort\":1}]");
         if (!rememberedLogin)
-            File.WriteAllText(SparkInfo, $"{{\"url\":\"{spark.ShortTokenUrl}\"}}");
+            File.WriteAllText(SparkInfo, $"{{\"url\":\"{spark.Url}\"}}");
         window = new MainWindow();
         window.Show();
         return (MainViewModel)window.DataContext;

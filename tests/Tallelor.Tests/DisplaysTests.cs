@@ -129,9 +129,9 @@ public class DisplaysTests(SparkStandIn spark)
         Directory.CreateDirectory(Path.GetDirectoryName(commandLine));
         File.WriteAllText(commandLine, $"#!/bin/sh\nexec '{Cli.DeviceRun}' '{Cli.ExePath}' \"$@\"\n");
         File.SetUnixFileMode(commandLine, (UnixFileMode)0b111_101_101);
-        Environment.SetEnvironmentVariable("SSL_CERT_FILE", spark.ShortTokenCaBundle);
+        Environment.SetEnvironmentVariable("SSL_CERT_FILE", spark.CaBundle);
 
-        main.SparkLogin.SparkUrl = spark.ShortTokenUrl;
+        main.SparkLogin.SparkUrl = spark.Url;
         main.SparkLogin.LoginName = SparkStandIn.FleetLogin;
         main.SparkLogin.Password = SparkStandIn.Password;
         main.SparkLogin.LoginToSpark();
@@ -232,7 +232,7 @@ public class DisplaysTests(SparkStandIn spark)
     public async Task FlashBspDownloadsTheFamilysFirmwareFromSparkAndFlashesIt()
     {
         _ = new PluginsTests(spark); // uploads the firmware release, once a run
-        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.ShortTokenUrl, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
         var firmware = CustomerToolPaths.GetToolPath("Firmware");
         if (Directory.Exists(firmware)) Directory.Delete(firmware, true);
         var main = ShowApp();

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Runtime.InteropServices;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Tallelor.CustomerTools;
@@ -28,16 +27,12 @@ public class PluginsTests
     static bool seeded;
     readonly SparkStandIn spark;
 
-    [DllImport("libc")]
-    static extern IntPtr getenv(string name);
-
     public PluginsTests(SparkStandIn spark)
     {
         this.spark = spark;
         if (seeded)
             return;
-        // The in-process client trusts the short-token server only (SparkStandIn), so releases go there.
-        var env = new Dictionary<string, string> { ["SSL_CERT_FILE"] = Marshal.PtrToStringAnsi(getenv("SSL_CERT_FILE")) };
+        var env = spark.Env;
         Upload(env, "OpenView Demos", ("demo.zip", Zip(("Demo/readme.txt", "demo"))));
         Upload(env, "OpenView Firmware", ("image-openview.zip", Zip(("image.tsv", "tsv"))),
             ("sdk-openview.zip", Zip(("install.sh", "#!/bin/sh\necho \"$1\" > \"$(dirname \"$0\")/../sdk-installed\"\n"), ("toolchain.sh", "#!/bin/sh\n"))));
@@ -57,7 +52,7 @@ public class PluginsTests
         // The firmware's container is named for the platform it flashes, as PlatformFirmwareTool checks.
         var manifest = Path.Combine(folder, channel + ".release.json");
         File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"containerName\": \"OpenView Firmware\"", "\"containerName\": \"OpenViewLinux\""));
-        var (code, output) = Cli.Run(folder, env, "--UploadToSpark", folder, spark.ShortTokenUrl, SparkStandIn.Login, SparkStandIn.Password);
+        var (code, output) = Cli.Run(folder, env, "--UploadToSpark", folder, spark.Url, SparkStandIn.Login, SparkStandIn.Password);
         Assert.True(code == 0, output);
     }
 
@@ -80,13 +75,13 @@ public class PluginsTests
     /// <summary>The app's window, logged in to the stand-in, with the Plugins popup open and its list loaded.</summary>
     PluginsViewModel OpenPlugins()
     {
-        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.ShortTokenUrl, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
         var window = new MainWindow();
         window.Show();
         var plugins = ((MainViewModel)window.DataContext).Plugins;
         // The tool files' host is the stand-in of this run.
         foreach (var resource in plugins.PlatformInfo.SelectMany(p => p.Tools).SelectMany(t => t.Resources ?? []))
-            resource.DownloadPath = resource.DownloadPath.Replace("localhost:44395", spark.ShortTokenUrl);
+            resource.DownloadPath = resource.DownloadPath.Replace("localhost:44395", spark.Url);
         plugins.OpenPopup();
         WaitFor(() => plugins.ToolListDownloaded);
         Dispatcher.UIThread.RunJobs();

@@ -71,7 +71,7 @@ public class PrepTests(SparkStandIn spark)
         }
     }
 
-    /// <summary>Prep runs against the stand-in's long-token server; the unit and this process's clients share the short-token one.</summary>
+    /// <summary>The Spark login file that the CLI's Spark jobs read.</summary>
     static string SparkFile(string folder, string url, string login)
     {
         var file = Path.Combine(folder, login + ".json");
@@ -184,15 +184,15 @@ public class PrepTests(SparkStandIn spark)
         File.WriteAllText(Path.Combine(folder, "target.json"), "{\"hostName\":\"localhost\"}");
         File.WriteAllText(Path.Combine(folder, "subscription.json"), "{\"packageName\":\"MyApp\",\"applicationId\":\"7b9d5f0c\",\"teamId\":\"" + FleetTeam().TeamID.ToString()[..8] + "\"}");
         var (unit, unitOutput) = StartUnit(folder, "{\"services\":[{\"serviceName\":\"SparkService\",\"listenAddress\":\"tcp://127.0.0.1:5002\",\"connectionAddress\":\"tcp://127.0.0.1:5002\"}]}",
-            spark.ShortTokenCaBundle, "127.0.0.1", 5002);
-        var (code, output) = Cli.Run(folder, spark.ShortTokenEnv, "--CreateSparkSubscription", "target.json", SparkFile(folder, spark.ShortTokenUrl, SparkStandIn.FleetLogin), "subscription.json");
+            spark.CaBundle, "127.0.0.1", 5002);
+        var (code, output) = Cli.Run(folder, spark.Env, "--CreateSparkSubscription", "target.json", SparkFile(folder, spark.Url, SparkStandIn.FleetLogin), "subscription.json");
         Assert.True(code == 0, output + unitOutput);
         return (unit, unitOutput, output);
     }
 
     TeamDTO FleetTeam()
     {
-        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.ShortTokenUrl, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.FleetLogin, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.FleetLogin, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
         return SparkTeamClient.SharedSparkClient.GetTeams().Single(x => x.TeamName == "Fleet");
     }
 

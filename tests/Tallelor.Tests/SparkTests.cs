@@ -10,8 +10,8 @@ namespace Tallelor.Tests;
 
 /// <summary>
 /// Runs azurite and two SparkServer stand-ins (stubs/SparkServer) on free loopback ports: one with
-/// the default token lifetimes for the CLI jobs, one whose access tokens last two seconds for the
-/// in-process token tests. CaBundle holds the system CAs plus the CLI server's certificate.
+/// the default token lifetimes, one whose access tokens last two seconds for the token refresh tests.
+/// Both share one certificate; CaBundle holds the system CAs plus that certificate.
 /// </summary>
 public sealed class SparkStandIn : IDisposable
 {
@@ -25,11 +25,8 @@ public sealed class SparkStandIn : IDisposable
     public string Url { get; }
     public string ShortTokenUrl { get; }
     public string CaBundle { get; }
-    public string ShortTokenCaBundle { get; }
     public Dictionary<string, string> Env => new() { ["SSL_CERT_FILE"] = CaBundle };
-    /// <summary>For programs that talk to the short-token server, which this process's own clients trust.</summary>
-    public Dictionary<string, string> ShortTokenEnv => new() { ["SSL_CERT_FILE"] = ShortTokenCaBundle };
-    // One certificate for both servers (and any later fixture): the in-process clients trust the first bundle set.
+    // One certificate for both servers (and any later fixture): OpenSSL takes one self-signed "CN=localhost" root only.
     static readonly string CertPfx = Path.Combine(Cli.TempFolder(), "cert.pfx");
 
     [DllImport("libc")]
@@ -52,12 +49,10 @@ public sealed class SparkStandIn : IDisposable
                 "--inMemoryPersistence", "--skipApiVersionCheck", "--loose", "--silent");
             WaitForPort(blobPort);
             Url = StartServer(dir, seed, blobPort, "cert.pem");
-            ShortTokenUrl = StartServer(dir, seed, blobPort, "short-cert.pem", "--access-token-seconds", "2");
-            // One bundle per server: OpenSSL does not take two self-signed "CN=localhost" roots at once.
+            ShortTokenUrl = StartServer(dir, seed, blobPort, "cert.pem", "--access-token-seconds", "2");
             CaBundle = Bundle(dir, "cert.pem");
-            // The in-process clients (both servers share one certificate) read the trusted roots through OpenSSL's getenv.
-            ShortTokenCaBundle = Bundle(dir, "short-cert.pem");
-            setenv("SSL_CERT_FILE", ShortTokenCaBundle, 1);
+            // The in-process clients read the trusted roots through OpenSSL's getenv.
+            setenv("SSL_CERT_FILE", CaBundle, 1);
         }
         catch
         {
