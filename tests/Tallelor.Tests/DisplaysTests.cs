@@ -135,7 +135,8 @@ public class DisplaysTests(SparkStandIn spark)
         main.SparkLogin.LoginName = SparkStandIn.FleetLogin;
         main.SparkLogin.Password = SparkStandIn.Password;
         main.SparkLogin.LoginToSpark();
-        await Until(() => main.LoggedIn, 30);
+        // After the login the projects load behind the progress bar that the prep shows too.
+        await Until(() => main.LoggedIn && !main.ProgressVisible, 30);
         Assert.True(main.LoggedIn, main.Dialog.DialogText);
 
         main.Connections.OpenSettings();
