@@ -5,6 +5,9 @@ using Avalonia.Headless;
 using Tallelor.CustomerTools;
 
 [assembly: AvaloniaTestApplication(typeof(Tallelor.Tests.CustomerToolsApp))]
+// One UI thread dispatcher for the run: the app's pollers post to it from their own threads, and a
+// dispatcher reset between tests would let such a post make one that cannot wait for an async test.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Tallelor.Tests;
 

@@ -65,7 +65,7 @@ public class DisplaysTests(SparkStandIn spark)
     }
 
     [AvaloniaFact]
-    public void ProfilesAreAddedEditedAndRemovedAndEachEditIsSaved()
+    public async Task ProfilesAreAddedEditedAndRemovedAndEachEditIsSaved()
     {
         var main = ShowApp();
         main.Connections.OpenSettings();
@@ -84,7 +84,7 @@ public class DisplaysTests(SparkStandIn spark)
 
         main.Connections.RemoveItem();
         main.Dialog.AcceptMessage();
-        Dispatcher.UIThread.RunJobs();
+        await Until(() => main.Connections.ConnectionList.Count == 2);
         Assert.DoesNotContain("Bench", File.ReadAllText(CustomerToolPaths.GetSettingsPath("ConnectionList.json")));
         Assert.Equal(["Display", "This Machine"], main.Connections.ConnectionList.Select(x => x.Description));
     }
