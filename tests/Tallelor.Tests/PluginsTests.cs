@@ -32,18 +32,17 @@ public class PluginsTests
         this.spark = spark;
         if (seeded)
             return;
-        var env = spark.Env;
-        Upload(env, "OpenView Demos", ("demo.zip", Zip(("Demo/readme.txt", "demo"))));
-        Upload(env, "OpenView Firmware", ("image-openview.zip", Zip(("image.tsv", "tsv"))),
+        Upload("OpenView Demos", ("demo.zip", Zip(("Demo/readme.txt", "demo"))));
+        Upload("OpenView Firmware", ("image-openview.zip", Zip(("image.tsv", "tsv"))),
             ("sdk-openview.zip", Zip(("install.sh", "#!/bin/sh\necho \"$1\" > \"$(dirname \"$0\")/../sdk-installed\"\n"), ("toolchain.sh", "#!/bin/sh\n"))));
         var cli = Path.Combine(Cli.RepoRoot, "001_Tallelor", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0");
-        Upload(env, "OpenView Platform Support", ("Ubuntu64_TargetSupport.zip", Zip(Directory.GetFiles(cli).Select(f => ("CommandLine/" + Path.GetFileName(f), (object)f)).ToArray())));
-        Upload(env, "Developer Tools", ("InstallQtCreator.sh", "#!/bin/sh\n"), ("LaunchQtCreator.sh", "#!/bin/sh\ntouch \"$(dirname \"$0\")/launched\"\n"),
+        Upload("OpenView Platform Support", ("Ubuntu64_TargetSupport.zip", Zip(Directory.GetFiles(cli).Select(f => ("CommandLine/" + Path.GetFileName(f), (object)f)).ToArray())));
+        Upload("Developer Tools", ("InstallQtCreator.sh", "#!/bin/sh\n"), ("LaunchQtCreator.sh", "#!/bin/sh\ntouch \"$(dirname \"$0\")/launched\"\n"),
             ("stm_installer_linux.zip", Zip(("SetupSTM.linux", "#!/bin/sh\n"))));
         seeded = true;
     }
 
-    void Upload(Dictionary<string, string> env, string channel, params (string Name, object Content)[] files)
+    void Upload(string channel, params (string Name, object Content)[] files)
     {
         var folder = Cli.TempFolder();
         foreach (var (name, content) in files)
@@ -52,7 +51,7 @@ public class PluginsTests
         // The firmware's container is named for the platform it flashes, as PlatformFirmwareTool checks.
         var manifest = Path.Combine(folder, channel + ".release.json");
         File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"containerName\": \"OpenView Firmware\"", "\"containerName\": \"OpenViewLinux\""));
-        var (code, output) = Cli.Run(folder, env, "--UploadToSpark", folder, spark.Url, SparkStandIn.Login, SparkStandIn.Password);
+        var (code, output) = Cli.Run(folder, spark.Env, "--UploadToSpark", folder, spark.Url, SparkStandIn.Login, SparkStandIn.Password);
         Assert.True(code == 0, output);
     }
 

@@ -48,9 +48,10 @@ public sealed class SparkStandIn : IDisposable
             Start(Path.Combine(Folder, "node_modules", ".bin", "azurite-blob"), "--blobHost", "127.0.0.1", "--blobPort", blobPort.ToString(),
                 "--inMemoryPersistence", "--skipApiVersionCheck", "--loose", "--silent");
             WaitForPort(blobPort);
-            Url = StartServer(dir, seed, blobPort, "cert.pem");
-            ShortTokenUrl = StartServer(dir, seed, blobPort, "cert.pem", "--access-token-seconds", "2");
-            CaBundle = Bundle(dir, "cert.pem");
+            Url = StartServer(dir, seed, blobPort);
+            ShortTokenUrl = StartServer(dir, seed, blobPort, "--access-token-seconds", "2");
+            CaBundle = Path.Combine(dir, "ca-cert.pem");
+            File.WriteAllText(CaBundle, File.ReadAllText("/etc/ssl/certs/ca-certificates.crt") + File.ReadAllText(Path.Combine(dir, "cert.pem")));
             // The in-process clients read the trusted roots through OpenSSL's getenv.
             setenv("SSL_CERT_FILE", CaBundle, 1);
         }
@@ -61,19 +62,12 @@ public sealed class SparkStandIn : IDisposable
         }
     }
 
-    static string Bundle(string dir, string cert)
-    {
-        var bundle = Path.Combine(dir, "ca-" + cert);
-        File.WriteAllText(bundle, File.ReadAllText("/etc/ssl/certs/ca-certificates.crt") + File.ReadAllText(Path.Combine(dir, cert)));
-        return bundle;
-    }
-
-    string StartServer(string dir, string seed, int blobPort, string cert, params string[] extra)
+    string StartServer(string dir, string seed, int blobPort, params string[] extra)
     {
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         var port = Cli.FreePort();
         Start("dotnet", [Path.Combine(Folder, "bin", configuration, "net10.0", "SparkServer.dll"), "--urls", $"https://localhost:{port}",
-            "--cert-out", Path.Combine(dir, cert), "--cert-pfx", CertPfx, "--seed", seed, "--blob-endpoint", $"http://127.0.0.1:{blobPort}/devstoreaccount1", .. extra]);
+            "--cert-out", Path.Combine(dir, "cert.pem"), "--cert-pfx", CertPfx, "--seed", seed, "--blob-endpoint", $"http://127.0.0.1:{blobPort}/devstoreaccount1", .. extra]);
         WaitForPort(port);
         return $"localhost:{port}";
     }
