@@ -4,7 +4,9 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform.Storage;
 using Avalonia.Media;
@@ -119,10 +121,9 @@ public class DisplaysTests(SparkStandIn spark)
         }
     }
 
-    [AvaloniaFact]
-    public async Task PrepRunsTheCommandLineWithTheProfileAndTheSparkLogin()
+    /// <summary>The app logged in to Spark as login, with its command line run inside the device stand-in, and the Displays popup open on the display.</summary>
+    async Task<MainViewModel> ShowDisplaysLoggedIn(string login, PrepTests.Display display)
     {
-        using var display = new PrepTests.Display();
         var main = ShowApp();
         // The command line where the app looks for it, run inside the device stand-in.
         var commandLine = main.GetCommandLinePath();
@@ -132,7 +133,7 @@ public class DisplaysTests(SparkStandIn spark)
         Environment.SetEnvironmentVariable("SSL_CERT_FILE", spark.CaBundle);
 
         main.SparkLogin.SparkUrl = spark.Url;
-        main.SparkLogin.LoginName = SparkStandIn.FleetLogin;
+        main.SparkLogin.LoginName = login;
         main.SparkLogin.Password = SparkStandIn.Password;
         main.SparkLogin.LoginToSpark();
         // After the login the projects load behind the progress bar that the prep shows too.
@@ -140,13 +141,57 @@ public class DisplaysTests(SparkStandIn spark)
         Assert.True(main.LoggedIn, main.Dialog.DialogText);
 
         main.Connections.OpenSettings();
-        Assert.False(main.Connections.CanFactoryPrep);
         main.Connections.EditConfigurationInfo.PrivateKeyFile = Path.Combine(display.Folder, "id_rsa");
+        return main;
+    }
+
+    [AvaloniaFact]
+    public async Task PrepRunsTheCommandLineWithTheProfileAndTheSparkLogin()
+    {
+        using var display = new PrepTests.Display();
+        var main = await ShowDisplaysLoggedIn(SparkStandIn.FleetLogin, display);
+        Assert.False(main.Connections.CanFactoryPrep);
         main.Connections.Prep();
         await AcceptAndFinish(main);
 
         Assert.Contains("Prep is compatible with 2023-05-10T084040.kirkstone.a172aa1", main.Console.ConsoleOutput);
         Assert.Contains("Tallelor.Installer.service", display.Run("ls /etc/systemd/system/multi-user.target.wants"));
+    }
+
+    [AvaloniaFact]
+    public async Task FactoryPrepStoresTheNumbersTypedIntoItsPanelWithThePasswordGivenThere()
+    {
+        using var display = new PrepTests.Display();
+        var main = await ShowDisplaysLoggedIn(SparkStandIn.FactoryLogin, display);
+        Assert.True(main.Connections.CanFactoryPrep);
+        var serial = display.Run("tr -d '\\0' < /sys/firmware/devicetree/base/serial-number");
+        async Task FactoryPrep(string password, string partNumber)
+        {
+            main.Connections.ShowFactoryPrepData();
+            await Until(() => main.Connections.ShowFactoryPrep, 30);
+            Assert.Equal(SparkStandIn.FactoryLogin, main.Connections.FactoryPrepConnectionInfo.Login);
+            main.Popup.RootPopup.GetLogicalDescendants().OfType<TextBox>().Single(x => x.Watermark == "Password").Text = password;
+            main.Connections.FactoryInfo.PartNumber = partNumber;
+            main.Connections.FactoryInfo.SerialNumber = "SN-" + partNumber;
+            main.Connections.FactoryInfo.MacAddress = "02:00:00:00:00:77";
+            main.Connections.FactoryPrep();
+            await AcceptAndFinish(main);
+        }
+
+        await FactoryPrep("wrong-pw", "PN-76");
+        Assert.Contains("401", main.Console.ConsoleOutput);
+        Assert.NotEqual("PN-76", SparkTeamClient.SharedSparkClient.GetFactoryInfo("OpenViewLinux", serial).PartNumber);
+
+        await FactoryPrep(SparkStandIn.Password, "PN-77");
+        Assert.Equal("SN-PN-77", SparkTeamClient.SharedSparkClient.GetFactoryInfo("OpenViewLinux", serial).SerialNumber);
+        Assert.Contains("SN-PN-77", display.Run("cat /usr/local/Tallelor/factory/hardware/HardwareConfiguration.json"));
+        Assert.Contains("Manifest.sig", display.Run("ls /usr/local/Tallelor/factory/hardware"));
+
+        // A later Prep of the unit reads the numbers back from Spark.
+        display.Run("rm -r /usr/local/Tallelor");
+        main.Connections.Prep();
+        await AcceptAndFinish(main);
+        Assert.Contains("PN-77", display.Run("cat /usr/local/Tallelor/factory/hardware/HardwareConfiguration.json"));
     }
 
     [AvaloniaFact]
