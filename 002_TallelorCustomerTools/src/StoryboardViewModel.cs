@@ -191,6 +191,10 @@ namespace Tallelor.CustomerTools
                 if (description != null)
                     description.Value = StoryboardVersion;
 
+                description = doc.Descendants("StoryboardExportFolder").FirstOrDefault();
+                if (description != null)
+                    description.Value = StoryboardExportFolder;
+
 
                 doc.Save(storyboardProjectInfo);
             }

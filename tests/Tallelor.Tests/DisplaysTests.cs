@@ -208,7 +208,7 @@ public class DisplaysTests(SparkStandIn spark)
     }
 
     /// <summary>
-    /// The app's file dialogs on the headless platform (CustomerToolsApp): a file picker picks <see cref="File"/>, when set,
+    /// The app's file dialogs on the headless platform (CustomerToolsApp): a file or folder picker picks <see cref="File"/>, when set,
     /// and as desktop lifetime it gives the app's dialogs their window.
     /// </summary>
     public class Picker : DispatchProxy
@@ -219,8 +219,9 @@ public class DisplaysTests(SparkStandIn spark)
         protected override object Invoke(MethodInfo method, object[] args) => method.Name switch
         {
             "CreateProvider" => Create<IStorageProvider, Picker>(),
-            "get_CanOpen" => true,
+            "get_CanOpen" or "get_CanPickFolder" => true,
             "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(File == null ? [] : [Create<IStorageFile, Picker>()]),
+            "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(File == null ? [] : [Create<IStorageFolder, Picker>()]),
             "get_Path" => new Uri(File),
             "get_Name" => Path.GetFileName(File),
             "get_MainWindow" => Window,

@@ -1,3 +1,6 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Tallelor.CustomerTools;
@@ -34,6 +37,7 @@ public class PackageEditorTests
     {
         var window = new MainWindow();
         window.Show();
+        DisplaysTests.Picker.Window = window;
         return (MainViewModel)window.DataContext;
     }
 
@@ -118,6 +122,39 @@ public class PackageEditorTests
         await Until(() => File.Exists(Path.Combine(folder, "Tallelor.Client.Shared", "TallelorFrameworkInfo.json")));
         Assert.True(File.Exists(Path.Combine(folder, "Tallelor.Client.Shared", "Windows64", "SDK", "SDK.txt")));
         Assert.StartsWith("Installed SDK: ", package.CppViewModel.InstalledFramework);
+    }
+
+    [AvaloniaFact]
+    public async Task StoryboardExportFolderIsPickedSavedAndReadBack()
+    {
+        // The app's folder dialog needs a desktop lifetime, which the headless app takes only this way.
+        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance);
+        var main = ShowApp();
+        var folder = Cli.TempFolder();
+        var path = NewPackage(main, "Export", folder: folder);
+        Directory.CreateDirectory(Path.Combine(folder, "App"));
+        File.WriteAllText(Path.Combine(folder, "App", "Storyboard.Build.targets"), "<Project><PropertyGroup><StoryboardProgramFolder /><StoryboardAppName>Dash</StoryboardAppName>" +
+            "<StoryboardProjectFolder>Gui</StoryboardProjectFolder><StoryboardVersion>7.0</StoryboardVersion><StoryboardExportFolder /></PropertyGroup></Project>");
+        main.SelectedPackage.DotNetViewModel.ProjectPath = Path.Combine("App", "App.csproj");
+        try
+        {
+            lifetime.SetValue(Application.Current, DispatchProxy.Create<IClassicDesktopStyleApplicationLifetime, DisplaysTests.Picker>());
+            DisplaysTests.Picker.File = Path.Combine(folder, "Export");
+            main.SelectedPackage.StoryboardViewModel.SetStoryboardExportFolder();
+            await Until(() => main.SelectedPackage.StoryboardViewModel.StoryboardExportFolder == DisplaysTests.Picker.File);
+        }
+        finally
+        {
+            lifetime.SetValue(Application.Current, null);
+            DisplaysTests.Picker.File = null;
+        }
+        main.SavePackage();
+
+        main.PromptSave();
+        main.OpenPackage();
+        main.SelectedProject = main.RecentItems.First(x => x.FilePath == path);
+        main.OpenExisting();
+        Assert.Equal(Path.Combine(folder, "Export"), main.SelectedPackage.StoryboardViewModel.StoryboardExportFolder);
     }
 
     [AvaloniaFact]

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
+using Tallelor.Installer;
 using Tallelor.ServiceFramework;
 using Tallelor.Services.Install;
 using Tallelor.Services.System;
@@ -85,11 +86,13 @@ public class ServiceTests
     /// <summary>
     /// An Ubuntu64 package with a pass key, made by --Package.
     /// </summary>
-    static string CreatePackage()
+    static string CreatePackage(PackageType packageType = PackageType.opvEncrypted)
     {
         var folder = PackageTests.CreateApplication(",\"securityMode\":\"PassKeyOnInstall\",\"securityPassKey\":\"open sesame\"");
+        var info = Path.Combine(folder, "MyApp.PackageInfo.json");
+        File.WriteAllText(info, File.ReadAllText(info).Replace("opvEncrypted", packageType.ToString()));
         var (_, output) = Cli.Run(null, "--Package", folder);
-        var package = Path.Combine(folder, "pkg", "MyApp.opv");
+        var package = Path.Combine(folder, "pkg", "MyApp" + packageType.GetFileExtension());
         Assert.True(File.Exists(package), output);
         return package;
     }
@@ -109,7 +112,7 @@ public class ServiceTests
     static (InstallCompleteInfo Result, InstallerUI UI, string Device) Install(string package, string passKey)
     {
         using var service = StartOnDevice("mkdir -p /usr/local/Tallelor/current && echo old > /usr/local/Tallelor/current/old.txt",
-            "cd /usr/local/Tallelor && find . -type f | sort; find /etc/systemd/system | sort", "--StartInstallService");
+            "cd /usr/local/Tallelor && find . -type f | sort; md5sum current/*; find /etc/systemd/system | sort", "--StartInstallService");
         ConfigurationLoader.SelectRuntimeConfig(TransportType.TCP);
         var ui = new InstallerUI();
         var client = new InstallServiceClient { InstallerUI = ui };
@@ -133,6 +136,18 @@ public class ServiceTests
         Assert.Contains("/etc/systemd/system/Tallelor.Application.service\n", device);
         Assert.Contains("/etc/systemd/system/tallelor-early.target\n", device);
         Assert.Contains("/etc/systemd/system/multi-user.target.wants/Tallelor.Application.service\n", device);
+    }
+
+    [Fact]
+    public void InstallServiceInstallsAClearPackageAsItsEncryptedTwin()
+    {
+        var (result, _, device) = Install(CreatePackage(PackageType.opvClear), "open sesame");
+        var (_, _, twin) = Install(CreatePackage(), "open sesame");
+
+        Assert.True(result?.Result == InstallResult.Success, result?.Result + " " + result?.Message + "\n" + device);
+        static string[] Files(string output) => output.Split('\n').Where(x => x.StartsWith("./") && !x.StartsWith("./log/") || x.StartsWith("/etc/") || x.Contains("  current/")).ToArray();
+        Assert.Contains("  current/MyApp", device);
+        Assert.Equal(Files(twin), Files(device));
     }
 
     [Fact]

@@ -199,7 +199,9 @@ namespace Tallelor.Installer.InstallEngine
             if (PackageContents == null)
                 throw new InvalidOperationException("The install engine must be opened with PackageContents or Stream to validate packages  ");
 
-            var decryptKey = CreateDecryptKey(PackageContents, PackageContents.PrivateKey);
+            // A clear package's parts are written unencrypted, and its signature holds no key.
+            var clear = PackageContents.PackageType == PackageType.opvClear;
+            var decryptKey = clear ? null : CreateDecryptKey(PackageContents, PackageContents.PrivateKey);
 
             var packedItem = PackageContents.Components.Where(x => x.ComponentType == packageId).FirstOrDefault();
             if (packedItem != null)
@@ -209,13 +211,14 @@ namespace Tallelor.Installer.InstallEngine
 
                 PackageContents.ContentsStream.Seek(packedItem.DataFileOffset, SeekOrigin.Begin);
                 long length = packedItem.DataSize;
-                using (var cryptoStream = new CryptoStream(PackageContents.ContentsStream, decryptKey.CreateDecryptor(), CryptoStreamMode.Read, leaveOpen: true))
+                using (var cryptoStream = clear ? null : new CryptoStream(PackageContents.ContentsStream, decryptKey.CreateDecryptor(), CryptoStreamMode.Read, leaveOpen: true))
                 {
+                    var dataStream = cryptoStream ?? PackageContents.ContentsStream;
                     byte[] buffer = new byte[1024 * 64];
                     while (length > 0)
                     {
                         int read = (int)Math.Min(length, buffer.Length);
-                        int readsize = cryptoStream.Read(buffer, 0, read);
+                        int readsize = dataStream.Read(buffer, 0, read);
                         if (readsize > 0)
                         {
                             outputStream.Write(buffer, 0, readsize);
@@ -234,7 +237,7 @@ namespace Tallelor.Installer.InstallEngine
                 }
 
                 //The last byte written holds the count of padding bytes to drop from the output
-                if (PackageContents.ContentsStream.Position < PackageContents.ContentsStream.Length)
+                if (!clear && PackageContents.ContentsStream.Position < PackageContents.ContentsStream.Length)
                 {
                     outputStream.Position -= 1;
                     int topByte = outputStream.ReadByte();
