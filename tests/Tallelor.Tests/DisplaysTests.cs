@@ -215,6 +215,27 @@ public class DisplaysTests(SparkStandIn spark)
     {
         internal static new string File;
         internal static Avalonia.Controls.Window Window;
+        static readonly FieldInfo lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        /// <summary>
+        /// The headless app has no desktop lifetime, which the app's file dialogs need, and takes none once set up:
+        /// this one stands until the result is disposed, and its pickers pick file.
+        /// </summary>
+        internal static IDisposable Picking(string file)
+        {
+            File = file;
+            lifetime.SetValue(Application.Current, Create<IClassicDesktopStyleApplicationLifetime, Picker>());
+            return new Picked();
+        }
+
+        sealed class Picked : IDisposable
+        {
+            public void Dispose()
+            {
+                lifetime.SetValue(Application.Current, null);
+                File = null;
+            }
+        }
 
         protected override object Invoke(MethodInfo method, object[] args) => method.Name switch
         {
@@ -233,14 +254,13 @@ public class DisplaysTests(SparkStandIn spark)
     public async Task InstallApplicationLoadsThePickedPackageOntoADisplayRunningTheInstaller()
     {
         // A display running the installer: SystemService started by the installer UI's program file.
-        // The headless app has no desktop lifetime, which the app's file dialogs need, and takes none once set up.
-        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance);
         var installer = Path.Combine(AppContext.BaseDirectory, "Tallelor.Installer.UI");
         File.Copy(Cli.ExePath, installer, true);
         var folder = Cli.TempFolder();
         File.WriteAllText(Path.Combine(folder, "services.json"), "{\"services\":[{\"serviceName\":\"SystemService\",\"listenAddress\":\"tcp://127.0.0.2:5001\",\"connectionAddress\":\"tcp://127.0.0.2:5001\"}]}");
         var application = RandomNumberGenerator.GetBytes(300000);
-        File.WriteAllBytes(Picker.File = Path.Combine(folder, "app.opv"), application);
+        var package = Path.Combine(folder, "app.opv");
+        File.WriteAllBytes(package, application);
         var done = Path.Combine(folder, "done");
         var info = new ProcessStartInfo(Cli.DeviceRun) { RedirectStandardOutput = true, WorkingDirectory = folder };
         foreach (var arg in new[] { "bash", "-c", $"\"$0\" \"$@\" & until [ -e {done} ]; do sleep 0.2; done; md5sum /usr/local/Tallelor/watcher/*; kill -9 $!", installer, "--StartServices", "services.json" })
@@ -249,7 +269,7 @@ public class DisplaysTests(SparkStandIn spark)
         var device = services.StandardOutput.ReadToEndAsync();
         try
         {
-            lifetime.SetValue(Application.Current, DispatchProxy.Create<IClassicDesktopStyleApplicationLifetime, Picker>());
+            using var picking = Picker.Picking(package);
             var main = ShowApp();
             main.ActiveConnection.Connection = main.Connections.ConnectionList.Single(x => x.Description == "Display");
             main.InitUI();
@@ -267,8 +287,6 @@ public class DisplaysTests(SparkStandIn spark)
         }
         finally
         {
-            lifetime.SetValue(Application.Current, null);
-            Picker.File = null;
             File.WriteAllText(done, "");
             if (!services.WaitForExit(30000)) services.Kill(true);
         }

@@ -1,6 +1,3 @@
-using System.Reflection;
-using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Tallelor.CustomerTools;
@@ -127,8 +124,6 @@ public class PackageEditorTests
     [AvaloniaFact]
     public async Task StoryboardExportFolderIsPickedSavedAndReadBack()
     {
-        // The app's folder dialog needs a desktop lifetime, which the headless app takes only this way.
-        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance);
         var main = ShowApp();
         var folder = Cli.TempFolder();
         var path = NewPackage(main, "Export", folder: folder);
@@ -136,17 +131,10 @@ public class PackageEditorTests
         File.WriteAllText(Path.Combine(folder, "App", "Storyboard.Build.targets"), "<Project><PropertyGroup><StoryboardProgramFolder /><StoryboardAppName>Dash</StoryboardAppName>" +
             "<StoryboardProjectFolder>Gui</StoryboardProjectFolder><StoryboardVersion>7.0</StoryboardVersion><StoryboardExportFolder /></PropertyGroup></Project>");
         main.SelectedPackage.DotNetViewModel.ProjectPath = Path.Combine("App", "App.csproj");
-        try
+        using (DisplaysTests.Picker.Picking(Path.Combine(folder, "Export")))
         {
-            lifetime.SetValue(Application.Current, DispatchProxy.Create<IClassicDesktopStyleApplicationLifetime, DisplaysTests.Picker>());
-            DisplaysTests.Picker.File = Path.Combine(folder, "Export");
             main.SelectedPackage.StoryboardViewModel.SetStoryboardExportFolder();
             await Until(() => main.SelectedPackage.StoryboardViewModel.StoryboardExportFolder == DisplaysTests.Picker.File);
-        }
-        finally
-        {
-            lifetime.SetValue(Application.Current, null);
-            DisplaysTests.Picker.File = null;
         }
         main.SavePackage();
 
