@@ -57,12 +57,18 @@ public class DisplaysTests(SparkStandIn spark)
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>Confirms the job's dialog and waits until the job has finished.</summary>
+    /// <summary>
+    /// Confirms the job's dialog, with the progress bar free for the job, and waits until the job has
+    /// finished: the answer reaches the job through a pool thread, which on a busy run can take
+    /// seconds, so the job's own first line ("Beginning ...", written just before it takes the bar)
+    /// tells that it started.
+    /// </summary>
     static async Task AcceptAndFinish(MainViewModel main)
     {
-        await Until(() => main.Dialog.DialogVisible, 5);
+        await Until(() => main.Dialog.DialogVisible && !main.ProgressVisible);
+        main.Console.ClearConsole();
         main.Dialog.AcceptMessage();
-        await Until(() => main.ProgressVisible, 5);
+        await Until(() => main.Console.ConsoleOutput.StartsWith("Beginning"));
         await Until(() => !main.ProgressVisible, 120);
     }
 
