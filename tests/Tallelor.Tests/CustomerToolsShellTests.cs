@@ -28,7 +28,12 @@ public class CustomerToolsShellTests(SparkStandIn spark)
             File.WriteAllText(SparkInfo, $"{{\"url\":\"{spark.Url}\"}}");
         window = new MainWindow();
         window.Show();
-        return (MainViewModel)window.DataContext;
+        // The window's start-up list of updates asks Spark in the background; logged out, its refusal runs
+        // the logout of the window of an earlier login, which rewrites the settings file that the next
+        // start reads. It ends before the test goes on.
+        var vm = (MainViewModel)window.DataContext;
+        Until(() => !vm.IsWorking);
+        return vm;
     }
 
     static string SparkInfo => CustomerToolPaths.GetSettingsPath("SparkInfo.json");
@@ -63,7 +68,8 @@ public class CustomerToolsShellTests(SparkStandIn spark)
         Type(vm, "Password", password);
         vm.SparkLogin.RememberMe = rememberMe;
         vm.SparkLogin.LoginToSpark();
-        Until(() => vm.LoggedIn || vm.Dialog.DialogVisible);
+        // Until the projects have loaded, as a later logout would leave their loading to be refused and log out again.
+        Until(() => vm.LoggedIn && !vm.ProgressVisible || vm.Dialog.DialogVisible);
     }
 
     [AvaloniaFact]
