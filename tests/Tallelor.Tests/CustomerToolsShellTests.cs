@@ -59,7 +59,7 @@ public class CustomerToolsShellTests(SparkStandIn spark)
     }
 
     /// <summary>Types into a box of the popup on top, as the user does.</summary>
-    static void Type(MainViewModel vm, string watermark, string text) =>
+    internal static void Type(MainViewModel vm, string watermark, string text) =>
         vm.Popup.RootPopup.GetLogicalDescendants().OfType<TextBox>().Single(x => x.Watermark == watermark).Text = text;
 
     static void LogIn(MainViewModel vm, bool rememberMe = false, string password = SparkStandIn.Password)

@@ -4,9 +4,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform.Storage;
 using Avalonia.Media;
@@ -176,7 +174,7 @@ public class DisplaysTests(SparkStandIn spark)
             main.Connections.ShowFactoryPrepData();
             await Until(() => main.Connections.ShowFactoryPrep, 30);
             Assert.Equal(SparkStandIn.FactoryLogin, main.Connections.FactoryPrepConnectionInfo.Login);
-            main.Popup.RootPopup.GetLogicalDescendants().OfType<TextBox>().Single(x => x.Watermark == "Password").Text = password;
+            CustomerToolsShellTests.Type(main, "Password", password);
             main.Connections.FactoryInfo.PartNumber = partNumber;
             main.Connections.FactoryInfo.SerialNumber = "SN-" + partNumber;
             main.Connections.FactoryInfo.MacAddress = "02:00:00:00:00:77";
