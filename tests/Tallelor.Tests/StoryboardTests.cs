@@ -60,6 +60,28 @@ public class StoryboardTests
         Assert.Equal(((byte)3, "Öl prüfen"), (text.Level, text.Text));
     }
 
+    [SBMessageEventName("label_then_value")]
+    public class LabelThenValue
+    {
+        [SBField(1, 0, "label")]
+        public string Label { get; set; }
+
+        [SBField(2, 1, "value")]
+        public int Value { get; set; }
+    }
+
+    [Fact]
+    public void AStringBeforeAnotherFieldAndAnUnsetStringKeepTheLaterFieldsInPlace()
+    {
+        var message = new StoryboardMessage(new LabelThenValue { Label = "ab", Value = 7 });
+        Assert.Equal("1s0 label 4s1 value", message.Format);
+        var values = message.GetObject<LabelThenValue>();
+        Assert.Equal(("ab", 7), (values.Label, values.Value));
+
+        values = new StoryboardMessage(new LabelThenValue { Value = 7 }).GetObject<LabelThenValue>();
+        Assert.Equal(("", 7), (values.Label, values.Value));
+    }
+
     [Fact]
     public void DestroyedChannelsRefuseToSendAndReleaseAReceive()
     {

@@ -117,9 +117,9 @@ internal class StoryboardMessageSerializer
 
         foreach (var fieldData in propertyData)
         {
-            var propertyValue = fieldData.Key.GetValue(messageToSerialize);
-            // A null property writes no bytes, which shifts every later field; DataToObject does
-            // not allow for this.
+            // A null string is sent as an empty one and a null array as zeros, so every later
+            // field keeps its place.
+            var propertyValue = fieldData.Key.GetValue(messageToSerialize) ?? (fieldData.Value.FieldType == SBFieldType.String_1s ? (object)"" : Array.CreateInstance(fieldData.Key.PropertyType.GetElementType(), fieldData.Value.Count));
             if (propertyValue != null)
             {
                 // Count 0 or 1 means a scalar; a larger Count writes exactly Count elements, so a
@@ -256,13 +256,10 @@ internal class StoryboardMessageSerializer
                 position += 1;
                 break;
             case SBFieldType.String_1s:
-                // Takes everything up to the final byte as the string, so a string only decodes
-                // correctly as the last field. For example, 10 bytes with position 4 gives 5
-                // characters' worth of bytes before the trailing NUL.
-                value = Encoding.UTF8.GetString(bytes, position, bytes.Length - position - 1);
-                // Consumes the rest of the buffer, so any fields after a string would read past
-                // the end.
-                position = bytes.Length;
+                // Takes the bytes up to the string's NUL terminator; the next field starts after it.
+                int end = Array.IndexOf(bytes, (byte)0, position);
+                value = Encoding.UTF8.GetString(bytes, position, end - position);
+                position = end + 1;
                 break;
         }
 
