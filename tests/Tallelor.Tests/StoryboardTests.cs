@@ -82,6 +82,19 @@ public class StoryboardTests
         Assert.Equal(("", 7), (values.Label, values.Value));
     }
 
+    [SBMessageEventName]
+    public class UnnamedEventA { }
+
+    [SBMessageEventName]
+    public class UnnamedEventB { }
+
+    [Fact]
+    public void EventClassesWithoutAnEventNameGoByTheirTypeNames()
+    {
+        Assert.Equal("UnnamedEventA", new StoryboardMessage(new UnnamedEventA()).Name);
+        Assert.Equal("UnnamedEventB", new StoryboardMessage(new UnnamedEventB()).Name);
+    }
+
     [Fact]
     public void DestroyedChannelsRefuseToSendAndReleaseAReceive()
     {

@@ -116,7 +116,8 @@ namespace Tallelor.Utility
         /// <returns></returns>
         internal static Dictionary<T, Type> GetItemsWithAttribute<T>() where T : Attribute
         {
-            Dictionary<T, Type> retValue = new Dictionary<T, Type>();
+            // Keyed by attribute instance, since attributes with equal field values compare equal.
+            Dictionary<T, Type> retValue = new Dictionary<T, Type>(ReferenceEqualityComparer.Instance);
 
             foreach (var oneAssembly in GetSystemAssemblies())
                 try
@@ -124,8 +125,6 @@ namespace Tallelor.Utility
                     foreach (Type curType in oneAssembly.GetTypes())
                     {
                         T typeAttribute = curType.GetCustomAttribute<T>();
-                        // Add throws, uncaught, if two types carry attributes that compare equal.
-                        // Attribute equality compares field values.
                         if (typeAttribute != null && !curType.IsAbstract && !curType.IsInterface)
                             retValue.Add(typeAttribute, curType);
                     }
