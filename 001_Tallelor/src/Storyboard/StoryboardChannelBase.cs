@@ -34,7 +34,7 @@ internal abstract class StoryboardChannelBase : IDisposable
 
     internal IStoryboardAPI Api { get; private set; }
 
-    protected int ChannelId { get { return m_channelId; } private set { m_channelId = value; } }
+    protected int ChannelId { get { return m_channelId; } set { m_channelId = value; } }
 
     /// <summary>
     /// Only removes the name from the registry; it does not close the native channel.

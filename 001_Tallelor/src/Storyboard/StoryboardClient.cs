@@ -42,12 +42,12 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
         }
     }
 
-    private readonly CancellationTokenSource cancelToken = new CancellationTokenSource();
+    private CancellationTokenSource cancelToken = new CancellationTokenSource();
     private readonly StoryboardOutputChannel outputChannel;
     private readonly StoryboardInputChannel inputChannel;
     private readonly StartupConfiguration configuration;
     private readonly IStoryboardAPI sbioAPI;
-    private readonly AutoResetEvent shutDownEvent = new AutoResetEvent(false);
+    private readonly ManualResetEvent shutDownEvent = new ManualResetEvent(true);
     private bool uiStarted = false, channelsOpen = false;
 
     public StoryboardClient(StartupConfiguration sbConfig = null, IStoryboardAPI api = null)
@@ -125,9 +125,8 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
         }
         else
         {
-            // On Linux a shell script exports the environment and backgrounds the engine. If the
-            // script already exists, nothing is launched here, so the engine is assumed to be
-            // started by that script elsewhere.
+            // On Linux a shell script exports the environment and backgrounds the engine. The
+            // script is written on the first start and run on every start.
             if (!File.Exists(GetStartUIHelperPath()))
             {
                 var helperLines = new[] { "#!/bin/sh",
@@ -143,8 +142,8 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
                 // The script must be executable before Process.Start can run it directly.
                 var script1 = Process.Start("chmod", new[] { "+x", GetStartUIHelperPath() });
                 script1.WaitForExit();
-                Process.Start(GetStartUIHelperPath());
             }
+            Process.Start(GetStartUIHelperPath());
         }
         uiStarted = true;
 
@@ -170,7 +169,11 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
 
     public void StartEventListenerAsync()
     {
+        // A listener started again after StopEventListener gets a fresh token.
+        if (cancelToken.IsCancellationRequested)
+            cancelToken = new CancellationTokenSource();
         OpenChannels();
+        shutDownEvent.Reset();
 
         Task.Run(() =>
         {
@@ -192,7 +195,7 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
             }
             // Signals StopEventListener that the loop has ended.
             shutDownEvent.Set();
-        }, cancelToken.Token);
+        });
     }
 
     public void StopEventListener()
@@ -212,10 +215,10 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
 
         uiStarted = false;
         // Closing the input channel is intended to release a pending receive so the loop can
-        // observe cancellation.
+        // observe cancellation; the next open creates it again.
         this.inputChannel.CloseChannel();
-        // Waits for the listener loop to finish; this blocks forever if StartEventListenerAsync
-        // was never called.
+        channelsOpen = false;
+        // Waits for the listener loop to finish; the event stays set while no listener runs.
         shutDownEvent.WaitOne();
     }
 

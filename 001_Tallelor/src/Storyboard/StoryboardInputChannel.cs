@@ -19,8 +19,11 @@ namespace Tallelor.Storyboard
 
         internal void CloseChannel()
         {
-            // Releases the channel through the API; ChannelId itself is not cleared here.
+            // Releases the channel through the API, if open; a cleared ChannelId lets OpenChannel open
+            // it again.
+            if (ChannelId == -1) return;
             Api.DestroyChannel(this.ChannelId);
+            ChannelId = -1;
         }
     }
 }
