@@ -160,6 +160,38 @@ public class ServiceTests
     }
 
     [Fact]
+    public void ACancelledUploadLeavesNoFileInTheWatchFolder()
+    {
+        var address = $"tcp://127.0.0.1:{Cli.FreePort()}";
+        var notifications = $"tcp://127.0.0.1:{Cli.FreePort()}";
+        var config = Path.Combine(Cli.TempFolder(), "services.json");
+        File.WriteAllText(config, $"{{\"services\":[{{\"serviceName\":\"SystemService\",\"listenAddress\":\"{address}\",\"connectionAddress\":\"{address}\",\"notificationConnectionAddress\":\"{notifications}\"}}]}}");
+
+        var client = new SystemServiceClient(new ServiceConfiguration { ServiceName = "SystemService", ConnectionAddress = address, NotificationConnectionAddress = notifications });
+        var runtime = TallelorRuntime.CreateBuilder().AddClients(client).StartLocalRuntime();
+        using var services = StartOnDevice("", "echo WATCHER; ls /usr/local/Tallelor/watcher", "--StartServices", config);
+        string serviceOutput;
+        try
+        {
+            Assert.NotNull(client.GetHardwareInformation(30000));
+            var load = client.SendNotificationWithResponse<LoadApplicationReply>(SystemMessageTypes.Ids.LoadApplication, new LoadApplication { FileName = "part.opv", FileSize = 10, TimeoutInMs = 30000 }, 10000);
+            Assert.Equal(MessageReplyStatus.Success, load.ReplyStatus);
+            var data = new LoadApplicationData { UploadId = load.UploadId, MessageData = [1, 2, 3, 4] };
+            Assert.Equal(MessageReplyStatus.Continue, client.SendNotificationWithResponse<LoadApplicationDataReply>(SystemMessageTypes.Ids.LoadApplicationData, data, 10000).ReplyStatus);
+            client.SendNotificationWithResponse<object>(SystemMessageTypes.Ids.LoadApplicationCancelled, new LoadApplicationCancelled { UploadId = load.UploadId }, 10000);
+        }
+        finally
+        {
+            client.RequestServiceShutdown(ShutdownTypes.ShutdownServices, 0, 10000);
+            runtime.RequestShutdown();
+            serviceOutput = Finish(services);
+        }
+
+        Assert.Contains("Service Shutdown Completed", serviceOutput);
+        Assert.DoesNotContain("part.opv", serviceOutput.Substring(serviceOutput.IndexOf("WATCHER")));
+    }
+
+    [Fact]
     public void TestSystemServiceRunsToItsEnd()
     {
         var (code, output) = Cli.Run(null, "--Test", "SystemService");

@@ -119,6 +119,8 @@ namespace Tallelor.Utility
             }
             catch
             {
+                // The transfer ends here, so its name is free for a new upload.
+                EndTransfer();
                 response.ReplyStatus = MessageReplyStatus.Error;
                 return response;
             }
@@ -155,18 +157,24 @@ namespace Tallelor.Utility
         }
 
         /// <summary>
-        /// A cancelled or timed-out transfer is still moved to the final name, so a partial file
-        /// can reach the watch folder.
+        /// Only a complete file is moved to the final name; a cancelled, failed or timed-out
+        /// transfer's partial temp file is deleted.
         /// </summary>
         private void EndTransfer()
         {
             timer.Stop();
+            bool complete = fileStream.Length >= TransmitInfo.FileSize;
             fileStream.Dispose();
             //transfer complete - remove from dictionary
             transfersInProgress.Remove(uploadId);
 
             string path = SystemInfo.HardwareInfo.TargetPathInfo.GetInstallerPath(InstallerPaths.WatchFolder);
             var fullOutputFile = Path.Combine(path, TransmitInfo.FileName);
+            if (!complete)
+            {
+                File.Delete(fullOutputFile + tempExtension);
+                return;
+            }
 
             //delete the file if it exists and write the temp file as the final
             if (File.Exists(fullOutputFile))
