@@ -27,14 +27,15 @@ namespace Tallelor.Utility
         }
 
         /// <summary>
-        /// Blocks until the whole stream is sent, cancelled, or a chunk send throws. Returns the
-        /// status of the last chunk reply, or Timeout if no chunk was sent.
+        /// Blocks until the whole stream is sent, cancelled, refused with Error, or a chunk send
+        /// throws. Returns the status of the last chunk reply, or Timeout if no chunk was sent.
         /// </summary>
         public MessageReplyStatus LoadFile(Stream stream, bool autoload, IProgress<FileTransmitProgressInfo> progress)
         {
             // A fresh source per call, so a cancel from an earlier transfer does not stop this
             // one.
             cancellationTokenSource = new CancellationTokenSource();
+            finalResult = MessageReplyStatus.Timeout;
 
             //Load Application
             var payload = new LoadApplication { Autoload = autoload, FileName = "autoload" + Installer.PackageType.opvEncrypted.GetFileExtension(true), TimeoutInMs = defaultTimeout, FileSize = (int)stream.Length };
@@ -68,9 +69,11 @@ namespace Tallelor.Utility
                             var payloadCopy = new LoadApplicationData { UploadId = loadResponse.UploadId, MessageData = copyBuffer };
                             var transferResponse = client.SendNotificationWithResponse<LoadApplicationDataReply>(SystemMessageTypes.Ids.LoadApplicationData, payloadCopy, int.MaxValue);
 
-                            // Each reply overwrites the result, so a failed chunk is hidden if a
-                            // later one succeeds.
+                            // An Error reply means the service stopped taking this file, so the
+                            // upload ends with that result.
                             finalResult = transferResponse.ReplyStatus;
+                            if (finalResult == MessageReplyStatus.Error)
+                                break;
                         }
 
                         // Percent uses the stream position, e.g. 300 KB of 1000 KB gives 30.
