@@ -8,14 +8,14 @@ namespace Tallelor.Utility
     {
         public static unsafe int GetHashCode32(string s)
         {
-            fixed (char* str = s.ToCharArray())
+            fixed (char* str = s)
             {
                 char* chPtr = str;
                 int num = 352654597;
                 int num2 = num;
                 int* numPtr = (int*)chPtr;
 
-                // Reads two chars per int, four chars per loop. The array's null terminator covers
+                // Reads two chars per int, four chars per loop. The string's null terminator covers
                 // odd lengths.
                 for (int i = s.Length; i > 0; i -= 4)
                 {
