@@ -66,7 +66,7 @@ namespace Tallelor.Utility
                     if(upgrade.Version > v)
                     {
                         // Perform upgrade
-                        upgrade.UpgradeData(jsonDoc, context);
+                        upgrade.UpgradeData(jsonDoc, context ??= new Dictionary<string, object>());
                     }
                 }
                 // Output is the compact JSON of the whole document after all applicable upgrades.
