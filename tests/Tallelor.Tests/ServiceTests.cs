@@ -5,6 +5,7 @@ using Tallelor.ServiceFramework;
 using Tallelor.Services.Install;
 using Tallelor.Services.System;
 using Tallelor.System;
+using Tallelor.Utility;
 
 namespace Tallelor.Tests;
 
@@ -217,6 +218,23 @@ public class ServiceRuleTests
 
         Assert.Equal(1, code);
         Assert.Contains("Not connected.", output);
+    }
+
+    public class Recorder : ICanDeserializeBase
+    {
+        public List<string> Values = [];
+
+        internal override ICanDeserializeBase CreatePropertyObject(string propertyName) => propertyName == "ignored" ? null : this;
+
+        internal override void SetProperty(string propertyName, string value) => Values.Add(propertyName + "=" + value);
+    }
+
+    [Fact]
+    public void CustomDeserializationKeepsPropertyNamesAroundNestedObjects()
+    {
+        var recorder = JsonUtility.Deserialize<Recorder>("{\"list\":[{\"inner\":{\"b\":1}},7],\"ignored\":{\"deeper\":{\"c\":2}},\"d\":3}");
+
+        Assert.Equal(["b=1", "list=7", "d=3"], recorder.Values);
     }
 
     [Theory]

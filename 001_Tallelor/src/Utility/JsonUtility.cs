@@ -76,10 +76,8 @@ namespace Tallelor.Utility
 
                     if (!string.IsNullOrEmpty(propertyName))
                     {
-                        // The name is pushed a second time for named objects, so the two stacks
-                        // can fall out of step and EndObject may restore the wrong name.
-                        propStack.Push(propertyName);                        
-                        rootITallelorDeserialize = rootITallelorDeserialize.CreatePropertyObject(propertyName);
+                        // Inside a property whose parent created no object, nested ones stay null.
+                        rootITallelorDeserialize = rootITallelorDeserialize?.CreatePropertyObject(propertyName);
                     }
                         Tallelor.ServiceFramework.TallelorLogging.LogMessage(Tallelor.ServiceFramework.TallelorVerbosity.Low, new string(' ', indentLevel) + "Start Object: " + propertyName);
                     ++indentLevel;
