@@ -237,6 +237,16 @@ public class ServiceRuleTests
         Assert.Equal(["b=1", "list=7", "d=3"], recorder.Values);
     }
 
+    [Fact]
+    public void RunProcessReadsMuchErrorOutputWithoutStalling()
+    {
+        string result = null, error = null;
+        var run = Task.Run(() => ProcessUtility.RunProcess("/bin/sh", "-c \"head -c 200000 /dev/zero >&2; echo done\"", null, out result, out error));
+
+        Assert.True(run.Wait(30000), "RunProcess did not return");
+        Assert.Equal(("done\n", 200000), (result, error.Length));
+    }
+
     [Theory]
     [InlineData(IgnitionStates.Unknown, IgnitionStates.On, SystemMessageTypes.Ids.IgnitionOnNotification)]
     [InlineData(IgnitionStates.On, IgnitionStates.Off, SystemMessageTypes.Ids.IgnitionOffNotification)]

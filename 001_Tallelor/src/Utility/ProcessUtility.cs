@@ -59,10 +59,10 @@ namespace Tallelor.Utility
             using (var process = CreateProcess(fileName, processArgs, workingDirectory))
             {
                 process.Start();
-                // stdout is read fully before stderr, so a child that fills the stderr pipe can
-                // block both processes.
+                // stderr is read while stdout is, so a child that fills either pipe does not block.
+                var errorTask = process.StandardError.ReadToEndAsync();
                 result = process.StandardOutput.ReadToEnd();
-                error = process.StandardError.ReadToEnd();
+                error = errorTask.Result;
                 process.WaitForExit();              
             }
         }
