@@ -183,4 +183,24 @@ public class NetworkTests : IClassFixture<NetworkServiceFixture>
             .Single(x => x.Ssid == manager.SelectedNetwork.Ssid);
         Assert.True(profile.Encrypted);
     }
+
+    [Fact]
+    public void WiFiNetworkManagerConnectsWithoutAPassword()
+    {
+        var dispatcher = new Dispatcher(false);
+        var manager = new WiFiNetworkManager();
+        var listed = new ManualResetEventSlim();
+        int changes = 0;
+        var finished = new ManualResetEventSlim();
+        manager.NetworkListChanged += (o, e) => { if (manager.AdapterEnabled && ++changes == 2) listed.Set(); };
+        manager.ConnectionStateChanged += (o, state) => { if (state == WirelessConnectionState.ClientConnectionFailed || state == WirelessConnectionState.ClientConnected) finished.Set(); };
+
+        manager.Init(services.Client, dispatcher);
+        dispatcher.StartAndRun(handler => handler(null, EventArgs.Empty), false, false);
+
+        Assert.True(listed.Wait(30000), "the adapter-ready notification reached the given dispatcher and a scan listed");
+        Assert.True(Task.Run(() => manager.ConnectNetwork(null, 1, 1, 1)).Wait(30000), "ConnectNetwork did not return");
+        Assert.True(finished.Wait(30000));
+        dispatcher.Stop();
+    }
 }

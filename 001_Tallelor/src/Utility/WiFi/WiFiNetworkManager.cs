@@ -77,11 +77,11 @@ namespace Tallelor.Utility.WiFi
         public void ConnectNetwork(string password = null, int waitTime = 30, int ipWaitTime = 60, int timeSyncWaitTime = 60)
         {
             WirelessConnectionRequest profile;
-            // A new request is made only when a password is given and none is saved for this SSID.
-            // Otherwise the saved request is reused and the password is ignored.
-            if(password != null && SelectedNetworkProfile == null)
+            // A new request is made only when none is saved for this SSID (an open network has no
+            // password). Otherwise the saved request is reused and the password is ignored.
+            if(SelectedNetworkProfile == null)
             {
-                profile = new WirelessConnectionRequest() { AdapterId = defaultAdapterRequest.AdapterId, PassKey = password, Remember = true, Ssid = SelectedNetwork.Ssid, WaitForConnectionSeconds = waitTime, WaitForIPAddressSeconds = ipWaitTime, WaitForTimeSyncSeconds = timeSyncWaitTime };
+                profile = new WirelessConnectionRequest() { AdapterId = defaultAdapterRequest.AdapterId, PassKey = password ?? "", Remember = true, Ssid = SelectedNetwork.Ssid, WaitForConnectionSeconds = waitTime, WaitForIPAddressSeconds = ipWaitTime, WaitForTimeSyncSeconds = timeSyncWaitTime };
                 networkProfilesList.Add(profile);
             }
             else
