@@ -139,7 +139,7 @@ namespace Tallelor.Storyboard
 
       // Each underscore is dropped and the next letter is capitalised, so "obd_msg_rx" becomes
       // "ObdMsgRx". A trailing underscore is just removed.
-      while (result.IndexOf("_") > 0)
+      while (result.IndexOf("_") >= 0)
       {
         int start = result.IndexOf("_");
         if (start == 0) result = result.Substring(1);

@@ -22,8 +22,8 @@ namespace Tallelor.Utility
             if (string.IsNullOrEmpty(Name))
                 return Name;
 
-            //Now clean: replace everything illegal with underscore;
-            string result = regEx.Replace(Name, @"_");
+            //Now clean: spell out minus, plus and equals, then replace everything else illegal with underscore;
+            string result = regEx.Replace(Name.Replace("-", "Minus").Replace("+", "Plus").Replace("=", "Equals"), @"_");
 
             //since variables must not start with a figure, prepend everything starting with
             //a character thats not a letter, e.g. underscore or number
@@ -34,7 +34,7 @@ namespace Tallelor.Utility
                     result = '_' + result;
             }
             //return
-            return result.Replace("-", "Minus").Replace("+", "Plus").Replace("=", "Equals");
+            return result;
         }
 
         public static string SplitCamelCase(this string str)
