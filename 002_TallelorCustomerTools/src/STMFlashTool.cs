@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
@@ -150,8 +151,8 @@ namespace Tallelor.CustomerTools
         }
 
         /// <summary>
-        /// Adds a sudoers entry letting the current user run only the given executable without a
-        /// password; does nothing off Linux.
+        /// Adds a sudoers entry letting the current user run only the given executable, as it is
+        /// now, without a password; does nothing off Linux.
         /// </summary>
         internal static void ConfigureLinuxPermissions(string executablePath)
         {
@@ -169,8 +170,9 @@ namespace Tallelor.CustomerTools
                 // bash process will exit.
                 var tempFilePath = Path.GetTempFileName();
                 // The inner bash -c is needed because a plain sudo echo with > would open the
-                // sudoers file as the unprivileged user.
-                File.WriteAllText(tempFilePath, $"sudo bash -c \"echo '{user} ALL=(ALL) NOPASSWD: {executablePath}' > /etc/sudoers.d/99_sudo_open_pv_{user}\"");
+                // sudoers file as the unprivileged user. The entry holds the executable's digest,
+                // since the file sits where the user can replace it.
+                File.WriteAllText(tempFilePath, $"sudo bash -c \"echo '{user} ALL=(ALL) NOPASSWD: sha256:{Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(executablePath)))} {executablePath}' > /etc/sudoers.d/99_sudo_open_pv_{user}\"");
 
                 // Run the script within the temp directory in a new terminal window. This is so the user can verify
                 // actions and for proper variable context when running sudo.
