@@ -203,6 +203,8 @@ namespace Tallelor.CustomerTools
                         toolVM.MainViewModel.Console.AddConsoleCharacter((char)c);
                 }
                 process.WaitForExit();
+                if (process.ExitCode != 0)
+                    return $"Firmware Installer exited with code {process.ExitCode}";
             }
 
             return "";

@@ -319,6 +319,26 @@ public class DisplaysTests(SparkStandIn spark)
     }
 
     [AvaloniaFact]
+    public async Task FlashBspReportsAFlashThatFailsAsFailed()
+    {
+        _ = new PluginsTests(spark); // uploads the firmware release, once a run
+        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        var main = ShowApp();
+        // The programmer finds the unit, but its write fails.
+        var programmer = Path.Combine(Cli.TempFolder(), "STM32_Programmer_CLI");
+        File.WriteAllText(programmer, $"#!/bin/sh\n[ \"$1\" = -l ] && exec '{Path.Combine(Cli.RepoRoot, "stubs", "stm32", "STM32_Programmer_CLI")}' \"$@\"\necho 'Error: write failed'\nexit 1\n");
+        File.SetUnixFileMode(programmer, (UnixFileMode)0b111_101_101);
+        main.Settings.STMExecutable = programmer;
+        main.Connections.OpenSettings();
+
+        main.Connections.FlashBSP();
+        await Until(() => main.Dialog.DialogVisible || main.Console.ConsoleOutput.Contains("Installation failed"), 120);
+        Assert.False(main.Dialog.DialogVisible, main.Console.ConsoleOutput);
+        await Until(() => !main.ProgressVisible, 30);
+        Assert.DoesNotContain("Image Installed", main.Console.ConsoleOutput);
+    }
+
+    [AvaloniaFact]
     public void DependenciesListMissingAndMismatchedPlatformSupport()
     {
         var main = ShowApp();
