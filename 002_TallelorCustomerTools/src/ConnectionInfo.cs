@@ -181,7 +181,7 @@ class ConnectionInfo : ChildViewModelBase<ConnectionsViewModel>, ITargetConnecti
 	/// </summary>
 	public override string ToString()
     {
-        return Description.ToString();
+        return Description ?? string.Empty;
     }
 
     #region Local Members

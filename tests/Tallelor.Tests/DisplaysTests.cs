@@ -211,6 +211,13 @@ public class DisplaysTests(SparkStandIn spark)
         Assert.False(main.ProgressVisible);
     }
 
+    [AvaloniaFact]
+    public void AProfileWithNoDescriptionYetPrintsAsEmptyText()
+    {
+        var main = ShowApp();
+        Assert.Equal("", new ConnectionInfo(main.Connections).ToString());
+    }
+
     /// <summary>
     /// The app's file dialogs on the headless platform (CustomerToolsApp): a file or folder picker picks <see cref="File"/>, when set,
     /// and as desktop lifetime it gives the app's dialogs their window.
