@@ -123,12 +123,13 @@ namespace Tallelor.CustomerTools
             catch (Exception) { }
 
             // Reached on first run and also when the file could not be read, in which case the
-            // defaults overwrite whatever file was there.
+            // defaults are used but the file that was there is kept.
             if (ConnectionList.Count == 0)
             {
                 ConnectionList.Add(new ConnectionInfo(this) { Description = "OpenView", HostName = "192.168.7.1", PlatformFamily = PlatformFamily.OpenViewLinux, PlatformQualifier = "S50", SystemServicePort = 5001, UserName = "root" });
                 ConnectionList.Add(new ConnectionInfo(this) { Description = "This Machine", HostName = "localhost", SystemServicePort = 5001, UserName = "root" });
-                SaveConnectionInfo();
+                if (!File.Exists(ConnectionFilePath()))
+                    SaveConnectionInfo();
             }
             // ActiveConnection is null when the list is empty, which can only happen here if
             // adding the defaults failed.
@@ -331,8 +332,8 @@ namespace Tallelor.CustomerTools
                 return SparkTeamClient.SharedSparkClient.GetFactoryInfo(hardwareInfo.PlatformFamily.ToString(), serialString);
             }).ContinueWith(result =>
             {
-                // If the lookup failed, result.Result throws and FactoryInfo keeps its previous
-                // value, but the factory prep panel is still shown.
+                // If the lookup failed, result.Result throws; the error is shown instead of the
+                // panel, so the previous unit's numbers are not offered for this one.
                 try
                 {
                     FactoryInfo = new ManufacturingInfo()
@@ -347,7 +348,11 @@ namespace Tallelor.CustomerTools
                         Login = ParentViewModel.SparkLogin.LoginName
                     };
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    ParentViewModel.Dialog.ShowDialog("Factory Prep Error", ex.InnerException?.Message ?? ex.Message, "Ok");
+                    return;
+                }
                 ShowFactoryPrep = true;
             });
         }

@@ -218,6 +218,22 @@ public class DisplaysTests(SparkStandIn spark)
         Assert.Equal("", new ConnectionInfo(main.Connections).ToString());
     }
 
+    [AvaloniaFact]
+    public async Task FactoryPrepDataThatCannotBeReadShowsTheErrorAndNotTheLastNumbers()
+    {
+        // No display answers and no Spark login: the serial and the record cannot be read.
+        SparkTeamClient.SharedSparkClient.RequestLogout();
+        var main = ShowApp();
+        main.Connections.OpenSettings();
+        main.Connections.FactoryInfo = new ManufacturingInfo { MacAddress = "02:00:00:00:00:01", PartNumber = "PN-OLD", SerialNumber = "SN-OLD" };
+
+        main.Connections.ShowFactoryPrepData();
+        await Until(() => main.Connections.ShowFactoryPrep || main.Dialog.DialogVisible, 30);
+        Assert.False(main.Connections.ShowFactoryPrep);
+        Assert.True(main.Dialog.DialogVisible);
+        main.Dialog.AcceptMessage();
+    }
+
     /// <summary>
     /// The app's file dialogs on the headless platform (CustomerToolsApp): a file or folder picker picks <see cref="File"/>, when set,
     /// and as desktop lifetime it gives the app's dialogs their window.
