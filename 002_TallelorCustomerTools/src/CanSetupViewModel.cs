@@ -283,11 +283,13 @@ namespace Tallelor.CustomerTools
                         OnPropertyChanged("CanInterface");
                         OnPropertyChanged("BaudRate");
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        // A file that cannot be read or parsed gives an empty calibration, so the
-                        // rest of the view still has an object to bind to.
-                        this.CanClientCalibration = new CanClientCalibration();
+                        // A file that cannot be read or parsed is not taken: the port is left with
+                        // none, so the view still has an object to bind to and a save does not
+                        // write over the file.
+                        RemoveConfiguration();
+                        parentViewModel.Dialog.ShowDialog("Calibration Error", $"{pathToCalibration}: {ex.Message}", "OK");
                     }
                 }
                 else
@@ -323,9 +325,7 @@ namespace Tallelor.CustomerTools
                 {
                     this.CanClientCalibration.Nodes.Remove(selectedNode.NodeDefinition);
                     Nodes.Remove(selectedNode);
-                    // This sets the field directly, so the new first node is not flagged as
-                    // selected and no change is raised.
-                    selectedNode = Nodes.FirstOrDefault();
+                    SelectedNode = Nodes.FirstOrDefault();
                 }
             }
             else

@@ -116,4 +116,41 @@ public class CanSetupTests
         can.AddItem();
         Assert.Single(can.CanClientCalibration.Nodes);
     }
+
+    [AvaloniaFact]
+    public async Task AfterARemoveTheNodeThatANextRemoveTakesIsShownSelected()
+    {
+        var main = ShowApp();
+        NewPackage(main, "Nodes");
+        var can = main.SelectedPackage.CanSetups[0];
+        can.AddItem();
+        can.AddItem();
+        can.SelectedNode = can.Nodes[1];
+
+        can.RemoveItem();
+        main.Dialog.AcceptMessage();
+        await Until(() => can.Nodes.Count == 1);
+        Assert.Same(can.Nodes[0], can.SelectedNode);
+        Assert.True(can.Nodes[0].IsSelected);
+    }
+
+    [AvaloniaFact]
+    public void ACalibrationThatCannotBeReadIsShownAsAnErrorAndNotOverwritten()
+    {
+        var main = ShowApp();
+        var folder = Cli.TempFolder();
+        var path = NewPackage(main, "Broken", folder: folder);
+        main.SelectedPackage.CanSetups[0].AddItem();
+        main.SavePackage();
+        var calibration = Path.Combine(folder, "Broken.0.cancalibration.json");
+        File.WriteAllText(calibration, "{ not json");
+        main.PromptSave();
+
+        main.OpenProject(path);
+        Assert.True(main.Dialog.DialogVisible);
+        Assert.Empty(main.SelectedPackage.CanSetups[0].Nodes);
+        main.Dialog.AcceptMessage();
+        main.SavePackage();
+        Assert.Equal("{ not json", File.ReadAllText(calibration));
+    }
 }
