@@ -451,10 +451,17 @@ namespace Tallelor.CustomerTools
             Task cont = Task.Run(() =>
             {
                 // Runs on a worker: waits for every platform search, then clears the busy flag and
-                // one-time help request.
+                // one-time help request. A failed search still ends the busy state, but leaves the
+                // list to be loaded again.
                 NewInstallVisible = showNewInstallHelp;
-                Task.WaitAll(tasks.ToArray());
-                ParentViewModel.IsWorking = false;
+                try
+                {
+                    Task.WaitAll(tasks.ToArray());
+                }
+                finally
+                {
+                    ParentViewModel.IsWorking = false;
+                }
                 this.ToolListDownloaded = true;
                 showNewInstallHelp = false;
             });

@@ -229,4 +229,18 @@ public class PluginsTests
         Assert.Equal("Download Error", dialog.DialogTitle);
         Assert.StartsWith("Ubuntu64 TargetSupport was not downloaded: ", dialog.DialogText);
     }
+
+    [AvaloniaFact]
+    public void AFailedSearchEndsTheBusyStateAndLeavesTheListToLoadAgain()
+    {
+        SparkTeamClient.SharedSparkClient.RequestLogout();
+        var window = new MainWindow();
+        window.Show();
+        var main = (MainViewModel)window.DataContext;
+        WaitFor(() => !main.IsWorking);
+
+        main.Plugins.OpenPopup();
+        WaitFor(() => !main.IsWorking);
+        Assert.False(main.Plugins.ToolListDownloaded);
+    }
 }
