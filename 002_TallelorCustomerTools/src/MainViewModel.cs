@@ -440,9 +440,8 @@ namespace Tallelor.CustomerTools
                 {
                     foreach (var path in result)
                     {
-                        // PromptSave is async void and not awaited, so it can still be showing its
-                        // dialog, or clear SelectedPackage, after OpenProject has run.
-                        PromptSave();
+                        // The current package is saved or closed before the picked one opens.
+                        await PromptSave();
                         try
                         {
                             OpenProject(path);
@@ -496,7 +495,7 @@ namespace Tallelor.CustomerTools
         /// When exiting, the process ends here after the optional save, so SelectedPackage is
         /// cleared only on a normal close.
         /// </summary>
-        internal async void PromptSave()
+        internal async Task PromptSave()
         {
             if (CheckForPackageChanges())
             {

@@ -122,6 +122,26 @@ public class PackageEditorTests
     }
 
     [AvaloniaFact]
+    public async Task BrowsingWithUnsavedChangesAsksFirstThenOpensThePickedPackage()
+    {
+        var main = ShowApp();
+        var picked = NewPackage(main, "Picked");
+        var edited = NewPackage(main, "Edited");
+        main.SelectedPackage.PackageName = "Renamed";
+
+        using (DisplaysTests.Picker.Picking(picked))
+        {
+            main.BrowsePackage();
+            await Until(() => main.Dialog.DialogVisible);
+            Assert.Equal("Save Package", main.Dialog.DialogTitle);
+            main.Dialog.AcceptMessage();
+            await Until(() => main.SelectedPackage?.PackageInfoPath == picked);
+        }
+        Assert.Equal(picked, main.SelectedPackage?.PackageInfoPath);
+        Assert.Contains("\"packageName\": \"Renamed\"", File.ReadAllText(edited));
+    }
+
+    [AvaloniaFact]
     public async Task StoryboardExportFolderIsPickedSavedAndReadBack()
     {
         var main = ShowApp();
