@@ -8,7 +8,7 @@ using Tallelor.Utility;
 namespace Tallelor.CustomerTools
 {
     /// <summary>
-    /// View model for installing the C++ SDK and services into the package directory and showing
+    /// View model for installing the C++ SDK and services into the project directory and showing
     /// which version is installed.
     /// </summary>
     internal class CppViewModel : ViewModelBase
@@ -91,8 +91,9 @@ namespace Tallelor.CustomerTools
         private string GetFrameworkInfoPath()
         {
             // The info file sits inside the install folder, so deleting that folder also removes
-            // the record of the install.
-            return Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), "Tallelor.Client.Shared//TallelorFrameworkInfo.json");
+            // the record of the install. The folder is in the project directory, which is relative
+            // to the package directory.
+            return Path.Combine(Path.GetDirectoryName(packageInfo.GetPackageInfoPath()), ProjectPath ?? "", "Tallelor.Client.Shared//TallelorFrameworkInfo.json");
         }
 
         public CppViewModel(MainViewModel parentViewModel, PackageInformation packageInfo)
@@ -161,6 +162,7 @@ namespace Tallelor.CustomerTools
                     {
                         parentViewModel.Console.AddConsoleLine($"Could not find target support for {platform}.\n" +
                             $"Please download the necessary files from the PlugIns tab.");
+                        result = "Process Ended";
                         return;
                     }
 

@@ -121,6 +121,50 @@ public class PackageEditorTests
         Assert.StartsWith("Installed SDK: ", package.CppViewModel.InstalledFramework);
     }
 
+    static void PlatformSupport(MainViewModel main, params PlatformFamily[] families)
+    {
+        foreach (var family in families)
+            foreach (var part in new[] { "CommandLine", "SDK" })
+            {
+                Directory.CreateDirectory(Path.Combine(main.GetPlatformPath(family), part));
+                File.WriteAllText(Path.Combine(main.GetPlatformPath(family), part, part + ".txt"), part);
+            }
+    }
+
+    [AvaloniaFact]
+    public async Task SdkIsInstalledIntoTheChosenProjectFolder()
+    {
+        var main = ShowApp();
+        var folder = Cli.TempFolder();
+        NewPackage(main, "Native", ApplicationType.Cpp, folder);
+        PlatformSupport(main, PlatformFamily.OpenViewLinux, PlatformFamily.Windows64);
+        Directory.CreateDirectory(Path.Combine(folder, "Cpp"));
+        var cpp = main.SelectedPackage.CppViewModel;
+
+        cpp.ProjectPath = "Cpp";
+        cpp.InstallSDK();
+        await Until(() => File.Exists(Path.Combine(folder, "Cpp", "Tallelor.Client.Shared", "TallelorFrameworkInfo.json")));
+        Assert.True(File.Exists(Path.Combine(folder, "Cpp", "Tallelor.Client.Shared", "Windows64", "SDK", "SDK.txt")));
+        Assert.False(Directory.Exists(Path.Combine(folder, "Tallelor.Client.Shared")));
+        Assert.StartsWith("Installed SDK: ", cpp.InstalledFramework);
+    }
+
+    [AvaloniaFact]
+    public async Task SdkInstallWithoutWindowsSupportIsNotReportedComplete()
+    {
+        var main = ShowApp();
+        NewPackage(main, "Half", ApplicationType.Cpp);
+        PlatformSupport(main, PlatformFamily.OpenViewLinux);
+        if (Directory.Exists(main.GetPlatformPath(PlatformFamily.Windows64))) Directory.Delete(main.GetPlatformPath(PlatformFamily.Windows64), true);
+        var cpp = main.SelectedPackage.CppViewModel;
+
+        cpp.ProjectPath = ".";
+        cpp.InstallSDK();
+        await Until(() => main.Console.ConsoleOutput.Contains("Could not find target support for Windows64"));
+        await Until(() => !main.ProgressVisible);
+        Assert.DoesNotContain("SDK Install Complete", main.Console.ConsoleOutput);
+    }
+
     [AvaloniaFact]
     public async Task BrowsingWithUnsavedChangesAsksFirstThenOpensThePickedPackage()
     {
