@@ -132,13 +132,13 @@ namespace Tallelor.CustomerTools
             var scriptText = GetLaunchScript(imageName, containerName, workingDirectoryPath);
             string path = Path.Combine(Path.GetTempPath(), "launch_" + containerName + ".sh");
             File.WriteAllText(path, scriptText);
-            return TranslateToWSL(path);
+            return "\"" + TranslateToWSL(path) + "\"";
         }
 
         private static string TranslateToWSL(string path)
         {
             var processedPath = path.Replace("\\", "\\\\");
-            ProcessUtility.RunProcess("wsl", "wslpath -a " + processedPath, null, out string resultVolumePath, out string errorVolumePath);
+            ProcessUtility.RunProcess("wsl", "wslpath -a \"" + processedPath + "\"", null, out string resultVolumePath, out string errorVolumePath);
             if (string.IsNullOrEmpty(errorVolumePath))
                 return resultVolumePath.Trim();
             return path;
