@@ -211,6 +211,29 @@ public class DisplaysTests(SparkStandIn spark)
         Assert.False(main.ProgressVisible);
     }
 
+    [AvaloniaFact]
+    public void AProfileWithNoDescriptionYetPrintsAsEmptyText()
+    {
+        var main = ShowApp();
+        Assert.Equal("", new ConnectionInfo(main.Connections).ToString());
+    }
+
+    [AvaloniaFact]
+    public async Task FactoryPrepDataThatCannotBeReadShowsTheErrorAndNotTheLastNumbers()
+    {
+        // No display answers and no Spark login: the serial and the record cannot be read.
+        SparkTeamClient.SharedSparkClient.RequestLogout();
+        var main = ShowApp();
+        main.Connections.OpenSettings();
+        main.Connections.FactoryInfo = new ManufacturingInfo { MacAddress = "02:00:00:00:00:01", PartNumber = "PN-OLD", SerialNumber = "SN-OLD" };
+
+        main.Connections.ShowFactoryPrepData();
+        await Until(() => main.Connections.ShowFactoryPrep || main.Dialog.DialogVisible, 30);
+        Assert.False(main.Connections.ShowFactoryPrep);
+        Assert.True(main.Dialog.DialogVisible);
+        main.Dialog.AcceptMessage();
+    }
+
     /// <summary>
     /// The app's file dialogs on the headless platform (CustomerToolsApp): a file or folder picker picks <see cref="File"/>, when set,
     /// and as desktop lifetime it gives the app's dialogs their window.
@@ -316,6 +339,26 @@ public class DisplaysTests(SparkStandIn spark)
         main.Dialog.AcceptMessage();
         await Until(() => !main.ProgressVisible, 30);
         Assert.Contains("Image Installed and device ready for Prep", main.Console.ConsoleOutput);
+    }
+
+    [AvaloniaFact]
+    public async Task FlashBspReportsAFlashThatFailsAsFailed()
+    {
+        _ = new PluginsTests(spark); // uploads the firmware release, once a run
+        SparkTeamClient.SharedSparkClient.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        var main = ShowApp();
+        // The programmer finds the unit, but its write fails.
+        var programmer = Path.Combine(Cli.TempFolder(), "STM32_Programmer_CLI");
+        File.WriteAllText(programmer, $"#!/bin/sh\n[ \"$1\" = -l ] && exec '{Path.Combine(Cli.RepoRoot, "stubs", "stm32", "STM32_Programmer_CLI")}' \"$@\"\necho 'Error: write failed'\nexit 1\n");
+        File.SetUnixFileMode(programmer, (UnixFileMode)0b111_101_101);
+        main.Settings.STMExecutable = programmer;
+        main.Connections.OpenSettings();
+
+        main.Connections.FlashBSP();
+        await Until(() => main.Dialog.DialogVisible || main.Console.ConsoleOutput.Contains("Installation failed"), 120);
+        Assert.False(main.Dialog.DialogVisible, main.Console.ConsoleOutput);
+        await Until(() => !main.ProgressVisible, 30);
+        Assert.DoesNotContain("Image Installed", main.Console.ConsoleOutput);
     }
 
     [AvaloniaFact]
