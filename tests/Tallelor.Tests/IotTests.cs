@@ -18,6 +18,8 @@ public sealed class IotBroker : IDisposable
 {
     public string Folder { get; } = Cli.TempFolder();
     public int BrokerPort { get; } = Cli.FreePort();
+    /// <summary>A listener whose certificate names another host.</summary>
+    public int OtherHostPort { get; } = Cli.FreePort();
     readonly Process broker;
     readonly Process services;
     readonly int servicePort = Cli.FreePort();
@@ -29,12 +31,15 @@ public sealed class IotBroker : IDisposable
             + " && openssl req -newkey rsa:2048 -nodes -keyout server.key -out server.csr -subj /CN=127.0.0.1"
             + " && echo subjectAltName=IP:127.0.0.1 > san.ext"
             + " && openssl x509 -req -in server.csr -CA ca.pem -CAkey ca.key -CAcreateserial -out server.pem -days 2 -extfile san.ext"
+            + " && echo subjectAltName=DNS:other.example > other.ext"
+            + " && openssl x509 -req -in server.csr -CA ca.pem -CAkey ca.key -CAcreateserial -out other.pem -days 2 -extfile other.ext"
             + " && openssl req -newkey rsa:2048 -nodes -keyout client.key -out client.csr -subj /CN=device"
             + " && openssl x509 -req -in client.csr -CA ca.pem -CAkey ca.key -CAcreateserial -out client.pem -days 2"
             + " && openssl pkcs8 -topk8 -nocrypt -in client.key -outform DER -out client.pk8"
             + " && mosquitto_passwd -c -b passwd device secret");
         File.WriteAllText(Path.Combine(Folder, "mosquitto.conf"),
             $"user root\nlistener {BrokerPort} 127.0.0.1\ncafile {Folder}/ca.pem\ncertfile {Folder}/server.pem\nkeyfile {Folder}/server.key\n"
+            + $"listener {OtherHostPort} 127.0.0.1\ncafile {Folder}/ca.pem\ncertfile {Folder}/other.pem\nkeyfile {Folder}/server.key\n"
             + $"allow_anonymous false\npassword_file {Folder}/passwd\nlog_dest none\n");
         broker = Process.Start("mosquitto", $"-c {Folder}/mosquitto.conf");
         for (int i = 0; i < 50 && !Listening(BrokerPort); i++) Thread.Sleep(100);
@@ -150,5 +155,17 @@ public class IotTests : IClassFixture<IotBroker>
         Assert.Equal(ClientState.ConnectionError, wrongPassword.ClientState);
         Assert.NotEqual("", wrongPassword.ResultText);
         Assert.Equal(ClientState.ConnectionError, noBroker.ClientState);
+    }
+
+    [Fact]
+    public void ABrokerCertificateForAnotherHostIsAConnectionError()
+    {
+        var client = fixture.StartClient();
+        // By name, as the host name is what the certificate is checked against.
+        var otherHost = fixture.Info("secret", fixture.OtherHostPort);
+        otherHost.BrokerAddress = "localhost";
+
+        Assert.Equal(ClientState.ConnectionError, client.CreateClient(otherHost).ClientState);
+        Assert.Equal(ClientState.Connected, client.CreateClient(fixture.Info("secret", fixture.BrokerPort)).ClientState);
     }
 }

@@ -166,7 +166,8 @@ public class IotService : TallelorServiceBase<IotMessageTypes.Ids>
                     ch.ChainPolicy.TrustMode= X509ChainTrustMode.CustomRootTrust;
                     var cert = new X509Certificate2(certContext.Certificate);
                     var result = ch.Build(cert);
-                    return result;
+                    // The chain is checked against the custom root; the name must still match the broker.
+                    return result && (certContext.SslPolicyErrors & global::System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) == 0;
                 }));
         }
         else
