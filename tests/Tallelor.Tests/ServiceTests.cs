@@ -1,8 +1,10 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using Tallelor.Installer;
 using Tallelor.ServiceFramework;
 using Tallelor.Services.Install;
+using Tallelor.Services.Iot;
 using Tallelor.Services.System;
 using Tallelor.System;
 
@@ -196,5 +198,34 @@ public class ServiceRuleTests
     public void IgnitionChangesGiveTheirOwnNotification(IgnitionStates previous, IgnitionStates current, SystemMessageTypes.Ids? expected)
     {
         Assert.Equal(expected, SystemService.IgnitionNotification(previous, current));
+    }
+
+    [Fact]
+    public void ShutdownAllReturnsWhileAHostWaitsForShutdown()
+    {
+        var runtime = TallelorRuntime.CreateBuilder().StartLocalRuntime();
+        var host = new Thread(runtime.WaitForShutdown) { IsBackground = true };
+        host.Start();
+        for (int i = 0; i < 100 && host.ThreadState != global::System.Threading.ThreadState.WaitSleepJoin; i++) Thread.Sleep(10);
+
+        Assert.True(Task.Run(TallelorRuntime.ShutdownAll).Wait(10000), "ShutdownAll did not return");
+        Assert.True(host.Join(10000), "WaitForShutdown did not return");
+    }
+
+    [Fact]
+    public void NotificationsAreBoundToTheNotificationListenAddress()
+    {
+        var listen = Cli.FreePort();
+        var service = new IotService(new ServiceConfiguration { ServiceName = "IoTService", ListenAddress = $"tcp://127.0.0.1:{Cli.FreePort()}",
+            NotificationListenAddress = $"tcp://127.0.0.1:{listen}", NotificationConnectionAddress = $"tcp://127.0.0.1:{Cli.FreePort()}" });
+        var runtime = TallelorRuntime.CreateBuilder().AddServices(service).StartLocalRuntime();
+        try
+        {
+            using var tcp = new TcpClient("127.0.0.1", listen);
+        }
+        finally
+        {
+            runtime.RequestShutdown();
+        }
     }
 }

@@ -12,6 +12,9 @@ namespace Tallelor.ServiceFramework
 
         private PublisherSocket? NotificationSocket { get; set; }
 
+        // Configurations that give only the connection address bind that one.
+        private string NotificationAddress => String.IsNullOrEmpty(EndPoint.ServiceConfig.NotificationListenAddress) ? EndPoint.ServiceConfig.NotificationConnectionAddress : EndPoint.ServiceConfig.NotificationListenAddress;
+
 
         internal override void Connect()
         {
@@ -29,9 +32,9 @@ namespace Tallelor.ServiceFramework
 
                 if (!String.IsNullOrEmpty(EndPoint.ServiceConfig.NotificationConnectionAddress))
                 {
-                    TallelorLogging.LogMessage(TallelorVerbosity.Low, "    Starting Notification @ " + EndPoint.ServiceConfig.NotificationListenAddress);
+                    TallelorLogging.LogMessage(TallelorVerbosity.Low, "    Starting Notification @ " + NotificationAddress);
                     NotificationSocket = new PublisherSocket();
-                    NotificationSocket.Bind(EndPoint.ServiceConfig.NotificationConnectionAddress);
+                    NotificationSocket.Bind(NotificationAddress);
                 }
                 IsConnected = true;
                 Socket.ReceiveReady += (o, e) =>
@@ -41,9 +44,10 @@ namespace Tallelor.ServiceFramework
                 SocketPoller.RunAsync(EndPoint.ServiceConfig.ServiceName + "_Handler");
                 TallelorLogging.LogMessage(TallelorVerbosity.Low, $"    Finished Starting Service {EndPoint.ServiceConfig.ServiceName} @ {EndPoint.ServiceConfig.ListenAddress} with Result {IsConnected}");
             }
-            catch
+            catch (Exception ex)
             {
                 IsConnected = false;
+                TallelorLogging.LogMessage(TallelorVerbosity.High, $"    Failed Starting Service {EndPoint.ServiceConfig.ServiceName} @ {EndPoint.ServiceConfig.ListenAddress}: {ex.Message}");
             }
         }
 
@@ -53,7 +57,7 @@ namespace Tallelor.ServiceFramework
             if (IsConnected)
             {
                 Socket.Unbind(EndPoint.ServiceConfig.ListenAddress);
-                NotificationSocket?.Unbind(EndPoint.ServiceConfig.NotificationConnectionAddress);
+                NotificationSocket?.Unbind(NotificationAddress);
             }
             IsConnected = false;
             SocketPoller.Stop();

@@ -149,7 +149,8 @@ namespace Tallelor.ServiceFramework
 
         internal Dictionary<string, ITallelorEndPoint> EndPoints { get; init; } = new Dictionary<string, ITallelorEndPoint>();
 
-        readonly AutoResetEvent shutDownEvent = new AutoResetEvent(false);
+        // Stays set, so every waiter (a host and ShutdownAll) sees the shutdown.
+        readonly ManualResetEvent shutDownEvent = new ManualResetEvent(false);
 
         private TallelorRuntime()
         {
