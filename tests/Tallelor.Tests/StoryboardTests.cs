@@ -124,4 +124,32 @@ public class StoryboardTests
         Assert.Equal([loopThread], threads);
         Assert.True(source.Stopped);
     }
+
+    [Fact]
+    public void DispatcherGoesOnAfterACallbackThrows()
+    {
+        var dispatcher = new Dispatcher(runWarmup: false);
+        using var done = new ManualResetEventSlim();
+        dispatcher.StartAndRun(handler => handler(null, EventArgs.Empty), false, false);
+
+        dispatcher.InvokeDispatcher(() => throw new InvalidOperationException("callback"));
+        dispatcher.InvokeDispatcher(done.Set);
+
+        Assert.True(done.Wait(10000), "the event after the throwing callback did not run");
+        dispatcher.Stop();
+    }
+
+    [Fact]
+    public void DispatcherGoesOnAfterBackgroundWorkThrows()
+    {
+        var dispatcher = new Dispatcher(runWarmup: false);
+        using var done = new ManualResetEventSlim();
+        dispatcher.StartAndRun(handler => handler(null, EventArgs.Empty), false, false);
+
+        dispatcher.InvokeDispatcherAsync<int>(() => throw new InvalidOperationException("work"), result => { });
+        dispatcher.InvokeDispatcherAsync(() => 42, result => done.Set());
+
+        Assert.True(done.Wait(10000), "the work after the throwing work did not run");
+        dispatcher.Stop();
+    }
 }

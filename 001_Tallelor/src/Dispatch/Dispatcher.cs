@@ -201,10 +201,12 @@ namespace Tallelor.Dispatch
                 AddAutoStartInternal(autoStartable);
 
             // Timers are shared per whole-millisecond interval, so 1.5 ms and 1.9 ms both use the
-            // 1 ms timer; callbacks added later join the existing list.
+            // 1 ms timer; callbacks added later join the existing list, under the lock its tick
+            // walks the list with.
             if (timers.TryGetValue((int)interval.TotalMilliseconds, out var tracker))
             {
-                tracker.Callbacks.Add(new TimerTrackerCallback<T>() { Callback = timeElapsedCallback, Sender= source });
+                lock (timers)
+                    tracker.Callbacks.Add(new TimerTrackerCallback<T>() { Callback = timeElapsedCallback, Sender= source });
             }
             else
             {
@@ -311,7 +313,15 @@ namespace Tallelor.Dispatch
                             {
                                 break;
                             }
-                            messageData.Execute(this);
+                            // A failing work item is logged and the loop goes on with the next.
+                            try
+                            {
+                                messageData.Execute(this);
+                            }
+                            catch (Exception ex)
+                            {
+                                TallelorLogging.LogMessage(TallelorVerbosity.High, "Background work failed: " + ex.Message);
+                            }
                         }
                     }
                     catch (OperationCanceledException)
@@ -355,7 +365,15 @@ namespace Tallelor.Dispatch
 
         private void InvokeEventItem(EventItem messageData)
         {
-            messageData.Execute(this);
+            // A failing callback is logged, so the loop goes on with the next event.
+            try
+            {
+                messageData.Execute(this);
+            }
+            catch (Exception ex)
+            {
+                TallelorLogging.LogMessage(TallelorVerbosity.High, "Dispatcher event failed: " + ex.Message);
+            }
         }
 
         internal void AddAutoStartInternal(ICanAutoStart autoStartClient)
