@@ -70,7 +70,7 @@ namespace Tallelor.Services.Network
         }
 
         /// <summary>
-        /// Returns true at once for a timeout of zero or less. Otherwise it restarts timesyncd and
+        /// Returns true at once for a timeout of zero or less. Otherwise it restarts timesyncd once and
         /// checks its status until synchronized or out of time, and returns false as soon as
         /// timedatectl writes anything to stderr.
         /// </summary>
@@ -83,16 +83,14 @@ namespace Tallelor.Services.Network
             }
 
             var timeoutTime = DateTime.Now.AddSeconds(timeoutSeconds);
-            // There is no delay between attempts; each pass waits only as long as the two
-            // processes take to run.
+            // The service is restarted once; its status is then checked once a second.
+            TallelorLogging.LogMessage(TallelorVerbosity.Low, "Restarting Time Sync Service");
+            string stdout, stderr;
+            ProcessUtility.RunProcess("systemctl", "restart systemd-timesyncd.service", null, out stdout, out stderr);
+            if (stderr != "")
+                Console.WriteLine("stderr: " + stderr);
             while (timeoutTime > DateTime.Now)
             {
-                TallelorLogging.LogMessage(TallelorVerbosity.Low, "Restarting Time Sync Service");
-                string stdout, stderr;
-                ProcessUtility.RunProcess("systemctl", "restart systemd-timesyncd.service", null, out stdout, out stderr);
-                if (stderr != "")
-                    Console.WriteLine("stderr: " + stderr);
-
                 TallelorLogging.LogMessage(TallelorVerbosity.Low, "Waiting for Time Sync...");
                 ProcessUtility.RunProcess("timedatectl", "status", null, out stdout, out stderr);
                 if (stderr != "")
@@ -102,6 +100,7 @@ namespace Tallelor.Services.Network
                 }
                 if (stdout.Contains("System clock synchronized: yes"))
                     return true;
+                global::System.Threading.Thread.Sleep(1000);
             }
             TallelorLogging.LogMessage(TallelorVerbosity.Low, $"System clock not synchronized given {timeoutSeconds}s timeout");
             return false;

@@ -29,6 +29,10 @@ namespace Tallelor.Services.Network.Platform
         /// Tracks the device's wireless adapters by their GUID.
         /// </summary>
         private AutoResetEvent connectionListenerCompleted = new AutoResetEvent(false);
+        /// <summary>
+        /// The connection handler each adapter has, so the next connect can remove it.
+        /// </summary>
+        private Dictionary<WlanInterface, WlanInterface.WlanConnectionNotificationEventHandler> connectionHandlers = new Dictionary<WlanInterface, WlanInterface.WlanConnectionNotificationEventHandler>();
         #endregion
 
         /// <secir>
@@ -221,11 +225,13 @@ namespace Tallelor.Services.Network.Platform
         protected override void OnConnect(TallelorMessageHeader header, WirelessConnectionRequest connectionRequest)
         {
             // Connects only when an OS profile with a name equal to the SSID already exists;
-            // otherwise it returns silently without sending any notification.
+            // otherwise the request is answered as failed.
             var wifiInterface = this.interfaceList[Guid.Parse(connectionRequest.AdapterId)];            
             WlanProfileInfo[] profile = wifiInterface.GetProfiles();
             if (Array.Exists(profile, x => x.profileName == connectionRequest.Ssid))
                 ManageConnection(header, wifiInterface, connectionRequest);
+            else
+                NetworkService.SendConnectionStateNotification(header, WirelessConnectionState.ClientConnectionFailed, connectionRequest.AdapterId, connectionRequest.Ssid);
         }
 
         /// <secir>
@@ -244,26 +250,19 @@ namespace Tallelor.Services.Network.Platform
         /// <secirs>Manage a connection to the network</secirs>
         private void ManageConnection(TallelorMessageHeader header, WlanInterface adapter, WirelessConnectionRequest connectionRequest)
         {
-            // Removing an anonymous delegate never matches an earlier subscription, so each
-            // connect adds another handler and earlier handlers keep firing with their own header
-            // and request.
-            adapter.WlanConnectionNotification -= delegate (WlanNotificationData notifyData, WlanConnectionNotificationData connNotifyData)
+            // The previous connect's handler is removed, so only this request's header and
+            // request are used.
+            adapter.WlanConnectionNotification -= connectionHandlers.GetValueOrDefault(adapter);
+            connectionHandlers[adapter] = delegate (WlanNotificationData notifyData, WlanConnectionNotificationData connNotifyData)
             {
                 WirelessConnectionState state = GetNotificationState(notifyData, connNotifyData);
 
                 // Connected is not forwarded from events because the final state is sent once
                 // after the synchronous connect returns.
-                if(state != WirelessConnectionState.ClientConnected)
-                    NetworkService.SendConnectionStateNotification(header, state, connectionRequest.AdapterId, connectionRequest.Ssid);
-            };
-
-            adapter.WlanConnectionNotification += delegate (WlanNotificationData notifyData, WlanConnectionNotificationData connNotifyData)
-            {
-                WirelessConnectionState state = GetNotificationState(notifyData, connNotifyData);
-
                 if (state != WirelessConnectionState.ClientConnected)
                     NetworkService.SendConnectionStateNotification(header, state, connectionRequest.AdapterId, connectionRequest.Ssid);
             };
+            adapter.WlanConnectionNotification += connectionHandlers[adapter];
 
             // The timeout is in milliseconds, so WaitForConnectionSeconds 10 gives 10000; zero
             // seconds means a zero timeout.

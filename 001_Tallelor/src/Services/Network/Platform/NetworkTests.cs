@@ -107,9 +107,9 @@ namespace Tallelor.Services.Network.Platform
                 }
                 else
                     command = "q"; // Nothing chosen (or end of input): end, as ESPTest does.
-
-                client.DisableAdapter(adapterRequest);
             }
+
+            client.DisableAdapter(adapterRequest);
 
             Console.WriteLine();
             Console.WriteLine("Network Profiles");

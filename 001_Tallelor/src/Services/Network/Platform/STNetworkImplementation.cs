@@ -390,15 +390,15 @@ namespace Tallelor.Services.Network.Platform
         protected override void OnDisconnect(TallelorMessageHeader header, string adapterId)
         {
             // The listener has to be stopped before the module disconnect. Its loop takes the same
-            // lock each second, so this thread must already hold the lock when it waits.
+            // lock each second, so this thread waits for it before taking the lock.
+            if (tokenSource != null)
+            {
+                tokenSource.Cancel();
+                disconnectListenerCompleted.WaitOne();
+            }
+
             using (InteropLock connection = interopList.AquireInterop(adapterId))
             {
-                if (tokenSource != null)
-                {
-                    tokenSource.Cancel();
-                    disconnectListenerCompleted.WaitOne();
-                }
-
                 CommandResult result = connection.ESPInterop.WifiDisconnect();
                 Console.WriteLine("Disconnect {0}", result);
                 if (result == CommandResult.Success)
