@@ -82,7 +82,7 @@ namespace Tallelor.Services.Network
                     progress.Report("Removing Temp File");
                     s = sshClient.RunCommand("rm " + zipFilePath);
                     if (s.Error != "")
-                        throw new Exception(s.Result);
+                        throw new Exception(s.Error);
 
                     progress.Report("Granting Execute to Install Script");
                     s = sshClient.RunCommand("chmod +x " + rootPath + "/ESPFirmware/esp32_init.sh");

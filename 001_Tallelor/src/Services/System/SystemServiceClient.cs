@@ -88,11 +88,11 @@ namespace Tallelor.Services.System
         public Task<MessageReplyStatus> LoadApplicationAsync(Stream stream, bool autoLoad, IProgress<FileTransmitProgressInfo> progress)
         {
             // The helper is replaced before the task starts so a cancel issued right after this
-            // call reaches the new transfer.
-            client = new FileTransferClientHelper(this);
+            // call reaches the new transfer; the task keeps its own helper.
+            var helper = client = new FileTransferClientHelper(this);
             Task<MessageReplyStatus> task = Task.Run(() =>
             {
-                return client.LoadFile(stream, autoLoad, progress);
+                return helper.LoadFile(stream, autoLoad, progress);
             });
             return task;
         }

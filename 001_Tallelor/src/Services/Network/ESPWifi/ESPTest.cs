@@ -341,12 +341,15 @@ internal class ESPTest
 
         config.ssid = input;
 
-        int inputNum;
+        int inputNum = 0;
         do
         {
             Console.WriteLine("Enter channel number (1-11):");
-            input = Console.ReadLine()!;
-        } while (!(Int32.TryParse(input, out inputNum) && inputNum >= 1 && inputNum <= 11));
+            input = Console.ReadLine();
+        } while (input != null && !(Int32.TryParse(input, out inputNum) && inputNum >= 1 && inputNum <= 11));
+
+        if (input == null)
+            return;
 
         config.channel = inputNum;
 
