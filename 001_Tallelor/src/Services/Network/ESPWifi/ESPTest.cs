@@ -365,9 +365,12 @@ internal class ESPTest
         do
         {
             Console.WriteLine($"Enter the number in parenthesis: ");
-            input = Console.ReadLine()!;
-        } while (!Int32.TryParse(input, out inputNum) ||
-                 !Enum.IsDefined(typeof(WifiSupportedEncryptionMode), inputNum));
+            input = Console.ReadLine();
+        } while (input != null && (!Int32.TryParse(input, out inputNum) ||
+                 !Enum.IsDefined(typeof(WifiSupportedEncryptionMode), inputNum)));
+
+        if (input == null)
+            return;
 
         config.encryptionMode = inputNum;
         // Any mode above 0 asks for a password, while mode 0 always gets an empty one.
