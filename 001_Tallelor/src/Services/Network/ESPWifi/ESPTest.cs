@@ -341,12 +341,15 @@ internal class ESPTest
 
         config.ssid = input;
 
-        int inputNum;
+        int inputNum = 0;
         do
         {
             Console.WriteLine("Enter channel number (1-11):");
-            input = Console.ReadLine()!;
-        } while (!(Int32.TryParse(input, out inputNum) && inputNum >= 1 && inputNum <= 11));
+            input = Console.ReadLine();
+        } while (input != null && !(Int32.TryParse(input, out inputNum) && inputNum >= 1 && inputNum <= 11));
+
+        if (input == null)
+            return;
 
         config.channel = inputNum;
 
@@ -362,9 +365,12 @@ internal class ESPTest
         do
         {
             Console.WriteLine($"Enter the number in parenthesis: ");
-            input = Console.ReadLine()!;
-        } while (!Int32.TryParse(input, out inputNum) ||
-                 !Enum.IsDefined(typeof(WifiSupportedEncryptionMode), inputNum));
+            input = Console.ReadLine();
+        } while (input != null && (!Int32.TryParse(input, out inputNum) ||
+                 !Enum.IsDefined(typeof(WifiSupportedEncryptionMode), inputNum)));
+
+        if (input == null)
+            return;
 
         config.encryptionMode = inputNum;
         // Any mode above 0 asks for a password, while mode 0 always gets an empty one.
