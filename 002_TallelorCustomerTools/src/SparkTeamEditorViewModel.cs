@@ -288,11 +288,11 @@ namespace Tallelor.CustomerTools
 
                 ParentViewModel.Popup.DismissPopup(addItemView!);
 
+                // The confirmed project is kept, so a selection change meanwhile removes no other.
+                var team = SelectedTeam;
                 Task.Run(() =>
                 {
-                    // The lambda reads SelectedTeam when it runs, not when the task is queued. A
-                    // selection change in between would remove a different project.
-                    SparkTeamTools.RemoveTeam(SelectedTeam.Model);
+                    SparkTeamTools.RemoveTeam(team.Model);
                 })
                 .ContinueWith(result =>
                 {
@@ -303,7 +303,7 @@ namespace Tallelor.CustomerTools
                         SetResultText("Attempt to remove project was not successful.", true);
                     else
                     {
-                        Teams.Remove(SelectedTeam);
+                        Teams.Remove(team);
                         SetResultText("Project Removed.", false);
                     }
 
@@ -356,10 +356,17 @@ namespace Tallelor.CustomerTools
             {
                 try
                 {
-                    // Reading result.Result rethrows if loading failed. Because InvokeAsync is not
-                    // awaited, the finally block can clear IsWorking before the list is filled.
+                    // Because InvokeAsync is not awaited, the finally block can clear IsWorking
+                    // before the list is filled.
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
+                        // Reading result.Result would rethrow if loading failed.
+                        if (result.Status != TaskStatus.RanToCompletion)
+                        {
+                            SetResultText("Attempt to refresh projects was not successful.", true);
+                            return;
+                        }
+
                         Teams.Clear();
 
                         foreach (var team in result.Result)
