@@ -566,6 +566,12 @@ namespace Tallelor.CustomerTools
                 {
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
+                        if (result.Status != TaskStatus.RanToCompletion)
+                        {
+                            ParentViewModel.SetResultText(result.Exception?.InnerException?.Message, true);
+                            return;
+                        }
+
                         // IndexOf returns -1 if this team was already removed, and Insert then
                         // throws.
                         var index = ParentViewModel.Teams.IndexOf(this);
