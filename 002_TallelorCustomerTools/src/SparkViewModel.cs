@@ -167,8 +167,9 @@ namespace Tallelor.CustomerTools
         }
 
         /// <summary>
-        /// async void: exceptions from UpdateVersion are not returned to the caller. The user must
-        /// fix each reported problem and start again.
+        /// async void: exceptions from UpdateVersion are not returned to the caller, so they are
+        /// written to the console like the other problems. The user must fix each reported problem
+        /// and start again.
         /// </summary>
         internal async void UploadToSpark()
         {
@@ -199,10 +200,21 @@ namespace Tallelor.CustomerTools
                 ChannelName = ParentViewModel.SelectedPackage.SparkChannelName,
             };
             ParentViewModel.IsWorking = true;
-            // Assigns the field directly, so no UploadInfo change notification is raised here. The
-            // Contents assignment below goes through the property onto the returned object.
-            uploadInfo = await UpdateVersion(uploadInfo);
-            ParentViewModel.IsWorking = false;
+            try
+            {
+                // Assigns the field directly, so no UploadInfo change notification is raised here. The
+                // Contents assignment below goes through the property onto the returned object.
+                uploadInfo = await UpdateVersion(uploadInfo);
+            }
+            catch (Exception ex)
+            {
+                ParentViewModel.Console.AddConsoleLine(ex.Message);
+                return;
+            }
+            finally
+            {
+                ParentViewModel.IsWorking = false;
+            }
             var outputFilePath = ParentViewModel.SelectedPackage.PackageInfo.GetOutputFullPath();
             var outputFileName = Path.GetFileName(outputFilePath);
             UploadInfo.Contents = new ReleaseFileCollection{ new ReleaseFileDTO() { Path = outputFileName} };
