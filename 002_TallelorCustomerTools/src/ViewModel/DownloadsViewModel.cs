@@ -40,14 +40,20 @@ namespace Tallelor.CustomerTools.ViewModel
             source = new CancellationTokenSource();
             DownloadInProgress= true;
             PercentStatus = description;
-            DownloadUtility fileDownloadUtility = new DownloadUtility(downloadUrl, localPath);
+            try
+            {
+                DownloadUtility fileDownloadUtility = new DownloadUtility(downloadUrl, localPath);
 
-            fileDownloadUtility.ProgressChanged += new DownloadUtility.ProgressChangedHandler((totalFileSize, totalBytesDownloaded, progressPercentage)
-                => { 
-                    DownloadPercent = (int)progressPercentage;
-                });
-            fileDownloadUtility.StartDownload(source.Token).Wait();
-            DownloadInProgress = false;
+                fileDownloadUtility.ProgressChanged += new DownloadUtility.ProgressChangedHandler((totalFileSize, totalBytesDownloaded, progressPercentage)
+                    => { 
+                        DownloadPercent = (int)progressPercentage;
+                    });
+                fileDownloadUtility.StartDownload(source.Token).Wait();
+            }
+            finally
+            {
+                DownloadInProgress = false;
+            }
         }
 
         private CancellationTokenSource source;
