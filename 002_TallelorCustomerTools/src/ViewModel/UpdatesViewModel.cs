@@ -21,7 +21,7 @@ namespace Tallelor.CustomerTools.ViewModel
 {
     internal class UpdatesViewModel : ChildViewModelBase<MainViewModel>
     {
-        private List<SparkReleaseViewModel> releaseList;
+        private List<SparkReleaseViewModel> releaseList = new List<SparkReleaseViewModel>();
         public ObservableCollection<SparkReleaseViewModel> DownloadItems { get; set; } = new ObservableCollection<SparkReleaseViewModel>();
         public List<SparkTrackType> TrackList { get; set; } = new List<SparkTrackType>() { SparkTrackType.Local, SparkTrackType.Development, SparkTrackType.Canary, SparkTrackType.Beta, SparkTrackType.Release };
 
@@ -227,6 +227,8 @@ namespace Tallelor.CustomerTools.ViewModel
                                     };
                                     Process.Start(psInfo);
                                 }
+                                // The app closes only once the installer has started.
+                                Environment.Exit(0);
                             }
                             catch (global::System.ComponentModel.Win32Exception ex)
                             {
@@ -235,7 +237,6 @@ namespace Tallelor.CustomerTools.ViewModel
                                 else
                                     throw;
                             }
-                            Environment.Exit(0);
                         }
                     }
                     File.Delete(localTempFilename);
