@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Reflection;
@@ -368,10 +369,16 @@ public class DisplaysTests(SparkStandIn spark)
             await Until(() => !main.ProgressVisible);
             Assert.Contains("systemctl", File.ReadAllText(display.Log));
 
+            // The journal's lines reach the console (bound to the view) on the UI thread.
+            var offUiThread = false;
+            PropertyChangedEventHandler onConsole = (_, _) => offUiThread |= !Dispatcher.UIThread.CheckAccess();
+            main.Console.PropertyChanged += onConsole;
             main.Console.FetchApplicationJournal();
             await Until(() => main.Console.ConsoleOutput.Contains("stop Tallelor.Application"), 20);
             main.Cancel();
             await Until(() => !main.ProgressVisible, 20);
+            main.Console.PropertyChanged -= onConsole;
+            Assert.False(offUiThread);
             Assert.Contains("stop Tallelor.Application", main.Console.ConsoleOutput);
             Assert.Contains("Watch Application Journal Ended", main.Console.ConsoleOutput);
 

@@ -179,7 +179,8 @@ internal class ConsoleViewModel : ChildViewModelBase<MainViewModel>, ICanCancel
                 string? line = reader.ReadLineAsync(cancelToken.Token).GetAwaiter().GetResult();
                 if (line is not null)
                 {
-                    AddConsoleLine(line);
+                    // The console is bound to the view, so the line is added on the UI thread.
+                    Dispatcher.UIThread.Post(() => AddConsoleLine(line), DispatcherPriority.Normal);
                     if (watchForResult is not null &&
                         watchForResult.Count() > 0 &&
                         watchForResult.Any(s => s is not null && line.Contains(s)))
