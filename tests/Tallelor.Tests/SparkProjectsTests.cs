@@ -96,6 +96,39 @@ public class SparkProjectsTests(SparkStandIn spark)
     }
 
     [AvaloniaFact]
+    public void DeletingAProjectDeletesTheOneConfirmedWhenTheSelectionMovesOn()
+    {
+        var main = LogIn();
+        var teams = main.TeamsViewModel;
+        var confirmed = CreateProject(main);
+        var other = CreateProject(main);
+        teams.SelectedTeam = confirmed;
+
+        teams.RemoveTeam();
+        Enter(main, confirmed.TeamName);
+        teams.SelectedTeam = other;
+        Expect(main, "Project Removed.");
+
+        Assert.DoesNotContain(confirmed, teams.Teams);
+        Assert.Contains(other, teams.Teams);
+        Assert.DoesNotContain(SparkTeamTools.GetTeams(), t => t.TeamID == confirmed.Model.TeamID);
+        Assert.Contains(SparkTeamTools.GetTeams(), t => t.TeamID == other.Model.TeamID);
+    }
+
+    [AvaloniaFact]
+    public void RefreshingAProjectDeletedElsewhereSaysSo()
+    {
+        var main = LogIn();
+        var team = CreateProject(main);
+        SparkTeamTools.RemoveTeam(team.Model);
+
+        team.LoadTeam();
+
+        Until(() => main.TeamsViewModel.IsError && main.TeamsViewModel.ResultText != null);
+        Assert.Contains(team, main.TeamsViewModel.Teams);
+    }
+
+    [AvaloniaFact]
     public void OnlyTheOwnerCanDeleteAProject()
     {
         var main = LogIn();
@@ -268,6 +301,34 @@ public class SparkProjectsTests(SparkStandIn spark)
     }
 
     [AvaloniaFact]
+    public void FiltersChangeWhileTheUpdatesListIsNotLoaded()
+    {
+        var main = LogIn();
+        // Its list is still being fetched when the filters change.
+        var updates = new Tallelor.CustomerTools.ViewModel.UpdatesViewModel(main);
+        var shown = updates.FiltersVisible;
+
+        updates.ToggleFilters();
+        updates.ToggleFilters();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(shown, updates.FiltersVisible);
+    }
+
+    [AvaloniaFact]
+    public void AFailedDownloadEndsTheDownloadingState()
+    {
+        var main = LogIn();
+
+        // Called from a worker, as Install and Download do.
+        var download = Task.Run(() => main.Downloads.ExecuteDownload("Downloading OpenPV Update", Path.Combine(Cli.TempFolder(), "openpv.deb"), $"https://localhost:{Cli.FreePort()}/openpv.deb"));
+        Until(() => download.IsCompleted);
+
+        Assert.True(download.IsFaulted);
+        Assert.False(main.Downloads.DownloadInProgress);
+    }
+
+    [AvaloniaFact]
     public void AboutShowsVersionAndLicencesAndOpensALicenceAndTheHelp()
     {
         var opened = RecordOpens();
@@ -357,6 +418,22 @@ public class SparkProjectsTests(SparkStandIn spark)
         Dispatcher.UIThread.RunJobs();
 
         Assert.Contains("Please Select a Team", main.Console.ConsoleOutput);
+        Assert.Empty(main.Popup.PopupUserControl.Children.OfType<SparkUploadView>());
+    }
+
+    [AvaloniaFact]
+    public void UploadToAProjectDeletedElsewhereSaysWhyAndUploadsNothing()
+    {
+        var main = LogIn();
+        var team = CreateProject(main);
+        var package = OpenGeneratedPackage(main);
+        package.SparkViewModel.SelectedTeam = team;
+        SparkTeamTools.RemoveTeam(team.Model);
+        main.Console.ClearConsole();
+
+        package.SparkViewModel.UploadToSpark();
+        Until(() => !main.IsWorking && main.Console.ConsoleOutput != "");
+
         Assert.Empty(main.Popup.PopupUserControl.Children.OfType<SparkUploadView>());
     }
 }
