@@ -88,9 +88,12 @@ namespace Tallelor.Installer
             }
 
             // Validate the signature
-            var signature = RSAEncryption.DecryptWithXmlKey(packageContents.SignatureData, privateKey, 2048);
-            packageContents.HeaderCRC = BitConverter.ToUInt32(signature, 0);
-            packageContents.IsSignatureValid = (packageContents.HeaderCRC == Crc32.CalculateCrc32(protobuf,true, -1));
+            if (privateKey is not null)
+            {
+                var signature = RSAEncryption.DecryptWithXmlKey(packageContents.SignatureData, privateKey, 2048);
+                packageContents.HeaderCRC = BitConverter.ToUInt32(signature, 0);
+                packageContents.IsSignatureValid = (packageContents.HeaderCRC == Crc32.CalculateCrc32(protobuf,true, -1));
+            }
             return packageContents;
         }
 
