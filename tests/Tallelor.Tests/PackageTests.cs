@@ -1,5 +1,9 @@
+using System.Diagnostics;
+using Tallelor.Installer;
+using Tallelor.Installer.Components;
 using Tallelor.Installer.InstallEngine;
 using Tallelor.Services.Install;
+using Tallelor.System;
 
 namespace Tallelor.Tests;
 
@@ -46,6 +50,24 @@ public class PackageTests
     }
 
     [Fact]
+    public void ManifestOfAReadOnlyPackageIsPrinted()
+    {
+        var folder = CreateApplication();
+        Cli.Run(null, "--Package", folder);
+        var package = Path.Combine(folder, "pkg", "MyApp.opv");
+        // Immutable: not even root may open it for writing.
+        Process.Start("chattr", ["+i", package]).WaitForExit();
+        try
+        {
+            Assert.Contains("ApplicationID:         7b9d5f0c-2a8e-4a55-9d61-0c6f5d2d1b11", Cli.Run(null, "--PrintManifest", package).Output);
+        }
+        finally
+        {
+            Process.Start("chattr", ["-i", package]).WaitForExit();
+        }
+    }
+
+    [Fact]
     public void ProtectedPackageTakesOnlyItsPassKey()
     {
         var folder = CreateApplication(",\"securityMode\":\"PassKeyOnInstall\",\"securityPassKey\":\"open sesame\"");
@@ -57,6 +79,84 @@ public class PackageTests
         Assert.Equal(InstallResult.Success, engine.ValidatePackages("open sesame"));
         Assert.Equal(InstallResult.PassKeyIncorrect, engine.ValidatePackages("wrong"));
         Assert.Equal(InstallResult.PassKeyIncorrect, engine.ValidatePackages(null));
+    }
+
+    [Fact]
+    public void PackageWithADamagedHeaderIsRefused()
+    {
+        var folder = CreateApplication();
+        Cli.Run(null, "--Package", folder);
+        var package = File.ReadAllBytes(Path.Combine(folder, "pkg", "MyApp.opv"));
+        // The qualifier "Desktop" in the header becomes "Desktoq", as a damaged copy might.
+        var qualifier = package.AsSpan(4, BitConverter.ToInt32(package, 0)).IndexOf("Desktop"u8) + 4;
+        package[qualifier + 6] = (byte)'q';
+
+        using var stream = new MemoryStream(package);
+        var engine = InstallEngineBase.GetInstallEngine(stream);
+
+        Assert.False(engine.PackageContents.IsSignatureValid);
+        Assert.Equal(InstallResult.InvalidFile, engine.ValidatePackages());
+    }
+
+    [Fact]
+    public void PackageInfoWithoutOutputFolderHasNoRelativeOutputPath()
+    {
+        var folder = CreateApplication();
+        var file = Path.Combine(folder, "MyApp.PackageInfo.json");
+        File.WriteAllText(file, File.ReadAllText(file).Replace(",\"packageOutputDirectory\":\"pkg\"", ""));
+
+        var info = PackageInformation.LoadPackageInformation(file);
+
+        Assert.Equal("", info.GetOutputFullPath());
+        Assert.Equal("", info.GetOutputRelativePath());
+    }
+
+    [Fact]
+    public void PackageWithStoryboardInfoButNoDotNetInfoIsWritten()
+    {
+        var folder = CreateApplication(",\"storyboardInfo\":{}");
+
+        var (_, output) = Cli.Run(null, "--Package", folder);
+
+        Assert.True(File.Exists(Path.Combine(folder, "pkg", "MyApp.opv")), output);
+    }
+
+    /// <summary>An install engine of one platform family, which packs only the begin and end markers.</summary>
+    [PlatformFamily(PlatformFamily.RaspberryPiOS32)]
+    public class MarkerEngine(PackageHeader header) : InstallEngineBase(header)
+    {
+        internal override void LoadComponents(PackageHeader packedComponentData, List<InstallEngineComponent> components)
+        {
+            components.Clear();
+            components.Add(new BeginInstallEngineComponent());
+            components.Add(new EndInstallEngineComponent());
+        }
+    }
+
+    [Fact]
+    public void AnEngineForTheFamilyIsChosenOverTheGeneralOne()
+    {
+        var info = PackageInformation.LoadPackageInformation(Path.Combine(CreateApplication(), "MyApp.PackageInfo.json"));
+        info.PlatformFamily = PlatformFamily.RaspberryPiOS32;
+
+        Assert.IsType<MarkerEngine>(InstallEngineBase.GetPackagingEngine(info));
+    }
+
+    class CancelAt(string message, Action cancel) : IProgress<PackageProgressInfo>
+    {
+        public void Report(PackageProgressInfo value) { if (value.Message == message) cancel(); }
+    }
+
+    [Fact]
+    public void PackagingCancelledWhileEncryptingLeavesNoPackage()
+    {
+        var info = PackageInformation.LoadPackageInformation(Path.Combine(CreateApplication(), "MyApp.PackageInfo.json"));
+        var engine = new MarkerEngine(info);
+
+        var result = engine.CreateInstallPackage(null, new CancelAt("  Finished End Install", engine.Cancel));
+
+        Assert.Equal("Process Cancelled", result);
+        Assert.False(File.Exists(info.GetOutputFullPath()));
     }
 
     [Fact]

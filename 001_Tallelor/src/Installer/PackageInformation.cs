@@ -123,7 +123,8 @@ namespace Tallelor.Installer
 
     public string GetOutputRelativePath()
     {
-      return Path.GetRelativePath( Path.GetDirectoryName( originalFilePath ), GetOutputFullPath() );
+      string fullName = GetOutputFullPath();
+      return fullName.Length == 0 ? string.Empty : Path.GetRelativePath( Path.GetDirectoryName( originalFilePath ), fullName );
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ namespace Tallelor.Installer.InstallEngine
 
         public static void PrintPackageManifest(string packageFile, IProgress<string> progress)
         {
-            using (var inputStream = new FileStream(packageFile, FileMode.Open))
+            using (var inputStream = new FileStream(packageFile, FileMode.Open, FileAccess.Read))
             {
                 var installEngine = InstallEngineBase.GetInstallEngine(inputStream);
                 var info = installEngine.PackageContents;
@@ -153,6 +153,12 @@ namespace Tallelor.Installer.InstallEngine
                     {
                         WriteOutputPackage(PackageInformation, packageStream, packageComponents.Values.ToList(), xmlPublicKey);
                     }
+
+                    if (cancelToken.IsCancellationRequested)
+                    {
+                        File.Delete(outputFile);
+                        return "Process Cancelled";
+                    }
                 }
                 catch
                 {
@@ -186,6 +192,9 @@ namespace Tallelor.Installer.InstallEngine
                 if (PackageContents.SecurityPassKey != passKey)
                     return InstallResult.PassKeyIncorrect;
             }
+
+            if (!PackageContents.IsSignatureValid)
+                return InstallResult.InvalidFile;
 
             foreach (var item in PackageContents.Components)
                 if (!ValidateComponent(PackageContents.ContentsStream, item))
@@ -471,6 +480,10 @@ namespace Tallelor.Installer.InstallEngine
                 }
             }
 
+            // An engine made for the family is chosen over the general one.
+            if (installerTypes.Count > 1)
+                installerTypes.RemoveAll(x => x.GetCustomAttribute<PlatformFamilyAttribute>().PlatformFamily == PlatformFamily.Any);
+
             if (installerTypes.Count == 1)
                 return installerTypes[0];
             else if (installerTypes.Count > 1)
@@ -529,9 +542,9 @@ namespace Tallelor.Installer.InstallEngine
         }
         private void RunStoryboardPreRequisites(PackageInformation packageInformation, IProgress<PackageProgressInfo>? progress, CancellationToken token)
         {
-            if (packageInformation.DotNetInfo.ProjectPath == null || !File.Exists(packageInformation.DotNetInfo.ProjectPath))
+            if (packageInformation.DotNetInfo?.ProjectPath == null || !File.Exists(packageInformation.DotNetInfo.ProjectPath))
             {
-                progress?.Report(new PackageProgressInfo() { Message = $"DotNet Project Path Not Found at  {packageInformation.DotNetInfo.ProjectPath} - Skipping Storyboard Validation" });
+                progress?.Report(new PackageProgressInfo() { Message = $"DotNet Project Path Not Found at  {packageInformation.DotNetInfo?.ProjectPath} - Skipping Storyboard Validation" });
                 return;
             }
 
