@@ -58,9 +58,7 @@ namespace Tallelor.Installer.Components
             try
             {
                 string destinationPath = Tallelor.System.SystemInfo.HardwareInfo.TargetPathInfo.GetInstallerPath(InstallerPaths.BootLogoFileName);
-                // OpenOrCreate does not truncate, so a longer earlier logo could leave trailing
-                // bytes past the new data.
-                using (FileStream fs = new FileStream(destinationPath, FileMode.OpenOrCreate))
+                using (FileStream fs = new FileStream(destinationPath, FileMode.Create))
                 {
                     context.InstallEngine.ExtractPackage(ComponentType, fs, context.Progress);
                 }
