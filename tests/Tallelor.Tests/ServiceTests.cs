@@ -110,10 +110,10 @@ public class ServiceTests
     /// Sends the InstallPackage request the installer UI's InstallServiceClient sends, to a
     /// --StartInstallService process, and returns the completion with the stand-in's folders.
     /// </summary>
-    static (InstallCompleteInfo Result, InstallerUI UI, string Device) Install(string package, string passKey)
+    static (InstallCompleteInfo Result, InstallerUI UI, string Device) Install(string package, string passKey, string before = "", string after = "")
     {
-        using var service = StartOnDevice("mkdir -p /usr/local/Tallelor/current && echo old > /usr/local/Tallelor/current/old.txt",
-            "cd /usr/local/Tallelor && find . -type f | sort; md5sum current/*; find /etc/systemd/system | sort", "--StartInstallService");
+        using var service = StartOnDevice("mkdir -p /usr/local/Tallelor/current && echo old > /usr/local/Tallelor/current/old.txt\n" + before,
+            "cd /usr/local/Tallelor && find . -type f | sort; md5sum current/*; find /etc/systemd/system | sort\n" + after, "--StartInstallService");
         ConfigurationLoader.SelectRuntimeConfig(TransportType.TCP);
         var ui = new InstallerUI();
         var client = new InstallServiceClient { InstallerUI = ui };
@@ -190,6 +190,28 @@ public class ServiceTests
 
         Assert.Contains("Service Shutdown Completed", serviceOutput);
         Assert.DoesNotContain("part.opv", serviceOutput.Substring(serviceOutput.IndexOf("WATCHER")));
+    }
+
+    [Fact]
+    public void InstallServiceAnswersARequestForAMissingPackage()
+    {
+        var (result, _, device) = Install(Path.Combine(Cli.TempFolder(), "missing.opv"), null);
+
+        Assert.True(result?.Result == InstallResult.ExceptionThrownDuringInstall, result?.Message + "\n" + device);
+    }
+
+    [Fact]
+    public void InstallServiceReplacesALongerBootLogo()
+    {
+        var folder = PackageTests.CreateApplication(",\"startupLogoPath\":\"logo.png\"");
+        File.WriteAllText(Path.Combine(folder, "logo.png"), "new logo");
+        Cli.Run(null, "--Package", folder);
+
+        var (result, _, device) = Install(Path.Combine(folder, "pkg", "MyApp.opv"), null,
+            "echo 'an older and longer logo' > /usr/share/psplash/splash.png", "echo \"logo[$(cat /usr/share/psplash/splash.png)]\"");
+
+        Assert.True(result?.Result == InstallResult.Success, result?.Result + " " + result?.Message + "\n" + device);
+        Assert.Contains("logo[new logo]", device);
     }
 
     [Fact]

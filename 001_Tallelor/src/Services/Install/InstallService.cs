@@ -40,16 +40,23 @@ namespace Tallelor.Services.Install
         {
             if (clientHeader != null)
             {
-                SendInstallComplete(new InstallCompleteInfo { Message = "Install in Progress", Result = InstallResult.PreviousInstallInProgress});
+                SendMessageInternal(messageHeader, new InstallCompleteInfo { Message = "Install in Progress", Result = InstallResult.PreviousInstallInProgress});
                 return;
             }
 
             clientHeader = messageHeader;
             InstallCompleteInfo result = null;
-            using (var fileStream = new FileStream(request.InstallPackagePath, FileMode.Open))
+            try
             {
-                InstallEngineBase install = InstallEngineBase.GetInstallEngine(fileStream);
-                result = install.RunInstall(this, request.InstallPassKey);
+                using (var fileStream = new FileStream(request.InstallPackagePath, FileMode.Open))
+                {
+                    InstallEngineBase install = InstallEngineBase.GetInstallEngine(fileStream);
+                    result = install.RunInstall(this, request.InstallPassKey);
+                }
+            }
+            catch (Exception ex)
+            {
+                result = new InstallCompleteInfo { Message = ex.Message, Result = InstallResult.ExceptionThrownDuringInstall };
             }
 
             SendInstallComplete(result);
