@@ -148,6 +148,7 @@ namespace Tallelor.Installer.Components
                 // The installer service is disabled and the application service enabled, so the
                 // next boot runs the application instead of installer mode. Failures are only
                 // logged.
+                pe.Dispose();
                 pe = global::System.Diagnostics.Process.Start("systemctl", "disable Tallelor.Installer.service");
                 pe.WaitForExit();
                 if (pe.ExitCode != 0)
@@ -158,6 +159,7 @@ namespace Tallelor.Installer.Components
                         LogMessage = "Failed to disable Tallelor.Installer.service"
                     });
                 }
+                pe.Dispose();
                 pe = global::System.Diagnostics.Process.Start("systemctl", "enable Tallelor.Application.service");
                 pe.WaitForExit();
                 if (pe.ExitCode != 0)
@@ -168,6 +170,7 @@ namespace Tallelor.Installer.Components
                         LogMessage = "Failed to enable Tallelor.Application.service"
                     });
                 }
+                pe.Dispose();
             }
 
             return retVal;
