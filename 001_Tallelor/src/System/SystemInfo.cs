@@ -110,7 +110,7 @@ public static class SystemInfo
             foreach (var fileInfo in manifest.FileInfo)
             {
                 var fullPath = Path.Combine(HardwareInfo.TargetPathInfo.GetFactoryPath(FactoryPaths.HardwareRoot), fileInfo.Path);
-                using (var reader = new FileStream(fullPath, FileMode.Open))
+                using (var reader = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
                 {
                     var cs = RSAEncryption.GetChecksum(reader);
                     if (cs != fileInfo.CheckSum)
