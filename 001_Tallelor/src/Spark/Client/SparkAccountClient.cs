@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Web;
 using Tallelor.Spark.DataTransferObjects;
 using Tallelor.Spark.Security;
@@ -93,9 +94,9 @@ namespace Tallelor.Spark.Client
             // The expiry is converted to UTC before formatting, so callers may pass local or UTC
             // times.
             var expires = expiration.ToUniversalTime();
-            // Long date and time strings follow the current culture, so the text the server must
-            // parse changes with the process culture.
-            queryString.Add("expires", expires.ToLongDateString() + " " + expires.ToLongTimeString());
+            // Long date and time strings of the invariant culture, so the text the server must
+            // parse is the same whatever the process culture.
+            queryString.Add("expires", expires.ToString("D", CultureInfo.InvariantCulture) + " " + expires.ToString("T", CultureInfo.InvariantCulture));
             // Both branches add "zip"; when false it is added with a null value rather than left
             // out.
             if (zip)
@@ -118,7 +119,7 @@ namespace Tallelor.Spark.Client
             var url = GetUrl($"/DownloadToken2");
             var queryString = HttpUtility.ParseQueryString(url.Query);
             var expires = expiration.ToUniversalTime();
-            queryString.Add("expires", expires.ToLongDateString() + " " + expires.ToLongTimeString());
+            queryString.Add("expires", expires.ToString("D", CultureInfo.InvariantCulture) + " " + expires.ToString("T", CultureInfo.InvariantCulture));
             url.Query = queryString.ToString();
             var release = Post<ReleaseDTO>(url.ToString(), releaseDto);
             return release;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Web;
 using Tallelor.Spark.DataTransferObjects;
 
@@ -48,8 +49,8 @@ namespace Tallelor.Spark.Client
             var url = GetUrl($"/DownloadToken2");
             var queryString = HttpUtility.ParseQueryString(url.Query);
             var expires = expiration.ToUniversalTime();
-            // The expiry is sent as culture-formatted UTC text, like the account client's version.
-            queryString.Add("expires", expires.ToLongDateString() + " " + expires.ToLongTimeString());
+            // The expiry is sent as invariant-culture UTC text, like the account client's version.
+            queryString.Add("expires", expires.ToString("D", CultureInfo.InvariantCulture) + " " + expires.ToString("T", CultureInfo.InvariantCulture));
             url.Query = queryString.ToString();
             var release = Post<ReleaseDTO>(url.ToString(), releaseDto);
             return release;
