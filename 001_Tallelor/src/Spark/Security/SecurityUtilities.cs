@@ -292,7 +292,7 @@ namespace Tallelor.Spark.Security
                 var tokenObject = handler.ReadJwtToken(token);
                 var tokenValidToTime = tokenObject.ValidTo;
 
-                return tokenValidToTime >= DateTime.Now;
+                return tokenValidToTime >= DateTime.UtcNow;
             }
 
 
