@@ -87,9 +87,9 @@ namespace Tallelor.Spark.Client
             where T : class
         {
             // Each call creates its own HttpClient, so no headers or state carry over between
-            // requests.
-            var client = new HttpClient();
-            var msg = new HttpRequestMessage(method, url);
+            // requests. Both are disposed on return, which closes the call's connection.
+            using var client = new HttpClient();
+            using var msg = new HttpRequestMessage(method, url);
 
             // With a null authDTO the request carries no Authorization header.
             if (authDTO != null)
