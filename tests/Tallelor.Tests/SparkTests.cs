@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -176,6 +177,93 @@ public class SparkTests(SparkStandIn spark)
         Assert.True(code == 0, output);
         AssertSameFile(release, download, "app.bin");
         Assert.Single(Directory.GetFiles(download, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void DownloadUnderAnotherCultureBringsBackTheRelease()
+    {
+        var release = CreateRelease("Culture Channel", "1.0.0");
+        var (code, output) = Cli.Run(release, spark.Env, "--UploadToSpark", release, spark.Url, SparkStandIn.Login, SparkStandIn.Password);
+        Assert.True(code == 0, output);
+
+        var download = Path.Combine(Cli.TempFolder(), "out");
+        var environment = spark.Env;
+        environment["LANG"] = "de_DE.UTF-8";
+        (code, output) = Cli.Run(null, environment, "--DownloadFromSpark", ConnectionFile(SparkStandIn.Password), download, "Culture Channel", "1.0.0");
+
+        Assert.True(code == 0, output);
+        AssertSameFile(release, download, "app.bin");
+    }
+
+    /// <summary>A release whose manifest names a file in a subfolder by a wildcard.</summary>
+    static string CreateWildcardRelease(string channel)
+    {
+        var folder = CreateRelease(channel, "1.0.0");
+        var manifest = Path.Combine(folder, channel + ".release.json");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("data.txt", "*.txt"));
+        return folder;
+    }
+
+    [Fact]
+    public void WildcardInASubfolderKeepsTheSubfolder()
+    {
+        var folder = CreateWildcardRelease("Wildcard Channel");
+        var path = Path.Combine("lib", "data.txt");
+
+        Assert.Contains(path, SparkTeamClient.SharedSparkClient.CreateContainerData(folder, ["Wildcard Channel.release.json"], null).FileList.Keys);
+        Assert.Contains(path, SparkManagementClient.SharedSparkClient.CreateContainerData(folder, ["Wildcard Channel.release.json"], null).FileList.Keys);
+    }
+
+    [Fact]
+    public void ReadOnlyReleaseFilesAreRead()
+    {
+        var folder = CreateRelease("Read-only Channel", "1.0.0");
+        var file = Path.Combine(folder, "app.bin");
+        // Immutable: not even root may open it for writing.
+        Process.Start("chattr", ["+i", file]).WaitForExit();
+        try
+        {
+            Assert.Equal(16, SparkTeamClient.SharedSparkClient.CreateContainerData(folder, ["Read-only Channel.release.json"], null).ReleaseItems[0].Contents.Single(x => x.Path == "app.bin").SizeInBytes);
+            Assert.Equal(16, SparkManagementClient.SharedSparkClient.CreateContainerData(folder, ["Read-only Channel.release.json"], null).ReleaseItems[0].Contents.Single(x => x.Path == "app.bin").SizeInBytes);
+        }
+        finally
+        {
+            Process.Start("chattr", ["-i", file]).WaitForExit();
+        }
+    }
+
+    [Fact]
+    public void RefreshTokenStillValidForAnHourEastOfUtc()
+    {
+        var refresh = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(expires: DateTime.UtcNow.AddHours(1)));
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.True(SecurityUtilities.IsRefreshTokenStillValid(refresh));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    /// <summary>Established connections on this machine to the given port, IPv4 and IPv6.</summary>
+    static int OpenConnections(int port) => new[] { "/proc/self/net/tcp", "/proc/self/net/tcp6" }.SelectMany(File.ReadLines).Skip(1)
+        .Select(x => x.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Count(x => x[2].EndsWith($":{port:X4}") && x[3] == "01");
+
+    [Fact]
+    public void RestCallsLeaveNoConnectionOpen()
+    {
+        var client = SparkTeamClient.SharedSparkClient;
+        client.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.Login, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
+        var port = int.Parse(spark.Url.Split(':')[1]);
+        var before = OpenConnections(port);
+
+        for (var i = 0; i < 5; i++) client.GetAvailableReleases();
+
+        Assert.True(OpenConnections(port) <= before, $"{OpenConnections(port)} connections, {before} before the calls");
     }
 
     [Fact]

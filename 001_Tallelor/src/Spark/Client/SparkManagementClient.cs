@@ -181,9 +181,8 @@ namespace Tallelor.Spark.Client
                 if (!File.Exists(filePath))
                 {
                     // A wildcard is matched only in the file-name part, and only the first match
-                    // is used. The pattern is replaced by that file name without its directory.
-                    // Upload later joins this name back onto LocalPath, so a match in a subfolder
-                    // would not be found there.
+                    // is used. The pattern is replaced by that file name, kept in the pattern's
+                    // folder, so Upload finds it again under LocalPath.
                     if (releaseFile.Path.Contains("*"))
                     {
                         var files = Directory.GetFiles(Path.GetDirectoryName(filePath),
@@ -191,7 +190,7 @@ namespace Tallelor.Spark.Client
 
                         if (files.Length > 0)
                         {
-                            releaseFile.Path = Path.GetFileName(files[0]);
+                            releaseFile.Path = Path.Combine(Path.GetDirectoryName(releaseFile.Path), Path.GetFileName(files[0]));
                             filePath = files[0];
                         }
                     }
@@ -210,7 +209,7 @@ namespace Tallelor.Spark.Client
 
 
 
-                using (FileStream fileContentsStream = new FileStream(filePath, FileMode.Open))
+                using (FileStream fileContentsStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     releaseFile.SizeInBytes = fileContentsStream.Length;
                     // The hash is read from the start of the stream after Length has been read.
@@ -290,9 +289,12 @@ namespace Tallelor.Spark.Client
                   var container = new BlobContainerClient(new Uri(uploadToken));
 
 
+                long uploadedBytes = 0;
                 foreach (var fileToAdd in containerStreams)
                 {
                     var fileUploadSize = fileToAdd.Value.Length;
+                    long fileStart = uploadedBytes;
+                    uploadedBytes += fileUploadSize;
 
                     int percentComplete = 0;
                     int lastPercentComplete = 0;
@@ -300,10 +302,10 @@ namespace Tallelor.Spark.Client
                     var fileProgress = new Progress<long>();
                     fileProgress.ProgressChanged += (sender, fileUploaded) =>
                     {
-                         // Bytes for the current file are divided by the total of all files. This
-                         // means the percentage restarts for each file. For example, 50 of 200
-                         // total bytes is 25.
-                         percentComplete= (int)(100f * ((float)(fileUploaded) / (float)totalUploadBytes));
+                         // Bytes of the earlier files and of the current file are divided by the
+                         // total of all files. For example, 50 bytes into the second of two 100-byte
+                         // files is 75.
+                         percentComplete= (int)(100f * ((float)(fileStart + fileUploaded) / (float)totalUploadBytes));
                         if (percentComplete != lastPercentComplete)
                         {
                             lastPercentComplete = percentComplete;
@@ -345,14 +347,16 @@ namespace Tallelor.Spark.Client
                  }
                 );
 
-                  // The flag is set before UpdateContainer. If the update call then throws, the
-                  // finally block does not delete the container.
+                  // The flag is set before UpdateContainer, so the server receives it. If the
+                  // update call then throws, the catch clears it and the finally block deletes the
+                  // container.
                   containerDTO.ContainerUploaded = true;
                  UpdateContainer(containerDTO);
 
               }
               catch(Exception e)
               {
+                  containerDTO.ContainerUploaded = false;
                   TallelorLogging.LogMessage(TallelorVerbosity.High, "Upload container " + containerDTO.ContainerName + " failed. Error :" + e.Message);
                   // Rethrows the original exception after logging. The finally block still runs
                   // first.

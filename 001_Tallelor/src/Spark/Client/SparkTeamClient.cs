@@ -322,9 +322,12 @@ namespace Tallelor.Spark.Client
 
 				var url = containerDTO.ContainerUploadToken;
 				BlobContainerClient bccClient = new BlobContainerClient(new Uri(url));
+				long uploadedBytes = 0;
 				foreach (var fileToAdd in uploadDict)
 				{
 					long fileSize = fileToAdd.Value.Length;
+					long fileStart = uploadedBytes;
+					uploadedBytes += fileSize;
 
 					int percentComplete = 0;
 					int lastPercentComplete = 0;
@@ -332,10 +335,10 @@ namespace Tallelor.Spark.Client
 					var progressHandler = new global::System.Progress<long>();
 					progressHandler.ProgressChanged += (sender, fileUploaded) =>
 					{
-						// fileUploaded is the byte count for the current blob only, but it is
-						// divided by the total across all files. Example: 50 bytes into the second
-						// of two 100-byte files reports 25%, not 75%.
-						percentComplete = (int)(100 * ((float)fileUploaded / (float)totalUploadBytes));
+						// fileUploaded is the byte count for the current blob only, so the earlier
+						// files are added before dividing by the total across all files. Example: 50
+						// bytes into the second of two 100-byte files reports 75%.
+						percentComplete = (int)(100 * ((float)(fileStart + fileUploaded) / (float)totalUploadBytes));
 						// Reports only when the integer percent changes and lands on a multiple of
 						// 5. This keeps progress callbacks sparse.
 						if (percentComplete == lastPercentComplete) return;
@@ -369,12 +372,13 @@ namespace Tallelor.Spark.Client
 
 				// This must be set before UpdateTeamContainer so the server receives the uploaded
 				// flag. It also keeps the finally block from deleting the container. If the update
-				// itself throws, the flag is already true and no delete happens.
+				// itself throws, the catch clears it again and the container is deleted.
 				containerDTO.ContainerUploaded = true;
 				UpdateTeamContainer(containerDTO, team);
 			}
 			catch (Exception ex)
 			{
+				containerDTO.ContainerUploaded = false;
 				TallelorLogging.LogMessage(TallelorVerbosity.High, "Upload container " + containerDTO.ContainerName + " failed. Error :" + ex.Message);
 				throw;
 			}
@@ -447,8 +451,8 @@ namespace Tallelor.Spark.Client
 				{
 					// A wildcard path that is not found as written is matched against the
 					// directory. The first match from Directory.GetFiles is taken, and the path is
-					// rewritten to that file name alone. This drops any subfolder, so later
-					// lookups via Path.Combine(LocalPath, key) are relative to the root.
+					// rewritten to that file name in the pattern's folder, so later lookups via
+					// Path.Combine(LocalPath, key) find it again.
 					if (targetFile.Path.Contains("*"))
 					{
 						string? dir = Path.GetDirectoryName(fullSourceFile);
@@ -456,7 +460,7 @@ namespace Tallelor.Spark.Client
 						var files = Directory.GetFiles(dir, filename);
 						if (files.Length > 0)
 						{
-							targetFile.Path = Path.GetFileName(files[0]);
+							targetFile.Path = Path.Combine(Path.GetDirectoryName(targetFile.Path), Path.GetFileName(files[0]));
 							fullSourceFile = files[0];
 						}
 					}
@@ -474,7 +478,7 @@ namespace Tallelor.Spark.Client
 				else
 					containerDTO.FileList.Add(targetFile.Path, new List<int>() { containerDTO.ReleaseItems.IndexOf(release) });
 
-				using (FileStream fs = new FileStream(fullSourceFile, FileMode.Open))
+				using (FileStream fs = new FileStream(fullSourceFile, FileMode.Open, FileAccess.Read))
 				{
 					targetFile.SizeInBytes = fs.Length;
 					// The hash is taken from the start of the file after the length is read.
