@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Renci.SshNet;
 using Tallelor.Installer;
@@ -10,6 +12,7 @@ using Tallelor.Spark.Client;
 using Tallelor.Spark.DataTransferObjects;
 using Tallelor.Spark.Security;
 using Tallelor.System;
+using Tallelor.System.Hardware;
 using Tallelor.Utility;
 
 namespace Tallelor.Tests;
@@ -97,6 +100,25 @@ public class PrepTests(SparkStandIn spark)
         Assert.Contains("Platform Folder /usr/local/Tallelor/factory is Valid", output);
         Assert.Contains("Manifest.sig", output);
         Assert.Contains("DevicePublicKey.cert", output);
+    }
+
+    [Fact]
+    public void ReadOnlyFactoryFolderVerifies()
+    {
+        PackageTests.CreateApplication();
+        var folder = Cli.TempFolder();
+        File.WriteAllText(Path.Combine(folder, "target.json"), "{\"platformFamily\":\"Ubuntu64\",\"platformQualifier\":\"Desktop\"}");
+        File.WriteAllText(Path.Combine(folder, "spark.json"), "{}");
+
+        // Factory data usually sits on a read-only mount.
+        var hardware = "/usr/local/Tallelor/factory/hardware";
+        var info = new ProcessStartInfo(Cli.DeviceRun) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
+        foreach (var arg in new[] { "sh", "-c", $"'{Cli.ExePath}' --Prep target.json spark.json && mount --bind {hardware} {hardware} && mount -o remount,ro,bind {hardware} && '{Cli.ExePath}' --Verify" }) info.ArgumentList.Add(arg);
+        using var process = Process.Start(info);
+        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+
+        Assert.Contains("Platform Folder /usr/local/Tallelor/factory is Valid", output);
     }
 
     [Fact]
@@ -194,6 +216,38 @@ public class PrepTests(SparkStandIn spark)
     {
         SparkTeamClient.SharedSparkClient.LoginToSpark(spark.Url, SparkEndPointType.Teams, SecurityGroopType.Account, SparkStandIn.FleetLogin, SecureLocalStrings.ToSecureString(SparkStandIn.Password));
         return SparkTeamClient.SharedSparkClient.GetTeams().Single(x => x.TeamName == "Fleet");
+    }
+
+    [Fact]
+    public void ProvisioningADisplayWithoutSparkServiceClosesItsConnection()
+    {
+        // Something listens on the display's Spark port, but never answers.
+        var listener = new TcpListener(IPAddress.Loopback, 5002);
+        listener.Start();
+        try
+        {
+            var accepted = listener.AcceptSocketAsync();
+            var sparkInfo = new SparkConnectionInfo { Url = spark.Url, Login = SparkStandIn.FleetLogin, Password = SparkStandIn.Password };
+            var request = new SparkSubscriptionRequest { PackageName = "MyApp", ApplicationId = "7b9d5f0c", TeamId = FleetTeam().TeamID.ToString() };
+
+            Assert.False(SparkCustomerTools.ProvisionDisplayInSpark(new TargetConnectionInfo { HostName = "127.0.0.1" }, sparkInfo, request, new Progress<string>()));
+
+            using var socket = accepted.Result;
+            socket.ReceiveTimeout = 10000;
+            // The client's greeting, then the end of the connection once its runtime is shut down.
+            var buffer = new byte[256];
+            try
+            {
+                while (socket.Receive(buffer) > 0) { }
+            }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
+            {
+            }
+        }
+        finally
+        {
+            listener.Stop();
+        }
     }
 
     internal static void Stop(Process unit)

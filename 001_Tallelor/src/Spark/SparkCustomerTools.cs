@@ -42,6 +42,8 @@ namespace Tallelor.Spark
       {
         progress.Report("Spark Service was unable to provision the display.");
         progress.Report("Please verify you are running the Installer UI or an Application which includes Spark Services.");
+        client.CurrentRuntime.RequestShutdown();
+        client.CurrentRuntime.WaitForShutdown();
         return false;
       }
 
@@ -52,8 +54,9 @@ namespace Tallelor.Spark
       // int.MaxValue makes this wait without a practical limit.
       client.SetSparkSubscription(subscription, int.MaxValue);
 
-      // Read again so the provisioning below uses the display's state after subscribing.
-      info = client.GetSparkSubscription(3000);
+      // Read again so the provisioning below uses the display's state after subscribing; if
+      // that read gets no answer, the first one serves, as subscribing keeps the device's identity.
+      info = client.GetSparkSubscription(3000) ?? info;
 
       progress.Report($"Provisioning Display {info.DeviceId} for Channel:{CreateChannelName(subscriptionInfo.PackageName, subscriptionInfo.ApplicationId)}");
 
