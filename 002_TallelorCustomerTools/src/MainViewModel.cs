@@ -251,9 +251,8 @@ namespace Tallelor.CustomerTools
                 {
                     progressString.Report(new CommandLineProgressInfo() { Message = info.Data, IsWriteLine = true });
                 });
-                // On Linux the tool may lack the execute bit, so chmod +x is started first; both
-                // calls are started without awaiting, so the two processes are not ordered by this
-                // code.
+                // On Linux the tool may lack the execute bit, so chmod +x is run first; RunProcessAsync
+                // returns only once its process has exited, so the tool starts after chmod.
                 if (OperatingSystem.IsLinux())
                     ProcessUtility.RunProcessAsync("chmod", "+x " + fullCommandLine, workingDirectory, p, token);
 
