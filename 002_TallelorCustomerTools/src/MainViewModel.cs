@@ -240,7 +240,7 @@ namespace Tallelor.CustomerTools
                     CommandLine.Execute(words.ToArray());
 
                     writer.WriteLineEvent -= handler;
-                    writer.WriteEvent += handler;
+                    writer.WriteEvent -= handler;
                 }
             }
             else
