@@ -531,11 +531,11 @@ namespace Tallelor.Installer.InstallEngine
                 progress?.Report(new PackageProgressInfo() { Message = "DotNet Application Found: " + Path.GetFileNameWithoutExtension(projectPath) });
                 progress?.Report(new PackageProgressInfo() { Message = "Executing Build / Publish" });
 
-                var nprogress = new Progress<CommandOutput>(info => {
+                var publishProgress = new Progress<CommandOutput>(info => {
                     progress?.Report(new PackageProgressInfo() { Message = info?.Data?.ToString() });
                 });
 
-                ProcessUtility.RunProcessAsync("dotnet", "publish \"" + projectPath + "\" /p:PublishProfile=\"" + publishProfile + "\"", null, nprogress, token);
+                ProcessUtility.RunProcessAsync("dotnet", "publish \"" + projectPath + "\" /p:PublishProfile=\"" + publishProfile + "\"", null, publishProgress, token);
 
                 progress?.Report(new PackageProgressInfo() { Message = "Build / Publish Completed" });
             }
@@ -561,9 +561,9 @@ namespace Tallelor.Installer.InstallEngine
             var storyboardProgramFolder = xDoc.Descendants("StoryboardProgramFolder")?.FirstOrDefault()?.Value;
             var storyboardAppName = xDoc.Descendants("StoryboardAppName")?.FirstOrDefault()?.Value;
             var storyboardExportFolder = xDoc.Descendants("StoryboardExportFolder")?.FirstOrDefault()?.Value;
-            var storyboardVerion = xDoc.Descendants("StoryboardVersion")?.FirstOrDefault()?.Value;
+            var storyboardVersion = xDoc.Descendants("StoryboardVersion")?.FirstOrDefault()?.Value;
 
-            var storyboardEngineFolder = Path.Combine(storyboardProgramFolder, "Storyboard_Engine", storyboardVerion);
+            var storyboardEngineFolder = Path.Combine(storyboardProgramFolder, "Storyboard_Engine", storyboardVersion);
             if (!Directory.Exists(storyboardEngineFolder))
                 progress?.Report(new PackageProgressInfo() { Message = $"Warning - StoryboardEngine Folder was not found at {storyboardEngineFolder}" });
 
@@ -582,7 +582,7 @@ namespace Tallelor.Installer.InstallEngine
 
         private void CleanupPreviousInstalls(InstallService service)
         {
-            string runninginPath = Path.GetDirectoryName(Environment.ProcessPath);
+            string runningInPath = Path.GetDirectoryName(Environment.ProcessPath);
             var tempPaths = SystemInfo.HardwareInfo.TargetPathInfo.GetRootPaths(Tallelor.System.Hardware.RootPaths.TempRoot);
             foreach (var path in Directory.GetFiles(tempPaths))
             {
@@ -606,7 +606,7 @@ namespace Tallelor.Installer.InstallEngine
 
             foreach (var path in Directory.GetDirectories(tempPaths))
             {
-                if (path == runninginPath)
+                if (path == runningInPath)
                 {
                     service.SendLog(new InstallLogInfo()
                     {
