@@ -427,7 +427,7 @@ namespace Tallelor.Installer.InstallEngine
                 signatureData.AddRange(key ?? []);
 
                 var headerSignature = RSAEncryption.EncryptWithXmlKey(signatureData.ToArray(), signingKey);
-                outputStream.Write(BitConverter.GetBytes((int)headerArray.Length));
+                outputStream.Write(BitConverter.GetBytes(headerArray.Length));
                 outputStream.Write(headerArray);
                 outputStream.Write(headerSignature);
 
