@@ -36,8 +36,8 @@ namespace Tallelor.Installer.InstallEngine
       Progress = new LocalProgress<InstallProgressInfo>( info =>
       {
         // Component at 50% while two of four are done gives 50 + 25 * 0.5 = 62.
-        double totalpercent = percentComplete + ( percentStep * ( info.PercentComplete / 100.0 ) );
-        info.PercentComplete = (int) totalpercent;
+        double totalPercent = percentComplete + ( percentStep * ( info.PercentComplete / 100.0 ) );
+        info.PercentComplete = (int) totalPercent;
         service.SendInstallProgress( info );
       } );
 
