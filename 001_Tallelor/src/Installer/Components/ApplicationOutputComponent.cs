@@ -113,7 +113,7 @@ namespace Tallelor.Installer.Components
                 
                 // Enum.Parse throws if the stored text is not an ApplicationType name.
                 var appType = Enum.Parse<ApplicationType>(item.Attributes[ApplicationTypeKeyAttribute]);
-                var exec_command = item.Attributes[ExecCommandKeyAttribute];
+                var execCommand = item.Attributes[ExecCommandKeyAttribute];
                 var applicationFolder =SystemInfo.HardwareInfo.TargetPathInfo.GetRootPaths(RootPaths.ApplicationRoot);
                 var dependencyFolder =SystemInfo.HardwareInfo.TargetPathInfo.GetRootPaths(RootPaths.DependencyRoot);
 
@@ -121,7 +121,7 @@ namespace Tallelor.Installer.Components
                 
                 // Placeholders are replaced literally. For example, "${ExecCommand}" becomes the
                 // packaged command text exactly as given, with no quoting or escaping.
-                startFileContent = startFileContent.Replace("${ExecCommand}", exec_command);
+                startFileContent = startFileContent.Replace("${ExecCommand}", execCommand);
                 startFileContent = startFileContent.Replace("${DependencyRoot}", dependencyFolder);
                 startFileContent = startFileContent.Replace("${ApplicationFolder}", applicationFolder);
 
@@ -129,7 +129,7 @@ namespace Tallelor.Installer.Components
                 context.Log?.Report(new InstallLogInfo()
                 {
                     LogMessageType = LogMessageType.Information, 
-                    LogMessage = $"Replaced start script with ExecCommand {exec_command}"
+                    LogMessage = $"Replaced start script with ExecCommand {execCommand}"
                 });
                 
                 var startScriptPath = SystemInfo.HardwareInfo.FactoryInfo.RootPath + "/start.sh";
