@@ -50,13 +50,12 @@ namespace Tallelor.Installer.Components
                     namedContent["AppVersion.txt"] = Encoding.UTF8.GetBytes(info.ApplicationVersion);
 
                 PackagingUtility.CreateZipPackage(filePath, fileNameToCleanUp, info.PlatformFamily, null, namedContent);
-                PackageComponent result = new PackageComponent()
+                return new PackageComponent()
                 {
                     ComponentType = ComponentType,
                     Data = new FileStream(fileNameToCleanUp, FileMode.Open),
                     Version = VersionUtility.GetAppVersionString()
                 };
-                return result;
             }
             else
                 return null;

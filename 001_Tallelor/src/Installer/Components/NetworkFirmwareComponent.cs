@@ -44,13 +44,12 @@ namespace Tallelor.Installer.Components
             var buffer = firmware.GetData(info.PlatformFamily);
             if (buffer == null) return null;
 
-            PackageComponent result = new PackageComponent()
+            return new PackageComponent()
             {
                 ComponentType = NetworkFirmwareComponentType,
                 Data = new MemoryStream(buffer),
                 Version = VersionUtility.GetAppVersionString()
             };
-            return result;
         }
 
         protected override void OnCleanup(string buildLocation, PackageComponent componentData, PackageInformation info, IProgress<PackageProgressInfo> progress = null)

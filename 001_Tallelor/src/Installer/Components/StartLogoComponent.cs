@@ -40,13 +40,12 @@ namespace Tallelor.Installer.Components
             // A configured but missing file is silently skipped rather than failing packaging.
             if (!File.Exists(logoPath)) return null;
 
-            PackageComponent result = new PackageComponent()
+            return new PackageComponent()
             {
                 ComponentType = StartLogoComponentType,
                 Data = new MemoryStream(File.ReadAllBytes(logoPath)),
                 Version = VersionUtility.GetAppVersionString()
             };
-            return result;
         }
 
         protected override void OnCleanup(string buildLocation, PackageComponent componentData, PackageInformation info, IProgress<PackageProgressInfo> progress = null)
