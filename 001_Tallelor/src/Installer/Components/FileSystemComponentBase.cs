@@ -38,8 +38,8 @@ namespace Tallelor.Installer.Components
         protected override PackageComponent OnCreatePackageStream(string buildLocation, PackageInformation info, IProgress<PackageProgressInfo> progress = null)
         {
             // A missing source folder yields null, meaning the component has nothing to package.
-            string filePath = GetPackagingPath(buildLocation, info);
-            if (Directory.Exists(filePath))
+            string packagingPath = GetPackagingPath(buildLocation, info);
+            if (Directory.Exists(packagingPath))
             {
                 fileNameToCleanUp = Path.GetTempFileName();
 
@@ -49,7 +49,7 @@ namespace Tallelor.Installer.Components
                 if(info.ApplicationVersion != null)
                     namedContent["AppVersion.txt"] = Encoding.UTF8.GetBytes(info.ApplicationVersion);
 
-                PackagingUtility.CreateZipPackage(filePath, fileNameToCleanUp, info.PlatformFamily, null, namedContent);
+                PackagingUtility.CreateZipPackage(packagingPath, fileNameToCleanUp, info.PlatformFamily, null, namedContent);
                 return new PackageComponent()
                 {
                     ComponentType = ComponentType,
