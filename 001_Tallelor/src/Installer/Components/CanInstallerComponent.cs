@@ -41,22 +41,22 @@ namespace Tallelor.Installer.Components
             {
                 // Calibration paths are relative to the folder holding the package info file.
                 var path = Path.GetFullPath(item.Value, Path.GetDirectoryName(info.GetPackageInfoPath()));
-                var client = JsonUtility.Deserialize<CanClientCalibration>(File.ReadAllText(path));
+                var clientCalibration = JsonUtility.Deserialize<CanClientCalibration>(File.ReadAllText(path));
 
                 var port = new CanPortConfiguration()
                 {
                     CommunicationConfiguration = new CommunicationConfiguration()
                     {
                         CanPort = item.Key,
-                        CanBaudRate = client.BaudRate,
-                        CanInterface = client.CanInterface,
-                        LocalIpAddress = client.LocalIpAddress,
-                        RemoteIpAddress = client.RemoteIpAddress
+                        CanBaudRate = clientCalibration.BaudRate,
+                        CanInterface = clientCalibration.CanInterface,
+                        LocalIpAddress = clientCalibration.LocalIpAddress,
+                        RemoteIpAddress = clientCalibration.RemoteIpAddress
                     },
                     MessageConfiguration = new MessageConfiguration()
                 };
-                port.MessageConfiguration.Nodes.AddRange(client.Nodes);
-                port.MessageConfiguration.Messages.AddRange(client.Messages);
+                port.MessageConfiguration.Nodes.AddRange(clientCalibration.Nodes);
+                port.MessageConfiguration.Messages.AddRange(clientCalibration.Messages);
                 calibration.CanPortConfigurations[item.Key] = port;
             }
 
