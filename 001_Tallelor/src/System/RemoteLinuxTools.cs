@@ -355,7 +355,7 @@ namespace Tallelor.System
         private void PushHardwareInfo(HardwareInfo info, SshClient sshClient, ScpClient scpClient, 
             SparkConnectionInfo sparkInfo, ManufacturingInfo ? manufacturingInfo = null)
         {
-            bool hasHeadfileHeaders = false;
+            bool isFactoryProvisioned = false;
             Dictionary<string, MemoryStream> streams = new();
 
             // The hardware id is read by running the installer on the unit, so this must run after
@@ -401,7 +401,7 @@ namespace Tallelor.System
                 if (!saved)
                     throw new ApplicationException("The Factory Was not Completely Saved...Erroring Out.");
 
-                hasHeadfileHeaders = true;
+                isFactoryProvisioned = true;
 
             }
             else
@@ -415,13 +415,13 @@ namespace Tallelor.System
                 {
                     existingInfo = SparkTeamClient.SharedSparkClient.GetFactoryInfo(info.PlatformFamily.ToString(), deviceHardwareId);
                     // A record whose device id is Guid.Empty counts as unprovisioned.
-                    hasHeadfileHeaders = existingInfo.DeviceID != Guid.Empty;
+                    isFactoryProvisioned = existingInfo.DeviceID != Guid.Empty;
                 }
                 catch
                 {
                 }
 
-                if (!hasHeadfileHeaders)
+                if (!isFactoryProvisioned)
                 {
                     existingInfo = new DeviceFactoryInfoDTO()
                     {
@@ -490,7 +490,7 @@ namespace Tallelor.System
 
             // A signature is written only when a provisioning record was confirmed. Otherwise the
             // manifest stays unsigned, and the warning below is shown.
-            if(hasHeadfileHeaders)
+            if(isFactoryProvisioned)
             {
                 var manifestSignatureBinary =
                     RSAEncryption.GetSignatureWithKey(manifestBinary, Properties.Resources.UntrustedPrivateKey, 2048);
