@@ -681,19 +681,19 @@ namespace Tallelor.System
         {
             progress.Report("");
             progress.Report("Disable Tallelor Services");
-            var disableApplication = sshClient.RunCommand("systemctl disable Tallelor.Application.service");
-            if (disableApplication.Result != string.Empty)
-                throw new Exception(disableApplication.Result);
+            var result = sshClient.RunCommand("systemctl disable Tallelor.Application.service");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
-            disableApplication = sshClient.RunCommand("systemctl disable Tallelor.Installer.service");
-            if (disableApplication.Result != string.Empty)
-                throw new Exception(disableApplication.Result);
+            result = sshClient.RunCommand("systemctl disable Tallelor.Installer.service");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             progress.Report("Remove Tallelor Services");
             // rm -f prints nothing for missing files, so a fresh unit passes this check.
-            disableApplication = sshClient.RunCommand("rm -f /etc/systemd/system/Tallelor.*");
-            if (disableApplication.Result != string.Empty)
-                throw new Exception(disableApplication.Result);
+            result = sshClient.RunCommand("rm -f /etc/systemd/system/Tallelor.*");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             progress.Report("Adding Tallelor Installer Service");
             string servicePath = "/etc/systemd/system/Tallelor.Installer.service";
@@ -703,23 +703,23 @@ namespace Tallelor.System
             }
             
             progress.Report("Create System Service");
-            disableApplication = sshClient.RunCommand("chmod 644 " + servicePath);
+            result = sshClient.RunCommand("chmod 644 " + servicePath);
 
-            if (disableApplication.Result != string.Empty)
-                throw new Exception(disableApplication.Result);
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             progress.Report("Refresh Services");
             // systemd must reload after the unit file changes, or enabling would use stale state.
-            disableApplication = sshClient.RunCommand("systemctl daemon-reload");
+            result = sshClient.RunCommand("systemctl daemon-reload");
 
-            if (disableApplication.Result != string.Empty)
-                throw new Exception(disableApplication.Result);
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             progress.Report("Enable System Service");
-            disableApplication = sshClient.RunCommand("systemctl enable Tallelor.Installer.service");
+            result = sshClient.RunCommand("systemctl enable Tallelor.Installer.service");
 
-            if (disableApplication.Result != string.Empty)
-                throw new Exception(disableApplication.Result);
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             progress.Report("Restore Logo");
             // lcd-config lives in /sbin, which is not on the SSH session's default PATH. Its
@@ -741,9 +741,9 @@ namespace Tallelor.System
 
             progress.Report("Remove Tallelor Dependencies");
             // rm -r writes its errors to stderr, so only stdout output stops the prep here.
-            var removefiles = sshClient.RunCommand("rm -r " + dotNetFolder);
-            if (removefiles.Result != string.Empty)
-                throw new Exception(removefiles.Result);
+            var result = sshClient.RunCommand("rm -r " + dotNetFolder);
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             var installerDependencyPath = Path.Combine(InstallerToolPaths.GetTargetRootPath(info.PlatformFamily), "Dependency");
 
@@ -758,40 +758,40 @@ namespace Tallelor.System
 
             progress.Report("Remove systemd generators");
 
-            removefiles = sshClient.RunCommand("rm -f /lib/systemd/system-generators/system-generator-alsa-*");
-            if (removefiles.Result != string.Empty)
-                throw new Exception(removefiles.Result);
+            result = sshClient.RunCommand("rm -f /lib/systemd/system-generators/system-generator-alsa-*");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
-            removefiles = sshClient.RunCommand("rm -f /lib/systemd/system-generators/systemd-fstab-generator");
-            if (removefiles.Result != string.Empty)
-                throw new Exception(removefiles.Result);
+            result = sshClient.RunCommand("rm -f /lib/systemd/system-generators/systemd-fstab-generator");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             progress.Report("Disable ESP Utils");
 
-            removefiles = sshClient.RunCommand("systemctl disable esp-firmware");
-            if (removefiles.Result != string.Empty)
-                throw new Exception(removefiles.Result);
+            result = sshClient.RunCommand("systemctl disable esp-firmware");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
-            removefiles = sshClient.RunCommand("systemctl disable esp-devnode");
-            if (removefiles.Result != string.Empty)
-                throw new Exception(removefiles.Result);
+            result = sshClient.RunCommand("systemctl disable esp-devnode");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             progress.Report("Disable Netdata");
 
             // netdata is stopped before it is disabled, so it does not keep running until the
             // reboot.
-            removefiles = sshClient.RunCommand("systemctl stop netdata");
-            if (removefiles.Result != string.Empty)
-                throw new Exception(removefiles.Result);
+            result = sshClient.RunCommand("systemctl stop netdata");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
-            removefiles = sshClient.RunCommand("systemctl disable netdata");
-            if (removefiles.Result != string.Empty)
-                throw new Exception(removefiles.Result);
+            result = sshClient.RunCommand("systemctl disable netdata");
+            if (result.Result != string.Empty)
+                throw new Exception(result.Result);
 
             string journalConfiguration = "/lib/systemd/journald.conf.d/02-openview.conf";
             scpClient.Upload(new MemoryStream(Properties.Resources.JournalOverride), journalConfiguration);
 
-            return removefiles;
+            return result;
         }
 
         /// <summary>
