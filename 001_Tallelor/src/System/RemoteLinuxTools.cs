@@ -612,10 +612,10 @@ namespace Tallelor.System
                         throw new Exception("Unable to unzip " + fileOnTarget + ": " + unzipStatus.Error);
 
                     progress.Report("Removing Temp File");
-                    var removePadStatus = sshClient.RunCommand("rm " + fileOnTarget);
+                    var removeZipStatus = sshClient.RunCommand("rm " + fileOnTarget);
 
-                    if (removePadStatus.Error != string.Empty)
-                        throw new Exception(removePadStatus.Result);
+                    if (removeZipStatus.Error != string.Empty)
+                        throw new Exception(removeZipStatus.Result);
                 }
 
 
