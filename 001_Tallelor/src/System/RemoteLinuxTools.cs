@@ -321,12 +321,11 @@ namespace Tallelor.System
         private void RestartResizehelper(SshClient sshClient)
         {
             progress.Report("Restarting Resize Helper");
-            string execCommand2 = "systemctl restart resize-helper";
-            SshCommand command2 = sshClient.RunCommand(execCommand2!);
+            SshCommand result = sshClient.RunCommand("systemctl restart resize-helper");
             // Any text on stderr is treated as failure, even when the command's exit status is
             // zero.
-            if (command2.Error != string.Empty)
-                throw new Exception(command2.Result);
+            if (result.Error != string.Empty)
+                throw new Exception(result.Result);
         }
 
         private void ClearAndStopInstaller(HardwareInfo info, SshClient sshClient)
