@@ -637,17 +637,17 @@ namespace Tallelor.System
             // The start script lives under the factory root and is filled from a template. Its
             // ${...} placeholders are replaced with plain text substitution.
             string pathOnDisplay = info.TargetPathInfo.GetRootPaths(RootPaths.FactoryRoot) + "/" + "start.sh";
-            var builder =  Properties.Resources.Tallelor_Application_Start;
+            var startFileContent =  Properties.Resources.Tallelor_Application_Start;
             // Only the file name of the UI executable is substituted. The script is expected to
             // run it from the application folder.
             string execCommand = Path.GetFileName(info.TargetPathInfo.GetInstallerPath(InstallerPaths.InstallerUIExecutablePath));  
             string dependencyRoot = info.TargetPathInfo.GetRootPaths(RootPaths.DependencyRoot);
             string systemRoot = info.TargetPathInfo.GetInstallerPath(InstallerPaths.InstallerUIRoot);
-            builder = builder.Replace("${ExecCommand}",execCommand);
-            builder = builder.Replace("${DependencyRoot}",dependencyRoot);
-            builder = builder.Replace("${ApplicationFolder}",systemRoot);
+            startFileContent = startFileContent.Replace("${ExecCommand}",execCommand);
+            startFileContent = startFileContent.Replace("${DependencyRoot}",dependencyRoot);
+            startFileContent = startFileContent.Replace("${ApplicationFolder}",systemRoot);
 
-            using (MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(builder)))
+            using (MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(startFileContent)))
             {
                 scpClient.Upload(stream, pathOnDisplay);
             }
