@@ -81,11 +81,11 @@ namespace Tallelor.ServiceFramework
         {
             TallelorLogging.LogMessage(TallelorVerbosity.VeryHigh, $"Sending Client {(sendAsNotification ? "Notification" : "Message")} from {EndPoint.ServiceConfig.ServiceName} ");
             NetMQSocket? socket = sendAsNotification ? NotificationSocket : Socket;
-            NetMQMessage data2 = new NetMQMessage(4);
-            data2.Append(header);
-            data2.Append(data);
+            NetMQMessage message = new NetMQMessage(4);
+            message.Append(header);
+            message.Append(data);
 
-            lock (socket) socket.SendMultipartMessage(data2);
+            lock (socket) socket.SendMultipartMessage(message);
             TallelorLogging.LogMessage(TallelorVerbosity.VeryHigh, $"    Sent Client {(sendAsNotification ? "Notification" : "Message")} Completed from {EndPoint.ServiceConfig.ServiceName} ");
         }
 

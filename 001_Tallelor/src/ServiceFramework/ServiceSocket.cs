@@ -70,12 +70,12 @@ namespace Tallelor.ServiceFramework
             TallelorLogging.LogMessage(TallelorVerbosity.VeryHigh, $"Sending Service {(sendAsNotification ? "Notification" : "Message")} on {EndPoint.ServiceConfig.ServiceName} ");
             if (clientId == null && !sendAsNotification) throw new ApplicationException("Services must include client id when sending messages");
             NetMQSocket? socket = sendAsNotification ? NotificationSocket : Socket;
-            NetMQMessage data2 = new NetMQMessage(4);
-            if (!sendAsNotification) data2.Append(clientId);
-            data2.Append(header);
-            data2.Append(data);
+            NetMQMessage message = new NetMQMessage(4);
+            if (!sendAsNotification) message.Append(clientId);
+            message.Append(header);
+            message.Append(data);
 
-            lock (socket) socket.SendMultipartMessage(data2);
+            lock (socket) socket.SendMultipartMessage(message);
             TallelorLogging.LogMessage(TallelorVerbosity.VeryHigh, $"    Finished Sending Service {(sendAsNotification ? "Notification" : "Message")} on {EndPoint.ServiceConfig.ServiceName} ");
         }
 
