@@ -98,11 +98,11 @@ public abstract class TallelorEndPoint<TTransportIds, TTallelorSocket> : ITallel
         }
     }
 
-    protected bool ReceiveMessage(out TallelorMessageHeader messageHeader, out object messageObject, bool isOutOfBand, int timoutInMs=int.MaxValue)
+    protected bool ReceiveMessage(out TallelorMessageHeader messageHeader, out object messageObject, bool isOutOfBand, int timeoutInMs=int.MaxValue)
     {
         messageObject = null;
         messageHeader = null;
-        var result = Socket.ReceiveMessage(out var headerBuffer, out var messageBuffer, out var clientId, isOutOfBand, timoutInMs);
+        var result = Socket.ReceiveMessage(out var headerBuffer, out var messageBuffer, out var clientId, isOutOfBand, timeoutInMs);
         if (result)
         {
             messageReceiveCount++;
