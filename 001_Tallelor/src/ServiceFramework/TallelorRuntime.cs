@@ -72,8 +72,7 @@ namespace Tallelor.ServiceFramework
                 foreach (ITallelorClientEndpoint endPoint in endPoints) serviceEndPoints.Add(endPoint.CreateDefaultService());
                 timing.ResetTiming("Services Created");
 
-                var services = serviceEndPoints.ToArray();
-                ExecuteRuntime(services);
+                ExecuteRuntime(serviceEndPoints.ToArray());
 
                 return ExecuteRuntime(endPoints.ToArray());
             }
