@@ -157,9 +157,8 @@ public static class SystemInfo
 
             // There is no existence check here, so a missing file throws. The S50 definition is
             // used only when the file deserializes to null.
-            var test = File.ReadAllText("/usr/local/Tallelor/factory/hardware/HardwareConfiguration.json");
-            var ttest = JsonUtility.Deserialize<HardwareInfo>(test);
-            hwInformation = ttest ?? HardwareInfo.GetHardwareInfo(PlatformFamily.OpenViewLinux, "S50");
+            var configJson = File.ReadAllText("/usr/local/Tallelor/factory/hardware/HardwareConfiguration.json");
+            hwInformation = JsonUtility.Deserialize<HardwareInfo>(configJson) ?? HardwareInfo.GetHardwareInfo(PlatformFamily.OpenViewLinux, "S50");
         }
         else if (OperatingSystem.IsLinux() && Environment.Is64BitProcess)
         {
