@@ -12,9 +12,9 @@ namespace Tallelor.System
         /// </summary>
         public static void SelectRuntimeConfig(TransportType transportType)
         {
-            var simpleTCPConfig = transportType == TransportType.InProcess ? Properties.Resources.InProcConfiguration : Properties.Resources.TCPConfiguration;
+            var configurationJson = transportType == TransportType.InProcess ? Properties.Resources.InProcConfiguration : Properties.Resources.TCPConfiguration;
 
-            configuration = JsonUtility.Deserialize<RuntimeConfiguration>(simpleTCPConfig);
+            configuration = JsonUtility.Deserialize<RuntimeConfiguration>(configurationJson);
         }
 
         public static void SetRuntimeConfiguration(RuntimeConfiguration config)
