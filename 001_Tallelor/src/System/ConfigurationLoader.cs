@@ -33,10 +33,8 @@ namespace Tallelor.System
             }
 
             // Names are compared exactly; an unknown name throws rather than returning null.
-            var config = configuration.Services.FirstOrDefault(x => x.ServiceName == serviceName)
+            return configuration.Services.FirstOrDefault(x => x.ServiceName == serviceName)
                 ?? throw new ArgumentException("The Service Name requested is not in the selected Runtime Configuration");
-
-            return config;
         }
     }
 }
