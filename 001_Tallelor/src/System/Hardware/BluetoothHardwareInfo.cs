@@ -17,9 +17,9 @@ public class BluetoothHardwareInfo : ICanDeserializeBase
     {
         if (propertyName == "bluetoothAdapters")
         {
-            var bhwa = new BluetoothHardwareAdapter();
-            BluetoothAdapters.Add(bhwa);
-            return bhwa;
+            var adapter = new BluetoothHardwareAdapter();
+            BluetoothAdapters.Add(adapter);
+            return adapter;
         }
 
         return null;

@@ -19,9 +19,9 @@ public class NetworkHardwareInfo : ICanDeserializeBase
     {
         if (propertyName == "adapterInfoList")
         {
-            var cw = new AdapterInfo();
-            AdapterInfoList.Add(cw);
-            return cw;
+            var adapterInfo = new AdapterInfo();
+            AdapterInfoList.Add(adapterInfo);
+            return adapterInfo;
         }
 
         return null;
