@@ -193,7 +193,6 @@ public class TargetPathInfo
     /// </summary>
     public string GetTallelorPath(string path)
     {
-        var expandEnvironmentVariables = Environment.ExpandEnvironmentVariables(hardwareInformation.FactoryInfo.RootPath);
-        return expandEnvironmentVariables + "/" + path;
+        return Environment.ExpandEnvironmentVariables(hardwareInformation.FactoryInfo.RootPath) + "/" + path;
     }
 }
