@@ -99,9 +99,9 @@ namespace Tallelor.Commands
             {
                 
                 var directoryInfo = new DirectoryInfo(Environment.CurrentDirectory);
-                foreach (var shellPackageInfo in directoryInfo.GetFiles("*.PackageInfo.json"))
+                foreach (var packageInfoFile in directoryInfo.GetFiles("*.PackageInfo.json"))
                 {
-                    ProcessPackage(shellPackageInfo.Name);
+                    ProcessPackage(packageInfoFile.Name);
                 }
                 return;
             }
