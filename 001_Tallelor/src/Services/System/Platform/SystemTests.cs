@@ -22,32 +22,32 @@ namespace Tallelor.Services.System.Platform
             ConfigurationLoader.SelectRuntimeConfig(TransportType.InProcess);
 
             //Start a SystemServiceClient
-            SystemServiceClient gclient = new SystemServiceClient();
-            gclient.NotificationReceived += Client_NotificationReceived;
+            SystemServiceClient client = new SystemServiceClient();
+            client.NotificationReceived += Client_NotificationReceived;
 
 
             //Actually start the clients and services
 
             TallelorRuntime runtime = TallelorRuntime.CreateBuilder()
-                .AddClients(gclient)
+                .AddClients(client)
                 .StartWithInternalServices();
 
 
-            BrightnessTest(gclient);
+            BrightnessTest(client);
 
-            BuzzerTest(gclient);
+            BuzzerTest(client);
 
             bool hasUSB = false;
             // The USB test is off by default because it needs a stick attached and takes over 20
             // seconds.
             if (hasUSB)
             {
-                USBTest(gclient);
+                USBTest(client);
             }
 
-            TestIGNPinAndVBat(gclient);
+            TestIGNPinAndVBat(client);
 
-            TestUpdateTouchscreen(gclient);
+            TestUpdateTouchscreen(client);
 
             // The runtime is shut down at the end, after every test has run.
             runtime.RequestShutdown();
