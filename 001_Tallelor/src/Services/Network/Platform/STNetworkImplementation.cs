@@ -94,7 +94,7 @@ namespace Tallelor.Services.Network.Platform
             /// only runs if a null entry was stored. The returned lock is already held and the
             /// caller must dispose it.
             /// </summary>
-            internal InteropLock AquireInterop(string adapterId)
+            internal InteropLock AcquireInterop(string adapterId)
             {
                 InteropData interop = InteropList.interfaceList[adapterId];
                 if (interop != null)
@@ -122,7 +122,7 @@ namespace Tallelor.Services.Network.Platform
         protected override void OnEnableAdapter(AdapterInfo adapter, AdapterConfiguration config)
         {
             // The adapter is marked Enabled even when no connection is obtained.
-            using (InteropLock connection = interopList.AquireInterop(adapter.AdapterId))
+            using (InteropLock connection = interopList.AcquireInterop(adapter.AdapterId))
             {
                 if (connection != null)
                 {
@@ -152,7 +152,7 @@ namespace Tallelor.Services.Network.Platform
 
         protected override void OnDisableAdapter(AdapterInfo adapter)
         {
-            using (InteropLock connection = interopList.AquireInterop(adapter.AdapterId))
+            using (InteropLock connection = interopList.AcquireInterop(adapter.AdapterId))
             {
                 if (connection != null)
                 {
@@ -170,7 +170,7 @@ namespace Tallelor.Services.Network.Platform
         {
             // The adapter must be registered here before any other call can acquire its lock.
             interopList.Add(item);
-            using (InteropLock connection = interopList.AquireInterop(config.AdapterId))
+            using (InteropLock connection = interopList.AcquireInterop(config.AdapterId))
             {
                 if (connection != null)
                 {
@@ -238,7 +238,7 @@ namespace Tallelor.Services.Network.Platform
             List<ESPHostedWifiScanList> networks = null;
             // The lock is held only for the scan itself. Filtering and deduplication run after it
             // is released.
-            using (var connection = interopList.AquireInterop(adapterId))
+            using (var connection = interopList.AcquireInterop(adapterId))
             {
                 TallelorLogging.LogMessage(TallelorVerbosity.Low, "STNetImp: Start scanning for networks after InteropLock");
                 networks = connection.ESPInterop.WifiStartScanning();
@@ -326,7 +326,7 @@ namespace Tallelor.Services.Network.Platform
 
             // The lock is held for the whole connect, including the DHCP and time-sync waits, so
             // other module calls on this adapter block for that time.
-            using (InteropLock connection = interopList.AquireInterop(connectionRequest.AdapterId))
+            using (InteropLock connection = interopList.AcquireInterop(connectionRequest.AdapterId))
             {
                 TallelorLogging.LogMessage(TallelorVerbosity.Low, "STNetImp: Starting OnConnect after InteropLock - " + connectionRequest.Ssid);
                 WirelessConnectionRequest decryptedConnectioRequest = NetworkProfileHelper.DecryptNetwork(connectionRequest);
@@ -397,7 +397,7 @@ namespace Tallelor.Services.Network.Platform
                 disconnectListenerCompleted.WaitOne();
             }
 
-            using (InteropLock connection = interopList.AquireInterop(adapterId))
+            using (InteropLock connection = interopList.AcquireInterop(adapterId))
             {
                 CommandResult result = connection.ESPInterop.WifiDisconnect();
                 Console.WriteLine("Disconnect {0}", result);
@@ -432,7 +432,7 @@ namespace Tallelor.Services.Network.Platform
                 while ((tokenSource != null) && (!tokenSource.IsCancellationRequested))
                 {
                     CommandResult result = CommandResult.Failure;
-                    using (var connection = interopList.AquireInterop(connectionRequest.AdapterId))
+                    using (var connection = interopList.AcquireInterop(connectionRequest.AdapterId))
                     {
                         result = connection.ESPInterop.WifiGetConnectionStatus(ref stationConfig);
                     }
