@@ -45,15 +45,15 @@ namespace Tallelor.Services.Network.Platform
 
             Console.WriteLine();
             Console.WriteLine($"Adapter: {testDevicePropertiesRange.Description}\r\n is of type {testDevicePropertiesRange.AdapterType.ToString()} with AdapterId {testDevicePropertiesRange.AdapterId}");
-            var netowrkConfiguration = client.GetNetworkConfiguration(adapterRequest);
+            var networkConfiguration = client.GetNetworkConfiguration(adapterRequest);
 
             Console.WriteLine();
             Console.WriteLine($"Adapter is Configured for {testDevicePropertiesRange.AdapterType}");
-            netowrkConfiguration.ClientConfiguration = new IPConfiguration() { ConnectionType = IPAddressConfiguration.Dhcp };
+            networkConfiguration.ClientConfiguration = new IPConfiguration() { ConnectionType = IPAddressConfiguration.Dhcp };
 
             Console.WriteLine();
-            Console.WriteLine("Setting Configuration for " + netowrkConfiguration.AdapterId);
-            client.SetNetworkConfiguration(netowrkConfiguration);
+            Console.WriteLine("Setting Configuration for " + networkConfiguration.AdapterId);
+            client.SetNetworkConfiguration(networkConfiguration);
 
             Console.WriteLine();
             Console.WriteLine("Enable Adapter " + adapterRequest.AdapterId);
