@@ -144,7 +144,7 @@ namespace Tallelor.Services.Install
             ProcessUtility.RunProcessAsync(installerPath, installerArgs, null, progress, CancellationToken.None);
         }
 
-        void UnPackInstaller(string path, out string pathToInstallerFile, out string installerArguements)
+        void UnPackInstaller(string path, out string pathToInstallerFile, out string installerArguments)
         {
             var tempPath = HardwareInfo.TargetPathInfo.GetRootPaths(Hardware.RootPaths.TempRoot);
             // if the directory doesn't exist, create it
@@ -175,8 +175,8 @@ namespace Tallelor.Services.Install
             // get the path and args for this platform.  Only Command Line Installer is run from an Tallelor Install
             Dictionary<string, string> attributes = installEngine.GetComponentAttributes(CommandLineComponent.CommandLineComponentType);
             pathToInstallerFile = Path.Combine(tmpDirName, attributes["installerFileName"]);
-            installerArguements = attributes["installerArgs"];
-            installerUI?.Log(new InstallLogInfo() { LogMessage = "Path: " + pathToInstallerFile + " Args:" + installerArguements });
+            installerArguments = attributes["installerArgs"];
+            installerUI?.Log(new InstallLogInfo() { LogMessage = "Path: " + pathToInstallerFile + " Args:" + installerArguments });
         }
 
         #endregion
