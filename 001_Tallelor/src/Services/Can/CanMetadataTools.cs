@@ -304,7 +304,6 @@ inline int64_t TallelorCanSetSignal(uint8_t* data, int startBit, int bitLength, 
     /// </summary>
     static string FormatName(string input)
     {
-        var result = string.Concat(input.Split('_', StringSplitOptions.RemoveEmptyEntries).Select(x => char.ToUpper(x[0]) + x.Substring(1)));
-        return result;
+        return string.Concat(input.Split('_', StringSplitOptions.RemoveEmptyEntries).Select(x => char.ToUpper(x[0]) + x.Substring(1)));
     }
 }
