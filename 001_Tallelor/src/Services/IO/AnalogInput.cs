@@ -293,10 +293,10 @@ namespace Tallelor.Services.IO
         public GetInputResponse ReadVolts(int pin)
         {
             // Pin 1 reads AIN0AngF. Every other value, including 0 and negatives, reads AIN1CFD.
-            var raw = pin == 1 ? ADCInput.AIN0AngF : ADCInput.AIN1CFD;
+            var input = pin == 1 ? ADCInput.AIN0AngF : ADCInput.AIN1CFD;
             var adc = new ADCUtils();
             var rsp = new GetInputResponse();
-            var raw_value = adc.GetVoltsRawValue(raw);
+            var raw_value = adc.GetVoltsRawValue(input);
 
             // The raw value is multiplied by the divider, e.g. 2.0 × 1.51 = 3.02.
             rsp.Value = raw_value * _ainVoltageDivider;
@@ -339,10 +339,10 @@ namespace Tallelor.Services.IO
         public GetInputResponse ReadVolts(int pin)
         {
             // Pin 1 reads AIN2, and every other value reads AIN3.
-            var raw = pin == 1 ? ADCInput.AIN2 : ADCInput.AIN3;
+            var input = pin == 1 ? ADCInput.AIN2 : ADCInput.AIN3;
             var adc = new ADCUtils();
             var rsp = new GetInputResponse();
-            var raw_value = adc.GetVoltsRawValue(raw);
+            var raw_value = adc.GetVoltsRawValue(input);
 
             // For example, a raw value of 0.5 gives 0.5 × 14.3555 ≈ 7.18.
             rsp.Value = raw_value * _dinVoltageDivider;
