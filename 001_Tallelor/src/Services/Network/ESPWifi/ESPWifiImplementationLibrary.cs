@@ -79,8 +79,7 @@ namespace Tallelor.Services.Network.ESPWifi
 
         public CommandResult WifiSetMode(WifiMode mode)
         {
-            int result = wifi_set_mode((int)mode);
-            return (CommandResult)result;
+            return (CommandResult)wifi_set_mode((int)mode);
         }
 
         public string WifiGetMAC(WifiMode mode)
@@ -118,8 +117,7 @@ namespace Tallelor.Services.Network.ESPWifi
 
         public CommandResult WifiSetPowerSaveMode(WifiPowerSaveMode mode)
         {
-            int result = wifi_set_power_save_mode((int)mode);
-            return (CommandResult)result;
+            return (CommandResult)wifi_set_power_save_mode((int)mode);
         }
 
         public WifiPowerSaveMode WifiGetPowerSaveMode()
@@ -134,14 +132,12 @@ namespace Tallelor.Services.Network.ESPWifi
         {
             // Connecting means writing the station configuration; the native result is returned as
             // a ConnectResult.
-            int result = wifi_set_ap_config(apConfig);
-            return (ConnectResult)result;
+            return (ConnectResult)wifi_set_ap_config(apConfig);
         }
 
         public CommandResult WifiGetConnectionStatus(ref ESPHostedStationConfig apConfig)
         {
-            int result = wifi_get_ap_config(ref apConfig);
-            return (CommandResult)result;
+            return (CommandResult)wifi_get_ap_config(ref apConfig);
         }
 
         public List<ESPHostedWifiScanList> WifiStartScanning()
@@ -171,8 +167,7 @@ namespace Tallelor.Services.Network.ESPWifi
 
         public CommandResult WifiDisconnect()
         {
-            int result = wifi_disconnect_ap();
-            return (CommandResult)result;
+            return (CommandResult)wifi_disconnect_ap();
         }
 
         public void WifiSetAPConfiguration(ESPHostedSoftAPConfig apConfig)
