@@ -20,7 +20,7 @@ namespace Tallelor.Services.Network.ESPWifi
     /// </summary>
     internal struct MacString
     {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 18)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.MAC_LENGTH)]
         public string mac;
     }
 
@@ -29,7 +29,7 @@ namespace Tallelor.Services.Network.ESPWifi
         /// <summary>
         /// Marshalled as a fixed 17 character field; longer strings are cut to fit.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 17)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Constants.BSSID_LENGTH)]
         public string bssid;
         public int rssi;
     }
