@@ -76,8 +76,7 @@ namespace Tallelor.Services.Network
                     // Output from unzip is only reported, never checked, so a failed extract
                     // surfaces later when the install script fails.
                     s = sshClient.RunCommand("unzip " + zipFilePath + " -d " + rootPath);
-                    var result = s.Result;
-                    progress.Report(result);
+                    progress.Report(s.Result);
                 
                     progress.Report("Removing Temp File");
                     s = sshClient.RunCommand("rm " + zipFilePath);
