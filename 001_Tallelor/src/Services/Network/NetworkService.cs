@@ -185,10 +185,10 @@ namespace Tallelor.Services.Network
             SendMessageInternal(messageHeader, null);
         }
 
-        void Discover(TallelorMessageHeader mesageHeader, AdapterRequest request)
+        void Discover(TallelorMessageHeader messageHeader, AdapterRequest request)
         {
             var networksList = networkInterface.Discover(request.AdapterId);
-            SendMessageInternal(mesageHeader, networksList);
+            SendMessageInternal(messageHeader, networksList);
         }
 
         /// <summary>
