@@ -40,14 +40,14 @@ namespace Tallelor.Services.Network.Platform
         /// Path.Combine returns its second argument unchanged when that argument is an absolute
         /// path, so callers must pass relative paths.
         /// </summary>
-        public static string CreateSystemManagerPath(string runtimePath)
+        public static string CreateSystemManagerPath(string relativePath)
         {
-            return Path.Combine(SystemManagerPath, runtimePath);
+            return Path.Combine(SystemManagerPath, relativePath);
         }
 
-        public static string CreateSystemManagerRuntimePath(string runtimePath)
+        public static string CreateSystemManagerRuntimePath(string relativePath)
         {
-            return Path.Combine(SystemManagerRuntimePath, runtimePath);
+            return Path.Combine(SystemManagerRuntimePath, relativePath);
         }
     }
 }
