@@ -43,8 +43,7 @@ namespace Tallelor.Services.Network.Platform
         /// </summary>
         protected override WirelessNetworkInfoList OnGetDiscoveredNetworks(string adapterId)
         {
-            WirelessNetworkInfoList wirelessNetworkInfoList = new WirelessNetworkInfoList() { AdapterId = adapterId };
-            return wirelessNetworkInfoList;
+            return new WirelessNetworkInfoList() { AdapterId = adapterId };
         }
 
         protected override NetworkProfilesList OnGetProfiles(ProfileRequest profileRequest)
