@@ -35,9 +35,9 @@ namespace Tallelor.Services.Network.Platform
         private Dictionary<WlanInterface, WlanInterface.WlanConnectionNotificationEventHandler> connectionHandlers = new Dictionary<WlanInterface, WlanInterface.WlanConnectionNotificationEventHandler>();
         #endregion
 
-        /// <secir>
+        /// <summary>
         /// List the Adapters on the device and instantiate the list of detail fields
-        /// </secir>
+        /// </summary>
         protected override List<AdapterInfo> GetAdapterList()
         {
             List<AdapterInfo> lstAdapter = new List<AdapterInfo>();
@@ -66,9 +66,9 @@ namespace Tallelor.Services.Network.Platform
             return lstAdapter;
         }
 
-        /// <secir>
+        /// <summary>
         /// Enable or activate an Adapter on the device
-        /// </secir>
+        /// </summary>
         protected override void OnEnableAdapter(AdapterInfo adapter, AdapterConfiguration configuration)
         {
             adapter.CurrentState = AdapterState.Enabled;
@@ -77,25 +77,25 @@ namespace Tallelor.Services.Network.Platform
             Thread.Sleep(5000);
         }
 
-        /// <secir>
+        /// <summary>
         /// Disable/Deactivate an Adapter
-        /// </secir>
+        /// </summary>
         protected override void OnDisableAdapter(AdapterInfo adapter)
         {
             adapter.CurrentState = AdapterState.Disabled;
         }
 
-        /// <secir>
+        /// <summary>
         /// Instantiate the Adapter level configurations for Wifi
-        /// </secir>
+        /// </summary>
         protected override void OnCreateAdapterConfiguration(AdapterConfiguration config, AdapterInfo item)
         {
 
         }
 
-        /// <secir>
+        /// <summary>
         /// Get the list of networks that were discovered by the Adapter
-        /// </secir>
+        /// </summary>
         protected override WirelessNetworkInfoList OnGetDiscoveredNetworks(string adapterId)
         {
             // Guid.Parse throws FormatException on a malformed id, and the indexer throws if the
@@ -164,10 +164,10 @@ namespace Tallelor.Services.Network.Platform
             return networkList;
         }
 
-        /// <secir>
+        /// <summary>
         /// Get the currently stored network profiles
         /// Networks are stored in different configuration buckets
-        /// </secir>
+        /// </summary>
         protected override NetworkProfilesList OnGetProfiles(ProfileRequest profileRequest)
         {
             var networkProfileList = new NetworkProfilesList()
@@ -211,17 +211,17 @@ namespace Tallelor.Services.Network.Platform
 
         }
 
-        /// <secir>
+        /// <summary>
         /// Set/Add a network profile to the configurations
-        /// </secir>
+        /// </summary>
         protected override void OnSetProfiles(NetworkProfilesList profilesList)
         {
             NetworkProfileHelper.SetNetworkProfiles(profilesList);
         }
 
-        /// <secir>
+        /// <summary>
         /// Connect to a specified Wi-fi Network with supplied credentials.
-        /// </secir>
+        /// </summary>
         protected override void OnConnect(TallelorMessageHeader header, WirelessConnectionRequest connectionRequest)
         {
             // Connects only when an OS profile with a name equal to the SSID already exists;
@@ -234,9 +234,9 @@ namespace Tallelor.Services.Network.Platform
                 NetworkService.SendConnectionStateNotification(header, WirelessConnectionState.ClientConnectionFailed, connectionRequest.AdapterId, connectionRequest.Ssid);
         }
 
-        /// <secir>
+        /// <summary>
         /// Disconnect from a Wi-fi Networks by diconnecting the Adapter
-        /// </secir>
+        /// </summary>
         protected override void OnDisconnect(TallelorMessageHeader header, string adapterId)
         {
             var wifiInterface = this.interfaceList[Guid.Parse(adapterId)];
@@ -247,7 +247,7 @@ namespace Tallelor.Services.Network.Platform
         }
 
         #region Private methods
-        /// <secirs>Manage a connection to the network</secirs>
+        /// <summary>Manage a connection to the network</summary>
         private void ManageConnection(TallelorMessageHeader header, WlanInterface adapter, WirelessConnectionRequest connectionRequest)
         {
             // The previous connect's handler is removed, so only this request's header and
