@@ -36,19 +36,19 @@ namespace Tallelor.Services.Network.Platform
             var wirelessAdapters = adapterList.Adapters.Where(x => x.AdapterType == NetworkAdapterType.WifiClient);
 
             // Choose first available wireless adapter
-            var testDevicePropertiesRange = wirelessAdapters.First();
+            var adapter = wirelessAdapters.First();
 
             var adapterRequest = new AdapterRequest()
             {
-                AdapterId = testDevicePropertiesRange.AdapterId
+                AdapterId = adapter.AdapterId
             };
 
             Console.WriteLine();
-            Console.WriteLine($"Adapter: {testDevicePropertiesRange.Description}\r\n is of type {testDevicePropertiesRange.AdapterType.ToString()} with AdapterId {testDevicePropertiesRange.AdapterId}");
+            Console.WriteLine($"Adapter: {adapter.Description}\r\n is of type {adapter.AdapterType.ToString()} with AdapterId {adapter.AdapterId}");
             var networkConfiguration = client.GetNetworkConfiguration(adapterRequest);
 
             Console.WriteLine();
-            Console.WriteLine($"Adapter is Configured for {testDevicePropertiesRange.AdapterType}");
+            Console.WriteLine($"Adapter is Configured for {adapter.AdapterType}");
             networkConfiguration.ClientConfiguration = new IPConfiguration() { ConnectionType = IPAddressConfiguration.Dhcp };
 
             Console.WriteLine();
