@@ -329,12 +329,12 @@ namespace Tallelor.Services.Network.Platform
             using (InteropLock connection = interopList.AcquireInterop(connectionRequest.AdapterId))
             {
                 TallelorLogging.LogMessage(TallelorVerbosity.Low, "STNetImp: Starting OnConnect after InteropLock - " + connectionRequest.Ssid);
-                WirelessConnectionRequest decryptedConnectioRequest = NetworkProfileHelper.DecryptNetwork(connectionRequest);
+                WirelessConnectionRequest decryptedConnectionRequest = NetworkProfileHelper.DecryptNetwork(connectionRequest);
 
                 ESPHostedStationConfig stationConfig = new ESPHostedStationConfig
                 {
-                    ssid = decryptedConnectioRequest.Ssid,
-                    password = decryptedConnectioRequest.PassKey,
+                    ssid = decryptedConnectionRequest.Ssid,
+                    password = decryptedConnectionRequest.PassKey,
                     listenInterval = 5,
                     wpa3Supported = false,
                 };
