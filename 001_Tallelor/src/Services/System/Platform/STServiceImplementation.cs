@@ -116,13 +116,12 @@ namespace Tallelor.Services.System.Platform
             // cycle.
             int _dutyCycle = Int32.Parse((File.ReadAllText(Path.Combine(buzzerDriverPath, "duty_cycle")).Trim()));
             int _period = Int32.Parse((File.ReadAllText(Path.Combine(buzzerDriverPath, "period")).Trim()));
-            BuzzerConfig result = new BuzzerConfig
+            return new BuzzerConfig
             {
                 IsEnabled = (Int32.Parse(File.ReadAllText(Path.Combine(buzzerDriverPath, "enable")).Trim()) == 1 ? true : false),
                 VolumePct = _dutyCycle == 0 ? 0 : (int)(_dutyCycle / (_period * .5 * .01)),
                 FrequencyInHz = _period == 0 ? 0 : (1000000000 / _period)
             };
-            return result;
         }
         void IServiceImplementation.SetBuzzerConfig(BuzzerConfig buzzerConfig)
         {
@@ -407,7 +406,7 @@ namespace Tallelor.Services.System.Platform
             }
             catch { }
 
-            var versionInfoes = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 { "TouchVendorID", TouchVendorID },
                 { "TouchProductID", TouchProductID },
@@ -415,8 +414,6 @@ namespace Tallelor.Services.System.Platform
                 { "TouchFirmwareVersion", TouchFirmwareVersion},
                 { "TouchConfigCRC",       TouchConfigCRC}
             };
-
-            return versionInfoes;
         }
 
 
