@@ -442,11 +442,11 @@ namespace Tallelor.Services.System.Platform
         /// </returns>
         public Dictionary<string, string> GetPlatformVersions()
         {
-            ProcessUtility.RunProcessScript("bsp-info -v", "", out string backupBattVersionsString, out string stderr);
+            ProcessUtility.RunProcessScript("bsp-info -v", "", out string bspVersionsString, out string stderr);
 
             Dictionary<string, string> versionInfoes = new Dictionary<string, string>
             {
-                { "BSPVersion", backupBattVersionsString.Replace("BSP Version:", "").Trim()}
+                { "BSPVersion", bspVersionsString.Replace("BSP Version:", "").Trim()}
             };
 
             //Get screen info and append
