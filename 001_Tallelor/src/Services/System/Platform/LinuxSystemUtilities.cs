@@ -44,14 +44,12 @@ namespace Tallelor.Services.System.Platform
         /// </summary>
         public static SerialRS485 GetDefaultRS485Config()
         {
-            SerialRS485 config = new SerialRS485()
+            return new SerialRS485()
             {
-                flags = 1u/*SER_RS485_ENABLED*/ | 2u/*SER_RS485_RTS_ON_SEND*/,
+                flags = SerialRS485Constants.SER_RS485_ENABLED | SerialRS485Constants.SER_RS485_RTS_ON_SEND,
                 delay_rts_after_send = 60,
                 delay_rts_before_send = 60
             };
-
-            return config;
         }
 
     }
