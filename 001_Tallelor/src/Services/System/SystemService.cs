@@ -120,9 +120,9 @@ namespace Tallelor.Services.System
             platformVersions = coreInterop.GetPlatformVersions();
 
             // Get application and SDK info
-            string gvFilename = SystemInfo.HardwareInfo.TargetPathInfo.GetInstallerPath(InstallerPaths.ApplicationVersion);
-            if (File.Exists(gvFilename))
-                platformVersions["ApplicationVersion"] = File.ReadAllText(gvFilename);
+            string applicationVersionFileName = SystemInfo.HardwareInfo.TargetPathInfo.GetInstallerPath(InstallerPaths.ApplicationVersion);
+            if (File.Exists(applicationVersionFileName))
+                platformVersions["ApplicationVersion"] = File.ReadAllText(applicationVersionFileName);
             platformVersions["SDKVersion"] = VersionUtility.GetAppVersionString();
             string installerVersionFileName = SystemInfo.HardwareInfo.TargetPathInfo.GetInstallerPath(InstallerPaths.InstallerVersion);
             if (File.Exists(installerVersionFileName))
@@ -430,8 +430,7 @@ namespace Tallelor.Services.System
             var dataRoot = Path.Combine(SystemInfo.HardwareInfo.TargetPathInfo.GetRootPaths(RootPaths.ServiceDataRoot), "system");
             if (!Directory.Exists(dataRoot))
                 Directory.CreateDirectory(dataRoot);
-            string settingsFile = Path.Combine(dataRoot, "settings.json");
-            return settingsFile;
+            return Path.Combine(dataRoot, "settings.json");
         }
 
         void HandleGetVBat(TallelorMessageHeader messageHeader)
