@@ -90,11 +90,10 @@ namespace Tallelor.Services.System
             // The helper is replaced before the task starts so a cancel issued right after this
             // call reaches the new transfer; the task keeps its own helper.
             var helper = client = new FileTransferClientHelper(this);
-            Task<MessageReplyStatus> task = Task.Run(() =>
+            return Task.Run(() =>
             {
                 return helper.LoadFile(stream, autoLoad, progress);
             });
-            return task;
         }
 
         /// <summary>
