@@ -86,9 +86,7 @@ namespace Tallelor.Services.System.Platform
         {
             // Undetermined status with a reason lets clients tell "not supported" apart from
             // success or failure.
-            UpdateTouchscreenReply replyMessage = new UpdateTouchscreenReply { ReplyStatus = Tallelor.System.MessageReplyStatus.Undetermined, ReplyReason = "Not Implemented on Pi" };
-
-            return replyMessage;
+            return new UpdateTouchscreenReply { ReplyStatus = Tallelor.System.MessageReplyStatus.Undetermined, ReplyReason = "Not Implemented on Pi" };
         }
 
         public double GetCPUTemp()

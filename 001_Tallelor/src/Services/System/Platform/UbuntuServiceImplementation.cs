@@ -88,9 +88,7 @@ namespace Tallelor.Services.System.Platform
 
         public UpdateTouchscreenReply UpdateTouchscreen(UpdateTouchscreen updateTouchscreen)
         {
-            UpdateTouchscreenReply replyMessage = new UpdateTouchscreenReply { ReplyStatus = Tallelor.System.MessageReplyStatus.Undetermined, ReplyReason = "Not Implemented on Ubuntu" };
-
-            return replyMessage;
+            return new UpdateTouchscreenReply { ReplyStatus = Tallelor.System.MessageReplyStatus.Undetermined, ReplyReason = "Not Implemented on Ubuntu" };
         }
 
         public double GetCPUTemp()

@@ -103,9 +103,7 @@ namespace Tallelor.Services.System.Platform
 
         public UpdateTouchscreenReply UpdateTouchscreen(UpdateTouchscreen updateTouchscreen)
         {
-            UpdateTouchscreenReply replyMessage = new UpdateTouchscreenReply { ReplyStatus = Tallelor.System.MessageReplyStatus.Undetermined, ReplyReason = "Not Implemented on Windows" };
-
-            return replyMessage;
+            return new UpdateTouchscreenReply { ReplyStatus = Tallelor.System.MessageReplyStatus.Undetermined, ReplyReason = "Not Implemented on Windows" };
         }
 
         public double GetCPUTemp()
