@@ -164,7 +164,7 @@ namespace Tallelor.Services.System.Platform
             int max = Int32.Parse(File.ReadAllText(Path.Combine(backlightDriverPath, "max_brightness")));
             // Rounds up so any percent above zero gives a nonzero level. With max 255, 1 % gives
             // ceil(2.55) = 3.
-            int targetBrightness = (int)Math.Ceiling((double)(percent / (100.0f / max)));
+            int targetBrightness = (int)Math.Ceiling(percent / (100.0f / max));
 
             File.WriteAllText(Path.Combine(backlightDriverPath, "brightness"), targetBrightness.ToString());
         }
@@ -177,7 +177,7 @@ namespace Tallelor.Services.System.Platform
 
             // Rounds down so that reading back after a set gives the same percent or lower; with
             // max 255, level 3 reads as floor(1.17) = 1 %.
-            return (int)Math.Floor((double)(int.Parse(val) * (100.0f / max)));
+            return (int)Math.Floor(int.Parse(val) * (100.0f / max));
         }
         #endregion
 
