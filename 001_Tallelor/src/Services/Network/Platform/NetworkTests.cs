@@ -119,7 +119,7 @@ namespace Tallelor.Services.Network.Platform
 
             client.SetNetworkProfiles(new NetworkProfilesList() { AdapterId = adapterRequest.AdapterId });
 
-            host.RequestShutdown(); ;
+            host.RequestShutdown();
             TallelorRuntime.ShutdownAll();
         }
 
