@@ -36,24 +36,24 @@ namespace Tallelor.Services.Network.Platform
             var wirelessAdapters = adapterList.Adapters.Where(x => x.AdapterType == NetworkAdapterType.WifiClient);
 
             // Choose first available wireless adapter
-            var testDevicePropertiesRange = wirelessAdapters.First();
+            var adapter = wirelessAdapters.First();
 
             var adapterRequest = new AdapterRequest()
             {
-                AdapterId = testDevicePropertiesRange.AdapterId
+                AdapterId = adapter.AdapterId
             };
 
             Console.WriteLine();
-            Console.WriteLine($"Adapter: {testDevicePropertiesRange.Description}\r\n is of type {testDevicePropertiesRange.AdapterType.ToString()} with AdapterId {testDevicePropertiesRange.AdapterId}");
-            var netowrkConfiguration = client.GetNetworkConfiguration(adapterRequest);
+            Console.WriteLine($"Adapter: {adapter.Description}\r\n is of type {adapter.AdapterType.ToString()} with AdapterId {adapter.AdapterId}");
+            var networkConfiguration = client.GetNetworkConfiguration(adapterRequest);
 
             Console.WriteLine();
-            Console.WriteLine($"Adapter is Configured for {testDevicePropertiesRange.AdapterType}");
-            netowrkConfiguration.ClientConfiguration = new IPConfiguration() { ConnectionType = IPAddressConfiguration.Dhcp };
+            Console.WriteLine($"Adapter is Configured for {adapter.AdapterType}");
+            networkConfiguration.ClientConfiguration = new IPConfiguration() { ConnectionType = IPAddressConfiguration.Dhcp };
 
             Console.WriteLine();
-            Console.WriteLine("Setting Configuration for " + netowrkConfiguration.AdapterId);
-            client.SetNetworkConfiguration(netowrkConfiguration);
+            Console.WriteLine("Setting Configuration for " + networkConfiguration.AdapterId);
+            client.SetNetworkConfiguration(networkConfiguration);
 
             Console.WriteLine();
             Console.WriteLine("Enable Adapter " + adapterRequest.AdapterId);
@@ -119,7 +119,7 @@ namespace Tallelor.Services.Network.Platform
 
             client.SetNetworkProfiles(new NetworkProfilesList() { AdapterId = adapterRequest.AdapterId });
 
-            host.RequestShutdown(); ;
+            host.RequestShutdown();
             TallelorRuntime.ShutdownAll();
         }
 

@@ -116,13 +116,12 @@ namespace Tallelor.Services.System.Platform
             // cycle.
             int _dutyCycle = Int32.Parse((File.ReadAllText(Path.Combine(buzzerDriverPath, "duty_cycle")).Trim()));
             int _period = Int32.Parse((File.ReadAllText(Path.Combine(buzzerDriverPath, "period")).Trim()));
-            BuzzerConfig result = new BuzzerConfig
+            return new BuzzerConfig
             {
                 IsEnabled = (Int32.Parse(File.ReadAllText(Path.Combine(buzzerDriverPath, "enable")).Trim()) == 1 ? true : false),
                 VolumePct = _dutyCycle == 0 ? 0 : (int)(_dutyCycle / (_period * .5 * .01)),
                 FrequencyInHz = _period == 0 ? 0 : (1000000000 / _period)
             };
-            return result;
         }
         void IServiceImplementation.SetBuzzerConfig(BuzzerConfig buzzerConfig)
         {
@@ -165,7 +164,7 @@ namespace Tallelor.Services.System.Platform
             int max = Int32.Parse(File.ReadAllText(Path.Combine(backlightDriverPath, "max_brightness")));
             // Rounds up so any percent above zero gives a nonzero level. With max 255, 1 % gives
             // ceil(2.55) = 3.
-            int targetBrightness = (int)Math.Ceiling((double)(percent / (100.0f / max)));
+            int targetBrightness = (int)Math.Ceiling(percent / (100.0f / max));
 
             File.WriteAllText(Path.Combine(backlightDriverPath, "brightness"), targetBrightness.ToString());
         }
@@ -178,7 +177,7 @@ namespace Tallelor.Services.System.Platform
 
             // Rounds down so that reading back after a set gives the same percent or lower; with
             // max 255, level 3 reads as floor(1.17) = 1 %.
-            return (int)Math.Floor((double)(int.Parse(val) * (100.0f / max)));
+            return (int)Math.Floor(int.Parse(val) * (100.0f / max));
         }
         #endregion
 
@@ -407,7 +406,7 @@ namespace Tallelor.Services.System.Platform
             }
             catch { }
 
-            var versionInfoes = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 { "TouchVendorID", TouchVendorID },
                 { "TouchProductID", TouchProductID },
@@ -415,8 +414,6 @@ namespace Tallelor.Services.System.Platform
                 { "TouchFirmwareVersion", TouchFirmwareVersion},
                 { "TouchConfigCRC",       TouchConfigCRC}
             };
-
-            return versionInfoes;
         }
 
 
@@ -445,11 +442,11 @@ namespace Tallelor.Services.System.Platform
         /// </returns>
         public Dictionary<string, string> GetPlatformVersions()
         {
-            ProcessUtility.RunProcessScript("bsp-info -v", "", out string backupBattVersionsString, out string stderr);
+            ProcessUtility.RunProcessScript("bsp-info -v", "", out string bspVersionsString, out string stderr);
 
             Dictionary<string, string> versionInfoes = new Dictionary<string, string>
             {
-                { "BSPVersion", backupBattVersionsString.Replace("BSP Version:", "").Trim()}
+                { "BSPVersion", bspVersionsString.Replace("BSP Version:", "").Trim()}
             };
 
             //Get screen info and append
