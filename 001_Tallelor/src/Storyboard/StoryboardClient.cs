@@ -97,11 +97,11 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
         var output = new KeyValuePair<string, string>("GREIONAME", this.outputChannel.ChannelName);
         TallelorLogging.LogMessage(TallelorVerbosity.Low, "Storyboard GREIONAME=" + output.Value);
 
-        var pathSeperator = OperatingSystem.IsWindows() ? ";" : ":"; //these include the ; or : at the beginning to account for appending to existing ones
+        var pathSeparator = OperatingSystem.IsWindows() ? ";" : ":"; //these include the ; or : at the beginning to account for appending to existing ones
 
         // Appends to any existing value; if the variable is unset, the value starts with the
         // separator.
-        var libpath = new KeyValuePair<string, string>("LD_LIBRARY_PATH", Environment.GetEnvironmentVariable("LD_LIBRARY_PATH") + pathSeperator + Path.Combine(GetSBPath(), "lib"));
+        var libpath = new KeyValuePair<string, string>("LD_LIBRARY_PATH", Environment.GetEnvironmentVariable("LD_LIBRARY_PATH") + pathSeparator + Path.Combine(GetSBPath(), "lib"));
         TallelorLogging.LogMessage(TallelorVerbosity.Low, "Storyboard LD_LIBRARY_PATH=" + libpath.Value);
 
         var plugins = new KeyValuePair<string, string>("SB_PLUGINS", Path.Combine(GetSBPath(), "plugins") ?? "");
