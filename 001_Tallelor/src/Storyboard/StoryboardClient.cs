@@ -140,8 +140,8 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
                 File.WriteAllLines(GetStartUIHelperPath(), helperLines, Encoding.ASCII);
 
                 // The script must be executable before Process.Start can run it directly.
-                var script1 = Process.Start("chmod", new[] { "+x", GetStartUIHelperPath() });
-                script1.WaitForExit();
+                var chmodProcess = Process.Start("chmod", new[] { "+x", GetStartUIHelperPath() });
+                chmodProcess.WaitForExit();
             }
             Process.Start(GetStartUIHelperPath());
         }
@@ -209,8 +209,8 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
         {
             // Matches any process whose command line contains sbengine, not only the one this
             // client launched.
-            var script3 = Process.Start("pkill", "-f sbengine");
-            script3.WaitForExit();
+            var pkillProcess = Process.Start("pkill", "-f sbengine");
+            pkillProcess.WaitForExit();
         }
 
         uiStarted = false;
