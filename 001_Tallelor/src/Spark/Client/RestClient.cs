@@ -108,13 +108,13 @@ namespace Tallelor.Spark.Client
                 {
                     // A MemoryStream is read in full through ToArray whatever its Position. Any
                     // other stream is copied from its current position onward.
-                    var mstream = transmitObject as MemoryStream;
-                    if (mstream == null)
+                    var memoryStream = transmitObject as MemoryStream;
+                    if (memoryStream == null)
                     {
-                        mstream = new MemoryStream();
-                        ((Stream)transmitObject).CopyTo(mstream);
+                        memoryStream = new MemoryStream();
+                        ((Stream)transmitObject).CopyTo(memoryStream);
                     }
-                    var bytes = mstream.ToArray();
+                    var bytes = memoryStream.ToArray();
                     jsonString = Encoding.UTF8.GetString(bytes);
                 }
                 else
