@@ -162,25 +162,25 @@ namespace Tallelor.Spark.Client
 			return retval;
 		}
 
-		public ArtifactDTOCollection GetArtifactUploadTokens(Guid teamID, ArtifactDTOCollection tokenRequestlist)
+		public ArtifactDTOCollection GetArtifactUploadTokens(Guid teamID, ArtifactDTOCollection tokenRequestList)
 		{
 			var builder = GetUrl("/Teams/" + teamID + "/Artifacts/");
 			var querystring = HttpUtility.ParseQueryString(builder.Query);
 			querystring.Add("type", "upload");
 			builder.Query = querystring.ToString();
 			var url = builder.ToString();
-			var retval = RestClient.Execute<ArtifactDTOCollection>(HttpMethod.Post, url, CurrentAuthorization, tokenRequestlist);
+			var retval = RestClient.Execute<ArtifactDTOCollection>(HttpMethod.Post, url, CurrentAuthorization, tokenRequestList);
 			return retval;
 		}
 
-		public ArtifactDTOCollection GetArtifactDownloadTokens(Guid teamID, ArtifactDTOCollection tokenRequestlist)
+		public ArtifactDTOCollection GetArtifactDownloadTokens(Guid teamID, ArtifactDTOCollection tokenRequestList)
 		{
 			var builder = GetUrl("/Teams/" + teamID + "/Artifacts/");
 			var querystring = HttpUtility.ParseQueryString(builder.Query);
 			querystring.Add("type", "download");
 			builder.Query = querystring.ToString();
 			var url = builder.ToString();
-			var retval = RestClient.Execute<ArtifactDTOCollection>(HttpMethod.Post, url, CurrentAuthorization, tokenRequestlist);
+			var retval = RestClient.Execute<ArtifactDTOCollection>(HttpMethod.Post, url, CurrentAuthorization, tokenRequestList);
 			return retval;
 		}
 
