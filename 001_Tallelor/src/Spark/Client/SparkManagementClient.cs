@@ -137,7 +137,7 @@ namespace Tallelor.Spark.Client
 
             // This cannot be empty here, because every call above adds exactly one release or
             // throws.
-            var containerRelease = (ReleaseDTO) container.ReleaseItems.First();
+            var containerRelease = container.ReleaseItems.First();
             container.ContainerName = containerRelease.ContainerName;
             container.ContainerVersion = containerRelease.ContainerVersion;
             container.ContainerType = containerRelease.ContainerType;
@@ -272,7 +272,7 @@ namespace Tallelor.Spark.Client
                       // successfully.
                       var fileContents = File.ReadAllBytes(fullFilePath);
                       var originalFileSize = fileInfo.Length;
-                      int fileSize = (int)fileContents.Length;
+                      int fileSize = fileContents.Length;
                       totalUploadBytes +=   fileSize;
                       foreach (int releaseID in fileItem.Value)
                       {
