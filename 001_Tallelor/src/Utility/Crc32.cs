@@ -33,11 +33,11 @@ namespace Tallelor.Utility
             {
                 // Eight shift-and-xor steps give each byte value's remainder, so the main loop
                 // needs one lookup per byte.
-                uint temp = unchecked((uint)value << elements);
+                uint temp = unchecked(value << elements);
                 int count;
                 for (count = 0; count < 8; count++)
-                    if ((temp & (uint)((uint)1 << (size * 8 - 1))) != 0)
-                        temp = unchecked((uint)((uint)(temp << 1) ^ Crc32Polynomial));
+                    if ((temp & ((uint)1 << (size * 8 - 1))) != 0)
+                        temp = unchecked((temp << 1) ^ Crc32Polynomial);
                     else
                         temp = unchecked(temp << 1);
                 crcTable[value] = temp;
