@@ -11,23 +11,23 @@ namespace Tallelor.Utility
             fixed (char* str = s)
             {
                 char* chPtr = str;
-                int num = 352654597;
-                int num2 = num;
+                int hash1 = 352654597;
+                int hash2 = hash1;
                 int* numPtr = (int*)chPtr;
 
                 // Reads two chars per int, four chars per loop. The string's null terminator covers
                 // odd lengths.
                 for (int i = s.Length; i > 0; i -= 4)
                 {
-                    num = ((num << 5) + num + (num >> 27)) ^ numPtr[0];
+                    hash1 = ((hash1 << 5) + hash1 + (hash1 >> 27)) ^ numPtr[0];
                     if (i <= 2)
                     {
                         break;
                     }
-                    num2 = ((num2 << 5) + num2 + (num2 >> 27)) ^ numPtr[1];
+                    hash2 = ((hash2 << 5) + hash2 + (hash2 >> 27)) ^ numPtr[1];
                     numPtr += 2;
                 }
-                return num + (num2 * 1566083941);
+                return hash1 + (hash2 * 1566083941);
             }
         }
     }
