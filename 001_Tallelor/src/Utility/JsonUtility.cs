@@ -51,7 +51,7 @@ namespace Tallelor.Utility
         /// </summary>
         static void DeserializeWithReader<T>(string jsonText, T rootObj)
         {
-            ICanDeserializeBase rootITallelorDeserialize = rootObj as ICanDeserializeBase;
+            ICanDeserializeBase currentObject = rootObj as ICanDeserializeBase;
 
             Stack<ICanDeserializeBase> objStack = new Stack<ICanDeserializeBase>();
             Stack<string> propStack = new Stack<string>();
@@ -71,13 +71,13 @@ namespace Tallelor.Utility
                 else if (jsonReader.TokenType == JsonToken.StartObject)
                 {
                     // The parent and property name are saved so EndObject can restore them.
-                    objStack.Push(rootITallelorDeserialize);
+                    objStack.Push(currentObject);
                     propStack.Push(propertyName);
 
                     if (!string.IsNullOrEmpty(propertyName))
                     {
                         // Inside a property whose parent created no object, nested ones stay null.
-                        rootITallelorDeserialize = rootITallelorDeserialize?.CreatePropertyObject(propertyName);
+                        currentObject = currentObject?.CreatePropertyObject(propertyName);
                     }
                         Tallelor.ServiceFramework.TallelorLogging.LogMessage(Tallelor.ServiceFramework.TallelorVerbosity.Low, new string(' ', indentLevel) + "Start Object: " + propertyName);
                     ++indentLevel;
@@ -86,7 +86,7 @@ namespace Tallelor.Utility
                 {
                     --indentLevel;
 
-                    rootITallelorDeserialize = objStack.Pop();
+                    currentObject = objStack.Pop();
                     propertyName = propStack.Pop();
                     Tallelor.ServiceFramework.TallelorLogging.LogMessage(Tallelor.ServiceFramework.TallelorVerbosity.Low,new string(' ', indentLevel) + "End Object");
 
@@ -106,8 +106,8 @@ namespace Tallelor.Utility
                 {
                     // A null here means the parent created no object for this property, so its
                     // values are dropped.
-                    if (rootITallelorDeserialize != null)
-                        rootITallelorDeserialize.SetProperty(propertyName, jsonReader.Value.ToString());
+                    if (currentObject != null)
+                        currentObject.SetProperty(propertyName, jsonReader.Value.ToString());
                     Tallelor.ServiceFramework.TallelorLogging.LogMessage(Tallelor.ServiceFramework.TallelorVerbosity.Low,$"{new string(' ', indentLevel)}Property: {propertyName}, Value: {jsonReader.TokenType}:{jsonReader.Value}");
 
                 }
