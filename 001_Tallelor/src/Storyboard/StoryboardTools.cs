@@ -103,8 +103,8 @@ namespace Tallelor.Storyboard
           // A token is a two-character type code followed by a count. A shorter token, or a
           // non-numeric count, throws and stops the import.
           var typePart = splitFormat[i].Substring(0, 2);
-          var indexPart = splitFormat[i].Substring(2);
-          int count = int.Parse(indexPart);
+          var countPart = splitFormat[i].Substring(2);
+          int count = int.Parse(countPart);
 
           // Count 0 always means string, whatever the code is. Otherwise the code is matched by
           // description against SBFieldType, then mapped back to a CLR type.
