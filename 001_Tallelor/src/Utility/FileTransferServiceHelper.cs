@@ -98,8 +98,7 @@ namespace Tallelor.Utility
         internal T GetLoadReply<T>() where T : IFileTransmitReply, new()
         {
             timer.Start();
-            var response = new T { FileName = TransmitInfo.FileName, UploadId = uploadId, MaxBytesPerMessage = maxBytesPerMessage, ReplyStatus = MessageReplyStatus.Success };
-            return response;
+            return new T { FileName = TransmitInfo.FileName, UploadId = uploadId, MaxBytesPerMessage = maxBytesPerMessage, ReplyStatus = MessageReplyStatus.Success };
         }
 
         internal T HandleData<T>(IFileTransmitData message) where T : class, IFileTransmitDataReply, new()
@@ -143,8 +142,7 @@ namespace Tallelor.Utility
         internal T HandleClientCancellation<T>(IFileTransmitCancelled message) where T : class, IFileTransmitDataReply, new()
         {
             EndTransfer();
-            var response = new T { ReplyStatus = MessageReplyStatus.Cancelled };
-            return response;
+            return new T { ReplyStatus = MessageReplyStatus.Cancelled };
         }
 
         /// <summary>

@@ -121,8 +121,7 @@ namespace Tallelor.Spark.Client
             var expires = expiration.ToUniversalTime();
             queryString.Add("expires", expires.ToString("D", CultureInfo.InvariantCulture) + " " + expires.ToString("T", CultureInfo.InvariantCulture));
             url.Query = queryString.ToString();
-            var release = Post<ReleaseDTO>(url.ToString(), releaseDto);
-            return release;
+            return Post<ReleaseDTO>(url.ToString(), releaseDto);
         }
 
         /// <summary>
@@ -193,8 +192,7 @@ namespace Tallelor.Spark.Client
             // device was bound now or already.
             queryString.Add("id", deviceIdentification ?? "");
             url.Query = queryString.ToString();
-            var result = Post(url.ToString(), null);
-            return result;
+            return Post(url.ToString(), null);
         }
 
         /// <summary>
@@ -229,8 +227,7 @@ namespace Tallelor.Spark.Client
         public string ReportError(string hostname, ErrorReportDTO error)
         {
             var url = GetUrl(hostname, "/ReportError");
-            var response = Put(url.ToString(), error);
-            return response;
+            return Put(url.ToString(), error);
         }
 
         /// <summary>

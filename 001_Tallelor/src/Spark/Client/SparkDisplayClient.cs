@@ -52,8 +52,7 @@ namespace Tallelor.Spark.Client
             // The expiry is sent as invariant-culture UTC text, like the account client's version.
             queryString.Add("expires", expires.ToString("D", CultureInfo.InvariantCulture) + " " + expires.ToString("T", CultureInfo.InvariantCulture));
             url.Query = queryString.ToString();
-            var release = Post<ReleaseDTO>(url.ToString(), releaseDto);
-            return release;
+            return Post<ReleaseDTO>(url.ToString(), releaseDto);
         }
     }
 }

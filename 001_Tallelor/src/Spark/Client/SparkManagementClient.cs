@@ -83,8 +83,7 @@ namespace Tallelor.Spark.Client
         public ChannelDTOCollection GetChannels(String channelName)
         {
             string resource = GetUrl("/Channels?channelName=" + channelName).ToString();
-            var channelArray = this.Get<ChannelDTOCollection>(resource);
-            return channelArray;
+            return this.Get<ChannelDTOCollection>(resource);
 
         }
 

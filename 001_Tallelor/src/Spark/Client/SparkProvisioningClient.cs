@@ -44,11 +44,10 @@ namespace Tallelor.Spark.Client
         {
             var uri = GetUrl("/Devices/FactoryInfo");
 
-            var result = RestClient.Execute<DeviceFactoryInfoDTO>(HttpMethod.Put,
+            return RestClient.Execute<DeviceFactoryInfoDTO>(HttpMethod.Put,
                                                           uri.ToString(),
                                                           CurrentAuthorization,
                                                           deviceDto);
-            return result;
         }
 
         /// <summary>

@@ -39,32 +39,28 @@ namespace Tallelor.Spark.Client
 			teamDTO.TeamName = teamName;
 			var builder = GetUrl("/Teams");
 			var url = builder.ToString();
-			var retval = RestClient.Execute<TeamDTO>(HttpMethod.Put, url, CurrentAuthorization, teamDTO);
-			return retval;
+			return RestClient.Execute<TeamDTO>(HttpMethod.Put, url, CurrentAuthorization, teamDTO);
 		}
 
 		public TeamDTOCollection GetTeams()
 		{
 			var builder = GetUrl("/Teams");
 			var url = builder.ToString();
-			var retval = RestClient.Get<TeamDTOCollection>(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Get<TeamDTOCollection>(url, CurrentAuthorization);
 		}
 
 		internal TeamDTO GetTeam(Guid teamID)
 		{
 			var builder = GetUrl("/Teams/" + teamID);
 			var url = builder.ToString();
-			var retval = RestClient.Get<TeamDTO>(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Get<TeamDTO>(url, CurrentAuthorization);
 		}
 
 		public string DeleteTeam(Guid teamID)
 		{
 			var builder = GetUrl("/Teams/" + teamID);
 			var url = builder.ToString();
-			var retval = RestClient.Delete(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Delete(url, CurrentAuthorization);
 		}
 		#endregion CRUD
 
@@ -73,22 +69,19 @@ namespace Tallelor.Spark.Client
 		{
 			var builder = GetUrl($"/Teams/SubscriptionTiers/{active}");
 			var url = builder.ToString();
-			var retval = RestClient.Get<SubscriptionTierDTOCollection>(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Get<SubscriptionTierDTOCollection>(url, CurrentAuthorization);
 		}
 		public SubscriptionDTOCollection GetTeamSubscriptions(string teamID, bool active = true)
 		{
 			var builder = GetUrl($"/Teams/{teamID}/Subscriptions/{active}");
 			var url = builder.ToString();
-			var retval = RestClient.Get<SubscriptionDTOCollection>(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Get<SubscriptionDTOCollection>(url, CurrentAuthorization);
 		}
 		public SubscriptionDTO ChangeTeamSubscription(string teamID, string priceID)
 		{
 			var builder = GetUrl("/Teams/" + teamID + "/ChangeSubscription/" + priceID);
 			var url = builder.ToString();
-			var retval = RestClient.Get<SubscriptionDTO>(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Get<SubscriptionDTO>(url, CurrentAuthorization);
 		}
 		public string CreateBillingPortal(string teamID)
 		{
@@ -96,23 +89,20 @@ namespace Tallelor.Spark.Client
 			var url = builder.ToString();
 			// Backslashes are stripped from the returned link so the caller gets a usable URL
 			// string.
-			var retval = RestClient.Get<string>(url, CurrentAuthorization).Replace("\\","");
-			return retval;
+			return RestClient.Get<string>(url, CurrentAuthorization).Replace("\\","");
 		}
 
 		public string CreateCheckoutPortal(string teamID, string priceID)
 		{
 			var builder = GetUrl("/Teams/" + teamID + "/CheckoutPortal/" + priceID);
 			var url = builder.ToString();
-			var retval = RestClient.Get<string>(url, CurrentAuthorization).Replace("\\", "");
-			return retval;
+			return RestClient.Get<string>(url, CurrentAuthorization).Replace("\\", "");
 		}
 		public string InvalidateCheckout(string teamID)
 		{
 			var builder = GetUrl("/Teams/" + teamID + "/CancelCheckout");
 			var url = builder.ToString();
-			var retval = RestClient.Get<string>(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Get<string>(url, CurrentAuthorization);
 		}
 		#endregion
 
@@ -123,16 +113,14 @@ namespace Tallelor.Spark.Client
 			teamDTO.MemberEmailAddress = emailAddress;
 			var builder = GetUrl("/Teams/" + teamID + "/Members");
 			var url = builder.ToString();
-			var retval = RestClient.Execute<TeamDTO>(HttpMethod.Put, url, CurrentAuthorization, teamDTO);
-			return retval;
+			return RestClient.Execute<TeamDTO>(HttpMethod.Put, url, CurrentAuthorization, teamDTO);
 		}
 
 		public TeamDTOCollection GetTeamMembers(Guid teamID)
 		{
 			var builder = GetUrl("/Teams/" + teamID + "/Members");
 			var url = builder.ToString();
-			var retval = RestClient.Get<TeamDTOCollection>(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Get<TeamDTOCollection>(url, CurrentAuthorization);
 		}
 
 		public string RevokeTeamMember(Guid teamID, string emailAddress)
@@ -143,8 +131,7 @@ namespace Tallelor.Spark.Client
 			var builder = GetUrl("/Teams/" + teamID + "/Members");
 			var url = builder.ToString();
 			// Removal sends the member's email in the DELETE body, not in the URL.
-			var retval = RestClient.Delete(url, CurrentAuthorization, teamDTO);
-			return retval;
+			return RestClient.Delete(url, CurrentAuthorization, teamDTO);
 		}
 		#endregion Members
 
@@ -158,8 +145,7 @@ namespace Tallelor.Spark.Client
 			querystring.Add("name", name.ToString());
 			builder.Query = querystring.ToString();
 			var url = builder.ToString();
-			var retval = RestClient.Get<ArtifactDTOCollection>(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Get<ArtifactDTOCollection>(url, CurrentAuthorization);
 		}
 
 		public ArtifactDTOCollection GetArtifactUploadTokens(Guid teamID, ArtifactDTOCollection tokenRequestList)
@@ -169,8 +155,7 @@ namespace Tallelor.Spark.Client
 			querystring.Add("type", "upload");
 			builder.Query = querystring.ToString();
 			var url = builder.ToString();
-			var retval = RestClient.Execute<ArtifactDTOCollection>(HttpMethod.Post, url, CurrentAuthorization, tokenRequestList);
-			return retval;
+			return RestClient.Execute<ArtifactDTOCollection>(HttpMethod.Post, url, CurrentAuthorization, tokenRequestList);
 		}
 
 		public ArtifactDTOCollection GetArtifactDownloadTokens(Guid teamID, ArtifactDTOCollection tokenRequestList)
@@ -180,8 +165,7 @@ namespace Tallelor.Spark.Client
 			querystring.Add("type", "download");
 			builder.Query = querystring.ToString();
 			var url = builder.ToString();
-			var retval = RestClient.Execute<ArtifactDTOCollection>(HttpMethod.Post, url, CurrentAuthorization, tokenRequestList);
-			return retval;
+			return RestClient.Execute<ArtifactDTOCollection>(HttpMethod.Post, url, CurrentAuthorization, tokenRequestList);
 		}
 
 		public void UploadDTO(ArtifactDTO artifactDTO, Stream stream)
@@ -213,8 +197,7 @@ namespace Tallelor.Spark.Client
 			querystring.Add("name", name.ToString());
 			builder.Query = querystring.ToString();
 			var url = builder.ToString();
-			var retval = RestClient.Delete(url, CurrentAuthorization);
-			return retval;
+			return RestClient.Delete(url, CurrentAuthorization);
 		}
 
 		#endregion Artifacts
@@ -229,8 +212,7 @@ namespace Tallelor.Spark.Client
 			// channelName is placed into the URL as written, with no encoding. count defaults to
 			// 0.
 			string searchUrl = GetUrl($"/Teams/{teamId}/Containers/?channelName={channelName}&count={count}").ToString();
-			ContainerSearchResultsDTO search = Get<ContainerSearchResultsDTO>(searchUrl);
-			return search;
+			return Get<ContainerSearchResultsDTO>(searchUrl);
 		}
 
 		/// <summary>
@@ -494,15 +476,13 @@ namespace Tallelor.Spark.Client
 		public DeviceFactoryInfoDTO GetFactoryInfo(string platformFamily, string deviceHardwareID)
 		{
 			string url = GetUrl("/Devices/FactoryInfo/" + platformFamily + "/" + deviceHardwareID).ToString();
-			DeviceFactoryInfoDTO factoryInfoDTO = Get<DeviceFactoryInfoDTO>(url);
-			return factoryInfoDTO;
+			return Get<DeviceFactoryInfoDTO>(url);
 		}
 
 		internal string ProvisionDevice(DeviceDTO deviceDto)
 		{
 			var builder = GetUrl("/Devices");
-			var retval = Put(builder.ToString(), deviceDto);
-			return retval;
+			return Put(builder.ToString(), deviceDto);
 		}
 
 		public DeviceSearchResultsDTO GetTeamDevices(string teamId = "")
@@ -510,8 +490,7 @@ namespace Tallelor.Spark.Client
 			if (teamId == "")
 				teamId = Guid.Empty.ToString();
 			string searchUrl = GetUrl("/Teams/" + teamId + "/Devices").ToString();
-			DeviceSearchResultsDTO search = Get<DeviceSearchResultsDTO>(searchUrl);
-			return search;
+			return Get<DeviceSearchResultsDTO>(searchUrl);
 		}
 
 		public void UpdateTeamDevice(DeviceDTO device, TeamDTO team)
