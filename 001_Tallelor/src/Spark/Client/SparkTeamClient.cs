@@ -254,7 +254,7 @@ namespace Tallelor.Spark.Client
 		{
 			try
 			{
-				Dictionary<string, Stream> uploadDict = new Dictionary<string, Stream>(); ;
+				Dictionary<string, Stream> uploadDict = new Dictionary<string, Stream>();
 
 				int totalUploadBytes = 0;
 				int filesUploaded = 0;
