@@ -97,11 +97,11 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
         var output = new KeyValuePair<string, string>("GREIONAME", this.outputChannel.ChannelName);
         TallelorLogging.LogMessage(TallelorVerbosity.Low, "Storyboard GREIONAME=" + output.Value);
 
-        var pathSeperator = OperatingSystem.IsWindows() ? ";" : ":"; //these include the ; or : at the beginning to account for appending to existing ones
+        var pathSeparator = OperatingSystem.IsWindows() ? ";" : ":"; //these include the ; or : at the beginning to account for appending to existing ones
 
         // Appends to any existing value; if the variable is unset, the value starts with the
         // separator.
-        var libpath = new KeyValuePair<string, string>("LD_LIBRARY_PATH", Environment.GetEnvironmentVariable("LD_LIBRARY_PATH") + pathSeperator + Path.Combine(GetSBPath(), "lib"));
+        var libpath = new KeyValuePair<string, string>("LD_LIBRARY_PATH", Environment.GetEnvironmentVariable("LD_LIBRARY_PATH") + pathSeparator + Path.Combine(GetSBPath(), "lib"));
         TallelorLogging.LogMessage(TallelorVerbosity.Low, "Storyboard LD_LIBRARY_PATH=" + libpath.Value);
 
         var plugins = new KeyValuePair<string, string>("SB_PLUGINS", Path.Combine(GetSBPath(), "plugins") ?? "");
@@ -140,8 +140,8 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
                 File.WriteAllLines(GetStartUIHelperPath(), helperLines, Encoding.ASCII);
 
                 // The script must be executable before Process.Start can run it directly.
-                var script1 = Process.Start("chmod", new[] { "+x", GetStartUIHelperPath() });
-                script1.WaitForExit();
+                var chmodProcess = Process.Start("chmod", new[] { "+x", GetStartUIHelperPath() });
+                chmodProcess.WaitForExit();
             }
             Process.Start(GetStartUIHelperPath());
         }
@@ -209,8 +209,8 @@ public class StoryboardClient : IDispatchSource, ICanAutoStart
         {
             // Matches any process whose command line contains sbengine, not only the one this
             // client launched.
-            var script3 = Process.Start("pkill", "-f sbengine");
-            script3.WaitForExit();
+            var pkillProcess = Process.Start("pkill", "-f sbengine");
+            pkillProcess.WaitForExit();
         }
 
         uiStarted = false;

@@ -83,8 +83,7 @@ namespace Tallelor.Spark.Client
         public ChannelDTOCollection GetChannels(String channelName)
         {
             string resource = GetUrl("/Channels?channelName=" + channelName).ToString();
-            var channelArray = this.Get<ChannelDTOCollection>(resource);
-            return channelArray;
+            return this.Get<ChannelDTOCollection>(resource);
 
         }
 
@@ -137,7 +136,7 @@ namespace Tallelor.Spark.Client
 
             // This cannot be empty here, because every call above adds exactly one release or
             // throws.
-            var containerRelease = (ReleaseDTO) container.ReleaseItems.First();
+            var containerRelease = container.ReleaseItems.First();
             container.ContainerName = containerRelease.ContainerName;
             container.ContainerVersion = containerRelease.ContainerVersion;
             container.ContainerType = containerRelease.ContainerType;
@@ -272,7 +271,7 @@ namespace Tallelor.Spark.Client
                       // successfully.
                       var fileContents = File.ReadAllBytes(fullFilePath);
                       var originalFileSize = fileInfo.Length;
-                      int fileSize = (int)fileContents.Length;
+                      int fileSize = fileContents.Length;
                       totalUploadBytes +=   fileSize;
                       foreach (int releaseID in fileItem.Value)
                       {
