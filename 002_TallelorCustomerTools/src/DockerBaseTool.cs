@@ -124,7 +124,7 @@ namespace Tallelor.CustomerTools
                 });
         }
 
-        protected abstract string GetLaunchScript(string imageName, string containerName, string pworkingDirectoryPathath);
+        protected abstract string GetLaunchScript(string imageName, string containerName, string workingDirectoryPath);
 
         protected string GetLaunchCommand(string imageName, string containerName, string workingDirectoryPath)
         {
