@@ -46,7 +46,7 @@ namespace Tallelor.CustomerTools
         private CancellationTokenSource token;
 
         private ObservableCollection<PlatformSupportPackage> platformInfo = new ObservableCollection<PlatformSupportPackage>();
-        private ObservableCollection<ProfileDefinition> worflows = new ObservableCollection<ProfileDefinition>();
+        private ObservableCollection<ProfileDefinition> profileDefinitions = new ObservableCollection<ProfileDefinition>();
         private ObservableCollection<OpenPVToolBase> tools = new ObservableCollection<OpenPVToolBase>();
         private PlatformSupportPackage selectedPlatformSupport;
         private ProfileDefinition selectedProfile;
@@ -55,7 +55,7 @@ namespace Tallelor.CustomerTools
 
         MainViewModel IToolViewModel.MainViewModel { get => parentViewModel; }
 
-        internal ObservableCollection<ProfileDefinition> ProfileDefinitions { get => worflows; set => worflows = value; }
+        internal ObservableCollection<ProfileDefinition> ProfileDefinitions { get => profileDefinitions; set => profileDefinitions = value; }
 
         internal ProfileDefinition SelectedProfile
         {
@@ -440,9 +440,9 @@ namespace Tallelor.CustomerTools
                 // Each platform searches demos, firmware and dependencies on a worker thread.
                 tasks.Add(Task.Run(() =>
                 {
-                    LoadSparKItems(platformSupport, platformSupport.DemoSparkChannelName, "Demos", platformSupport.DemoSparkVersionFilter);
-                    LoadSparKItems(platformSupport, platformSupport.FirmwareSparkChannelName, "Firmware", platformSupport.FirmwareSparkVersionFilter);
-                    LoadSparKItems(platformSupport, platformSupport.PlatformSupportSparkChannelName, "Dependencies", platformSupport.PlatformSupportSparkVersionFilter);
+                    LoadSparkItems(platformSupport, platformSupport.DemoSparkChannelName, "Demos", platformSupport.DemoSparkVersionFilter);
+                    LoadSparkItems(platformSupport, platformSupport.FirmwareSparkChannelName, "Firmware", platformSupport.FirmwareSparkVersionFilter);
+                    LoadSparkItems(platformSupport, platformSupport.PlatformSupportSparkChannelName, "Dependencies", platformSupport.PlatformSupportSparkVersionFilter);
 
                 }));
 
@@ -486,7 +486,7 @@ namespace Tallelor.CustomerTools
                 platformSupport.Downloads.Add(selectedTool);
         }
 
-        internal void LoadSparKItems(PlatformSupportPackage platformSupport, string channelName, string property, string filter)
+        internal void LoadSparkItems(PlatformSupportPackage platformSupport, string channelName, string property, string filter)
         {
             List<OpenPVToolBase> releases = new List<OpenPVToolBase>();
 
