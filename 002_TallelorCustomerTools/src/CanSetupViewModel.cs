@@ -195,7 +195,7 @@ namespace Tallelor.CustomerTools
             await Task.Run(() =>
             {
                 var packageInfoDirectory = Path.GetDirectoryName(this.packageViewModel.PackageInfoPath);
-                var newCalibrationPath = Path.Combine(packageInfoDirectory, this.CreateCalibationName());
+                var newCalibrationPath = Path.Combine(packageInfoDirectory, this.CreateCalibrationName());
                 parentViewModel.RunCommandLineProcess($" --GenerateCalibrationFromDBC \"{pathToDBC}\" \"{newCalibrationPath}\"", packageInfoDirectory, progress, CancellationToken.None);
 
                 // An empty string means the generator wrote no file, so the continuation leaves
@@ -231,7 +231,7 @@ namespace Tallelor.CustomerTools
             });
         }
 
-        private string CreateCalibationName()
+        private string CreateCalibrationName()
         {
             // For example, package "Pump" on index 1 gives "Pump.1.cancalibration.json".
             return $"{packageViewModel.PackageName}.{canIndex}.cancalibration.json";
@@ -351,7 +351,7 @@ namespace Tallelor.CustomerTools
                 // A name is only generated when there is something to save, so an empty port
                 // writes no file.
                 if (nodes.Count > 0 || messages.Count > 0)
-                    CalibrationPath = CreateCalibationName();
+                    CalibrationPath = CreateCalibrationName();
             }
 
             //Save
