@@ -31,7 +31,7 @@ namespace Tallelor.CustomerTools
         string companyName;
         SecureString? password;
         bool rememberMe;
-        bool isLogginIn;
+        bool isLoggingIn;
         SecureString? oldPassword;
         SecureString? newPassword;
         SecureString? newPasswordConfirmed;
@@ -135,11 +135,11 @@ namespace Tallelor.CustomerTools
         {
             get
             {
-                return isLogginIn;
+                return isLoggingIn;
             }
             set
             {
-                isLogginIn = value;
+                isLoggingIn = value;
                 OnPropertyChanged("IsLoggingIn");
             }
         }
