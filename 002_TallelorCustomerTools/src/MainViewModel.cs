@@ -29,10 +29,10 @@ namespace Tallelor.CustomerTools
         bool loggedIn = false;
         bool isExit = false;
         public bool showNewVersionHelp = false;
-        bool isTalkingToSpark = false;
+        bool isWorking = false;
         public bool IsWorking {
-            get { return isTalkingToSpark; }
-            set { OnSetValue(ref isTalkingToSpark, value); }
+            get { return isWorking; }
+            set { OnSetValue(ref isWorking, value); }
         }
 
         Tallelor.System.ICanCancel cancelObject;
