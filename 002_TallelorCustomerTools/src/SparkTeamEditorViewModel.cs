@@ -125,7 +125,7 @@ namespace Tallelor.CustomerTools
             }
         }
 
-        public SparkTeamEditorViewModel(MainViewModel ParentViewModel) : base(ParentViewModel)
+        public SparkTeamEditorViewModel(MainViewModel parentViewModel) : base(parentViewModel)
         {
         }
 
