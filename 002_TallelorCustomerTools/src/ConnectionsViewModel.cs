@@ -427,10 +427,10 @@ namespace Tallelor.CustomerTools
                 return;
             }
 
-            var ApplicationFile = await ParentViewModel.FileLocatorAsync("Pick Application File",
+            var applicationFile = await ParentViewModel.FileLocatorAsync("Pick Application File",
                 PackageType.opvEncrypted.GetFileExtension(false), PackageType.opvEncrypted.GetFileExtension(false), "");
 
-            if (ApplicationFile == null)
+            if (applicationFile == null)
             {
                 ParentViewModel.Dialog.ShowDialog("Install Error", "No application file selected", "Ok");
                 return;
@@ -460,7 +460,7 @@ namespace Tallelor.CustomerTools
                     return $"The selected package type '{platformFamily}' does not match the connected hardware '{targetFamily}'";
                 }
                 
-                using (FileStream fs = new global::System.IO.FileStream(ApplicationFile, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new global::System.IO.FileStream(applicationFile, FileMode.Open, FileAccess.Read))
                 {
                     var task = ParentViewModel.ActiveConnection.LoadApplicationAsync(fs, true, progressString);
                     // Blocks the worker thread until the upload finishes so the file stream stays
