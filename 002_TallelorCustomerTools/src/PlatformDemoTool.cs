@@ -10,21 +10,21 @@ namespace Tallelor.CustomerTools
     internal class PlatformDemoTool : SparkToolBase
     {
         private const string Folder = "Demos";
-        private ReleaseDTO viewModel;
+        private ReleaseDTO release;
 
         public static string GetDemoPath()
         {
             return CustomerToolPaths.GetToolPath(Folder);
         }
 
-        public PlatformDemoTool(ReleaseDTO viewModel) : base(viewModel, false)
+        public PlatformDemoTool(ReleaseDTO release) : base(release, false)
         {
-            this.viewModel = viewModel;
+            this.release = release;
             this.PackageType = "Demo Project";
             CanInstall = false;
-            Description = viewModel.ChannelName;
-            Name = viewModel.ChannelName;
-            Version = viewModel.ContainerVersion;
+            Description = release.ChannelName;
+            Name = release.ChannelName;
+            Version = release.ContainerVersion;
             IncludedProfiles = Name.Contains("All") ? "WSL" : "C#";
             LocalPath = GetDemoPath();
         }
@@ -34,7 +34,7 @@ namespace Tallelor.CustomerTools
             if (Directory.Exists(LocalPath))
                 Directory.Delete(LocalPath, true);
             toolVM.PercentStatus = "Downloading Demos...";
-            foreach(var item in viewModel.Contents)
+            foreach(var item in release.Contents)
             {
                 toolVM.PercentStatus = "Downloading " + item.Path.Replace(".zip","") + "...";
                 await ExecuteDownloadInternal(toolVM, Path.Combine(LocalPath, item.Path), cancellationToken);

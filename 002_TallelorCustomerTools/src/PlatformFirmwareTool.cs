@@ -10,16 +10,16 @@ namespace Tallelor.CustomerTools
 {
     internal class PlatformFirmwareTool : SparkToolBase
     {
-        ReleaseDTO viewModel;
+        ReleaseDTO release;
 
-        public PlatformFirmwareTool(ReleaseDTO viewModel, ReleaseFileDTO item) : base(viewModel, false)
+        public PlatformFirmwareTool(ReleaseDTO release, ReleaseFileDTO item) : base(release, false)
         {
             PackageType = "Target Firmware";
-            Description = "Distribution for " + viewModel.ContainerName;
+            Description = "Distribution for " + release.ContainerName;
             CanInstall = true;
-            this.viewModel = viewModel;
-            this.Version = viewModel.ContainerVersion;
-            this.Name = viewModel.ReleaseName + " (Firmware)";
+            this.release = release;
+            this.Version = release.ContainerVersion;
+            this.Name = release.ReleaseName + " (Firmware)";
             CanLaunch = false;            
             InstallText = "To install firmware, first put the target into DFU mode using a magnet, then hit continue to begin the update.  Note that this process requires that you have downloaded the appropriate flash tools.";            
             LocalPath = Path.Combine(CustomerToolPaths.GetToolPath("Firmware"), item.Path);
@@ -48,7 +48,7 @@ namespace Tallelor.CustomerTools
             {
                 try
                 {
-                    toolModel.MainViewModel.Console.AddConsoleLine(string.Format("Beginning Installation of {0}", viewModel.Contents.First().Path));
+                    toolModel.MainViewModel.Console.AddConsoleLine(string.Format("Beginning Installation of {0}", release.Contents.First().Path));
                     toolModel.MainViewModel.Console.AddConsoleLine("Extracting files from zipped folder");
                     string zipPath = Path.Combine(downloadDirectory, "TempExtract");
                     ZipFile.ExtractToDirectory(downloadFileName, zipPath, true);
@@ -59,7 +59,7 @@ namespace Tallelor.CustomerTools
 
                     string result = "";
 
-                    if (viewModel.ContainerName == "OpenViewLinux")
+                    if (release.ContainerName == "OpenViewLinux")
                     { result = InstallOnTargetLinux(installFile, toolModel); }
                     
                     Directory.Delete(zipPath, true);
@@ -92,7 +92,7 @@ namespace Tallelor.CustomerTools
         {
             string deviceInfo = "";
 
-            if (viewModel.ContainerName == "OpenViewLinux")
+            if (release.ContainerName == "OpenViewLinux")
             { deviceInfo = ConnectToTargetLinux(toolVM); }
 
             return deviceInfo;

@@ -10,14 +10,14 @@ namespace Tallelor.CustomerTools
 {
     internal class PlatformSDKTool : SparkToolBase
     {
-        public PlatformSDKTool(ReleaseDTO viewModel, ReleaseFileDTO item) : base(viewModel, false)
+        public PlatformSDKTool(ReleaseDTO release, ReleaseFileDTO item) : base(release, false)
         {
             IncludedProfiles = "C++";
             PackageType = "SDK Install";
             CanInstall = true;
             CanLaunch = false;
-            Version = viewModel.ContainerVersion;
-            Name = viewModel.ReleaseName + " (C++ Toolchain)";
+            Version = release.ContainerVersion;
+            Name = release.ReleaseName + " (C++ Toolchain)";
             InstallText = "This process will install the SDK on your local OS to support C++ compiling for the selected target platform.";
             LocalPath = Path.Combine(CustomerToolPaths.GetToolPath("Toolchain"), item.Path);
         }

@@ -10,12 +10,12 @@ namespace Tallelor.CustomerTools
 {
     internal class PlatformSupportTool : SparkToolBase
     {        
-        public PlatformSupportTool(ReleaseDTO viewModel, ReleaseFileDTO item) : base(viewModel, true)
+        public PlatformSupportTool(ReleaseDTO release, ReleaseFileDTO item) : base(release, true)
         {
             PackageType = "PlatformSupport";
             CanInstall = false;
             Name = item.Path.Replace(".zip","").Replace(".", " ").Replace("_", " ");
-            Version = viewModel.ContainerVersion;
+            Version = release.ContainerVersion;
             Description = "Development Package for " + Name.Substring(0, Name.IndexOf(" "));
 
             if (Environment.OSVersion.Platform == PlatformID.Unix)

@@ -16,12 +16,12 @@ namespace Tallelor.CustomerTools
     /// </summary>
     internal abstract class SparkToolBase : OpenPVToolBase
     {
-        private ReleaseDTO viewModel;
+        private ReleaseDTO release;
         private bool extractInPlace;
 
-        public SparkToolBase(ReleaseDTO viewModel, bool extractInPlace) : base()
+        public SparkToolBase(ReleaseDTO release, bool extractInPlace) : base()
         {
-            this.viewModel = viewModel;
+            this.release = release;
             this.extractInPlace = extractInPlace;
         }
 
@@ -52,7 +52,7 @@ namespace Tallelor.CustomerTools
 
                     if (File.Exists(path)) File.Delete(path);
                     // The download token is requested with a 15-minute expiry.
-                    var token = SparkTeamClient.SharedSparkClient.GetDownloadToken(viewModel.ReleaseID, DateTime.Now.AddMinutes(15), false);
+                    var token = SparkTeamClient.SharedSparkClient.GetDownloadToken(release.ReleaseID, DateTime.Now.AddMinutes(15), false);
                     // Matches the release entry whose path ends the local path; no match makes
                     // installer null and the next line throws, which is caught below.
                     var installer = token.Contents.FirstOrDefault(x => path.EndsWith(x.Path));
