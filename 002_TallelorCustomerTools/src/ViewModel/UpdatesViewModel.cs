@@ -145,8 +145,8 @@ namespace Tallelor.CustomerTools.ViewModel
                         SparkTeamClient.SharedSparkClient.UpdateAccount(account);
                     }
 
-                    var client = SparkTeamClient.SharedSparkClient.GetSubscribedReleases();
-                    var releaseDTO = client.Where(x => x.ChannelName == channelName).FirstOrDefault();
+                    var subscribedReleases = SparkTeamClient.SharedSparkClient.GetSubscribedReleases();
+                    var releaseDTO = subscribedReleases.Where(x => x.ChannelName == channelName).FirstOrDefault();
                     if (releaseDTO != null)
                     {
                         var buildDate = (new FileInfo(Assembly.GetExecutingAssembly().Location)).LastWriteTime;
