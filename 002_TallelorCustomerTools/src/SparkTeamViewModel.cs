@@ -630,7 +630,7 @@ namespace Tallelor.CustomerTools
 
         internal void LoadDevices()
         {
-            var tempApp = SelectedDevice;
+            var tempDevice = SelectedDevice;
             try
             {
                 Devices.Clear();
@@ -639,13 +639,13 @@ namespace Tallelor.CustomerTools
             }
             catch { }
             // Devices are matched by DeviceID, so a rename keeps the same device selected.
-            SelectedDevice = Devices.FirstOrDefault(x => x.Model.DeviceID == tempApp?.Model.DeviceID);
+            SelectedDevice = Devices.FirstOrDefault(x => x.Model.DeviceID == tempDevice?.Model.DeviceID);
             OnPropertyChanged("SelectedDevice");
         }
 
         internal void LoadKeys()
         {
-            var tempApp = SelectedDevelopmentKey;
+            var tempKey = SelectedDevelopmentKey;
             try
             {
                 DevelopmentKeys.Clear();
@@ -655,7 +655,7 @@ namespace Tallelor.CustomerTools
             catch { }
             // Keys are matched by ArtifactName. Each KeyArtifactViewModel is rebuilt, so IsLocal
             // is re-checked against the disk.
-            SelectedDevelopmentKey = DevelopmentKeys.FirstOrDefault(x => x.ArtifactName == tempApp?.ArtifactName);
+            SelectedDevelopmentKey = DevelopmentKeys.FirstOrDefault(x => x.ArtifactName == tempKey?.ArtifactName);
             OnPropertyChanged("SelectedDevelopmentKey");
         }
 
