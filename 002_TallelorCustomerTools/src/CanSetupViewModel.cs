@@ -343,7 +343,7 @@ namespace Tallelor.CustomerTools
             }
         }
 
-        internal void Save(string packageInfoPath)
+        internal void Save(string packageInfoDirectory)
         {
             //Check Null Path
             if (string.IsNullOrEmpty(CalibrationPath))
@@ -357,9 +357,9 @@ namespace Tallelor.CustomerTools
             //Save
             if (!string.IsNullOrEmpty(CalibrationPath))
             {
-                // packageInfoPath is used as a directory here; paths are combined with it
-                // directly, not with its parent.
-                var calibrationPath = Path.Combine(packageInfoPath, CalibrationPath);
+                // CalibrationPath is relative to the package info file's folder, which is what
+                // the caller passes in.
+                var calibrationPath = Path.Combine(packageInfoDirectory, CalibrationPath);
                 var text = JsonUtility.Serialize(CanClientCalibration);
 
                 File.WriteAllText(calibrationPath, text);
