@@ -204,7 +204,7 @@ namespace Tallelor.CustomerTools
                 // repeats the middle index, then alternates right and left.
                 slope += 0.5m;
                 sign *= -1;
-                acceleration= (int)(splitter + (int)(slope * sign)); //20 21 19 22
+                acceleration= splitter + (int)(slope * sign); //20 21 19 22
 
             }
 
