@@ -44,7 +44,7 @@ namespace Tallelor.CustomerTools.Views
                 // stop short of the last line.
                 await Task.Delay(100).ContinueWith(t => Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    ((ILogical)this).Get<ScrollViewer>("Scroller")?.ScrollToEnd();
+                    this.Get<ScrollViewer>("Scroller")?.ScrollToEnd();
                 }));
             }
         }
