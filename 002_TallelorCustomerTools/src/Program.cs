@@ -17,8 +17,7 @@ internal class Program
             GC.KeepAlive(typeof(Avalonia.Svg.Skia.SvgImageExtension).Assembly);
             GC.KeepAlive(typeof(Avalonia.Svg.Skia.Svg).Assembly);
             GC.KeepAlive(typeof(Avalonia.Svg.Skia.SvgImage).Assembly);
-            var app = BuildAvaloniaApp();
-        return app.StartWithClassicDesktopLifetime(args);
+        return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 
     /// <summary>
