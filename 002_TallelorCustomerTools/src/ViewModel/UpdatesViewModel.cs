@@ -251,8 +251,7 @@ namespace Tallelor.CustomerTools.ViewModel
 
         private string CreateExeFolderPath()
         {
-            var programPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "DortabexControls", $"{SelectedRelease.ReleaseName}_{SelectedRelease.ContainerVersion}");
-            return programPath;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "DortabexControls", $"{SelectedRelease.ReleaseName}_{SelectedRelease.ContainerVersion}");
         }
 
         internal void Download()
