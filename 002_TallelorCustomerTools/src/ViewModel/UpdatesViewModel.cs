@@ -197,7 +197,7 @@ namespace Tallelor.CustomerTools.ViewModel
 
                     var localTempFilename = global::System.IO.Path.GetTempFileName() + fileExt;
 
-                    ParentViewModel.Downloads.ExecuteDownload("Downloading OpenPV Update", localTempFilename, fileInfo.DownloadToken);
+                    ParentViewModel.Downloads.ExecuteDownload("Downloading OpenPV Update", localTempFilename, downloadToken);
                     var response = ParentViewModel.Dialog.ShowDialog("Download Complete", "Your application is ready to install. Do you wish to close this version and begin the install?", "Yes", "No").GetAwaiter().GetResult();
                     if (response)
                     {
@@ -268,7 +268,7 @@ namespace Tallelor.CustomerTools.ViewModel
                     // The save dialog is a window, so it opens from the UI thread.
                     string localPath = Dispatcher.UIThread.InvokeAsync(() => ParentViewModel.FileSaveDialogAsync("Save File", fileExt, "Installer", fileInfo.Path)).GetAwaiter().GetResult();
                     if (localPath != null)
-                        ParentViewModel.Downloads.ExecuteDownload("Downloading OpenPV Update", localPath, fileInfo.DownloadToken);
+                        ParentViewModel.Downloads.ExecuteDownload("Downloading OpenPV Update", localPath, downloadToken);
                 }
                 catch (Exception ex)
                 {
