@@ -523,8 +523,7 @@ namespace Tallelor.CustomerTools
                     {
                         ReleaseDTO token = SparkTeamClient.SharedSparkClient.GetDownloadToken(cntr.ReleaseID, DateTime.Now.AddMinutes(15), false);
 
-                        PlatformDemoTool test = new PlatformDemoTool(token);
-                        releases.Add(test);
+                        releases.Add(new PlatformDemoTool(token));
                         // Only the first, latest demo container is used.
                         break;
 
