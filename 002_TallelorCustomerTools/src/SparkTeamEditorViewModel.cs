@@ -168,9 +168,7 @@ namespace Tallelor.CustomerTools
             Task.Run(() =>
             {
                 var team = new TeamDTO { TeamName = name };
-                var result = SparkTeamTools.AddTeam(team);
-
-                return result;
+                return SparkTeamTools.AddTeam(team);
             })
             .ContinueWith(result =>
             {
