@@ -327,8 +327,7 @@ namespace Tallelor.CustomerTools
         /// </summary>
         void SaveSettings(SparkSettings settings)
         {
-            string jsonText = JsonUtility.Serialize(settings);
-            File.WriteAllText(ConnectionFilePath(), jsonText);
+            File.WriteAllText(ConnectionFilePath(), JsonUtility.Serialize(settings));
         }
 
 
@@ -534,8 +533,7 @@ namespace Tallelor.CustomerTools
         internal void SignUp()
         {
             ParentViewModel.Popup.DismissPopup(null);
-            var signup = new SparkSignupView() { DataContext = ParentViewModel.SparkLogin };
-            ParentViewModel.Popup.ShowPopup(signup);
+            ParentViewModel.Popup.ShowPopup(new SparkSignupView() { DataContext = ParentViewModel.SparkLogin });
         }
 
         /// <summary>
@@ -595,8 +593,7 @@ namespace Tallelor.CustomerTools
                         ParentViewModel.Popup.DismissPopup(null);
                         ParentViewModel.Dialog.ShowDialog("Signup Complete", "In the next few minutes, you should receive an email to confirm your email address. Once this verification is complete, return here to login to OpenPV.", "Ok");
 
-                        var login = new SparkLoginView() { DataContext = ParentViewModel.SparkLogin };
-                        ParentViewModel.Popup.ShowPopup(login);
+                        ParentViewModel.Popup.ShowPopup(new SparkLoginView() { DataContext = ParentViewModel.SparkLogin });
                     });
                 else if (result.Result.Contains("Account already exists"))
                     ParentViewModel.Dialog.ShowDialog("Signup Error", result.Result ?? "", "Ok");
@@ -608,8 +605,7 @@ namespace Tallelor.CustomerTools
         internal void BackToLogin()
         {
             ParentViewModel.Popup.DismissPopup(null);
-            var login = new SparkLoginView() { DataContext = ParentViewModel.SparkLogin };
-            ParentViewModel.Popup.ShowPopup(login);
+            ParentViewModel.Popup.ShowPopup(new SparkLoginView() { DataContext = ParentViewModel.SparkLogin });
         }
 
         /// <summary>
