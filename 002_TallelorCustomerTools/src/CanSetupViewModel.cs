@@ -304,13 +304,11 @@ namespace Tallelor.CustomerTools
             // Tab 0 is the node list; any other tab adds to the message list.
             if (SelectedTab == 0)
             {
-                var newNode = new NodeViewModel(this.parentViewModel, this, null);
-                this.Nodes.Add(newNode);
+                this.Nodes.Add(new NodeViewModel(this.parentViewModel, this, null));
             }
             else
             {
-                var newMessage = new MessageViewModel(this.parentViewModel, this, null);
-                this.Messages.Add(newMessage);
+                this.Messages.Add(new MessageViewModel(this.parentViewModel, this, null));
             }
         }
 
