@@ -142,7 +142,7 @@ namespace Tallelor.CustomerTools
             // failure here propagates to whichever handler triggered the save.
             var infoToSave = ConnectionList.ToArray();
             var infoJson = JsonUtility.Serialize(infoToSave);
-            File.WriteAllText(ConnectionFilePath(), infoJson);;
+            File.WriteAllText(ConnectionFilePath(), infoJson);
         }
         string ConnectionFilePath()
         {
