@@ -2,7 +2,6 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Tallelor.CustomerTools.Views;
-using Avalonia.Rendering;
 using Tallelor.ServiceFramework;
 using System.ComponentModel;
 using Avalonia.Threading;
@@ -47,11 +46,6 @@ namespace Tallelor.CustomerTools.Views
             
             this.Width = 900;
             AvaloniaXamlLoader.Load(this);
-        }
-
-        private void Renderer_SceneInvalidated(object sender, SceneInvalidatedEventArgs e)
-        {
-            
         }
     }
 }
