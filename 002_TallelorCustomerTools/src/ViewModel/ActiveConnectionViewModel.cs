@@ -76,13 +76,13 @@ internal class ActiveConnectionViewModel : ViewModelBase
         }
     }
 
-    private string connectionString = String.Empty;
+    private string connectionDescription = String.Empty;
     public string ConnectionDescription
     {
-        get => connectionString;
+        get => connectionDescription;
         set
         {
-            connectionString = value;
+            connectionDescription = value;
             OnPropertyChanged(nameof(ConnectionDescription));
         }
     }
