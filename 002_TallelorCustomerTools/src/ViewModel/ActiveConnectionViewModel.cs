@@ -202,12 +202,12 @@ internal class ActiveConnectionViewModel : ViewModelBase
     {
         // Prefers the saved description of a known connection with the same address and falls back
         // to the raw address. Connection must be non-null.
-        ConnectionInfo? OnSystemConnection = parentViewModel.Connections.ConnectionList.FirstOrDefault(x => x.ConnectionAddress == Connection.ConnectionAddress);
+        ConnectionInfo? knownConnection = parentViewModel.Connections.ConnectionList.FirstOrDefault(x => x.ConnectionAddress == Connection.ConnectionAddress);
         string connectionString = IsConnected ? "Connected" : "Waiting for Connection";
         string hardwareString = hardwareInfo is not null ? "(" + hardwareInfo?.ApplicationName + ")" : "";
-        if (OnSystemConnection is not null)
+        if (knownConnection is not null)
         {
-            ConnectionDescription = $"{connectionString} to {OnSystemConnection.Description} {hardwareString}";
+            ConnectionDescription = $"{connectionString} to {knownConnection.Description} {hardwareString}";
         }
         else
         {
