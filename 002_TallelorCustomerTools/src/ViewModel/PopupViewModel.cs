@@ -11,7 +11,7 @@ namespace Tallelor.CustomerTools.ViewModel
     {
 		private MainViewModel parentViewModel;
 
-		private Grid popupControl;
+		private Grid popupUserControl;
 
         public void ShowPopup(UserControl popupControl)
 		{
@@ -46,10 +46,10 @@ namespace Tallelor.CustomerTools.ViewModel
 
         public Grid PopupUserControl
 		{
-			get { return popupControl; }
+			get { return popupUserControl; }
 			private set 
 			{ 
-				popupControl = value; 
+				popupUserControl = value; 
 				OnPropertyChanged("PopupUserControl"); 
 			}
         }
