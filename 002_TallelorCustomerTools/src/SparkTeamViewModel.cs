@@ -182,7 +182,7 @@ namespace Tallelor.CustomerTools
         }
         internal void AddMember()
         {
-            var model = new NewItemViewModel()
+            var vm = new NewItemViewModel()
             {
                 Hint = "*Note: Team Members will also have access to create and manage apps and devices.",
                 Label = "Member Email:",
@@ -190,7 +190,7 @@ namespace Tallelor.CustomerTools
                 ItemAccepted = AddMemberAccepted,
                 ItemCancelled = Cancel
             };
-            addItemView = new NewItemView() { DataContext = model };
+            addItemView = new NewItemView() { DataContext = vm };
             ParentViewModel.ParentViewModel.Popup.ShowPopup(addItemView);
         }
 
@@ -458,7 +458,7 @@ namespace Tallelor.CustomerTools
         {
             if (SelectedDevice is not null)
             {
-                var model = new NewItemViewModel()
+                var vm = new NewItemViewModel()
                 {
                     Label = "Device Name:",
                     Title = "Edit Device Name",
@@ -466,7 +466,7 @@ namespace Tallelor.CustomerTools
                     ItemAccepted = UpdateDeviceName,
                     ItemCancelled = Cancel
                 };
-                addItemView = new NewItemView() { DataContext = model };
+                addItemView = new NewItemView() { DataContext = vm };
                 ParentViewModel.ParentViewModel.Popup.ShowPopup(addItemView);
             }
         }
@@ -740,7 +740,7 @@ namespace Tallelor.CustomerTools
 
         internal void CreateKey()
         {
-            var model = new NewItemViewModel()
+            var vm = new NewItemViewModel()
             {
                 Hint = "Key will be created and shared with the team as well as added to the .ssh folder.",
                 Label = "Key Name:",
@@ -748,7 +748,7 @@ namespace Tallelor.CustomerTools
                 ItemAccepted = CreateKeyAccepted,
                 ItemCancelled = Cancel
             };
-            addItemView = new NewItemView() { DataContext = model };
+            addItemView = new NewItemView() { DataContext = vm };
             ParentViewModel.ParentViewModel.Popup.ShowPopup(addItemView);
         }
 
