@@ -406,31 +406,31 @@ namespace Tallelor.CustomerTools
                         // Tools are created by type name from the package JSON; any tool that
                         // fails to load is skipped silently.
                         Type type = Type.GetType(itm.BaseClass);
-                        OpenPVToolBase releaseInfo = (OpenPVToolBase)Activator.CreateInstance(type);
+                        OpenPVToolBase tool = (OpenPVToolBase)Activator.CreateInstance(type);
                         Version ver = VersionUtility.GetAppVersion();
 
                         // Spaces in the tool name become underscores in its local folder, e.g.
                         // "Demo App" goes to "Demo_App".
-                        releaseInfo.LocalPath = Path.Combine(ViewModel.CustomerToolPaths.GetToolPath("DeveloperTools"), itm.Name.Replace(" ", "_"));
-                        releaseInfo.Name = itm.Name;
-                        releaseInfo.Description = itm.Description;
-                        releaseInfo.Version = itm.Version;
+                        tool.LocalPath = Path.Combine(ViewModel.CustomerToolPaths.GetToolPath("DeveloperTools"), itm.Name.Replace(" ", "_"));
+                        tool.Name = itm.Name;
+                        tool.Description = itm.Description;
+                        tool.Version = itm.Version;
                         if(itm.Resources != null)
-                            releaseInfo.Resources = new List<Resource>(itm.Resources);
+                            tool.Resources = new List<Resource>(itm.Resources);
 
                         // Unknown platform means any OS; otherwise the tool is kept only on a
                         // matching OS.
                         if (itm.DevelopmentPlatform == PlatformFamily.Any)
                         {
-                            AddTool(platformSupport, releaseInfo);
+                            AddTool(platformSupport, tool);
                         }
                         else if (itm.DevelopmentPlatform == PlatformFamily.Ubuntu64 && OperatingSystem.IsLinux())
                         {
-                            AddTool(platformSupport, releaseInfo);
+                            AddTool(platformSupport, tool);
                         }
                         else if (itm.DevelopmentPlatform == PlatformFamily.Windows64 && OperatingSystem.IsWindows())
                         {
-                            AddTool(platformSupport, releaseInfo);
+                            AddTool(platformSupport, tool);
                         }
                     }
                     catch { }
