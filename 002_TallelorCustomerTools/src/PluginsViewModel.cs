@@ -472,18 +472,18 @@ namespace Tallelor.CustomerTools
 
         }
 
-        private void AddTool(PlatformSupportPackage? platformSupport, OpenPVToolBase? selectedTool)
+        private void AddTool(PlatformSupportPackage? platformSupport, OpenPVToolBase? tool)
         {
             // Adds to the visible list only if the tool matches the selected profile tag or "All",
             // and only once per name. The tag check is a substring match on IncludedProfiles.
             // Throws if no profile is selected.
-            if ((platformSupport == null || platformSupport == SelectedPlatformSupport) && (selectedTool.IncludedProfiles.Contains(SelectedProfile.ProfileTag) || selectedTool.IncludedProfiles == "All") && SelectedDownloads.Count(x => x.Name == selectedTool.Name) == 0)
-                SelectedDownloads.Add(selectedTool);
+            if ((platformSupport == null || platformSupport == SelectedPlatformSupport) && (tool.IncludedProfiles.Contains(SelectedProfile.ProfileTag) || tool.IncludedProfiles == "All") && SelectedDownloads.Count(x => x.Name == tool.Name) == 0)
+                SelectedDownloads.Add(tool);
 
             // A null platform means the call is a list rebuild, so the platform cache is left
             // unchanged.
             if (platformSupport != null)
-                platformSupport.Downloads.Add(selectedTool);
+                platformSupport.Downloads.Add(tool);
         }
 
         internal void LoadSparkItems(PlatformSupportPackage platformSupport, string channelName, string property, string filter)
