@@ -195,7 +195,7 @@ namespace Tallelor.CustomerTools
             await Task.Run(() =>
             {
                 var packageInfoDirectory = Path.GetDirectoryName(this.packageViewModel.PackageInfoPath);
-                var newCalibrationPath = Path.Combine(packageInfoDirectory, this.CreateCalibationName());
+                var newCalibrationPath = Path.Combine(packageInfoDirectory, this.CreateCalibrationName());
                 parentViewModel.RunCommandLineProcess($" --GenerateCalibrationFromDBC \"{pathToDBC}\" \"{newCalibrationPath}\"", packageInfoDirectory, progress, CancellationToken.None);
 
                 // An empty string means the generator wrote no file, so the continuation leaves
@@ -231,7 +231,7 @@ namespace Tallelor.CustomerTools
             });
         }
 
-        private string CreateCalibationName()
+        private string CreateCalibrationName()
         {
             // For example, package "Pump" on index 1 gives "Pump.1.cancalibration.json".
             return $"{packageViewModel.PackageName}.{canIndex}.cancalibration.json";
@@ -304,13 +304,11 @@ namespace Tallelor.CustomerTools
             // Tab 0 is the node list; any other tab adds to the message list.
             if (SelectedTab == 0)
             {
-                var newNode = new NodeViewModel(this.parentViewModel, this, null);
-                this.Nodes.Add(newNode);
+                this.Nodes.Add(new NodeViewModel(this.parentViewModel, this, null));
             }
             else
             {
-                var newMessage = new MessageViewModel(this.parentViewModel, this, null);
-                this.Messages.Add(newMessage);
+                this.Messages.Add(new MessageViewModel(this.parentViewModel, this, null));
             }
         }
 
@@ -343,7 +341,7 @@ namespace Tallelor.CustomerTools
             }
         }
 
-        internal void Save(string packageInfoPath)
+        internal void Save(string packageInfoDirectory)
         {
             //Check Null Path
             if (string.IsNullOrEmpty(CalibrationPath))
@@ -351,15 +349,15 @@ namespace Tallelor.CustomerTools
                 // A name is only generated when there is something to save, so an empty port
                 // writes no file.
                 if (nodes.Count > 0 || messages.Count > 0)
-                    CalibrationPath = CreateCalibationName();
+                    CalibrationPath = CreateCalibrationName();
             }
 
             //Save
             if (!string.IsNullOrEmpty(CalibrationPath))
             {
-                // packageInfoPath is used as a directory here; paths are combined with it
-                // directly, not with its parent.
-                var calibrationPath = Path.Combine(packageInfoPath, CalibrationPath);
+                // CalibrationPath is relative to the package info file's folder, which is what
+                // the caller passes in.
+                var calibrationPath = Path.Combine(packageInfoDirectory, CalibrationPath);
                 var text = JsonUtility.Serialize(CanClientCalibration);
 
                 File.WriteAllText(calibrationPath, text);

@@ -46,7 +46,7 @@ namespace Tallelor.CustomerTools
         private CancellationTokenSource token;
 
         private ObservableCollection<PlatformSupportPackage> platformInfo = new ObservableCollection<PlatformSupportPackage>();
-        private ObservableCollection<ProfileDefinition> worflows = new ObservableCollection<ProfileDefinition>();
+        private ObservableCollection<ProfileDefinition> profileDefinitions = new ObservableCollection<ProfileDefinition>();
         private ObservableCollection<OpenPVToolBase> tools = new ObservableCollection<OpenPVToolBase>();
         private PlatformSupportPackage selectedPlatformSupport;
         private ProfileDefinition selectedProfile;
@@ -55,7 +55,7 @@ namespace Tallelor.CustomerTools
 
         MainViewModel IToolViewModel.MainViewModel { get => parentViewModel; }
 
-        internal ObservableCollection<ProfileDefinition> ProfileDefinitions { get => worflows; set => worflows = value; }
+        internal ObservableCollection<ProfileDefinition> ProfileDefinitions { get => profileDefinitions; set => profileDefinitions = value; }
 
         internal ProfileDefinition SelectedProfile
         {
@@ -406,31 +406,31 @@ namespace Tallelor.CustomerTools
                         // Tools are created by type name from the package JSON; any tool that
                         // fails to load is skipped silently.
                         Type type = Type.GetType(itm.BaseClass);
-                        OpenPVToolBase releaseInfo = (OpenPVToolBase)Activator.CreateInstance(type);
+                        OpenPVToolBase tool = (OpenPVToolBase)Activator.CreateInstance(type);
                         Version ver = VersionUtility.GetAppVersion();
 
                         // Spaces in the tool name become underscores in its local folder, e.g.
                         // "Demo App" goes to "Demo_App".
-                        releaseInfo.LocalPath = Path.Combine(ViewModel.CustomerToolPaths.GetToolPath("DeveloperTools"), itm.Name.Replace(" ", "_"));
-                        releaseInfo.Name = itm.Name;
-                        releaseInfo.Description = itm.Description;
-                        releaseInfo.Version = itm.Version;
+                        tool.LocalPath = Path.Combine(ViewModel.CustomerToolPaths.GetToolPath("DeveloperTools"), itm.Name.Replace(" ", "_"));
+                        tool.Name = itm.Name;
+                        tool.Description = itm.Description;
+                        tool.Version = itm.Version;
                         if(itm.Resources != null)
-                            releaseInfo.Resources = new List<Resource>(itm.Resources);
+                            tool.Resources = new List<Resource>(itm.Resources);
 
                         // Unknown platform means any OS; otherwise the tool is kept only on a
                         // matching OS.
                         if (itm.DevelopmentPlatform == PlatformFamily.Any)
                         {
-                            AddTool(platformSupport, releaseInfo);
+                            AddTool(platformSupport, tool);
                         }
                         else if (itm.DevelopmentPlatform == PlatformFamily.Ubuntu64 && OperatingSystem.IsLinux())
                         {
-                            AddTool(platformSupport, releaseInfo);
+                            AddTool(platformSupport, tool);
                         }
                         else if (itm.DevelopmentPlatform == PlatformFamily.Windows64 && OperatingSystem.IsWindows())
                         {
-                            AddTool(platformSupport, releaseInfo);
+                            AddTool(platformSupport, tool);
                         }
                     }
                     catch { }
@@ -440,9 +440,9 @@ namespace Tallelor.CustomerTools
                 // Each platform searches demos, firmware and dependencies on a worker thread.
                 tasks.Add(Task.Run(() =>
                 {
-                    LoadSparKItems(platformSupport, platformSupport.DemoSparkChannelName, "Demos", platformSupport.DemoSparkVersionFilter);
-                    LoadSparKItems(platformSupport, platformSupport.FirmwareSparkChannelName, "Firmware", platformSupport.FirmwareSparkVersionFilter);
-                    LoadSparKItems(platformSupport, platformSupport.PlatformSupportSparkChannelName, "Dependencies", platformSupport.PlatformSupportSparkVersionFilter);
+                    LoadSparkItems(platformSupport, platformSupport.DemoSparkChannelName, "Demos", platformSupport.DemoSparkVersionFilter);
+                    LoadSparkItems(platformSupport, platformSupport.FirmwareSparkChannelName, "Firmware", platformSupport.FirmwareSparkVersionFilter);
+                    LoadSparkItems(platformSupport, platformSupport.PlatformSupportSparkChannelName, "Dependencies", platformSupport.PlatformSupportSparkVersionFilter);
 
                 }));
 
@@ -472,21 +472,21 @@ namespace Tallelor.CustomerTools
 
         }
 
-        private void AddTool(PlatformSupportPackage? platformSupport, OpenPVToolBase? selectedTool)
+        private void AddTool(PlatformSupportPackage? platformSupport, OpenPVToolBase? tool)
         {
             // Adds to the visible list only if the tool matches the selected profile tag or "All",
             // and only once per name. The tag check is a substring match on IncludedProfiles.
             // Throws if no profile is selected.
-            if ((platformSupport == null || platformSupport == SelectedPlatformSupport) && (selectedTool.IncludedProfiles.Contains(SelectedProfile.ProfileTag) || selectedTool.IncludedProfiles == "All") && SelectedDownloads.Count(x => x.Name == selectedTool.Name) == 0)
-                SelectedDownloads.Add(selectedTool);
+            if ((platformSupport == null || platformSupport == SelectedPlatformSupport) && (tool.IncludedProfiles.Contains(SelectedProfile.ProfileTag) || tool.IncludedProfiles == "All") && SelectedDownloads.Count(x => x.Name == tool.Name) == 0)
+                SelectedDownloads.Add(tool);
 
             // A null platform means the call is a list rebuild, so the platform cache is left
             // unchanged.
             if (platformSupport != null)
-                platformSupport.Downloads.Add(selectedTool);
+                platformSupport.Downloads.Add(tool);
         }
 
-        internal void LoadSparKItems(PlatformSupportPackage platformSupport, string channelName, string property, string filter)
+        internal void LoadSparkItems(PlatformSupportPackage platformSupport, string channelName, string property, string filter)
         {
             List<OpenPVToolBase> releases = new List<OpenPVToolBase>();
 
@@ -523,8 +523,7 @@ namespace Tallelor.CustomerTools
                     {
                         ReleaseDTO token = SparkTeamClient.SharedSparkClient.GetDownloadToken(cntr.ReleaseID, DateTime.Now.AddMinutes(15), false);
 
-                        PlatformDemoTool test = new PlatformDemoTool(token);
-                        releases.Add(test);
+                        releases.Add(new PlatformDemoTool(token));
                         // Only the first, latest demo container is used.
                         break;
 

@@ -125,7 +125,7 @@ namespace Tallelor.CustomerTools
             }
         }
 
-        public SparkTeamEditorViewModel(MainViewModel ParentViewModel) : base(ParentViewModel)
+        public SparkTeamEditorViewModel(MainViewModel parentViewModel) : base(parentViewModel)
         {
         }
 
@@ -168,9 +168,7 @@ namespace Tallelor.CustomerTools
             Task.Run(() =>
             {
                 var team = new TeamDTO { TeamName = name };
-                var result = SparkTeamTools.AddTeam(team);
-
-                return result;
+                return SparkTeamTools.AddTeam(team);
             })
             .ContinueWith(result =>
             {

@@ -182,7 +182,7 @@ namespace Tallelor.CustomerTools
         }
         internal void AddMember()
         {
-            var model = new NewItemViewModel()
+            var vm = new NewItemViewModel()
             {
                 Hint = "*Note: Team Members will also have access to create and manage apps and devices.",
                 Label = "Member Email:",
@@ -190,7 +190,7 @@ namespace Tallelor.CustomerTools
                 ItemAccepted = AddMemberAccepted,
                 ItemCancelled = Cancel
             };
-            addItemView = new NewItemView() { DataContext = model };
+            addItemView = new NewItemView() { DataContext = vm };
             ParentViewModel.ParentViewModel.Popup.ShowPopup(addItemView);
         }
 
@@ -458,7 +458,7 @@ namespace Tallelor.CustomerTools
         {
             if (SelectedDevice is not null)
             {
-                var model = new NewItemViewModel()
+                var vm = new NewItemViewModel()
                 {
                     Label = "Device Name:",
                     Title = "Edit Device Name",
@@ -466,7 +466,7 @@ namespace Tallelor.CustomerTools
                     ItemAccepted = UpdateDeviceName,
                     ItemCancelled = Cancel
                 };
-                addItemView = new NewItemView() { DataContext = model };
+                addItemView = new NewItemView() { DataContext = vm };
                 ParentViewModel.ParentViewModel.Popup.ShowPopup(addItemView);
             }
         }
@@ -630,7 +630,7 @@ namespace Tallelor.CustomerTools
 
         internal void LoadDevices()
         {
-            var tempApp = SelectedDevice;
+            var tempDevice = SelectedDevice;
             try
             {
                 Devices.Clear();
@@ -639,13 +639,13 @@ namespace Tallelor.CustomerTools
             }
             catch { }
             // Devices are matched by DeviceID, so a rename keeps the same device selected.
-            SelectedDevice = Devices.FirstOrDefault(x => x.Model.DeviceID == tempApp?.Model.DeviceID);
+            SelectedDevice = Devices.FirstOrDefault(x => x.Model.DeviceID == tempDevice?.Model.DeviceID);
             OnPropertyChanged("SelectedDevice");
         }
 
         internal void LoadKeys()
         {
-            var tempApp = SelectedDevelopmentKey;
+            var tempKey = SelectedDevelopmentKey;
             try
             {
                 DevelopmentKeys.Clear();
@@ -655,7 +655,7 @@ namespace Tallelor.CustomerTools
             catch { }
             // Keys are matched by ArtifactName. Each KeyArtifactViewModel is rebuilt, so IsLocal
             // is re-checked against the disk.
-            SelectedDevelopmentKey = DevelopmentKeys.FirstOrDefault(x => x.ArtifactName == tempApp?.ArtifactName);
+            SelectedDevelopmentKey = DevelopmentKeys.FirstOrDefault(x => x.ArtifactName == tempKey?.ArtifactName);
             OnPropertyChanged("SelectedDevelopmentKey");
         }
 
@@ -740,7 +740,7 @@ namespace Tallelor.CustomerTools
 
         internal void CreateKey()
         {
-            var model = new NewItemViewModel()
+            var vm = new NewItemViewModel()
             {
                 Hint = "Key will be created and shared with the team as well as added to the .ssh folder.",
                 Label = "Key Name:",
@@ -748,7 +748,7 @@ namespace Tallelor.CustomerTools
                 ItemAccepted = CreateKeyAccepted,
                 ItemCancelled = Cancel
             };
-            addItemView = new NewItemView() { DataContext = model };
+            addItemView = new NewItemView() { DataContext = vm };
             ParentViewModel.ParentViewModel.Popup.ShowPopup(addItemView);
         }
 
