@@ -19,13 +19,13 @@ namespace Tallelor.CustomerTools
         public string PlatformSupportSparkChannelName { get; set; }
         public string PlatformSupportSparkVersionFilter { get; set; }
 
-        public List<OpenPVToolBase> Tools { get; set; } = new List<OpenPVToolBase>();
+        public List<TorviNixToolBase> Tools { get; set; } = new List<TorviNixToolBase>();
 
         /// <summary>
         /// The tools made from Tools and found on Spark, filled by PluginsViewModel.LoadItems.
         /// </summary>
         [JsonIgnore]
-        public List<OpenPVToolBase> Downloads { get; } = new List<OpenPVToolBase>();
+        public List<TorviNixToolBase> Downloads { get; } = new List<TorviNixToolBase>();
 
         internal void CheckDownload()
         {

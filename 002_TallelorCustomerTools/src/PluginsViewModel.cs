@@ -42,12 +42,12 @@ namespace Tallelor.CustomerTools
         public const string profileWSL = "WSL";
 
         private readonly MainViewModel parentViewModel;
-        private OpenPVToolBase selectedTool;
+        private TorviNixToolBase selectedTool;
         private CancellationTokenSource token;
 
         private ObservableCollection<PlatformSupportPackage> platformInfo = new ObservableCollection<PlatformSupportPackage>();
         private ObservableCollection<ProfileDefinition> profileDefinitions = new ObservableCollection<ProfileDefinition>();
-        private ObservableCollection<OpenPVToolBase> tools = new ObservableCollection<OpenPVToolBase>();
+        private ObservableCollection<TorviNixToolBase> tools = new ObservableCollection<TorviNixToolBase>();
         private PlatformSupportPackage selectedPlatformSupport;
         private ProfileDefinition selectedProfile;
 
@@ -101,9 +101,9 @@ namespace Tallelor.CustomerTools
 
         internal ObservableCollection<PlatformSupportPackage> PlatformInfo { get => platformInfo; set => platformInfo = value; }
 
-        internal ObservableCollection<OpenPVToolBase> SelectedDownloads { get => tools; set => tools = value; }
+        internal ObservableCollection<TorviNixToolBase> SelectedDownloads { get => tools; set => tools = value; }
 
-        public OpenPVToolBase SelectedTool
+        public TorviNixToolBase SelectedTool
         {
             get
             {
@@ -222,11 +222,11 @@ namespace Tallelor.CustomerTools
 
             DownloadInProgress = true;
             token = new CancellationTokenSource();
-            List<OpenPVToolBase> installs = new List<OpenPVToolBase>();
+            List<TorviNixToolBase> installs = new List<TorviNixToolBase>();
 
             // Downloads run one after another; installs are queued and run after all downloads
             // finish. Firmware is downloaded but never auto-installed.
-            foreach (OpenPVToolBase itm in SelectedDownloads)
+            foreach (TorviNixToolBase itm in SelectedDownloads)
             {
                 if (!itm.IsDownloaded)
                 {
@@ -240,7 +240,7 @@ namespace Tallelor.CustomerTools
                 }
             }
 
-            foreach (OpenPVToolBase itm in installs)
+            foreach (TorviNixToolBase itm in installs)
             {
                 SelectedTool = itm;
                 PercentStatus = "Installing " + itm.Name + "...";
@@ -398,7 +398,7 @@ namespace Tallelor.CustomerTools
             {
                 // Clears cached downloads so a reload does not duplicate tools.
                 platformSupport.Downloads.Clear();
-                foreach (OpenPVToolBase itm in platformSupport.Tools)
+                foreach (TorviNixToolBase itm in platformSupport.Tools)
                 {
                     try
                     {
@@ -406,7 +406,7 @@ namespace Tallelor.CustomerTools
                         // Tools are created by type name from the package JSON; any tool that
                         // fails to load is skipped silently.
                         Type type = Type.GetType(itm.BaseClass);
-                        OpenPVToolBase tool = (OpenPVToolBase)Activator.CreateInstance(type);
+                        TorviNixToolBase tool = (TorviNixToolBase)Activator.CreateInstance(type);
                         Version ver = VersionUtility.GetAppVersion();
 
                         // Spaces in the tool name become underscores in its local folder, e.g.
@@ -472,7 +472,7 @@ namespace Tallelor.CustomerTools
 
         }
 
-        private void AddTool(PlatformSupportPackage? platformSupport, OpenPVToolBase? tool)
+        private void AddTool(PlatformSupportPackage? platformSupport, TorviNixToolBase? tool)
         {
             // Adds to the visible list only if the tool matches the selected profile tag or "All",
             // and only once per name. The tag check is a substring match on IncludedProfiles.
@@ -488,7 +488,7 @@ namespace Tallelor.CustomerTools
 
         internal void LoadSparkItems(PlatformSupportPackage platformSupport, string channelName, string property, string filter)
         {
-            List<OpenPVToolBase> releases = new List<OpenPVToolBase>();
+            List<TorviNixToolBase> releases = new List<TorviNixToolBase>();
 
             try
             {
@@ -546,7 +546,7 @@ namespace Tallelor.CustomerTools
             // Results are added on the UI thread because the bound collections feed the view.
             Dispatcher.UIThread.Post(() =>
             {
-                foreach (OpenPVToolBase itm in releases)
+                foreach (TorviNixToolBase itm in releases)
                 {
                     AddTool(platformSupport, itm);
                 }
@@ -557,7 +557,7 @@ namespace Tallelor.CustomerTools
         }
 
 
-        private void AddDependencyItems(PlatformSupportPackage platformSupport, List<OpenPVToolBase> releases, ReleaseDTO token)
+        private void AddDependencyItems(PlatformSupportPackage platformSupport, List<TorviNixToolBase> releases, ReleaseDTO token)
         {
             foreach (ReleaseFileDTO rel in token.Contents)
                 releases.Add(new PlatformSupportTool(token, rel));
@@ -587,7 +587,7 @@ namespace Tallelor.CustomerTools
         {
             SelectedDownloads.Clear();
 
-            foreach (OpenPVToolBase tool in SelectedPlatformSupport.Downloads)
+            foreach (TorviNixToolBase tool in SelectedPlatformSupport.Downloads)
             {
                 AddTool(null, tool);
             }

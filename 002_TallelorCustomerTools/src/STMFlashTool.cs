@@ -15,7 +15,7 @@ namespace Tallelor.CustomerTools
     /// Installs the STM32CubeProgrammer package shipped next to the tool, then records and grants
     /// access to its command-line executable.
     /// </summary>
-    internal class STMFlashTool : OpenPVToolBase
+    internal class STMFlashTool : TorviNixToolBase
     {
         public STMFlashTool() : base()
         {

@@ -14,7 +14,7 @@ namespace Tallelor.CustomerTools
     /// Tool whose package is downloaded from a Spark release, with a version file recording which
     /// release is on disk.
     /// </summary>
-    internal abstract class SparkToolBase : OpenPVToolBase
+    internal abstract class SparkToolBase : TorviNixToolBase
     {
         private ReleaseDTO release;
         private bool extractInPlace;

@@ -1,4 +1,3 @@
-global using OpenPVToolBase = Tallelor.CustomerTools.TorviNixToolBase;
 using Tallelor.Spark;
 using Tallelor.System;
 using Tallelor.Utility;
