@@ -124,9 +124,9 @@ namespace Tallelor.Services.Network.Platform
 
                         using (CryptoStream cs = new CryptoStream(ms, aesAlg.CreateDecryptor(), CryptoStreamMode.Read))
                         {
-                            using (StreamReader sw = new StreamReader(cs))
+                            using (StreamReader sr = new StreamReader(cs))
                             {
-                                connectionRequest.PassKey = sw.ReadToEnd();
+                                connectionRequest.PassKey = sr.ReadToEnd();
                                 connectionRequest.Encrypted = false;
                             }
                         }
