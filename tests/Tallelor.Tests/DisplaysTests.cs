@@ -117,6 +117,7 @@ public class DisplaysTests(SparkStandIn spark)
 
             main.Connections.UnSecureDevice();
             await AcceptAndFinish(main);
+            await Until(() => main.Console.ConsoleOutput.Contains("Device Unlocked."));
             Assert.Contains("Device Unlocked.", main.Console.ConsoleOutput);
             Assert.Contains("DROPBEAR_EXTRA_ARGS= -B", display.Run("cat /etc/default/dropbear"));
         }
@@ -159,6 +160,7 @@ public class DisplaysTests(SparkStandIn spark)
         main.Connections.Prep();
         await AcceptAndFinish(main);
 
+        await Until(() => main.Console.ConsoleOutput.Contains("Prep is compatible with 2023-05-10T084040.kirkstone.a172aa1"));
         Assert.Contains("Prep is compatible with 2023-05-10T084040.kirkstone.a172aa1", main.Console.ConsoleOutput);
         Assert.Contains("Tallelor.Installer.service", display.Run("ls /etc/systemd/system/multi-user.target.wants"));
     }
@@ -184,6 +186,7 @@ public class DisplaysTests(SparkStandIn spark)
         }
 
         await FactoryPrep("wrong-pw", "PN-76");
+        await Until(() => main.Console.ConsoleOutput.Contains("401"));
         Assert.Contains("401", main.Console.ConsoleOutput);
         Assert.NotEqual("PN-76", SparkTeamClient.SharedSparkClient.GetFactoryInfo("OpenViewLinux", serial).PartNumber);
 

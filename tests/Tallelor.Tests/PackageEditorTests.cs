@@ -264,6 +264,7 @@ public class PackageEditorTests
         await Until(() => main.Console.ConsoleOutput.Contains("completed."), 180);
         Assert.Contains("completed.", main.Console.ConsoleOutput);
         Assert.True(File.Exists(Path.Combine(folder, "pkg", "MyApp.opv")));
+        await Until(() => main.Console.ConsoleOutput.Contains("Signature Is Valid:    True"));
         Assert.Contains("Signature Is Valid:    True", main.Console.ConsoleOutput);
     }
 }
